@@ -1,0 +1,8 @@
+using Talbelix.Documenti.Core.Accessibility;
+using Talbelix.Documenti.Core.Models;
+using Talbelix.Documenti.Core.Spoken;
+
+namespace Talbelix.Documenti.Core.Audio;
+
+/// <summary>Esito della costruzione di un pacchetto audio DAISY.</summary>
+public sealed record DaisyBuildResult(string DirectoryPath, TimeSpan Duration, int AudioSegments, IReadOnlyList<string> Warnings);

@@ -1,0 +1,10 @@
+using Talbelix.Documenti.Core;
+namespace Talbelix.Documenti.Core.Braille;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Talbelix.Documenti.Core.Archive;
+
+/// <summary>
+/// SourceSha256 identifies the imported source bytes.
+/// </summary>
+public sealed record WinTalBraCompositionImport(BrailleCompositionModel Model,string SourceSha256,string Summary);
