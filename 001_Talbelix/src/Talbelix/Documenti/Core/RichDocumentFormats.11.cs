@@ -452,7 +452,7 @@ public static partial class RichDocumentFormats
         }
     }
 
-    private sealed class AbstractNumBuilder
+    private sealed partial class AbstractNumBuilder
     {
         public (int, string, string) item;
     }

@@ -13,7 +13,7 @@ public static partial class RichDocumentFormats
     /// Splits the text into runs of at most 7200 characters each; a 15000-character string yields
     /// runs of 7200, 7200 and 600, and an empty string yields no run.
     /// </summary>
-    private static IEnumerable<XElement> YieldSegments(string value) { for (var i=0;i<value.Length;i+=7200) yield return new XElement(WordNamespace+"r", new XElement(WordNamespace+"t", new XAttribute(XNamespace.Xml+"space","preserve"), value.Substring(i, Math.Min(7200, value.Length-i)))); }
+    private static IEnumerable<XElement> YieldRunSegments(string value) { for (var i=0;i<value.Length;i+=7200) yield return new XElement(WordNamespace+"r", new XElement(WordNamespace+"t", new XAttribute(XNamespace.Xml+"space","preserve"), value.Substring(i, Math.Min(7200, value.Length-i)))); }
     /// <summary>
     /// Sizes are multiplied by 9525 EMU per pixel at 96 dpi; a 200 by 100 image becomes cx 1905000
     /// and cy 952500, written in both extent and xfrm.

@@ -1,6 +1,3 @@
-using Talbelix.Documenti.Core.Accessibility;
-using Talbelix.Documenti.Core.Models;
-using Talbelix.Documenti.Core.Spoken;
 
 namespace Talbelix.Documenti.Core.Audio;
 

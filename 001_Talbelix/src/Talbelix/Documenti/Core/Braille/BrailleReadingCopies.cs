@@ -1,4 +1,3 @@
-using Talbelix.Documenti.Core.Accessibility;
 
 namespace Talbelix.Documenti.Core.Braille;
 
