@@ -13,18 +13,18 @@ namespace BrailleColumnTablePreparation;
 
 internal static class ParagraphMapper
 {
-    internal static IReadOnlyList<LiblouisMixedPiece> BuildParagraphPieces(Paragraph paragraph)
+    internal static IReadOnlyList<BrailleTableSegmentInput> BuildParagraphPieces(Paragraph paragraph)
     {
         var spans = paragraph.EffectiveRuns.ToArray();
         if (paragraph.Text.Length > 1_000_000 || spans.Any(span => span is null || span.Text is null)
             || string.Concat(spans.Select(span => span.Text)) != paragraph.Text)
             throw new BraillePreparationException("Paragrafo misto non coerente con gli oggetti e il testo o oltre i limiti.");
         var boundaries = new HashSet<int>(StringInfo.ParseCombiningCharacters(paragraph.Text)) { paragraph.Text.Length };
-        var pieces = new List<LiblouisMixedPiece>(); var current = new StringBuilder();
+        var pieces = new List<BrailleTableSegmentInput>(); var current = new StringBuilder();
         int offset = 0, start = 0;
         void Flush()
         {
-            if (current.Length > 0) pieces.Add(new LiblouisMixedPiece(pieces.Count + 1, start, offset - start, current.ToString(), null));
+            if (current.Length > 0) pieces.Add(new BrailleTableSegmentInput(pieces.Count + 1, start, offset - start, current.ToString(), null));
             current.Clear(); start = offset;
         }
         foreach (var span in spans)
@@ -34,7 +34,7 @@ internal static class ParagraphMapper
                 Flush();
                 if (!boundaries.Contains(offset) || !boundaries.Contains(offset + span.Text.Length))
                     throw new BraillePreparationException("Il confine della formula separa un elemento Unicode del testo visualizzato. Correggere il confine; nessuna parte è stata omessa.");
-                pieces.Add(new LiblouisMixedPiece(pieces.Count + 1, offset, span.Text.Length, "", span.Formula));
+                pieces.Add(new BrailleTableSegmentInput(pieces.Count + 1, offset, span.Text.Length, "", span.Formula));
                 offset += span.Text.Length; start = offset;
             }
             else

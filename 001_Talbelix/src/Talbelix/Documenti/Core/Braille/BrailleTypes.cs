@@ -1,7 +1,6 @@
 namespace Talbelix.Documenti.Core.Braille;
 
 public enum BrailleChordMode { Simultaneous, AccumulateAndConfirm }
-public enum BrailleNotePlacement { DocumentEnd, AfterSourceBlock }
 public enum BraillePageParity { All, Odd, Even }
 public enum BrailleRawSupport { Unknown, Supported, NotSupported }
 /// <summary>
@@ -9,7 +8,6 @@ public enum BrailleRawSupport { Unknown, Supported, NotSupported }
 /// </summary>
 public enum BrailleReadyEncoding { NorthAmericanAscii6, UnicodeUtf8, WinTalBraCod6, WinTalBraProof6 }
 public enum BrailleSpoolStage { OpenQueue, StartDocument, StartPage, Write, EndPage, EndDocument }
-public enum BrailleTableReadingMode { Coordinates, RepeatColumnHeaders }
 public enum EmbosserFileEncoding { Unconfirmed, NorthAmericanBrfSixDot, PumaNativeSixDot }
 public enum MathInputFormat { Linear, MathMl, Latex, Chemistry }
 public enum TabFieldSeparator { Semicolon, LineBreak, SingleSpace }

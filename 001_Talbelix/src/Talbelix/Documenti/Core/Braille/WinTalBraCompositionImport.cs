@@ -2,7 +2,6 @@ using Talbelix.Documenti.Core;
 namespace Talbelix.Documenti.Core.Braille;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Talbelix.Documenti.Core.Archive;
 
 /// <summary>
 /// SourceSha256 identifies the imported source bytes.
