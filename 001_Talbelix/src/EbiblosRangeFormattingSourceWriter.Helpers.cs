@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Text; using System.Xml; using BrailleColumnTablePreparation; using CompoundFile; using Talbelix.Documenti.Core.Docx; using Talbelix.Documenti.Core.Import; namespace Talbelix.Documenti.Core.Export;
+using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Text; using System.Xml; using BrailleColumnTablePreparation; using CompoundFile; using Talbelix.Documenti.Core.Import; namespace Talbelix.Documenti.Core.Export;
 public static partial class EbiblosRangeFormattingSourceWriter
 {
     /// <summary>

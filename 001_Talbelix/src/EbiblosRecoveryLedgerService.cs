@@ -1,4 +1,4 @@
-using System.Buffers.Binary; using System.Security.Cryptography; using System.Globalization; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Xml; using Talbelix.Documenti.Core.Export; using Talbelix.Documenti.Core.WordProcessing;
+using System.Buffers.Binary; using System.Security.Cryptography; using System.Globalization; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Xml; using Talbelix.Documenti.Core.Export;
 using System.IO.Compression; using System.Xml.Linq; namespace Talbelix.Documenti.Core.Import;
 public sealed record EbiblosRecoveryIssue(int RecordNumber,int SourceByteOffset,int RecordType,int ParagraphIndex,int CharacterOffset,int MarkerLength,string Reason){public string Description=>$"Paragrafo {ParagraphIndex+1}, posizione {CharacterOffset+1}. Record {RecordNumber}, tipo {RecordType}. {Reason}";}
 public static class EbiblosRecoveryLedgerService{

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using CompoundFile;
-using Talbelix.Documenti.Core.Source;
 
 namespace Talbelix.Documenti.Core.Export;
 

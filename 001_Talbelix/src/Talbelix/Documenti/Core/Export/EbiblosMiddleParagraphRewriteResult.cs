@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 namespace Talbelix.Documenti.Core.Export;
-using Talbelix.Documenti.Core.Model;
 
 /// <summary>
 /// The middle-block counts are kept apart from the inherited tail counts, so InsertedParagraphs and

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using CompoundFile;
-using Talbelix.Documenti.Core.Source;
 
 namespace Talbelix.Documenti.Core.Export;
 

@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Xml;
 using CompoundFile;
-using Talbelix.Documenti.Core.Docx;
 using Talbelix.Documenti.Core.Import;
 
 namespace Talbelix.Documenti.Core.Export;
