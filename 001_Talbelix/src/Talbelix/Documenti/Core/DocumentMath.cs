@@ -324,6 +324,46 @@ public static partial class DocumentMath
             or InvalidDataException) { return null; }
     }
 
+    /// <summary>
+    /// Inverse of Convert: each presentation element becomes the OMML shape that Convert reads
+    /// back. Anything without such a shape throws, so TryRecoverSpan returns null.
+    /// </summary>
+    private static IEnumerable<XElement> ToOmml(XElement element)
+    {
+        var items = element.Elements().ToArray();
+        if (element.Name.Namespace != Ml) throw new BraillePreparationException("Elemento estraneo al MathML: " + element.Name.LocalName + ".");
+        switch (element.Name.LocalName)
+        {
+            case "mi" or "mn" or "mo" when !element.HasElements: return [RunOf(element.Value)];
+            case "math" or "mrow":
+                if (ApplicationToOmml(items) is { } application) return [application];
+                // A bracketed pair becomes a Word delimiter: round around any content, or a
+                // compatible pair around a matrix, as Delimited reads them.
+                if (items is [{ } open, { } inner, { } close] && open.Name == Ml + "mo" && close.Name == Ml + "mo"
+                    && (open.Value == "(" && close.Value == ")" || inner.Name == Ml + "mtable" && PairCompatible(open.Value, close.Value)))
+                    return [new XElement(OfficeMath + "d", open.Value == "(" ? null : new XElement(OfficeMath + "dPr",
+                        new XElement(OfficeMath + "begChr", new XAttribute(OfficeMath + "val", open.Value)),
+                        new XElement(OfficeMath + "endChr", new XAttribute(OfficeMath + "val", close.Value))), ConvertedElement("e", inner))];
+                return items.SelectMany(ToOmml);
+            case "mfrac" when items.Length == 2:
+                return [DerivativeToOmml(items) ?? new XElement(OfficeMath + "f", ConvertedElement("num", items[0]), ConvertedElement("den", items[1]))];
+            case "msub" when items.Length == 2: return [new XElement(OfficeMath + "sSub", ConvertedElement("e", items[0]), ConvertedElement("sub", items[1]))];
+            case "msup" when items.Length == 2: return [new XElement(OfficeMath + "sSup", ConvertedElement("e", items[0]), ConvertedElement("sup", items[1]))];
+            case "msubsup" when items.Length == 3:
+                return [new XElement(OfficeMath + "sSubSup", ConvertedElement("e", items[0]), ConvertedElement("sub", items[1]), ConvertedElement("sup", items[2]))];
+            case "msqrt":
+                return [new XElement(OfficeMath + "rad", new XElement(OfficeMath + "radPr", new XElement(OfficeMath + "degHide", new XAttribute(OfficeMath + "val", "1"))),
+                    new XElement(OfficeMath + "deg"), new XElement(OfficeMath + "e", items.SelectMany(ToOmml)))];
+            case "mroot" when items.Length == 2: return [new XElement(OfficeMath + "rad", ConvertedElement("deg", items[1]), ConvertedElement("e", items[0]))];
+            case "mtable":
+                return [new XElement(OfficeMath + "m", items.Select(row => row.Name == Ml + "mtr" ? new XElement(OfficeMath + "mr",
+                    row.Elements().Select(cell => cell.Name == Ml + "mtd" ? new XElement(OfficeMath + "e", cell.Elements().SelectMany(ToOmml))
+                        : throw new BraillePreparationException("Cella della matrice MathML non riconosciuta.")))
+                    : throw new BraillePreparationException("Riga della matrice MathML non riconosciuta.")))];
+            default: throw new BraillePreparationException("Struttura MathML senza equivalente Word verificato: " + element.Name.LocalName + ".");
+        }
+    }
+
     private static XElement? ApplicationToOmml(XElement[] items)
     {
         // The only shapes handled are three items: a function head followed by U+2061 and an

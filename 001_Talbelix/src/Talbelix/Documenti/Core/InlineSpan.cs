@@ -34,4 +34,10 @@ public sealed record InlineSpan(string Text, InlineFormatting? Formatting = null
 	/// </summary>
 	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
 	public string? FieldBookmark { get; init; }
+
+	/// <summary>
+	/// Original RTF text of an inline kept verbatim because it has no plain-text form.
+	/// </summary>
+	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+	public string? RawRtfText { get; init; }
 }

@@ -56,8 +56,8 @@ public static class MathWorksheet
             {
                 // A chemical line is rejected explicitly so it is not exported as a misleading
                 // Word equation.
-                if (ItalianChemicalNotation.Recognizes(line)) throw new BraillePreparationException("Usa Leggi passaggio per questa notazione e salvala nel foglio di testo. L’esportazione come equazione Word è per le formule matematiche.");
-                InlineSpan formula = DocumentMath.Parse(ItalianMathBraille.MathMlOf(line), false) ?? throw new BraillePreparationException("La formula non può essere salvata come equazione Word senza perdere la struttura.");
+                if (ItalianChemicalNotation.DescribeFormula(line) is not null) throw new BraillePreparationException("Usa Leggi passaggio per questa notazione e salvala nel foglio di testo. L’esportazione come equazione Word è per le formule matematiche.");
+                InlineSpan formula = DocumentMath.TryRecoverSpan(ItalianMathBraille.MathMlOf(line), false) ?? throw new BraillePreparationException("La formula non può essere salvata come equazione Word senza perdere la struttura.");
                 paragraphs.Add(new(formula.Text, ParagraphStyle.Normal) { Runs = [formula] }); hasFormula = true;
             }
             catch (BraillePreparationException error) { throw new BraillePreparationException($"Riga {i + 1}. {error.Message}"); }
@@ -71,7 +71,7 @@ public static class MathWorksheet
     public static string Describe(string line)
     { line = One(line); return ItalianChemicalNotation.DescribeFormula(line) ?? ItalianMathBraille.SpokenReadingOf(line); }
     public static string Calculate(string line)
-    { line = One(line); if (ItalianChemicalNotation.Recognizes(line)) throw new System.InvalidOperationException("Per leggere o verificare questa notazione usa Leggi passaggio. Il calcolo è riservato alle espressioni numeriche."); return ItalianMathBraille.EvaluateToText(line); }
+    { line = One(line); if (ItalianChemicalNotation.DescribeFormula(line) is not null) throw new System.InvalidOperationException("Per leggere o verificare questa notazione usa Leggi passaggio. Il calcolo è riservato alle espressioni numeriche."); return ItalianMathBraille.EvaluateToText(line); }
     /// <summary>
     /// One line is checked as a single row, so it cannot hold a line break, and it must pass the
     /// same control-character checks as a whole sheet.

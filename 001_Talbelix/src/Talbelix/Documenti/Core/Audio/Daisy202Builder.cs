@@ -107,7 +107,7 @@ public static class Daisy202Builder
                 Ncc("ncc:totalTime", Clock(totalTime)), Ncc("ncc:pageFront", "0"), Ncc("ncc:pageNormal", "0"), Ncc("ncc:pageSpecial", "0"),
                 Ncc("ncc:depth", tableItems.Max(x => (int)x.p.Style).ToString(CultureInfo.InvariantCulture)),
                 Ncc("ncc:files", (durations.Count + 3).ToString(CultureInfo.InvariantCulture)));
-            var body = new XElement(Xhtml + "body", tableItems.Select(x => new XElement(Xhtml + "h" + (int)x.p.Style,
+            var body = new XElement(Xhtml + "body", tableItems.Select(x => new XElement(Xhtml + ("h" + (int)x.p.Style),
                 new XAttribute("id", "ncc" + x.i), new XElement(Xhtml + "a", new XAttribute("href", "book.smil#" + Par(x.i)), x.p.Text))));
             Save(Path.Combine(staging, "ncc.html"), new XElement(Xhtml + "html", new XAttribute("lang", "it"), new XAttribute(XNamespace.Xml + "lang", "it"), head, body));
 
