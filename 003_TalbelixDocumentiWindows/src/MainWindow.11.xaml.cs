@@ -7,6 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Threading;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Windows.Customization;
+using Paragraph = System.Windows.Documents.Paragraph;
 
 namespace Talbelix.Documenti.Windows;
 

@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Export;
 using Talbelix.Documenti.Core.Import;
-using Talbelix.Documenti.Windows.Security;
 
 namespace Talbelix.Documenti.Windows;
 

@@ -16,10 +16,7 @@ using System.Security.Cryptography;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Braille;
 using Talbelix.Documenti.Windows.Customization;
-using Talbelix.Documenti.Windows.Assistant;
-using Talbelix.Documenti.Windows.Braille;
 using Talbelix.Documenti.Windows.Media;
-using Talbelix.Documenti.Windows.Navigation;
 using WinMessageBox = System.Windows.MessageBox;
 
 public partial class MainWindow
@@ -44,6 +41,18 @@ public partial class MainWindow
 		};
 		SizeChanged += (_, _) => UpdateCompactActions();
 	}
+
+	/// <summary>
+	/// A compact window (small or with large interface text) hides the heading and the quick
+	/// actions, so the editor keeps its writing space; the command search button stays visible.
+	/// </summary>
+	internal void UpdateCompactActions()
+	{
+		bool compact = ActualHeight < 600 || ActualWidth < 720;
+		ActionsPanel.Visibility = AppHeading.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+	}
+
+	private void CommandSearch_Click(object sender, RoutedEventArgs e) => OpenCommandPalette();
 
 	private MainWindow.OpenDocument? Current
 	=> DocumentTabs.SelectedItem is TabItem { Tag: OpenDocument item } ? item : null;
@@ -374,7 +383,7 @@ public partial class MainWindow
 		// back to 18, the editor's base size.
 		paragraph.FontSize = style switch
 		{
-			ParagraphStyle.Title => 30,
+			ParagraphStyle.Heading9 => 30,
 			ParagraphStyle.Heading1 => 27,
 			ParagraphStyle.Heading2 => 24,
 			ParagraphStyle.Heading3 => 22,
@@ -385,8 +394,8 @@ public partial class MainWindow
 			ParagraphStyle.Heading8 => 18.25,
 			_ => 18
 		};
-		paragraph.FontWeight = style == ParagraphStyle.Body ? FontWeights.Normal : FontWeights.Bold;
-		paragraph.Margin = style == ParagraphStyle.Body ? new Thickness(0, 0, 0, 8) : new Thickness(0, 12, 0, 8);
+		paragraph.FontWeight = style == ParagraphStyle.Normal ? FontWeights.Normal : FontWeights.Bold;
+		paragraph.Margin = style == ParagraphStyle.Normal ? new Thickness(0, 0, 0, 8) : new Thickness(0, 12, 0, 8);
 	}
 
 	private static ParagraphStyle ReadStyle(System.Windows.Documents.Paragraph paragraph)

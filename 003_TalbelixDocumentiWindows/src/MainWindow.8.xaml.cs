@@ -91,5 +91,5 @@ public partial class MainWindow : Window
         return text[..boundaries[columns]] + "…";
     }
 
-    private sealed partial record PrintParagraphLocation(Paragraph Paragraph, DynamicDocumentPaginator Inner, int PageOffset);
+    private sealed partial record PrintParagraphLocation;
 }

@@ -11,7 +11,7 @@ namespace Talbelix.Documenti.Windows;
 
 public partial class MainWindow : Window
 {
-    private sealed record PrintParagraphLocation(System.Windows.Documents.Paragraph Paragraph, DynamicDocumentPaginator Inner, int PageOffset);
+    private sealed partial record PrintParagraphLocation(System.Windows.Documents.Paragraph Paragraph, DynamicDocumentPaginator Inner, int PageOffset);
 
     // Chains the printable pages of every document section, in order, into one paginator.
     private sealed class CompositePagePaginator : DocumentPaginator
@@ -273,5 +273,5 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed record RecentEditorDocument(string Path, int CaretOffset, long Length, long LastWriteUtcTicks);
+    private sealed partial record RecentEditorDocument(string Path, int CaretOffset, long Length, long LastWriteUtcTicks);
 }

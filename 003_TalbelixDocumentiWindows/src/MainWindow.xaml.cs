@@ -335,6 +335,7 @@ public partial class MainWindow : Window, IComponentConnector
         MenuItem customize = new() { Header = "_Personalizza comandi e barra…" };
         customize.Click += (_, _) => OpenCommandCustomization();
         tools.Items.Add(palette); tools.Items.Add(customize);
+        new CommandMenuRegistration { Window = this, Palette = palette, Customize = customize }.Register(MainMenu.Items, []);
         // Numbering runs across the whole menu tree, not only the new items.
         NumberSelectionRibbonControls(MainMenu.Items);
         if (Content is DockPanel dock)

@@ -186,10 +186,10 @@ internal static class WpfRichAdapter
         // stay in step, and each style needs a size no other style uses.
         p.FontSize = source.Style switch
         {
-            ParagraphStyle.Strong => 30, ParagraphStyle.Heading1 => 27, ParagraphStyle.Heading2 => 24,
-            ParagraphStyle.Heading3 => 22, ParagraphStyle.Caption => 20, ParagraphStyle.Quote => 19,
-            ParagraphStyle.Annotation1 => 18.75, ParagraphStyle.Annotation2 => 18.5,
-            ParagraphStyle.Annotation3 => 18.25, _ => 18
+            ParagraphStyle.Heading9 => 30, ParagraphStyle.Heading1 => 27, ParagraphStyle.Heading2 => 24,
+            ParagraphStyle.Heading3 => 22, ParagraphStyle.Heading4 => 20, ParagraphStyle.Heading5 => 19,
+            ParagraphStyle.Heading6 => 18.75, ParagraphStyle.Heading7 => 18.5,
+            ParagraphStyle.Heading8 => 18.25, _ => 18
         };
         // Any style other than Normal is rendered bold.
         p.FontWeight = source.Style == ParagraphStyle.Normal ? FontWeights.Normal : FontWeights.Bold;
@@ -457,15 +457,15 @@ internal static class WpfRichAdapter
     public static ParagraphStyle ReadSemanticStyle(Paragraph p) =>
         p.FontSize switch
         {
-            30 => ParagraphStyle.Strong,
+            30 => ParagraphStyle.Heading9,
             27 => ParagraphStyle.Heading1,
             24 => ParagraphStyle.Heading2,
             22 => ParagraphStyle.Heading3,
-            20 => ParagraphStyle.Caption,
-            19 => ParagraphStyle.Quote,
-            18.75 => ParagraphStyle.Annotation1,
-            18.5 => ParagraphStyle.Annotation2,
-            18.25 => ParagraphStyle.Annotation3,
+            20 => ParagraphStyle.Heading4,
+            19 => ParagraphStyle.Heading5,
+            18.75 => ParagraphStyle.Heading6,
+            18.5 => ParagraphStyle.Heading7,
+            18.25 => ParagraphStyle.Heading8,
             _ => ParagraphStyle.Normal
         };
 
