@@ -115,6 +115,46 @@ internal static class PngDotRenderer
     }
     static readonly uint[] CrcTable = BuildCrcTable();
 
+    /// <summary>
+    /// One page as a 1-bit greyscale PNG at 300 dpi on the whole stock: white sheet, black dots,
+    /// the first cell at the origin. A dot that would fall off the sheet is refused.
+    /// </summary>
+    internal static byte[] Png(BraillePage page, EmbosserPaperSize stock)
+    {
+        int width = (int)Math.Round(MmToPx(stock.WidthMm)), height = (int)Math.Round(MmToPx(stock.HeightMm)), stride = (width + 7) / 8 + 1;
+        var canvas = (raster: new byte[height * stride], stride);
+        for (int y = 0; y < height; y++) Array.Fill(canvas.raster, (byte)255, y * stride + 1, stride - 1);
+        double radius = MmToPx(DotRadiusMm);
+        for (int row = 0; row < page.Rows.Count; row++)
+            for (int cell = 0; cell < page.Rows[row].Cells.Length; cell++)
+            {
+                int dots = page.Rows[row].Cells[cell] - 0x2800;
+                if (dots is < 0 or > 255) throw new BraillePreparationException("La pagina termica contiene caratteri che non sono celle Braille.");
+                for (int dot = 0; dot < 8; dot++)
+                {
+                    if ((dots >> dot & 1) == 0) continue;
+                    // Dots 1-3 and 7 form the left column, 4-6 and 8 the right; 7 and 8 the fourth line.
+                    double x = MmToPx(OriginMm + cell * CellPitchMm + (dot is 3 or 4 or 5 or 7 ? DotPitchMm : 0));
+                    double y = MmToPx(OriginMm + row * RowPitchMm + (dot is 6 or 7 ? 3 : dot % 3) * DotPitchMm);
+                    if (x + radius >= width - 1 || y + radius >= height - 1) throw new BraillePreparationException("La pagina Braille non entra nel foglio termico scelto.");
+                    Rect(x, y, ref canvas);
+                }
+            }
+        using var output = new MemoryStream();
+        output.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        var header = new byte[13]; BinaryPrimitives.WriteInt32BigEndian(header, width); BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height); header[8] = 1;
+        Chunk(output, "IHDR"u8, header);
+        var physical = new byte[9]; BinaryPrimitives.WriteInt32BigEndian(physical, PixelsPerMeter); BinaryPrimitives.WriteInt32BigEndian(physical.AsSpan(4), PixelsPerMeter); physical[8] = 1;
+        Chunk(output, "pHYs"u8, physical);
+        using (var compressed = new MemoryStream())
+        {
+            using (var zlib = new System.IO.Compression.ZLibStream(compressed, System.IO.Compression.CompressionLevel.Optimal, true)) zlib.Write(canvas.raster);
+            Chunk(output, "IDAT"u8, compressed.ToArray());
+        }
+        Chunk(output, "IEND"u8, []);
+        return output.ToArray();
+    }
+
     static void Rect(double x, double y, ref (byte[] raster, int stride) canvas)
     {
         double r = MmToPx(DotRadiusMm); for (int yy = (int)Math.Floor(y - r); yy <= (int)Math.Ceiling(y + r); yy++) for (int xx = (int)Math.Floor(x - r); xx <= (int)Math.Ceiling(x + r); xx++)

@@ -69,7 +69,7 @@ internal static partial class ContinuationHelpers
     // Evidence must exist once for the row, list one height per part (2 to 200,000), keep each
     // height within a page, and total at most 200,000 lines.
     if (rowEvidence is not { Length: 1 } || rowEvidence[0].PartHeights is not { } heights || heights.Count != row.TableContinuationParts
-     || heights.Count is < 2 or > 200_000 || heights.Any(value => value is < 1 or > document.Options.LinesPerPage) || heights.Sum(value => (long)value) > 200_000)
+     || heights.Count is < 2 or > 200_000 || heights.Any(value => value < 1 || value > document.Options.LinesPerPage) || heights.Sum(value => (long)value) > 200_000)
       throw new BraillePreparationException("Evidenza della continuazione assente, duplicata o incoerente con le porzioni.");
     var actual = page.Rows.Where(item => item.RepeatedTableHeader != true && item.TableCells is { Count: > 0 } cells && cells[0].TableId == anchor.TableId && cells[0].Row == anchor.Row).ToArray();
     // Every physical line of this table row on the page, header repeats excluded, must carry the
@@ -97,4 +97,7 @@ internal static partial class ContinuationHelpers
       return evidence.Length == 0 ? table : table with { RowContinuations = Array.AsReadOnly(evidence) };
     }).ToArray());
   }
+
+  /// <summary>A data row carrying part coordinates of a split table row; repeated headers are not parts.</summary>
+  internal static bool IsContinuedTableRow(BrailleRow row) => row.TableContinuationPart is not null && row.RepeatedTableHeader != true && row.TableCells is { Count: > 0 };
 }

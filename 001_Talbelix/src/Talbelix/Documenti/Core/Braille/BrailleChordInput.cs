@@ -38,7 +38,7 @@ public sealed class BrailleChordInput
         if (!_held.Remove(dot))
             return null;
         // In accumulate mode the cell stays pending until Confirm is called explicitly.
-        return Mode == BrailleChordMode.ConfirmOnLastRelease && _held.Count == 0
+        return Mode == BrailleChordMode.Simultaneous && _held.Count == 0
             ? Confirm()
             : null;
     }

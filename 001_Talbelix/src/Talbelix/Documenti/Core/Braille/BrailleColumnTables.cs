@@ -108,7 +108,7 @@ public static class BrailleColumnTables
                     paragraph.PageBreakBefore ||
                     paragraph.HorizontalRule ||
                     paragraph.Formatting?.RightToLeft == true ||
-                    (paragraph.Formatting?.ListKind ?? ParagraphListKind.None) != ParagraphListKind.None ||
+                    (paragraph.Formatting?.ListKind ?? ListKind.None) != ListKind.None ||
                     paragraph.EffectiveRuns.Any(run =>
                         !allowMathematics && run.Formula is not null ||
                         run.NoteId is not null || run.ImageId is not null || run.TextField is not null ||
@@ -264,7 +264,7 @@ public static class BrailleColumnTables
         int columns = geometry.ColumnCount;
         var inputs = new List<ColumnInput>();
         long units = 0;
-        var mathParts = new List<(int Row, int Column, int Paragraph, DocumentMathPart Part, int Input, int Count, int SourceLength)>();
+        var mathParts = new List<(int Row, int Column, int Paragraph, BrailleTableSegmentInput Part, int Input, int Count, int SourceLength)>();
         void AddTextInputs(int row, int column, int paragraphIndex, string text, bool caption = false, int span = 1, int? sourceSegment = null)
         {
             // CRLF and lone CR both become LF before splitting, so each source line yields exactly
@@ -934,6 +934,34 @@ public static class BrailleColumnTables
             }
         }
         return result;
+    }
+
+    /// <summary>
+    /// Cuts a table row into the cells of each span. The row must fill CellsPerLine and its spans
+    /// (1-based StartColumn, left margin included) must follow one another inside the margins,
+    /// each holding its translated cells and generated hyphen.
+    /// </summary>
+    internal static IReadOnlyList<string> Slice(BrailleRow row, BrailleLayoutOptions options)
+    {
+        ArgumentNullException.ThrowIfNull(row);
+        ArgumentNullException.ThrowIfNull(options);
+        if (row.TableCells is not { Count: > 0 } spans || spans.Any(static span => span is null) || row.Cells.Length != options.CellsPerLine)
+        {
+            throw new BraillePreparationException("Riga tabellare senza celle mappate o di larghezza incoerente.");
+        }
+        var parts = new List<string>(spans.Count);
+        int next = options.LeftMargin + 1, last = options.CellsPerLine - options.RightMargin;
+        foreach (var span in spans)
+        {
+            if (span.Width < 1 || span.StartColumn < next || (long)span.StartColumn + span.Width - 1 > last ||
+                span.SourceCellCount < 0 || span.SourceCellCount + (span.GeneratedHyphen is null ? 0 : 1) > span.Width)
+            {
+                throw new BraillePreparationException("Celle tabellari sovrapposte, fuori dai margini o più larghe della colonna.");
+            }
+            parts.Add(row.Cells.Substring(span.StartColumn - 1, span.Width));
+            next = span.StartColumn + span.Width;
+        }
+        return parts.AsReadOnly();
     }
 
     /// <summary>

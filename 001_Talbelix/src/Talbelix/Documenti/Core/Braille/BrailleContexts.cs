@@ -148,7 +148,7 @@ public static class BrailleContexts
 
     internal static MathBrailleResult TranslateMathOrChemistry(string text, string profile, int paragraph)
     {
-        var format = profile == Chemistry ? MathInputFormat.Chemistry : MathInputFormat.PlainLatex;
+        var format = profile == Chemistry ? MathInputFormat.Chemistry : MathInputFormat.Linear;
         var result = ItalianMathBraille.Translate(text, format);
         if (result.BrailleUnavailableReason is { } reason)
             throw new BraillePreparationException($"Paragrafo {paragraph}. {reason}");

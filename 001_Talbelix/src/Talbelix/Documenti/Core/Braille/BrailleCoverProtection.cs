@@ -123,7 +123,7 @@ public static class BrailleCoverProtection
         byte[] bytes = format switch
         {
             "pef" => new UTF8Encoding(false).GetBytes(service.ToPef(
-                document, Title, profile: null, language: "it")),
+                document, Title, identifier: null, language: "it")),
             _ when fileModel?.UsesOncePef == true || profile.Encoding ==
                 EmbosserFileEncoding.PumaNativeSixDot
                 => throw new BraillePreparationException(

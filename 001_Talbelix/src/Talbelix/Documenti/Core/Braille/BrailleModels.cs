@@ -11,7 +11,7 @@ public sealed record BrailleRow
     /// <summary>
     /// Cells holds one char per braille cell, so Cells.Length is the row's width in cells.
     /// </summary>
-    public BrailleRow(int Number, string Cells, string Role, int? SourceLine, int SourceCellOffset, int SourceCellCount)
+    public BrailleRow(int Number, string Cells, string Role, int? SourceLine = null, int SourceCellOffset = 0, int SourceCellCount = 0)
     {
         this.Number = Number;
         this.Cells = Cells;

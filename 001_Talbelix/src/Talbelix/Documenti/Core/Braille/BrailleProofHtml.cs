@@ -65,7 +65,7 @@ public static class BrailleProofHtml
                     context.Add(Link("p", "Pagina sorgente " + Safe(originalPage.Label) + "."));
                 if (row.TableCells is { } overflow)
                 {
-                    BrailleColumnTables.Analyze(row, document.Options);
+                    BrailleColumnTables.Slice(row, document.Options);
                     foreach (var cell in overflow)
                     {
                         // Cells naming a table absent from the source are skipped silently rather

@@ -206,7 +206,7 @@ public static class BrailleReadingCopies
         {
             // A heading is treated as a formula only if it is one plain paragraph holding a single
             // formula run whose text equals the paragraph text.
-            if (cell.Paragraphs is [{ HorizontalRule: false, SectionPageLayout: null, Formatting: null or { ListKind: null or ListKind.None } } paragraph]
+            if (cell.Paragraphs is [{ HorizontalRule: false, SectionPageLayout: null, Formatting: null or { ListKind: ListKind.None } } paragraph]
                 && paragraph.Runs is [{ TextField: null, FieldBookmark: null, ImageId: null, NoteId: null, Link: null } run]
                 && run.Text == paragraph.Text && run.Formula is { } formula)
             {

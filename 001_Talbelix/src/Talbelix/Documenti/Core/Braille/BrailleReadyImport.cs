@@ -134,7 +134,7 @@ public static class BrailleReadyImport
             }
             else
             {
-                var allowed = encoding == BrailleReadyEncoding.WinTalBraAsciiBrf6
+                var allowed = encoding == BrailleReadyEncoding.NorthAmericanAscii6
                     ? character is >= ' ' and <= '_'
                     : character is >= '\u2800' and <= '\u28ff';
                 if (!allowed)
@@ -179,7 +179,7 @@ public static class BrailleReadyImport
         }
 
         BrailleReport report;
-        if (encoding == BrailleReadyEncoding.WinTalBraAsciiBrf6)
+        if (encoding == BrailleReadyEncoding.NorthAmericanAscii6)
         {
             if (configuration == null)
                 throw new BraillePreparationException("Per decodificare BRF occorre il componente Liblouis verificato, con la tabella en-us-brf.dis.");
@@ -309,7 +309,7 @@ public static class BrailleReadyImport
             GapStartPages = DetectGapStartPages(proof.Pages, print.Pages),
             ExchangedPages = exchangedPages,
             ExchangedBlocks = proof.Pages.Count == print.Pages.Count && pagesWithDifferences > 2
-                ? BlockExchange.Detect(proof.Pages, print.Pages, firstPageWithDifferences, lastPageWithDifferences) : null
+                ? BlockExchange.Find(proof.Pages, print.Pages, firstPageWithDifferences, lastPageWithDifferences) : null
         };
     }
 

@@ -569,7 +569,7 @@ public sealed class BrailleStructuredDocumentService
                 "indicatore di cambio lingua o notazione viene inventato. Altre lingue, otto punti e tabelle personali non sono " +
                 "disponibili. La lingua non marcata non viene riconosciuta automaticamente. " +
                 "Verificare le transizioni editoriali.");
-        if (paginated.Pages.SelectMany(static p => p.Rows).Any(static r => r.ContinuationIndex > 0))
+        if (paginated.Pages.SelectMany(static p => p.Rows).Any(static r => r.TableContinuationPart > 0))
             preparationWarnings.Add(
                 "Righe dati lunghe suddivise esplicitamente in porzioni su pagine successive, con righe fisiche e formule intere, intestazioni ripetute secondo le opzioni e provenienza originale conservata. Intestazioni, didascalie e gruppi con unioni verticali restano indivisibili.");
         var columnTableEvidence = structure.TableRowContinuation != true ? tableEvidence.AsReadOnly()

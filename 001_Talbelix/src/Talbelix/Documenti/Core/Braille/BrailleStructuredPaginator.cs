@@ -50,7 +50,7 @@ public static class BrailleStructuredPaginator
                 foreach(var add in fixedRows) {
                     BraillePaginator.EnsureBrailleOnly(add.Cells);
                     if(add.Cells.Length!=layout.CellsPerLine) throw new BraillePreparationException("Larghezza della riga tabellare incoerente.");
-                    BrailleColumnTables.Validate(add,layout);
+                    BrailleColumnTables.Slice(add,layout);
                     if(++contentRows>200000) throw new BraillePreparationException("Troppe righe complessive per l’impaginazione.");
                 }
                 if(structure.TableRowContinuation==true) {
@@ -72,7 +72,7 @@ public static class BrailleStructuredPaginator
                         lookahead=Math.Min(capacity+1,checked(lookahead+earlier.Rows.Count));
                     }
                     foreach(var fragment in ContinuationHelpers.SplitTableBlock(block,capacity,lookahead)) {
-                        foreach(var add in fragment.FixedTableRows!) BrailleColumnTables.Validate(add,layout);
+                        foreach(var add in fragment.FixedTableRows!) BrailleColumnTables.Slice(add,layout);
                         complete.Add(new PreparedBlock(fragment,fragment.FixedTableRows!));
                     }
                     continue;
@@ -214,7 +214,7 @@ public static class BrailleStructuredPaginator
                 // mid-page follows rows already placed.
                 if(body.Count==0) foreach(var header in tableHeaders) {
                     var add=header with{Role="intestazioni ripetute tabella",RepeatedTableHeader=true};
-                    BrailleColumnTables.Validate(add,layout);
+                    BrailleColumnTables.Slice(add,layout);
                     if(++contentRows>200000) throw new BraillePreparationException("Le intestazioni ripetute superano il limite complessivo di righe; nessun documento parziale.");
                     body.Add(add);
                 }

@@ -1386,6 +1386,40 @@ public sealed partial class EmbosserBrfHandoff
         return pef;
     }
 
+    /// <summary>
+    /// Prepares the handoff for the catalog model named by the profile. The paper must lie in the
+    /// model's documented range, match its stock (one of the EBrai stocks for ONCE) within half a
+    /// millimetre with a grid inside it, and duplex needs a model that supports it. The BRF is then
+    /// checked cell for cell against the plan as for a direct job, without the printer preflight.
+    /// </summary>
+    public static EmbosserBrfHandoff Prepare(BrfExport export, EmbosserDeviceProfile target, PaginatedBraille document)
+    {
+        ArgumentNullException.ThrowIfNull(export);
+        ArgumentNullException.ThrowIfNull(target);
+        ArgumentNullException.ThrowIfNull(document);
+        var model = Models.FirstOrDefault(candidate => candidate.Id == target.ModelId) ??
+            throw new BraillePreparationException("Modello non presente nel catalogo dei file per le stampanti.");
+        if (target.PaperWidthMm < model.MinimumWidthMm - 0.5 || target.PaperWidthMm > model.MaximumWidthMm + 0.5 ||
+            target.PaperHeightMm < (model.MinimumHeightMm ?? 0) - 0.5 || target.PaperHeightMm > (model.MaximumHeightMm ?? double.MaxValue))
+            throw new BraillePreparationException($"Carta fuori dai limiti documentati per {model.Name}.");
+        if (target.Duplex && !model.SupportsDuplex)
+            throw new BraillePreparationException("Il modello scelto riceve soltanto piani solo fronte.");
+        bool Fits(double width, double height, int? cells, int? lines) =>
+            Math.Abs(target.PaperWidthMm - width) <= 0.5 && Math.Abs(target.PaperHeightMm - height) <= 0.5 &&
+            document.Options.CellsPerLine <= (cells ?? int.MaxValue) && document.Options.LinesPerPage <= (lines ?? int.MaxValue);
+        var stock = model.DuxburyStock ?? model.NipponBrlStock ?? model.ThermalPngStock ?? model.MbCommStock ?? model.RtfcStock ?? model.BesStock;
+        if (stock is not null && !Fits(stock.WidthMm, stock.HeightMm, stock.MaximumCellsPerLine, stock.MaximumLinesPerPage))
+            throw new BraillePreparationException($"Per {model.Name} usa carta da {stock.WidthMm} × {stock.HeightMm} mm con una griglia che vi rientri.");
+        if (model.UsesOncePef && !OncePaperSizes.Any(size => Fits(size.Width, size.Height, size.Cells, size.Lines)))
+            throw new BraillePreparationException("Carta o griglia non documentate per EBrai. " + OnceStockHelp);
+        if (model.MbCommStock is not null && document.Pages.Count != 1)
+            throw new BraillePreparationException("MB-Comm riceve una sola facciata: scegli una pagina.");
+        if (model.ThermalPngStock is not null && document.Pages.Count > global::BrailleColumnTablePreparation.PngDotRenderer.MaxPages)
+            throw new BraillePreparationException($"Il supporto termico riceve al massimo {(global::BrailleColumnTablePreparation.PngDotRenderer.MaxPages)} facciate per pacchetto.");
+        var job = PreparedBraillePrintJob.Prepare(export, target, document, false);
+        return new EmbosserBrfHandoff(job, target, model, model.UsesOncePef ? TaggedAsPef(job, document) : null, document);
+    }
+
     /// <summary>Riprepara i byte da nuovi oggetti derivati dal piano già verificato.</summary>
     public static void RequireCurrent(EmbosserBrfHandoff handoff,
         BrfExport export, EmbosserDeviceProfile target, PaginatedBraille document)

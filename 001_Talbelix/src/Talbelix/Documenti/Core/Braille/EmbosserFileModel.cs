@@ -29,7 +29,7 @@ public sealed record EmbosserFileModel(
     EmbosserPaperSize?  DuxburyStock                  = null,
     int?                DuxburySheetPages             = null,
     EmbosserPaperSize?  NipponBrlStock                = null,
-    bool                RequiresSingleFace            = false,
+    bool                ConsecutiveLines              = false,
     EmbosserPaperSize?  ThermalPngStock               = null,
     double?             MinimumHeightMm               = null,
     EmbosserPaperSize?  MbCommStock                   = null)

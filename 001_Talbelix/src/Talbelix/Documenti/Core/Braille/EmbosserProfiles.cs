@@ -493,7 +493,7 @@ public static class EmbosserProfiles
         // Models on the native path expect their own encoding. Every other model expects six-dot
         // North American Braille ASCII.
         bool is86Device = BrailleDeviceFraming.IsPumaNativeModel(profile.ModelId);
-        var expectedEncoding = is86Device ? EmbosserFileEncoding.PumaEightDotChecksum : EmbosserFileEncoding.NorthAmericanSixDot;
+        var expectedEncoding = is86Device ? EmbosserFileEncoding.PumaNativeSixDot : EmbosserFileEncoding.NorthAmericanBrfSixDot;
         if (profile.Encoding != expectedEncoding)
             blockers.Add(is86Device
                 ? "Seleziona la codifica nativa PUMA a sei punti per questo profilo."

@@ -304,7 +304,7 @@ public static class ItalbraManuscripts
         bool oddVolumes = source.Paragraphs.Any(paragraph => paragraph.BrailleOddPageBefore);
         // The next-page note flag is left null, not false, when it does not apply.
         var options = new BrailleStructureOptions(2, 2, true, true, true) { ItalbraNextPageNotes = hasNotes && notesOnNextPage ? true : null };
-        return BrailleWorkProjects.Create(source, new BrailleLayoutOptions(OddVolumes: oddVolumes), options, new BraillePrintSelection(), review, configuration);
+        return BrailleWorkProjects.Create(source, new BrailleLayoutOptions(Duplex: oddVolumes), options, new BraillePrintSelection(), review, configuration);
     }
 
     /// <summary>

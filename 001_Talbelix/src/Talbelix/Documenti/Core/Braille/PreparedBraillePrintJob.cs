@@ -227,7 +227,17 @@ public sealed class PreparedBraillePrintJob
     public static PreparedBraillePrintJob Prepare(
         BrfExport export,
         EmbosserDeviceProfile profile,
-        PaginatedBraille document)
+        PaginatedBraille document) => Prepare(export, profile, document, true);
+
+    /// <summary>
+    /// Without the printer preflight (a file handed to the manufacturer's software) only the
+    /// document is validated; the byte-for-byte check of the BRF is the same.
+    /// </summary>
+    internal static PreparedBraillePrintJob Prepare(
+        BrfExport export,
+        EmbosserDeviceProfile profile,
+        PaginatedBraille document,
+        bool preflight)
     {
         ArgumentNullException.ThrowIfNull(export);
         ArgumentNullException.ThrowIfNull(profile);
@@ -251,7 +261,8 @@ public sealed class PreparedBraillePrintJob
             throw new BraillePreparationException(
                 "Il lavoro BRF supera i limiti di pagine, celle o byte previsti per la stampa.");
         }
-        EmbosserProfiles.Check(document, profile).RequireCompatible();
+        if (preflight) EmbosserProfiles.Check(document, profile).RequireCompatible();
+        else BrailleExportService.ValidateDocument(document);
 
         BraillePrinterProfile printerProfile = export.Profile;
         // The checks below require North American BRF with CRLF and FF framing, because the byte
