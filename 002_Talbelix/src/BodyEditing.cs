@@ -311,8 +311,8 @@ static partial class MacBodyEditing
         // A field that sets or points to a bookmark in its own paragraph would be merged with its
         // target, so such results are refused.
         foreach (DocumentTextFieldOccurrence p in DocumentTextFields.Enumerate(d))
-            if (p.Address.Scope == DocumentLinkScope.MainFlow &&
-                p.Field is DocumentTextField.Set or DocumentTextField.SetToPage &&
+            if (p.Address.Scope == DocumentLinkScope.Body &&
+                p.Field is DocumentTextField.BookmarkText or DocumentTextField.BookmarkPage &&
                 p.FieldBookmark is { } target &&
                 d.Paragraphs[p.Address.ParagraphIndex].Bookmarks is { } bookmarks &&
                 bookmarks.Contains(target, StringComparer.Ordinal))

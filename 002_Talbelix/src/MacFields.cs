@@ -63,10 +63,10 @@ static class MacFields
     static InlineSpan Create(DocumentContent d, DocumentTextField kind,
         string? bookmark, InlineFormatting formatting) => kind switch
     {
-        DocumentTextField.Reference => DocumentTextFields.CreateReference(d, bookmark ?? "", formatting),
+        DocumentTextField.BookmarkText => DocumentTextFields.CreateReference(d, bookmark ?? "", formatting),
         _ when DocumentTextFields.IsPageField(kind) =>
             DocumentTextFields.CreatePageField(d, kind,
-                kind == DocumentTextField.Ref ? bookmark : null, formatting),
+                kind == DocumentTextField.BookmarkPage ? bookmark : null, formatting),
         _ => DocumentTextFields.Create(d, kind, formatting)
     };
 
@@ -97,7 +97,7 @@ static class MacFields
             }
             // A body reference whose bookmark resolves to this same paragraph is refused, since
             // its result would be its own text. A missing bookmark counts as an empty one.
-            if (kind is DocumentTextField.Reference or DocumentTextField.Ref &&
+            if (kind is DocumentTextField.BookmarkText or DocumentTextField.BookmarkPage &&
                 target.Item1.Scope == DocumentLinkScope.Body &&
                 DocumentTextFields.ReferenceTargets(d).TryGetValue(edit.Bookmark ?? "", out var targetParagraph) &&
                 targetParagraph == target.Item1.ParagraphIndex)
@@ -138,7 +138,7 @@ static class MacFields
             {
                 var key = (run.TextField!.Value, run.FieldBookmark);
                 if (cache.TryGetValue(key, out var value)) return value;
-                var text = key.Item1 == DocumentTextField.Reference
+                var text = key.Item1 == DocumentTextField.BookmarkText
                     ? (key.FieldBookmark is not null && targets.TryGetValue(key.FieldBookmark, out var target)
                         ? d.Paragraphs[target].Text : throw new InvalidDataException("Rimando REF non risolto: risultati precedenti conservati."))
                     : DocumentTextFields.Value(d, key.Item1);
@@ -176,11 +176,11 @@ static class MacFields
             else if (edit.Command == "change")
             {
                 var kind = Kind(edit.Kind);
-                next = kind == DocumentTextField.Reference
+                next = kind == DocumentTextField.BookmarkText
                     ? DocumentTextFields.ChangeReference(d, selected, edit.Bookmark ?? "")
                     : DocumentTextFields.IsPageField(kind)
                         ? DocumentTextFields.ChangePageField(d, selected, kind,
-                            kind == DocumentTextField.Ref ? edit.Bookmark : null)
+                            kind == DocumentTextField.BookmarkPage ? edit.Bookmark : null)
                         : DocumentTextFields.Change(d, selected, kind);
             }
             else if (edit.Command == "format")

@@ -40,7 +40,7 @@ static class MacPrinters {
   static (PaginatedBraille paginated,string hash,string title) ReadFixedGrid(string data,string format) {
     // A print archive and a PEF already carry a verified source hash and a fixed page grid, so
     // neither is re-paginated.
-    if (format == "tiratura") { var archive = MacReadyBraille.ReadArchive(data); return (archive.job.ToPrintGrid(),archive.hash,"Archivio di tiratura verificato"); }
+    if (format == "tiratura") { var archive = MacReadyBraille.ReadArchive(data); return (archive.Job.ToPrintGrid(),archive.Sha256,"Archivio di tiratura verificato"); }
     var pef = MacReadyBraille.ReadPef(data); return (pef.ToSimpleGrid(),pef.SourceSha256,"PEF con griglia originale");
   }
 

@@ -1,1 +1,1 @@
-internal sealed record MacReadingCopySpec(int Tables=0,int Notes=0);
+internal sealed record MacReadingCopySpec(Talbelix.Documenti.Core.Braille.BrailleTableReadingMode Tables=0,Talbelix.Documenti.Core.Braille.BrailleNotePlacement Notes=0);

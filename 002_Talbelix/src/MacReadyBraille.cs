@@ -27,7 +27,7 @@ internal static class MacReadyBraille
             return BrailleReadyImport.ReadWinTalBraProof(input, legend, new WinTalBraProofOptions((WinTalBraProofEncoding)proofInput.Encoding, proofInput.ExpectedPages));
         }
         if (format == "cod") return BrailleReadyImport.ReadCod(input, ReadCodTable(codTableData));
-        var encoding = format switch { "brf" => BrailleReadyEncoding.Brf, "unicode" or "musicxml" => BrailleReadyEncoding.Unicode, _ => throw new InvalidDataException("Scegli BRF ASCII nordamericano, celle Unicode UTF-8 o una tabella WinTalBra .COD.") };
+        var encoding = format switch { "brf" => BrailleReadyEncoding.NorthAmericanAscii6, "unicode" or "musicxml" => BrailleReadyEncoding.UnicodeUtf8, _ => throw new InvalidDataException("Scegli BRF ASCII nordamericano, celle Unicode UTF-8 o una tabella WinTalBra .COD.") };
         // MusicXML is first rendered to braille text at 40 cells by 25 lines, and that UTF-8 text
         // is then read as Unicode cells. Passing a part id converts only that part.
         using var music = musicXml ? new MemoryStream(Encoding.UTF8.GetBytes(musicPartId is null ? MusicXmlBraille.Convert(input, 40, 25) : MusicXmlBraille.ConvertPart(input, musicPartId, 40, 25))) : null;
@@ -147,7 +147,7 @@ internal static class MacReadyBraille
     internal static object Reencode(string data, string? codTableData)
     {
         using var input = new MemoryStream(Convert.FromBase64String(data), false);
-        var document = BrailleReadyImport.Read(input, BrailleReadyEncoding.Unicode, null);
+        var document = BrailleReadyImport.Read(input, BrailleReadyEncoding.UnicodeUtf8, null);
         var table = ReadCodTable(codTableData);
         var cod = BrailleReadyImport.ToCod(document, table);
         return new { ok = true, cod = Convert.ToBase64String(cod), report = "Copia ricodificata con «" + table.Name + "». Celle, righe e pagine conservate. Nessuna stampa avviata." };

@@ -6,4 +6,4 @@ using System.Text.Json.Serialization;
 /// unset.
 /// </summary>
 internal sealed record MacStoryRun(string Text, bool Bold = false, bool Italic = false, bool Underline = false, string? FontName = null, double? FontSize = null, string? Color = null, string? Language = null, string? Link = null, int? Field = null);
-internal sealed record MacStoryParagraph(int Alignment, bool RightToLeft, MacStoryRun[] Runs);
+internal sealed record MacStoryParagraph(MacStoryRun[] Runs, int Alignment, bool RightToLeft);

@@ -53,7 +53,7 @@ static class MacTactile
             var x = Number("x", old?.X ?? 20); var y = Number("y", old?.Y ?? 20); var name = Text("name", old?.Name ?? "Nuovo elemento");
             double elementWidth = Number("width", old?.Width ?? 20), elementHeight = Number("height", old?.Height ?? 20), stroke = Number("stroke", old?.StrokeWidth ?? .5);
             TactileElement element;
-            if (kind == TactileKind.Braille)
+            if (kind == TactileKind.BrailleLabel)
             {
                 var old0 = old?.Braille?.Metrics ?? new TactileBrailleMetrics(1.5, 2.5, 6, 3);
                 old0 = new(Number("diameter", old0.DotDiameterMm), Number("dotPitch", old0.DotPitchMm), Number("cellPitch", old0.CellPitchMm), Number("clearance", old0.ClearanceMm));
@@ -67,7 +67,7 @@ static class MacTactile
                 // copied from the previous element to survive the round trip.
                 if (old is not null) element = element with { X2 = old.X2, Y2 = old.Y2, Width = old.Width, Height = old.Height, Radius = old.Radius, StrokeWidth = old.StrokeWidth };
             }
-            else if (kind == TactileKind.Plot)
+            else if (kind == TactileKind.FunctionPlot)
             {
                 // These defaults apply only when there is no previous plot. They give the
                 // expression x over a square -5 to 5 range with axes and ticks on.
@@ -157,13 +157,13 @@ static class MacTactile
             {
                 foreach (var e in scene.Elements)
                 {
-                    if (e.Kind == TactileKind.Braille)
+                    if (e.Kind == TactileKind.BrailleLabel)
                     {
                         // Braille is previewed as its individual dots rather than as an outline.
                         foreach (var dot in TactileBrailleLabels.Dots(e)) All(new("dot",new[] { P(dot.X, dot.Y ) },.5,dot.Radius));
                         continue;
                     }
-                    if (e.Kind == TactileKind.Plot)
+                    if (e.Kind == TactileKind.FunctionPlot)
                     {
                         foreach (var s in e.Plot!.Segments)
                         {

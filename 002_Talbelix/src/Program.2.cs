@@ -1,6 +1,6 @@
 using System.IO;
 using System.Text.Json;
-using Syvolor.Core;
+using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Braille;
 
 internal static partial class Program
@@ -11,7 +11,7 @@ internal static partial class Program
         {
             EightDots = r.Command == "eight",
             Mode = r.Caption == "simultaneous"
-                ? BrailleChordMode.Simultaneous : BrailleChordMode.Preview
+                ? BrailleChordMode.Simultaneous : BrailleChordMode.AccumulateAndConfirm
         };
         var output = "";
         var events = r.ChordEvents ?? Array.Empty<MacChordEvent>();

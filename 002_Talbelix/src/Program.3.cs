@@ -318,7 +318,7 @@ internal static partial class Program
             // The accessible and reading copies return new documents together with their warnings
             // rather than Braille output.
             if (r.Operation == "accessible-copy") { var accessible = AccessibleTextProjection.Project(source); return Describe(accessible.Document, accessible.Warnings); }
-            if (r.Operation == "reading-copy") { var reading = BrailleReadingCopies.Prepare(source, new BrailleReadingCopyOptions(r.ReadingCopySpec?.Tables ?? BrailleTableReadingMode.Inserted, r.ReadingCopySpec?.Notes ?? BrailleNotePlacement.Inline)); return Describe(reading.Document, [.. reading.Warnings, reading.Describe()]); }
+            if (r.Operation == "reading-copy") { var reading = BrailleReadingCopies.Prepare(source, new BrailleReadingCopyOptions(r.ReadingCopySpec?.Tables ?? BrailleTableReadingMode.Coordinates, r.ReadingCopySpec?.Notes ?? BrailleNotePlacement.DocumentEnd)); return Describe(reading.Document, [.. reading.Warnings, reading.Describe()]); }
             // A page limit per volume must be given explicitly here. The other Braille operations
             // pass null and differ only in the trailing flags.
             if (r.Operation == "braille-volumes")

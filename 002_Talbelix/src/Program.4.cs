@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Braille;
-using Talbelix.Documenti.Core.Music;
 
 internal static partial class Program
 {

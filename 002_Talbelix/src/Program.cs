@@ -250,7 +250,7 @@ internal static partial class Program
                 "sort" => TextUtilities.SortLinesPreview(original, spec.Descending, spec.RemoveDuplicates, true).Result,
                 "upper" => TextUtilities.ConvertCase(original, CaseConversion.Upper, "it-IT"),
                 "lower" => TextUtilities.ConvertCase(original, CaseConversion.Lower, "it-IT"),
-                "title" => TextUtilities.ConvertCase(original, CaseConversion.TitleCase, "it-IT"),
+                "title" => TextUtilities.ConvertCase(original, CaseConversion.Title, "it-IT"),
                 _ => throw new InvalidDataException("Trasformazione non riconosciuta.")
             };
             // The result is a new plain-text document keeping only title and author; the source
@@ -324,7 +324,7 @@ internal static partial class Program
             // At most 2000 changes are listed in the on-screen report; when a file has an error,
             // only the error is shown.
             const int maxRows = 2000; string report = f.Error ?? string.Join("\n", f.Preview.Warnings) + "\n" + string.Join("\n", f.Preview.Changes.Take(maxRows).Select(c => $"Riga {c.SourceLine}: {c.Operation}")) + (f.Preview.Changes.Count > maxRows ? $"\nRapporto visualizzato limitato ai primi {maxRows} cambiamenti; il salvataggio contiene il rapporto completo." : "");
-            return new { ok = true, detail = new { index = f.Index, before = DisplayText(f.Preview?.OriginalText ?? ""), after = DisplayText(f.Preview?.ResultText ?? ""), report } };
+            return new { ok = true, detail = new { index = f.Index, before = PreviewText(f.Preview?.OriginalText ?? ""), after = PreviewText(f.Preview?.ResultText ?? ""), report } };
         }
         if (spec.Mode == "save")
         {

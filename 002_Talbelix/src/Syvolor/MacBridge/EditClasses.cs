@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Syvolor.Core;
+using Talbelix.Documenti.Core;
 
-namespace Syvolor.MacBridge;
+namespace Talbelix.Documenti.MacBridge;
 
 /// <summary>
 /// A staged keychord: a command name with an optional dot number.

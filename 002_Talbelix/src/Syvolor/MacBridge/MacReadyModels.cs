@@ -1,4 +1,4 @@
-namespace Syvolor.MacBridge;
+namespace Talbelix.Documenti.MacBridge;
 
 /// <summary>
 /// Options sent to a macOS ready engine: page geometry, duplex, page range,

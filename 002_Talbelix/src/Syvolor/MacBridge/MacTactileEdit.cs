@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Syvolor.Core;
+using Talbelix.Documenti.Core;
 
-namespace Syvolor.MacBridge;
+namespace Talbelix.Documenti.MacBridge;
 
 /// <summary>
 /// Record defaults apply when constructing in code; System.Text.Json also uses them for properties

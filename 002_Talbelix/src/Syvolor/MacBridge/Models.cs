@@ -2,7 +2,7 @@ using Talbelix.Documenti.Core.Braille;
 
 #pragma warning disable CS1591
 
-namespace Syvolor.MacBridge;
+namespace Talbelix.Documenti.MacBridge;
 
 /// <summary>Braille structure options carried across the bridge; copied
 /// from and applied onto the core engine's options.</summary>

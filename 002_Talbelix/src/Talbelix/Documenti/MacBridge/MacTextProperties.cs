@@ -45,7 +45,7 @@ internal static class MacTextProperties
                 {
                     for (var p = 0; p < t.Rows[i].Cells[c].Paragraphs.Count; p++)
                     {
-                        yield return (new DocumentLinkAddress(DocumentLinkScope.Table, t.Id, p, i, c), t.Rows[i].Cells[c].Paragraphs[p]);
+                        yield return (new DocumentLinkAddress(DocumentLinkScope.TableCell, t.Id, p, i, c), t.Rows[i].Cells[c].Paragraphs[p]);
                     }
                 }
             }
@@ -312,7 +312,7 @@ internal static class MacTextProperties
         {
             Paragraphs = paragraphs,
             Notes = d.Notes?.Select(n => n with { Paragraphs = n.Paragraphs.Select((q, i) => Replace(new DocumentLinkAddress(DocumentLinkScope.Note, n.Id, i, -1, -1), q)).ToArray() }).ToArray(),
-            Tables = d.Tables?.Select(t => t with { Rows = t.Rows.Select((r, ri) => r with { Cells = r.Cells.Select((c, ci) => c with { Paragraphs = c.Paragraphs.Select((q, i) => Replace(new DocumentLinkAddress(DocumentLinkScope.Table, t.Id, i, ri, ci), q)).ToArray() }).ToArray() }).ToArray() }).ToArray()
+            Tables = d.Tables?.Select(t => t with { Rows = t.Rows.Select((r, ri) => r with { Cells = r.Cells.Select((c, ci) => c with { Paragraphs = c.Paragraphs.Select((q, i) => Replace(new DocumentLinkAddress(DocumentLinkScope.TableCell, t.Id, i, ri, ci), q)).ToArray() }).ToArray() }).ToArray() }).ToArray()
         };
         DocumentModel.Validate(updated);
         return updated;
