@@ -1,3 +1,4 @@
+using System.IO;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Braille;
 using System.Windows;

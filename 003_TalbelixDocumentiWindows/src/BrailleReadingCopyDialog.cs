@@ -64,15 +64,15 @@ internal sealed class BrailleReadingCopyDialog : Window
         AddOption("Lettura delle _tabelle:", _tables,
             new[]
             {
-                new ComboBoxItem { Content = "Coordinate di righe e colonne", Tag = BrailleTableReadingMode.CoordinatesOnly },
-                new ComboBoxItem { Content = "Ripeti intestazioni accanto ai valori", Tag = BrailleTableReadingMode.RepeatHeaders },
+                new ComboBoxItem { Content = "Coordinate di righe e colonne", Tag = BrailleTableReadingMode.Coordinates },
+                new ComboBoxItem { Content = "Ripeti intestazioni accanto ai valori", Tag = BrailleTableReadingMode.RepeatColumnHeaders },
             },
             "BrailleCopyTableMode", top);
         AddOption("Posizione delle _note:", _notes,
             new[]
             {
                 new ComboBoxItem { Content = "Raccolte alla fine del documento", Tag = BrailleNotePlacement.DocumentEnd },
-                new ComboBoxItem { Content = "Dopo il primo blocco che le richiama", Tag = BrailleNotePlacement.AfterFirstReference },
+                new ComboBoxItem { Content = "Dopo il primo blocco che le richiama", Tag = BrailleNotePlacement.AfterSourceBlock },
             },
             "BrailleCopyNotePlacement", top);
         WrapPanel actions = new();

@@ -63,8 +63,8 @@ internal sealed class BrailleTabPreparationDialog : Window
         _choice.ItemsSource = new[]
         {
             new Choice("Punto e virgola fra i campi", TabFieldSeparator.Semicolon),
-            new Choice("Una voce per riga", TabFieldSeparator.NewLine),
-            new Choice("Uno spazio fra i campi", TabFieldSeparator.Space)
+            new Choice("Una voce per riga", TabFieldSeparator.LineBreak),
+            new Choice("Uno spazio fra i campi", TabFieldSeparator.SingleSpace)
         };
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(actions, Dock.Bottom);

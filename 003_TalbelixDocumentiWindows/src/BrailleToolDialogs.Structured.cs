@@ -1,3 +1,4 @@
+using System.IO;
 using Talbelix.Documenti.Core;
 using Microsoft.Win32;
 using System.Windows;

@@ -281,7 +281,7 @@ internal sealed class EbiblosRecoveryDialog : Window {
             1 => item.Disposition == EbiblosRecoveryDisposition.Applied,
             2 => item.Disposition == EbiblosRecoveryDisposition.PartiallyApplied,
             3 => item.Disposition == EbiblosRecoveryDisposition.PreservedInert,
-            4 => item.Disposition is EbiblosRecoveryDisposition.PartiallyApplied or EbiblosRecoveryDisposition.Lost
+            4 => item.Disposition is EbiblosRecoveryDisposition.PartiallyApplied or EbiblosRecoveryDisposition.Omitted
                 or EbiblosRecoveryDisposition.Unresolved,
             5 => item.IsContext,
             _ => true,

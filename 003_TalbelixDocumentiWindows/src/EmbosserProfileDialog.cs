@@ -4,7 +4,6 @@ using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using Talbelix.Documenti.Core.Braille;
-using Talbelix.Documenti.Core.Documents;
 using static Talbelix.Documenti.Windows.BrailleToolControls;
 
 namespace Talbelix.Documenti.Windows;
@@ -37,6 +36,18 @@ internal sealed class EmbosserProfileDialog : Window
     private readonly System.Windows.Controls.CheckBox _confirmed = new();
     public EmbosserDeviceProfile Profile { get; private set; }
 
+    /// <summary>Form used by the Braille dialogs: every documented model, with the page grid of the
+    /// job in place of the defaults when no profile was chosen before.</summary>
+    public EmbosserProfileDialog(EmbosserDeviceProfile? previous, int cellsPerLine, int linesPerPage, bool duplex,
+        string? suggestedModelId = null, PaginatedBraille? printPlan = null, bool calibration = false)
+        : this(EmbosserProfiles.Models, suggestedModelId, previous, printPlan, calibration)
+    {
+        if (previous is not null) return;
+        _cols.Text = cellsPerLine.ToString(CultureInfo.CurrentCulture);
+        _rows.Text = linesPerPage.ToString(CultureInfo.CurrentCulture);
+        _duplex.IsChecked = duplex;
+    }
+
     public EmbosserProfileDialog(IReadOnlyList<EmbosserModel> models, string? suggestedModelId,
         EmbosserDeviceProfile? previous, PaginatedBraille? printPlan, bool calibration)
     {
@@ -51,7 +62,7 @@ internal sealed class EmbosserProfileDialog : Window
         _model.SelectedItem = models.FirstOrDefault(m => m.Id == (suggestedModelId ?? previous?.ModelId)) ?? models[0];
         _encoding.Items.Add("Anteprima italiana UTF-8");
         // The encoding combo indexes are cast straight to EmbosserFileEncoding in Capture, so item
-        // order must match the enum values: index 1 is MitInkBraille and index 2 is Latin1.
+        // order must match the enum values: index 1 is NorthAmericanBrfSixDot and index 2 is PumaNativeSixDot.
         _encoding.Items.Add(new ComboBoxItem
         {
             Content = "Tabella braille MIT a sei punti",
@@ -62,23 +73,23 @@ internal sealed class EmbosserProfileDialog : Window
         _dots.Items.Add("Otto punti");
         // With no previous profile the defaults are 30 cells by 25 lines on 215.9 × 279.4 mm
         // paper, the same grid and paper that ApplyJulietLayout pairs for the 30-by-25 layout.
-        _cols.Text = previous?.Columns.ToString(CultureInfo.CurrentCulture) ?? "30";
-        _rows.Text = previous?.Rows.ToString(CultureInfo.CurrentCulture) ?? "25";
+        _cols.Text = previous?.CellsPerLine.ToString(CultureInfo.CurrentCulture) ?? "30";
+        _rows.Text = previous?.LinesPerPage.ToString(CultureInfo.CurrentCulture) ?? "25";
         _width.Text = previous?.PaperWidthMm.ToString(CultureInfo.CurrentCulture) ?? "215.9";
         _height.Text = previous?.PaperHeightMm.ToString(CultureInfo.CurrentCulture) ?? "279.4";
-        _dots.SelectedIndex = previous is { Dots: 8 } ? 1 : 0;
+        _dots.SelectedIndex = previous is { DeviceDots: 8 } ? 1 : 0;
         _encoding.SelectedIndex = previous?.Encoding switch
         {
-            EmbosserFileEncoding.MitInkBraille => 1,
-            EmbosserFileEncoding.Latin1 => 2,
+            EmbosserFileEncoding.NorthAmericanBrfSixDot => 1,
+            EmbosserFileEncoding.PumaNativeSixDot => 2,
             _ => 0,
         };
         _duplex.IsChecked = previous?.Duplex == true;
         // These options default to checked when there is no previous profile, because only an
         // explicit false turns them off.
-        _margins.IsChecked = previous?.AdditionalMargins != false;
-        _numbers.IsChecked = previous?.LinePrintingNumbers != false;
-        _translate.IsChecked = previous?.TranslateText != false;
+        _margins.IsChecked = previous?.DeviceAddsMargins != false;
+        _numbers.IsChecked = previous?.DeviceAddsPageNumbers != false;
+        _translate.IsChecked = previous?.DeviceTranslatesText != false;
         // Any edit to the grid or paper clears the confirmation, so the user must confirm again
         // the exact values being saved.
         foreach (TextBox box in new[] { _width, _height, _cols, _rows })

@@ -5,8 +5,6 @@ using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using Talbelix.Documenti.Core;
-using Talbelix.Documenti.Core.Documents;
-using Talbelix.Documenti.Core.Storage;
 
 namespace Talbelix.Documenti.Windows;
 

@@ -140,7 +140,7 @@ internal sealed class MathBrailleDialog : Window
         }
         catch (Exception exception) when (exception is not OutOfMemoryException) { _status.Text = exception.Message; }
     }
-    internal void PrepareFormula(string source, MathInputFormat format = MathInputFormat.LinearExpression) { _source.Text = source; _format.SelectedIndex = (int)format; Translate(); }
+    internal void PrepareFormula(string source, MathInputFormat format = MathInputFormat.Linear) { _source.Text = source; _format.SelectedIndex = (int)format; Translate(); }
     internal PaginatedBraille PagesForChecks() => Pages();
     PaginatedBraille Pages()
     {

@@ -153,6 +153,28 @@ internal sealed partial class StudyChartDialog : Window
 
     private void ReadSource() => Read(() => Core.StudyChart.Read(_source.Text));
 
+    /// <summary>Reads the data and shows its summary with the first point of the first series; a
+    /// failed read leaves the dialog reset with the reason in the status.</summary>
+    private void Read(Func<Core.StudyChartReport> read)
+    {
+        Reset();
+        try
+        {
+            Core.StudyChartReport report = read();
+            _report = report;
+            _overview.Text = report.Overview;
+            _selectedPoint = 0;
+            _index.IsEnabled = _jump.IsEnabled = _series.IsEnabled = report.Points.Count > 0;
+            _series.ItemsSource = report.Series.Select(series => series.Name).ToArray();
+            _series.SelectedIndex = report.Series.Count > 0 ? 0 : -1;
+            SetStatus($"Dati letti: {report.Points.Count} punti, {report.Series.Count} serie.");
+        }
+        catch (Exception exception) when (exception is InvalidDataException or ArgumentException or FormatException)
+        {
+            SetStatus(exception.Message);
+        }
+    }
+
     private void Open()
     {
         Microsoft.Win32.OpenFileDialog dialog = new()

@@ -1,0 +1,58 @@
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+
+namespace Talbelix.Documenti.Windows;
+
+/// <summary>Controlli condivisi dai dialoghi Braille e tattili: pulsanti, campi etichettati,
+/// lettura dei numeri e scrittura atomica dei file.</summary>
+internal static class BrailleToolControls
+{
+    internal static Button Button(this Panel parent, string label, RoutedEventHandler click)
+    {
+        var button = new Button { Content = label, Margin = new Thickness(4), Padding = new Thickness(10, 4, 10, 4) };
+        button.Click += click;
+        parent.Children.Add(button);
+        return button;
+    }
+
+    /// <summary>The label text is also the field's accessible name, so screen readers and checks
+    /// find the field by what the user sees.</summary>
+    internal static TextBox Field(this Panel parent, string label, string value)
+    {
+        var box = new TextBox { Text = value, MinWidth = 80, Margin = new Thickness(4, 0, 4, 4) };
+        AutomationProperties.SetName(box, label);
+        var group = new StackPanel { Margin = new Thickness(4) };
+        group.Children.Add(new Label { Content = label, Target = box });
+        group.Children.Add(box);
+        parent.Children.Add(group);
+        return box;
+    }
+
+    /// <summary>Numbers are read in the user's culture, as the fields show them.</summary>
+    internal static double Number(TextBox box) =>
+        double.TryParse(box.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out double value) && double.IsFinite(value)
+            ? value : throw new ArgumentException($"Valore numerico non valido in «{Name(box)}».");
+
+    internal static int Integer(TextBox box) =>
+        int.TryParse(box.Text.Trim(), NumberStyles.Integer, CultureInfo.CurrentCulture, out int value)
+            ? value : throw new ArgumentException($"Numero intero non valido in «{Name(box)}».");
+
+    /// <summary>Writes through a temporary file in the same folder, so a failed write never leaves
+    /// a half-written destination.</summary>
+    internal static void Save(string path, byte[] bytes)
+    {
+        path = Path.GetFullPath(path);
+        string temporary = Path.Combine(Path.GetDirectoryName(path)!, ".talbelix-" + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            File.WriteAllBytes(temporary, bytes);
+            File.Move(temporary, path, true);
+        }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+    }
+
+    static string Name(TextBox box) => AutomationProperties.GetName(box).Replace("_", "").TrimEnd(':');
+}
