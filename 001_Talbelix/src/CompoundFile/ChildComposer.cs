@@ -530,7 +530,7 @@ internal static class ChildComposer
             throw new InvalidDataException(
                 "Record del figlio fuori dal profilo ereditato.");
         }
-        EbiblosNestedSourceTextWriter.A(child, document, true);
+        EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(child, document, true);
     }
 
     /// <summary>

@@ -16,14 +16,14 @@ internal static class DocumentNormalizer
             Title = TrimOrEmpty(aa.Title),
             Author = TrimOrEmpty(aa.Author)
         };
-        result.Metadata = source is null ? null : source with
+        result = result with { Metadata = source is null ? null : source with
         {
             Language = TrimOrNull(source.Language),
             Subject = TrimOrNull(source.Subject),
             Description = TrimOrNull(source.Description),
             Publisher = TrimOrNull(source.Publisher),
             Copyright = TrimOrNull(source.Copyright)
-        };
+        } };
         return result;
     }
 

@@ -29,7 +29,7 @@ internal static partial class ParagraphFormatCodec
     {
         // The profile accepts only single line height, left-to-right text and no lists; any other
         // value throws instead of being dropped.
-        if (!Enum.IsDefined(aa.Alignment) || aa.LineHeight != 1 || aa.RightToLeft || aa.ListKind != ParagraphListKind.None
+        if (!Enum.IsDefined(aa.Alignment) || aa.LineHeight != 1 || aa.RightToLeft || aa.ListKind != ListKind.None
             || aa.ListLevel != 0) throw new InvalidDataException(
             "Interlinea, direzione e liste non sono rappresentabili da questo profilo eBiblos. Usare un formato ricco.");
 

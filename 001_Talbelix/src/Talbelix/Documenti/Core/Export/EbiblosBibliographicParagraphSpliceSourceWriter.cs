@@ -53,7 +53,7 @@ public static class EbiblosBibliographicParagraphSpliceSourceWriter
         catch (InvalidDataException) { }
 
         var prepared = EbiblosTextRecovery.FromBytes(bytes, true);
-        EbiblosNestedSourceTextWriter.A(bytes, prepared.Document, true);
+        EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(bytes, prepared.Document, true);
 
         // First-stage input keeps the recovered paragraphs, so this stage can differ from the
         // source only in bibliographic fields.
@@ -112,14 +112,14 @@ public static class EbiblosBibliographicParagraphSpliceSourceWriter
         var d = b.Metadata;
         var e = c.Metadata;
         var r = b with { Title = c.Title, Author = c.Author };
-        r.Metadata = d is null ? null : d with
+        r = r with { Metadata = d is null ? null : d with
         {
             Language = e?.Language,
             Subject = e?.Subject,
             Description = e?.Description,
             Publisher = e?.Publisher,
             Copyright = e?.Copyright
-        };
+        } };
         return r;
     }
 

@@ -86,7 +86,7 @@ public static class EbiblosBibliographicParagraphTopologySourceWriter
         // A single-stage rejection (InvalidDataException) falls through to the two-stage
         // composition; any other exception still propagates.
         EbiblosRecoveryResult recovery = EbiblosTextRecovery.FromBytes(source, true);
-        EbiblosNestedSourceTextWriter.A(source, recovery.Document, true);
+        EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, recovery.Document, true);
 
         // Stage one keeps the recovered paragraphs, so only the bibliography can differ from the
         // source.
@@ -169,14 +169,14 @@ public static class EbiblosBibliographicParagraphTopologySourceWriter
             Title = canonicalDocument.Title,
             Author = canonicalDocument.Author
         };
-        result.Metadata = source is null ? null : source with
+        result = result with { Metadata = source is null ? null : source with
         {
             Language = canonical?.Language,
             Subject = canonical?.Subject,
             Description = canonical?.Description,
             Publisher = canonical?.Publisher,
             Copyright = canonical?.Copyright
-        };
+        } };
         return result;
     }
 

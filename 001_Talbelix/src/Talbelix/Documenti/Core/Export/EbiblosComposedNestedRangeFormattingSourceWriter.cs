@@ -54,10 +54,10 @@ public static class EbiblosComposedNestedRangeFormattingSourceWriter
                 editedSha, nested.OriginalSha256);
         }
         catch (InvalidDataException) { /* Il corpo redatto differisce: ricostruisci e prova il primo stadio. */ }
-        var recovery = EbiblosTextRecovery.FromBytes(original, strictSha256: true);
+        var recovery = EbiblosTextRecovery.FromBytes(original, recoverFormatting: true);
         // The recovered model is checked against the source bytes before its paragraphs serve as
         // the basis for comparison.
-        EbiblosNestedSourceTextWriter.A(original, recovery.Document, true);
+        EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(original, recovery.Document, true);
         // The composition never adds or removes body paragraphs. Index i below relies on this
         // equal count.
         if (recovery.Document.Paragraphs.Count != edited.Paragraphs.Count)

@@ -57,7 +57,7 @@ public static class EbiblosInheritedNestedRangeFormattingSourceWriter
         }
 
         EbiblosRecoveryResult sourceRecovery = EbiblosTextRecovery.FromBytes(original, true);
-        EbiblosNestedSourceTextWriter.RequireExactSource(original, sourceRecovery.Document, true);
+        EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(original, sourceRecovery.Document, true);
         // The inherited path only runs on a source that recovers with no issues, omitted records,
         // unresolved tags or omitted formatting.
         if (sourceRecovery.Issues.Count != 0 || sourceRecovery.OmittedRecordTypes.Count != 0 ||

@@ -30,7 +30,7 @@ public static class EbiblosInlineFormattingSourceWriter
         // ceiling.
         if (originalBytes.Length > 33554432) throw new InvalidDataException("Sorgente eBiblos oltre32MiB.");
         byte[] source = originalBytes.ToArray();
-        EbiblosRecoveryResult oldRecovery = EbiblosTextRecovery.FromBytes(source, allowTrailingData: true);
+        EbiblosRecoveryResult oldRecovery = EbiblosTextRecovery.FromBytes(source, recoverFormatting: true);
         state.Changes = 0;
         if (oldRecovery.Document.Notes?.Count != edited.Notes?.Count || oldRecovery.Document.Tables?.Count != edited.Tables?.Count) throw new InvalidDataException("Conservare i figli originali.");
         // The guarded copy has every run's formatting set back to the original, so the nested
@@ -56,7 +56,7 @@ public static class EbiblosInlineFormattingSourceWriter
         // result reports zero changes and zero added styles.
         if (state.Changes == 0)
             return new EbiblosInlineFormattingRewriteResult(EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, edited), 0, 0);
-        var written = EbiblosNestedSourceTextWriter.A(source, guarded, true);
+        var written = EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, guarded, true);
         EbiblosRecoveryResult recovery = written.Recovery;
         // The intermediate bytes must still carry a complete ledger with no omitted style
         // properties before any style is cloned.
@@ -142,7 +142,7 @@ public static class EbiblosInlineFormattingSourceWriter
         // collected above.
         edits.AddRange(state.Parent.GetPatches());
         byte[] final = ByteSpliceWriter.A(written.Bytes, edits, 33554432);
-        EbiblosRecoveryResult result = EbiblosTextRecovery.FromBytes(final, allowTrailingData: true);
+        EbiblosRecoveryResult result = EbiblosTextRecovery.FromBytes(final, recoverFormatting: true);
         EbiblosRecoveryLedgerService.Validate(result.Document, result.Ledger);
         // The output is accepted only if re-reading it gives the edited document exactly (apart
         // from metadata), with no issues, the same record and structure counts, one patch for each

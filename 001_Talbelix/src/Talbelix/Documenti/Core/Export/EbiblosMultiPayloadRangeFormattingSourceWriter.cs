@@ -96,7 +96,7 @@ public static class EbiblosMultiPayloadRangeFormattingSourceWriter
             }).ToArray()
         };
         EbiblosBibliographicRewriteResult bibliographic =
-            EbiblosNestedSourceTextWriter.RewriteBibliographicFields(source, sourceFormatted, true);
+            EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, sourceFormatted, true);
         // When only bibliographic normalization differs, or nothing differs at all, the recovered
         // document is sent to the single-payload writer and no split takes place.
         if (SameExceptFormatting(edited, recovery.Document, false))

@@ -70,7 +70,7 @@ public static partial class EbiblosNestedRangeFormattingSourceWriter
     }
 
     var sourceRecovery = EbiblosTextRecovery.FromBytes(source, true);
-    EbiblosNestedSourceTextWriter.A(source, sourceRecovery.Document, true);
+    EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, sourceRecovery.Document, true);
     if (sourceRecovery.Issues.Count != 0 || sourceRecovery.OmittedRecordTypes.Count != 0 || sourceRecovery.UnresolvedTags != 0 ||
         sourceRecovery.Formatting?.OmittedProperties.Count > 0)
     {
@@ -498,7 +498,7 @@ public static partial class EbiblosNestedRangeFormattingSourceWriter
       throw new InvalidDataException("Record annidato fuori dal profilo locale.");
     }
 
-    EbiblosNestedSourceTextWriter.A(bytes, document, true);
+    EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(bytes, document, true);
   }
 
   public static void RequireCurrent(DocumentContent edited, EbiblosNestedRangeFormattingRewriteResult prepared)

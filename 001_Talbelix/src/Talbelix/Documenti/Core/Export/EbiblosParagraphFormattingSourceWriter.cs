@@ -30,7 +30,7 @@ public static class EbiblosParagraphFormattingSourceWriter
         // With no paragraph formatting change the inline writer's result is returned unchanged,
         // with zero changed paragraphs and zero added styles.
         if (changes == 0) return new(EbiblosInlineFormattingSourceWriter.FromEditedDocumentWithConservativeFallback(before, edited), 0, 0);
-        EbiblosNestedSourceTextWriter.Verify(before, old.Document, true);
+        EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(before, old.Document, true);
         var inline = EbiblosInlineFormattingSourceWriter.FromEditedDocumentWithConservativeFallback(before, scalarEdited);
         var rewritten = inline.TextRewrite;
         var current = rewritten.Recovery;

@@ -95,7 +95,7 @@ public static partial class EbiblosRangeFormattingSourceWriter
         if (original.Document.Paragraphs.Count != edited.Paragraphs.Count ||
             original.Document.Paragraphs.Where((p, i) => p.Text != edited.Paragraphs[i].Text).Any())
             throw new InvalidDataException("La modifica di intervalli richiede testo e paragrafi invariati; nessun allineamento viene indovinato.");
-        EbiblosNestedSourceTextWriter.Validate(sourceCopy, original.Document, true);
+        EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(sourceCopy, original.Document, true);
         // The source must fit the range profile before any rewrite is attempted.
         VerifyPreservingProfile(sourceCopy, original);
         // Pairs the edited paragraph properties with the original run layout, so the first pass

@@ -30,7 +30,7 @@ public static class EbiblosSourceWriter
         // differ from the bytes that were hashed and validated.
         var source = originalBytes.ToArray();
 
-        var recovery = EbiblosTextRecovery.FromBytes(source, includeLedger: true);
+        var recovery = EbiblosTextRecovery.FromBytes(source, recoverFormatting: true);
         var ledger = recovery.Ledger ?? throw new InvalidDataException("La sorgente non dispone di un registro completo dei byte.");
         EbiblosRecoveryLedgerService.Validate(recovery.Document, ledger);
         // Entries with a null or negative record type are not text records and can never be
@@ -153,7 +153,7 @@ public static class EbiblosSourceWriter
         var rewritten = output.ToArray();
         // The new copy is parsed again so every check runs against what a reader would actually
         // see, not against the intended edits.
-        var verified = EbiblosTextRecovery.FromBytes(rewritten, includeLedger: true);
+        var verified = EbiblosTextRecovery.FromBytes(rewritten, recoverFormatting: true);
         VerifyStructuralCopy(source, recovery, rewritten, verified, ordered);
 
         return new EbiblosSourceRewriteResult(rewritten, recovery.SourceSha256, verified.SourceSha256, patchCount,
@@ -182,7 +182,7 @@ public static class EbiblosSourceWriter
         if (DocumentSections.HasSections(editedDocument))
             throw new InvalidDataException("Il writer preservante eBiblos non scrive nuove sezioni di pagina: conservare la copia TADOC o DOCX e la sorgente originale.");
         var source = originalBytes.ToArray();
-        var recovered = EbiblosTextRecovery.FromBytes(source, includeLedger: true);
+        var recovered = EbiblosTextRecovery.FromBytes(source, recoverFormatting: true);
         var baseline = recovered.Document;
         if (editedDocument.Metadata?.Custom?.GetValueOrDefault("talbelix.source.sha256") != recovered.SourceSha256 ||
             editedDocument.Paragraphs.Count != baseline.Paragraphs.Count ||

@@ -53,7 +53,7 @@ public static class EbiblosPageStoryReconstruction
         // recovery ledger be read against the document as the import pipeline left it, even after
         // stories or geometry were added by a reconstruction.
         var baseline = parent with { PageLayout = null };
-        baseline.Metadata = (parent.Metadata ?? new DocumentMetadata("it")) with { Custom = custom };
+        baseline = baseline with { Metadata = (parent.Metadata ?? new DocumentMetadata("it")) with { Custom = custom } };
         var ledger = EbiblosRecoveryLedgerService.ReadFromDocument(baseline)
             ?? throw new InvalidDataException("Registro verificabile del documento principale assente.");
         // Geometry is checked against the full parent, layout included, and not against the
@@ -131,10 +131,10 @@ public static class EbiblosPageStoryReconstruction
             // the stored literal. A ledger entry that no longer fits the catalog stops the preview
             // rather than being carried into the new copy.
             var match = catalog.Items.SingleOrDefault(value => value.RecordNumber == previous.RecordNumber && value.SourceSha256 == previous.RecordSha256 && value.Frame?.EmbeddedSha256 == previous.EmbeddedRvfSha256 && value.Name == previous.OriginalName);
-            if (match is null || match.State != EbiblosRecoveryState.Complete || !string.Equals(string.Join("\n", match.CreateCopy().Paragraphs.Select(paragraph => paragraph.Text)), previous.LiteralText, StringComparison.Ordinal)) throw new InvalidDataException("Un'assegnazione precedente non corrisponde alle occorrenze del catalogo originale.");
+            if (match is null || match.State != EbiblosSubdocumentState.Complete || !string.Equals(string.Join("\n", match.CreateCopy().Paragraphs.Select(paragraph => paragraph.Text)), previous.LiteralText, StringComparison.Ordinal)) throw new InvalidDataException("Un'assegnazione precedente non corrisponde alle occorrenze del catalogo originale.");
         }
         var item = catalog.Items.SingleOrDefault(value => value.Id == occurrenceId) ?? throw new InvalidDataException("Occorrenza del sottodocumento non presente nel catalogo.");
-        if (item.State != EbiblosRecoveryState.Complete || item.Frame is null) throw new InvalidDataException("Il sottodocumento è parziale o inerte: conservarne la copia indipendente, senza promuoverlo a testata.");
+        if (item.State != EbiblosSubdocumentState.Complete || item.Frame is null) throw new InvalidDataException("Il sottodocumento è parziale o inerte: conservarne la copia indipendente, senza promuoverlo a testata.");
         var copy = item.CreateCopy();
         var origin = EbiblosSubdocumentRecovery.ReadOrigin(copy);
         if (origin.ParentSourceSha256 != parentHash || origin.RecordNumber != item.RecordNumber) throw new InvalidDataException("Provenienza della copia non coerente con il documento principale.");
@@ -148,7 +148,7 @@ public static class EbiblosPageStoryReconstruction
             // A paragraph without formatting is treated as left-aligned with default properties,
             // so it compares equal to an explicit default.
             var referenceParagraphFormat = paragraph.Formatting ?? new ParagraphFormatting(ParagraphAlignment.Left);
-            if (paragraph.Style != DocumentParagraphStyle.Normal || paragraph.PageBreakBefore || paragraph.HorizontalRule || paragraph.Bookmarks?.Count > 0 ||
+            if (paragraph.Style != ParagraphStyle.Normal || paragraph.PageBreakBefore || paragraph.HorizontalRule || paragraph.Bookmarks?.Count > 0 ||
                 referenceParagraphFormat.IndentLeft != 0 || referenceParagraphFormat.IndentRight != 0 || referenceParagraphFormat.FirstLineIndent != 0 || referenceParagraphFormat.SpaceBefore != 0 || referenceParagraphFormat.SpaceAfter != 0 || referenceParagraphFormat.LineHeight != 1 || referenceParagraphFormat.ListKind != ListKind.None || referenceParagraphFormat.ListLevel != 0 || referenceParagraphFormat.TabStops?.Count > 0 || referenceParagraphFormat.DetailedTabStops?.Count > 0 || referenceParagraphFormat.Alignment == ParagraphAlignment.Justify)
                 throw new InvalidDataException("Il sottodocumento contiene struttura o proprietà di paragrafo non rappresentabili in una testata uniforme.");
             // In plain mode every paragraph must share the alignment and direction of the first,

@@ -135,9 +135,7 @@ public static class EbiblosSubdocumentRecovery
                         && entry.Disposition != EbiblosRecoveryDisposition.PartiallyApplied))
                     reasons.Add("Collegamenti o checkpoint non rappresentati integralmente.");
                 if (ledger.Entries.Any(static entry => entry.RecordNumber > 0
-                        && (entry.Disposition is EbiblosRecoveryDisposition.EmbeddedForwardSource
-                            or EbiblosRecoveryDisposition.StandaloneEmbeddedSource
-                            or EbiblosRecoveryDisposition.NestedSubdocumentChain)))
+                        && entry.Disposition is EbiblosRecoveryDisposition.PreservedInert))
                     reasons.Add("Alcuni record originali sono conservati senza applicazione confermata.");
                 if (recovered.MetadataRecovery?.PreservedProperties.Count > 0)
                     reasons.Add("Proprietà originali conservate senza applicazione.");

@@ -100,14 +100,14 @@ public static class RvfContextBoundaries {
 				if(Array.BinarySearch(validOffsets, characterOffset) < 0) { boundaries.Add(Create(RvfContextBoundaryStatus.IncompleteUnicodeCharacter, "Il confine cade dentro un carattere Unicode completo, un accento combinante o una coppia CRLF.", state)); continue; }
 			}
 			var side = leftSegment is null ? "all’inizio del testo recuperato" : rightSegment is null ? "alla fine del testo recuperato" : "tra due frammenti di testo contigui";
-			boundaries.Add(new(state.Entry.RecordNumber, state.Entry.SourceByteOffset, RvfContextBoundaryStatus.Mapped, targetParagraph, characterOffset, state.Left?.RecordNumber, state.Right?.RecordNumber, "Confine verificato " + side + ". Profilo Braille e codici del contesto ancora da verificare."));
+			boundaries.Add(new(state.Entry.RecordNumber, state.Entry.SourceByteOffset, RvfContextBoundaryStatus.MappedInRecoveredCopy, targetParagraph, characterOffset, state.Left?.RecordNumber, state.Right?.RecordNumber, "Confine verificato " + side + ". Profilo Braille e codici del contesto ancora da verificare."));
 		}
 		return new(Schema, ledger.SourceSha256, ledger.RecoveredDocumentSha256, boundaries.AsReadOnly());
 	}
 
 	private static bool IsPlainTextRecord(EbiblosRecoveryEntry entry) {
 		// Only text records whose disposition agrees with the ledger may anchor a boundary.
-		if(entry.RecordType is null or < 0 || entry.Segments.Count == 0 || entry.Disposition is not (EbiblosRecoveryDisposition.MatchesLedger or EbiblosRecoveryDisposition.ConfirmsLedgerTruncation)) return false;
+		if(entry.RecordType is null or < 0 || entry.Segments.Count == 0 || entry.Disposition is not (EbiblosRecoveryDisposition.Applied or EbiblosRecoveryDisposition.PartiallyApplied)) return false;
 		var expectedOffset = (SegmentEncoding?)ProfileFor(entry.Segments[0]);
 		// The first segment must start after the record's own first byte, so some header precedes
 		// the text.

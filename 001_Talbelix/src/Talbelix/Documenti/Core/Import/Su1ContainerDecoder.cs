@@ -3,7 +3,7 @@ namespace Talbelix.Documenti.Core.Import;
 /// <summary>
 /// Describes how much of a subdocument was copied.
 /// </summary>
-public enum EbiblosSubdocumentState { CompleteCopy, PartialCopy, Inert }
+public enum EbiblosSubdocumentState { Complete, Partial, Inert }
 
 public enum EbiblosRecoveryDisposition
 {

@@ -1,0 +1,172 @@
+using System.Buffers.Binary;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Xml;
+using System.Xml.Linq;
+using CompoundFile;
+
+namespace Talbelix.Documenti.Core.Import;
+
+public static partial class EbiblosTextRecovery
+{
+    private static readonly Regex VersionLine = new(@"^-8 1 3 [12]$", RegexOptions.CultureInvariant | RegexOptions.NonBacktracking, TimeSpan.FromSeconds(1));
+
+    /// <summary>Matches one RVF record header: type, strings, paragraph, flags, query, tag and rest (group 6).</summary>
+    internal static Match MatchHeader(string line) => Header.Match(line);
+
+    /// <summary>
+    /// One defensive pass over the source. A container starts with "EBIBLOS3", a four-byte
+    /// metadata length and the metadata XML; the RVF part starts with its version line and is read
+    /// record by record, never resynchronising after a header it cannot delimit. Every byte lands
+    /// in exactly one ledger entry; records that are not rebuilt leave a visible marker.
+    /// </summary>
+    private static EbiblosRecoveryResult FromBytes(byte[] data, bool recoverFormatting, bool embedded, bool container,
+        FormattingLinkSnapshot? inherited, int maximumParagraphs, int maximumRuns, int maximumCharacters,
+        bool captureSubdocuments, SubdocumentBudget? sharedBudget)
+    {
+        ArgumentNullException.ThrowIfNull(data);
+        if (data.Length > MaximumFileBytes) throw new InvalidDataException("Archivio eBiblos oltre il limite di trentadue megabyte.");
+        data = data.ToArray();
+        var sha = Convert.ToHexString(SHA256.HashData(data));
+        var state = new RecoveryState
+        {
+            data = data, ledgerEntries = [], checkpointWarnings = [], ledgerRecordIndices = [], paragraphs = [],
+            recoverFormatting = recoverFormatting, maximumRuns = maximumRuns, maximumCharacters = maximumCharacters,
+            embedded = embedded, nestedObjectBudget = sharedBudget ?? new SubdocumentBudget(), maximumParagraphs = maximumParagraphs,
+            recordSegments = [], bookmarks = new HashSet<string>(StringComparer.Ordinal), captureSubdocuments = captureSubdocuments,
+            allowNotes = !embedded, subdocumentCandidates = [], omitted = [], issues = [], warnings = [],
+            formatting = recoverFormatting ? inherited?.GetFormattingSnapshot() ?? new StyleCollection() : null,
+            linkRecovery = inherited?.GetLinksSnapshot() ?? new RvfLinkRecovery(),
+        };
+        XDocument? xml = null; byte[] xmlBytes = [];
+        var start = 0;
+        if (container)
+        {
+            if (data.Length < 14 || !data.AsSpan(0, 10).SequenceEqual("EBIBLOS3\r\n"u8)) throw new InvalidDataException("Intestazione eBiblos assente o non supportata.");
+            var size = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(10, 4));
+            if (size == 0 || size > MaximumXmlBytes || size > data.Length - 14) throw new InvalidDataException("Metadati eBiblos assenti, troncati o oltre il limite.");
+            state.xmlSize = size;
+            xmlBytes = data.AsSpan(14, (int)size).ToArray();
+            try
+            {
+                var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaximumXmlBytes };
+                using var reader = XmlReader.Create(EbiblosMetadataBuilder.OpenTextReader(Utf8.GetString(xmlBytes)), settings);
+                xml = XDocument.Load(reader, LoadOptions.SetLineInfo);
+            }
+            catch (Exception exception) when (exception is XmlException or System.Text.DecoderFallbackException) { throw new InvalidDataException("Metadati XML eBiblos non validi.", exception); }
+            state.AddLedgerEntry(0, 14, "Intestazione del contenitore eBiblos e lunghezza dei metadati.", EbiblosRecoveryDisposition.Applied);
+            state.AddLedgerEntry(14, (int)size, "Metadati XML eBiblos: campi bibliografici riconosciuti applicati, XML originale conservato.", EbiblosRecoveryDisposition.PartiallyApplied);
+            start = 14 + (int)size;
+        }
+        state.cursor = new RvfCursor(data, start);
+        var version = state.cursor.ReadAsciiLine();
+        if (!VersionLine.IsMatch(version)) throw new InvalidDataException("Versione RVF assente o non supportata.");
+        state.version = version;
+        state.AddLedgerEntry(start, state.cursor.Position - start, "Versione RVF " + version + ".", EbiblosRecoveryDisposition.Applied);
+
+        var textFragments = 0; var unresolved = new List<EbiblosNestedUnresolved>();
+        while (!state.cursor.End)
+        {
+            if (state.records >= MaximumRecords) throw new InvalidDataException("Troppi record RVF nel documento.");
+            var context = new RecordContext { Recovery = state, recordOffset = state.cursor.Position };
+            state.records++; state.currentRecordStart = context.recordOffset; state.recordSegments.Clear();
+            context.match = Header.Match(state.cursor.ReadUtf8Line(65536));
+            if (!context.match.Success) throw new InvalidDataException($"Intestazione del record RVF {state.records} non riconosciuta: nessuna risincronizzazione viene tentata.");
+            context.kind = context.ReadIntParameter(1); var strings = context.ReadIntParameter(2);
+            context.para = context.ReadIntParameter(3); context.flags = context.ReadIntParameter(4); context.query = context.ReadIntParameter(5);
+            var tag = context.match.Groups["tag"].Value;
+            if (strings < 1 || strings > 64) throw new InvalidDataException("Numero di stringhe del record RVF oltre i limiti.");
+            if (context.kind >= 0)
+            {
+                // Text records: the type is the text style, the paragraph field the paragraph style.
+                for (var index = 0; index < strings; index++)
+                {
+                    var payload = state.cursor.Position;
+                    var text = context.query switch
+                    {
+                        0 => state.cursor.ReadUtf16Fragment(),
+                        1 => state.cursor.ReadAsciiLine(),
+                        2 => state.cursor.ReadUtf8Line(MaximumTextUnits),
+                        _ => throw new InvalidDataException("Codifica del testo RVF non supportata.")
+                    };
+                    state.AppendText(text, context.para, index == 0 ? context.flags : 0, false, context.kind, null, payload, state.cursor.Position - payload, "testo", tag);
+                    textFragments++;
+                }
+                context.disposition = EbiblosRecoveryDisposition.Applied;
+                context.recordDescription = "Testo recuperato con le sue interruzioni sorgente.";
+            }
+            else
+            {
+                // Other records: strings - 1 lines, then the payload (binary block for query 2,
+                // one line otherwise).
+                var lines = new List<string>();
+                for (var index = 0; index < strings - 1; index++) lines.Add(state.cursor.ReadUtf8Line(65536));
+                byte[] payload = context.query == 2 ? state.cursor.ReadBinaryObject() : [];
+                string? hex = context.query == 2 ? null : state.cursor.ReadAsciiLine();
+                var recordLength = state.cursor.Position - context.recordOffset;
+                if (context.kind == -9 && int.TryParse(context.match.Groups[6].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var subtype))
+                {
+                    context.propertySubtype = subtype;
+                    if (subtype is 1 or 2)
+                    {
+                        if (state.formatting is { } formatting)
+                        {
+                            if (hex is null) formatting.LoadStyles(subtype, payload); else formatting.LoadStylesFromHex(subtype, hex);
+                            if (subtype == 1) { if (hex is null) state.linkRecovery.ReadTextStyles(payload); else state.linkRecovery.ReadHexTextStyles(hex); }
+                            else formatting.BuildParagraphs();
+                        }
+                        context.disposition = EbiblosRecoveryDisposition.PartiallyApplied;
+                        context.recordDescription = subtype == 1 ? "Collezione degli stili di carattere applicata ai frammenti." : "Collezione degli stili di paragrafo applicata ai paragrafi.";
+                    }
+                    else if (subtype == 8)
+                    {
+                        state.CaptureSubdocument(state.records, context.recordOffset, recordLength);
+                        if (!embedded) unresolved.Add(new(state.records, -9, context.recordOffset, "Sottodocumento originale non ricostruito nel documento principale: recuperarne una copia indipendente."));
+                        context.disposition = EbiblosRecoveryDisposition.PreservedInert;
+                        context.recordDescription = "Sottodocumento originale conservato; copia indipendente recuperabile dal catalogo.";
+                    }
+                    else
+                    {
+                        context.disposition = EbiblosRecoveryDisposition.PreservedInert;
+                        context.recordDescription = $"Proprietà RVF (sottotipo {subtype}) conservata senza applicazione.";
+                    }
+                }
+                else context.AddUnrecoveredMarker($"Record RVF di tipo {context.kind} non ricostruito.");
+            }
+            context.Commit();
+        }
+
+        state.formatting?.BuildParagraphs();
+        var paragraphs = state.paragraphs.Select(state.BuildParagraph).ToList();
+        if (paragraphs.Count == 0) paragraphs.Add(new Paragraph(""));
+        EbiblosMetadataReport? metadataReport = null;
+        DocumentContent document;
+        if (xml is not null)
+        {
+            var built = new EbiblosMetadataBuilder(xml, xmlBytes).BuildMetadata(sha, recoverFormatting);
+            metadataReport = built.Report;
+            document = new DocumentContent(built.Title, built.Creator, paragraphs) { Metadata = built.Metadata };
+        }
+        else document = new DocumentContent("", "", paragraphs)
+        {
+            Metadata = new DocumentMetadata("it") { Custom = new SortedDictionary<string, string>(StringComparer.Ordinal) { ["talbelix.recovery"] = "ebiblos-nested", ["talbelix.source.sha256"] = sha } }
+        };
+        if (unresolved.Count > 0) document = EbiblosNestedRecovery.Attach(document, unresolved);
+        DocumentModel.Validate(document);
+        var ledger = new EbiblosRecoveryLedger(1, sha, data.Length, state.ledgerEntries.Sum(static entry => entry.SourceByteLength),
+            EbiblosRecoveryLedgerService.DocumentFingerprint(document), state.ledgerEntries.ToArray(),
+            xml is null ? [] : EbiblosRecoveryLedgerService.BuildXmlInventory(xml, document));
+        document = EbiblosRecoveryLedgerService.StoreLedgerInDocument(document, ledger);
+        var warnings = state.warnings.Concat(state.checkpointWarnings).Concat(metadataReport?.Warnings ?? []).ToArray();
+        var formattingReport = state.formatting?.CreateReport();
+        return new EbiblosRecoveryResult(document, sha, data.Length, container ? "EBIBLOS3" : "", version, state.records, textFragments,
+            new SortedDictionary<int, int>(state.omitted), warnings)
+        {
+            Formatting = formattingReport, MetadataRecovery = metadataReport, Ledger = ledger, Issues = state.issues.ToArray(),
+            RecoveredLinks = state.recoveredLinks, UnresolvedTags = state.unresolvedTags, RecoveredBookmarks = state.recoveredBookmarks,
+            NestedBudget = new(state.embeddedBytes, state.nestedObjectBudget.ParagraphsUsed, state.nestedObjectBudget.RunsUsed, state.nestedObjectBudget.CharactersUsed, state.inheritedStyleWork),
+            SubdocumentCandidates = state.subdocumentCandidates.ToArray()
+        };
+    }
+}
