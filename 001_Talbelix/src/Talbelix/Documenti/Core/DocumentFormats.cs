@@ -53,6 +53,19 @@ public static class DocumentFormats
   }
   finally{if(File.Exists(temporary))File.Delete(temporary);}
  }
+ /// <summary>
+ /// What the chosen format (by extension) does not keep; TADOC keeps the whole model and has no
+ /// warnings.
+ /// </summary>
+ public static IReadOnlyList<string> GetExportWarnings(DocumentContent document, string path)
+ {
+  var ext=Path.GetExtension(path).ToLowerInvariant(); var warnings=new List<string>();
+  if(ext==".tadoc")return warnings;
+  if(ext==".txt"){if(DocumentModel.HasRichContent(document))warnings.Add("Il testo semplice non conserva formattazione, tabelle, note, immagini, metadati e impostazioni di pagina.");return warnings;}
+  if(ext is not ".docx"&&(document.PageLayout is not null||document.Paragraphs.Any(p=>p.SectionPageLayout is not null)))warnings.Add("Impostazioni di pagina, sezioni e testate non vengono esportate in questo formato.");
+  if(document.Paragraphs.Any(p=>p.BrailleOddPageBefore||p.BrailleVolumeBreakBefore))warnings.Add("Le interruzioni di volume e di pagina dispari Braille restano soltanto nel formato TADOC.");
+  return warnings;
+ }
  public static LoadResult ImportDocx(Stream input) => RichDocumentFormats.ImportDocx(input);
  public static void ExportDocx(DocumentContent document, Stream output) => RichDocumentFormats.ExportDocx(document,output);
  public static LoadResult ImportEpub(Stream input) => RichDocumentFormats.ImportEpub(input);
