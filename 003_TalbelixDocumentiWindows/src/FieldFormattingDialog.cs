@@ -19,6 +19,40 @@ internal sealed class FieldFormattingDialog : Window
     private readonly System.Windows.Controls.TextBox _language = new();
     internal InlineFormatting Formatting { get; private set; }
 
+    /// <summary>Starts from the field's current formatting; OnSave validates and closes only when
+    /// the new values are accepted.</summary>
+    internal FieldFormattingDialog(InlineFormatting current)
+    {
+        Formatting = current;
+        Title = "Formato del campo";
+        Width = 460;
+        Height = 560;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Language = System.Windows.Markup.XmlLanguage.GetLanguage("it-IT");
+        var body = new StackPanel { Margin = new Thickness(16) };
+        _bold.IsChecked = current.Bold;
+        _italic.IsChecked = current.Italic;
+        _underline.IsChecked = current.Underline;
+        foreach (var box in new[] { _bold, _italic, _underline })
+        {
+            box.Margin = new Thickness(0, 0, 0, 8);
+            body.Children.Add(box);
+        }
+        AddField(_font, "_Carattere, vuoto per ereditare:", current.FontName ?? "", 256, ref body);
+        AddField(_size, "_Dimensione in punti, da 6 a 200:", current.FontSize?.ToString(CultureInfo.CurrentCulture) ?? "", 16, ref body);
+        AddField(_color, "C_olore #RRGGBB:", current.Color ?? "", 7, ref body);
+        AddField(_language, "_Lingua, ad esempio it-IT:", current.Language ?? "", 35, ref body);
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        var save = new Button { Content = "_Applica", IsDefault = true, Padding = new Thickness(10, 4, 10, 4) };
+        save.Click += OnSave;
+        var cancel = new Button { Content = "Annulla", IsCancel = true, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
+        actions.Children.Add(save);
+        actions.Children.Add(cancel);
+        body.Children.Add(actions);
+        Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        Loaded += OnLoaded;
+    }
+
     private static void AddField(TextBox box, string label, string value, int maximum, ref StackPanel body)
     {
         box.Text = value;

@@ -10,7 +10,7 @@ internal sealed class StructureManagerDialog : Window
     public int ActionIndex { get; private set; }
     public string ActionLabel { get; private set; } = "";
 
-    internal StructureManagerDialog(string title, string[] items, string[] actions)
+    internal StructureManagerDialog(string title, string[] items, params string[] actions)
     {
         Title = title;
         Width = 850;
