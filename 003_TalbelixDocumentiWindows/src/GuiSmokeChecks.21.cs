@@ -1,30 +1,19 @@
 #pragma warning disable IDE1006
-using Talbelix.Documenti.Core.Document;
 using System.ComponentModel;
 using System.IO;
-using Talbelix.Documenti.Core.IO;
 using System.Diagnostics;
-using Talbelix.Documenti.Core.Diagnostics;
 using Talbelix.Documenti.Core.Braille;
-using Talbelix.Documenti.Core.Print;
 using System.Printing;
-using Talbelix.Documenti.Core.Cases;
-using Talbelix.Documenti.Core.Spelling;
 using System.Threading;
 using System;
 using System.Text.Json;
 using System.Windows.Automation;
-using Talbelix.Documenti.Core.Text;
 using System.Windows.Markup;
-using Talbelix.Documenti.Core.Format.Odf;
 using System.Collections.Generic;
 using System.Linq;
-using Talbelix.Documenti.Core.Format.Rtf;
 using System.Windows.Controls;
-using Talbelix.Documenti.Core.Format.Docx;
 using System.Windows.Controls.Primitives;
 using System.Windows;
-using Talbelix.Documenti.Core.Format.Doc;
 
 namespace Talbelix.Documenti.Windows;
 

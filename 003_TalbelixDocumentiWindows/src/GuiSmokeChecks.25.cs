@@ -237,13 +237,4 @@ internal static partial class GuiSmokeChecks
         new Core.DocumentIndexEntryDefinition("b", "Braille", "braille", "g", null),
         new Core.DocumentIndexEntryDefinition("v", "Voce", "voce", null, null),
         new Core.DocumentIndexEntryDefinition("s", "Audio", null, null, "v")});
-    /// <summary>
-    /// Walks the logical tree depth first, starting with the root itself, so it also reaches
-    /// elements the visual tree has not built yet.
-    /// </summary>
-    private static IEnumerable<DependencyObject> StructuredControls(DependencyObject root)
-    {
-        yield return root; foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
-        foreach (var item in StructuredControls(child)) yield return item;
-    }
 }

@@ -30,23 +30,6 @@ internal static partial class GuiSmokeChecks
         run.ContentStart.GetPositionAtOffset(2, System.Windows.Documents.LogicalDirection.Forward).InsertParagraphBreak();
     }
 
-    internal static void MergeFirstParagraphs(System.Windows.Documents.FlowDocument flow)
-    {
-        var paragraphs = flow.Blocks.OfType<System.Windows.Documents.Paragraph>().Take(2).ToArray();
-        var first = paragraphs[0];
-        var second = paragraphs[1];
-        // Inlines are moved one at a time, removed from the second paragraph before being added to
-        // the first, since an inline can belong to only one parent. The now-empty second paragraph
-        // is then removed. At least two paragraphs are required.
-        while (second.Inlines.FirstInline is { } inline)
-        {
-            second.Inlines.Remove(inline);
-            first.Inlines.Add(inline);
-        }
-
-        flow.Blocks.Remove(second);
-    }
-
     /// <summary>
     /// Only InvalidDataException counts as rejection; any other exception propagates, and normal
     /// completion fails the check.
@@ -68,14 +51,6 @@ internal static partial class GuiSmokeChecks
     internal static System.IO.MemoryStream Utf8Stream(string text)
     {
         return new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
-    }
-
-    internal static void Require(bool value, string text)
-    {
-        if (!value)
-        {
-            throw new System.InvalidOperationException(text);
-        }
     }
 
     internal static string MatchedText(QuickFindMatch match)
