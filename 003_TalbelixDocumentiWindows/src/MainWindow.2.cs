@@ -187,8 +187,8 @@ public partial class MainWindow : Window
             "Tipo della parte: testo, pagina o pagine", fields.FirstOrDefault(f =>
                 f.ParagraphIndex == pi && f.RunIndex == ri)?.Field switch
             {
-                Core.DocumentPageField.Page => "pagina",
-                Core.DocumentPageField.Pages => "pagine",
+                Core.DocumentPageField.PageNumber => "pagina",
+                Core.DocumentPageField.PageCount => "pagine",
                 _ => "testo"
             }), ("link", "Destinazione del collegamento: http, https o mailto; vuoto per nessuno",
                 run.Link ?? ""),
@@ -213,8 +213,8 @@ public partial class MainWindow : Window
         Core.DocumentPageField? field = d["field"].Trim().ToLowerInvariant() switch
         {
             "testo" => null,
-            "pagina" => Core.DocumentPageField.Page,
-            "pagine" => Core.DocumentPageField.Pages,
+            "pagina" => Core.DocumentPageField.PageNumber,
+            "pagine" => Core.DocumentPageField.PageCount,
             _ => throw new System.ArgumentException("Specificare testo, pagina o pagine.")
         };
         // Fields are keyed by paragraph and run index, so any earlier field on this run is dropped
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
         // ignored; for plain text only line endings are normalised to "\n".
         string text = field == null
             ? d["text"].Replace("\r\n", "\n").Replace('\r', '\n')
-            : field is Core.DocumentPageField.Page ? "{pagina}" : "{pagine}";
+            : field is Core.DocumentPageField.PageNumber ? "{pagina}" : "{pagine}";
         string? link = string.IsNullOrWhiteSpace(d["link"]) ? null : d["link"].Trim();
         // Font size is bounded to 6–72 points; the two null arguments leave the run's remaining
         // optional members unset.

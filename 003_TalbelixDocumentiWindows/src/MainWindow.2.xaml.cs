@@ -670,7 +670,7 @@ public partial class MainWindow : Window
             // is not indexed.
             SetStatus("Ricerca delle voci nel documento, esclusi sommario e indice.");
             var plan = await Task.Run(() => DocumentEmbeddedIndex.Prepare(
-                source, settings));
+                source, settings: settings));
             if (!IsLoaded)
             {
                 return;

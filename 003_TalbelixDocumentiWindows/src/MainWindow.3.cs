@@ -94,7 +94,7 @@ public partial class MainWindow
 			// either breaks the mapping.
 			var kind = (DocumentTextField)(action.SelectedIndex - 1);
 			string? bookmark = null;
-			if (kind == DocumentTextField.ReferenceInteractive)
+			if (kind == DocumentTextField.BookmarkPage)
 			{
 				bookmark = PickReferenceTarget(source, document);
 				if (bookmark is null) { document.Editor.Focus(); return; }
@@ -318,6 +318,29 @@ public partial class MainWindow
 	private readonly ConditionalWeakTable<OpenDocument, object> _restoredCarets = new();
 	private readonly Guid _recoveryId = Guid.NewGuid();
 	private readonly RecoveryWriteCoordinator _recoveryWrites = new();
+	private LibLouisConfiguration? _brailleConfiguration;
+	private bool _changingTabs, _customCommandsInitialized, updateCheckPending, updateStartupStarted;
+	// Each long operation on titles, fields, contents and indexes raises its flag; the others wait.
+	private bool _chapterNumberingBusy, _embeddedIndexBusy, _embeddedContentsBusy, _textFieldsBusy, _documentUpdateBusy,
+		_structuredIndexBusy, _indexRegenerationBusy, _indexNavigationBusy;
+	private ToolBarTray? _personalToolBarTray;
+	private ToolBar? _personalToolBar;
+	private object? _speech;
+	private bool _speechPaused;
+	private bool _recoveryClosing;
+	private System.Windows.Threading.DispatcherTimer? _recoveryTimer;
+	private long _recoveryGeneration;
+	private MathWorksheetWindow? _mathWorksheetWindow;
+	private CancellationTokenSource? _mediaCancellation;
+	private string? _preferencesError;
+	// The tab each embedded contents or index operation works on, set again after every pause.
+	private OpenDocument? CurrentEmbeddedContentsState { get; set; }
+	private OpenDocument? CurrentEmbeddedIndexState { get; set; }
+	/// <summary>True when the active tab still holds the content captured before a long operation.</summary>
+	private bool CurrentSourceIsUnchanged(DocumentContent content)
+		=> Current is { } state && DocumentContents.Fingerprint(GetContent(state)) == DocumentContents.Fingerprint(content);
+	private bool HasCurrentSourceChanged(DocumentContent? snapshot) => snapshot is not null && !CurrentSourceIsUnchanged(snapshot);
+	private const string FileFilter = "Documenti (*.tadoc; *.docx; *.doc; *.epub; *.html; *.htm; *.xhtml; *.rtf; *.txt; *.tex)|*.tadoc;*.docx;*.doc;*.epub;*.html;*.htm;*.xhtml;*.rtf;*.txt;*.tex";
 
 	private OpenDocument AddDocument(DocumentContent content, string? path = null)
 	{

@@ -58,7 +58,7 @@ public partial class MainWindow : Window
                 Core.Paragraph ownerParagraph = paragraphs[index];
                 paragraphs[index] = ownerParagraph with
                 {
-                    Runs = ownerParagraph.EffectiveRuns.Append(new InlineSpan("", NoteReferenceId: id)).ToArray()
+                    Runs = ownerParagraph.EffectiveRuns.Append(new InlineSpan("", NoteId: id)).ToArray()
                 };
                 return doc with
                 {
@@ -119,6 +119,54 @@ public partial class MainWindow : Window
             new DocumentParagraphPage(index, checked(location.PageOffset + location.Inner.GetPageNumber(location.Paragraph.ContentStart) + 1))).ToArray());
     }
 
+    /// <summary>
+    /// Pages every occurrence of an index plan on the printed pages of the source: the occurrence's
+    /// UTF-16 offset is found in the rendered paragraph and its page read from the paginator.
+    /// </summary>
+    internal static DocumentAnalyticalPagination CaptureAnalyticalIndexPagination(DocumentContent source, DocumentAnalyticalIndexPlan plan)
+    {
+        DocumentPaginator paginator = CreatePagePaginator(source);
+        PrintParagraphLocation[] body = PrintBodyLocations(source, paginator);
+        DocumentIndexOccurrencePage[] pages = plan.Occurrences.Select((occurrence, index) =>
+        {
+            PrintParagraphLocation location = body[occurrence.ParagraphIndex];
+            // An occurrence inside an object or a break has no position of its own and is refused.
+            IndexTextSegment segment = IndexTextSegments(location.Paragraph, source.Paragraphs[occurrence.ParagraphIndex]).FirstOrDefault(s =>
+                s.Run is not null && s.Start <= occurrence.Utf16Index && s.Start + s.Length > occurrence.Utf16Index)
+                ?? throw new InvalidDataException("Occorrenza dell’indice dentro un oggetto protetto: rigenerare l’indice.");
+            TextPointer pointer = segment.Run.ContentStart.GetPositionAtOffset(occurrence.Utf16Index - segment.Start, LogicalDirection.Forward)
+                ?? throw new InvalidDataException("Posizione dell’occorrenza non rappresentabile nell’editor.");
+            return new DocumentIndexOccurrencePage(index, PrintPageNumber(location, pointer));
+        }).ToArray();
+        return DocumentAnalyticalIndex.CapturePagination(source, plan, paginator.PageCount, pages);
+    }
+
+    /// <summary>
+    /// The rendered paragraph as pieces of the model text: each Run with its UTF-16 start, and
+    /// every other inline (field, formula, note, image, line break) with its model length and no
+    /// Run. Text that does not match the model is refused.
+    /// </summary>
+    private static IReadOnlyList<IndexTextSegment> IndexTextSegments(Paragraph paragraph, Core.Paragraph source)
+    {
+        var segments = new List<IndexTextSegment>();
+        int offset = 0;
+        void Walk(InlineCollection inlines)
+        {
+            foreach (Inline inline in inlines)
+            {
+                int length = inline switch { Run run => run.Text.Length, LineBreak => 1, InlineUIContainer { Tag: InlineSpan model } => model.Text.Length, Span => -1, _ => 0 };
+                if (inline is Span span) { Walk(span.Inlines); continue; }
+                if (inline is Run text && (offset > source.Text.Length - length || string.CompareOrdinal(source.Text, offset, text.Text, 0, length) != 0))
+                    throw new InvalidDataException("Testo dell’editor diverso dalla sorgente: rigenerare l’indice.");
+                segments.Add(new IndexTextSegment(offset, length, inline as Run));
+                offset += length;
+            }
+        }
+        Walk(paragraph.Inlines);
+        if (offset != source.Text.Length) throw new InvalidDataException("Testo dell’editor diverso dalla sorgente: rigenerare l’indice.");
+        return segments;
+    }
+
     private void InsertUnicode()
     {
         EditorForm dialog = new("Inserisci carattere Unicode", ("code", "Valore esadecimale, per esempio 00E8", "")) { Owner = this };
@@ -146,7 +194,7 @@ public partial class MainWindow : Window
         // text.
         state.Editor.Selection.Text = dialog["label"];
         TextRange selection = state.Editor.Selection;
-        Hyperlink link = new(selection.Start, selection.End) { NavigateUri = uri, Tag = new InlineSpan(dialog["label"], Uri: uri.AbsoluteUri) };
+        Hyperlink link = new(selection.Start, selection.End) { NavigateUri = uri, Tag = new InlineSpan(dialog["label"], Link: uri.AbsoluteUri) };
         state.Editor.Focus();
     }
     private async void NavigateIndexSource()

@@ -127,11 +127,11 @@ public partial class MainWindow : System.Windows.Window
     private static DocumentTextFieldPagination CaptureTextFieldPagination(DocumentContent source, System.Windows.Documents.DocumentPaginator pages)
     {
         PrintParagraphLocation[] bodyLocations = PrintBodyLocations(source, pages);
-        DocumentParagraphPage[] starts = [.. bodyLocations.Select((p, i) => new DocumentParagraphPage(i, VisualPosition(p, p.Paragraph.ContentStart)))];
+        DocumentParagraphPage[] starts = [.. bodyLocations.Select((p, i) => new DocumentParagraphPage(i, PrintPageNumber(p, p.Paragraph.ContentStart)))];
         var pageFields = new List<DocumentTextFieldPage>();
         for (var paragraph = 0; paragraph < source.Paragraphs.Count; paragraph++)
         {
-            (InlineSpan Run, int Character)[] fields = [.. source.Paragraphs[paragraph].EffectiveRuns.Select((r, i) => (Run: r, Character: i)).Where(x => x.Run.TextField == DocumentTextField.Page)];
+            (InlineSpan Run, int Character)[] fields = [.. source.Paragraphs[paragraph].EffectiveRuns.Select((r, i) => (Run: r, Character: i)).Where(x => x.Run.TextField == DocumentTextField.PageNumber)];
             if (fields.Length == 0)
             {
                 continue;
@@ -139,7 +139,7 @@ public partial class MainWindow : System.Windows.Window
 
             // bodyLocations is indexed in step with source.Paragraphs.
             PrintParagraphLocation location = bodyLocations[paragraph];
-            System.Windows.Documents.InlineUIContainer[] containers = [.. location.Paragraph.Inlines.OfType<System.Windows.Documents.InlineUIContainer>().Where(c => c.Tag is InlineSpan { TextField: DocumentTextField.Page })];
+            System.Windows.Documents.InlineUIContainer[] containers = [.. location.Paragraph.Inlines.OfType<System.Windows.Documents.InlineUIContainer>().Where(c => c.Tag is InlineSpan { TextField: DocumentTextField.PageNumber })];
             // If the counts differ, the rendered paragraph does not match the model and pairing by
             // index would be meaningless.
             if (containers.Length != fields.Length)
@@ -154,7 +154,7 @@ public partial class MainWindow : System.Windows.Window
                 {
                     throw new InvalidDataException("Identità dell’oggetto PAGE non verificata.");
                 }
-                pageFields.Add(new DocumentTextFieldPage(paragraph, fields[index].Character, VisualPosition(location, containers[index].ContentStart)));
+                pageFields.Add(new DocumentTextFieldPage(paragraph, fields[index].Character, PrintPageNumber(location, containers[index].ContentStart)));
             }
         }
         // The paragraph starts and field positions come from the same paginator, so they agree

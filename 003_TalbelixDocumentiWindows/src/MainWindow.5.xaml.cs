@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             // A new section can start only from the second paragraph on, so at least two body
             // paragraphs are required.
             if (before.Paragraphs.Count < 2) throw new InvalidDataException("Servono almeno due paragrafi del corpo per creare una nuova sezione.");
-            var options = before.Paragraphs.Skip(1).Select((p, i) => $"Paragrafo {i + 2}: {Short(p.Text)}" + (p.SectionPageLayout == null ? "" : ". Inizio di sezione già presente")).ToArray();
+            var options = before.Paragraphs.Skip(1).Select((p, i) => $"Paragrafo {i + 2}: {LimitToFiveLines(p.Text)}" + (p.SectionPageLayout == null ? "" : ". Inizio di sezione già presente")).ToArray();
             var choice = new StructureManagerDialog("Scegli il paragrafo di inizio della sezione", options, "_Imposta una nuova sezione qui") { Owner = this };
             if (choice.ShowDialog() != true) return;
             // The list skips the first paragraph, so choice 0 maps to paragraph index 1.
@@ -365,6 +365,48 @@ public partial class MainWindow : Window
             // running.
             _structuredIndexBusy = false;
         }
+    }
+    private async void CreateAnalyticalIndex()
+    {
+        if (_structuredIndexBusy) { SetStatus("La ricerca dell'indice è già in corso."); return; }
+        var state = Current;
+        if (state is null) return;
+        try
+        {
+            var source = GetContent(state);
+            var dialog = new DocumentAnalyticalIndexDialog(false) { Owner = this };
+            if (dialog.ShowDialog() != true) return;
+            string[] terms = dialog.CaptureTerms(); var options = dialog.CaptureOptions();
+            _structuredIndexBusy = true;
+            SetStatus("Ricerca delle voci per l'indice analitico in corso.");
+            var plan = await Task.Run(() => DocumentAnalyticalIndex.Find(source, terms, options));
+            if (!IsLoaded) return;
+            // As for the structured index, the result counts only for the same tab with the same content.
+            if (!ReferenceEquals(Current, state) || DocumentContents.Fingerprint(GetContent(state)) != plan.DocumentSha256)
+                throw new InvalidOperationException("La sorgente è cambiata durante la ricerca: ripetere il comando sul documento corrente.");
+            var preview = DocumentAnalyticalIndex.Preview(source, plan, CaptureAnalyticalIndexPagination(source, plan));
+            if (new EditorReview("Verifica indice analitico", preview.Description, true) { Owner = this }.ShowDialog() != true)
+            { SetStatus("Creazione dell’indice annullata. La sorgente resta aperta."); return; }
+            if (!ReferenceEquals(Current, state))
+                throw new InvalidOperationException("La scheda sorgente è cambiata: riaprire l'indice sul documento corrente.");
+            OpenAnalyticalIndexCopy(GetContent(state), preview);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            if (IsLoaded) { System.Windows.MessageBox.Show(this, exception.Message, "Indice analitico non creato"); SetStatus("Indice analitico non creato. La sorgente resta aperta."); }
+        }
+        finally { _structuredIndexBusy = false; }
+    }
+    internal void OpenAnalyticalIndexCopy(DocumentContent source, DocumentAnalyticalIndexPreview preview)
+    {
+        var state = AddDocument(DocumentAnalyticalIndex.Apply(source, preview), null);
+        state.RequireSaveAs = true;
+        state.SuggestedFileName = "indice-analitico.tadoc";
+        state.Dirty = true;
+        UpdateTab(state);
+        UpdateStatus();
+        state.Editor.Focus();
+        SetStatus("Indice analitico aperto in una nuova copia. Rigenerarlo dalla sorgente dopo le modifiche.");
     }
     internal void OpenStructuredIndexCopy(DocumentContent source, DocumentStructuredIndexPreview preview)
     {

@@ -299,7 +299,7 @@ public partial class MainWindow : Window
         // caret inside one paragraph selects that paragraph.
         var targets = AllParagraphs(state.Editor.Document.Blocks).Where(p => p.ContentEnd.CompareTo(selectionStart) >= 0 && p.ContentStart.CompareTo(selectionEnd) <= 0).ToList();
         // Fallback when the range test finds nothing, using the caret's paragraph.
-        if (targets.Count == 0 && state.Editor.CaretPosition.Paragraph is { } paragraph) targets.Add(paragraph);
+        if (targets.Count == 0 && state.Editor.CaretPosition.Paragraph is { } caretParagraph) targets.Add(caretParagraph);
         // The whole change is grouped into one undo unit; EndChange runs in finally so the group
         // is always closed.
         state.Editor.BeginChange();

@@ -258,7 +258,7 @@ public partial class MainWindow
                 SetStatus("Il documento è stato modificato durante l’aggiornamento automatico. Ripetere il comando.");
                 return;
             }
-            var review = new EditorReview("Aggiorna campi, sommario e indici", preview.Description, allowApply: true) { Owner = this };
+            var review = new EditorReview("Aggiorna campi, sommario e indici", preview.Description, accept: true) { Owner = this };
             if (review.ShowDialog() != true) return;
             // The document is checked again after the dialog, since it stays editable while the
             // review window is open.

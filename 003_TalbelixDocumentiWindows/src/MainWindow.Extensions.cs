@@ -113,7 +113,7 @@ public partial class MainWindow
             {
                 var now = Current;
                 if (now == null || !ReferenceEquals(now.Editor, state.Editor) || now.Label != state.Label
-                    || GetContent(now).Blocks.Count != source.Blocks.Count || DocumentContents.Fingerprint(GetContent(now)) != sha)
+                    || GetContent(now).Paragraphs.Count != source.Paragraphs.Count || DocumentContents.Fingerprint(GetContent(now)) != sha)
                     throw new InvalidOperationException("Il documento è cambiato. Aggiornamento degli indici annullato.");
             }
             EnsureUnchanged();

@@ -45,8 +45,10 @@ public partial class MainWindow
     // The copy is written beside the source file with a prefixed name, gets a new session and an
     // empty undo stack, and the pre-change snapshot becomes both the undo base and the source
     // content, so undo returns to the state before this edit.
-    ChangeModel(x=>{DocumentModel.Validate(after);return x with{File=Path.Combine(Path.GetDirectoryName(x.File)!,"Struttura modificata - "+Path.GetFileName(x.File)),Kind=x.Session!.NewSession(),SourceFile=x.File,WasTextOnly=false,SourceModified=DateTime.Now,Content=after,ContentKind=DocumentContentKind.Structured,Transfer=null,UndoStack=[],UndoBaseContent=snapshot,SourceContent=snapshot,SourceContentKind=DocumentContentKind.Structured,ReadOnly=false,Modified=true,Saved=false,SaveInProgress=false};});
+    ChangeModel(x=>{DocumentModel.Validate(after);return after;});
   }
+  // Takes the editor's current text into the tab's model, so the model the structure edit starts from is the one on screen.
+  private void Sync(){if(Current is {} state)state.Model=GetContent(state);}
   private void ManageStructureNotes()
   {
     var state=Current; if(state is null)return; var c=GetContent(state); var notes=(c.Notes??[]).ToArray();

@@ -92,7 +92,7 @@ public partial class MainWindow
                 possibleCell = possibleCell.Parent as FrameworkContentElement;
             }
         }
-        var field = DocumentTextFields.IsPageField(kind) ? DocumentTextFields.CreatePageField(GetContent(state), kind, bookmark, null) : kind == DocumentTextField.Reference ? DocumentTextFields.CreateReference(GetContent(state), bookmark ?? throw new InvalidOperationException("Scegliere il segnalibro."), null) : DocumentTextFields.Create(GetContent(state), kind, null);
+        var field = DocumentTextFields.IsPageField(kind) ? DocumentTextFields.CreatePageField(GetContent(state), kind, bookmark, null) : kind == DocumentTextField.BookmarkText ? DocumentTextFields.CreateReference(GetContent(state), bookmark ?? throw new InvalidOperationException("Scegliere il segnalibro."), null) : DocumentTextFields.Create(GetContent(state), kind, null);
         state.Editor.BeginChange();
         // BeginChange and EndChange group the insertion into one undoable change and are paired in
         // finally so a failed insertion still closes the change block; the caret then moves past

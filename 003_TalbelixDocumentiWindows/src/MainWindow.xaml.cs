@@ -111,6 +111,34 @@ public partial class MainWindow : Window, IComponentConnector
         }
         catch (Exception ex) { ShowError("Strumento matematico non aperto.", ex); }
     }
+    private void OpenMusicBraille()
+    {
+        Microsoft.Win32.OpenFileDialog picker = new() { Title = "Apri uno spartito MusicXML", Filter = "Spartito MusicXML (*.musicxml; *.xml)|*.musicxml;*.xml", CheckFileExists = true };
+        if (picker.ShowDialog(this) != true) return;
+        try
+        {
+            // The size is checked before reading, with the converter's own limit.
+            if (new FileInfo(picker.FileName).Length > MusicXmlBraille.MaximumBytes) throw new InvalidDataException("Spartito oltre il limite di due megabyte.");
+            byte[] data = File.ReadAllBytes(picker.FileName);
+            IReadOnlyList<MusicXmlPart> parts = MusicXmlBraille.Parts(new MemoryStream(data, false));
+            string braille;
+            if (parts.Count > 1)
+            {
+                StructureManagerDialog? choice = PickStructure("Parte dello spartito", parts.Select(p => $"Parte {p.Number}. {p.Name}").ToArray(), "_Trascrivi questa parte");
+                if (choice is null) return;
+                braille = MusicXmlBraille.ConvertPart(new MemoryStream(data, false), parts[choice.SelectedIndex].Id);
+            }
+            else braille = MusicXmlBraille.Convert(new MemoryStream(data, false));
+            // The Braille cells open in a new tab as Unicode text, 40 cells by 25 lines, to be
+            // checked and saved under a new name.
+            OpenDocument copy = AddDocument(DocumentContent.FromText(braille, Path.GetFileNameWithoutExtension(picker.FileName), ""));
+            copy.LabelOverride = Path.GetFileNameWithoutExtension(picker.FileName) + " — spartito in Braille";
+            copy.RequireSaveAs = true; copy.SuggestedFileName = Path.GetFileNameWithoutExtension(picker.FileName) + "-braille.txt"; copy.Dirty = true;
+            UpdateTab(copy); UpdateStatus();
+            SetStatus("Spartito trascritto in Braille musicale in una nuova scheda. Verificare la trascrizione con un lettore esperto.");
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { ShowError("Spartito MusicXML non trascritto.", ex); }
+    }
     private void BrailleTyping_Click(object sender, RoutedEventArgs e)
     {
         OpenDocument? doc = Current; if (doc == null) return;
@@ -357,6 +385,20 @@ public partial class MainWindow : Window, IComponentConnector
         PreviewKeyDown += CustomCommands_PreviewKeyDown;
         Customization.CustomCommandSettings first = RestoreCustomCommandSettings();
         ApplyCustomCommandSettings(first);
+    }
+    /// <summary>
+    /// Gives every visible menu item its position and the size of its level, so screen readers
+    /// announce "3 di 12"; separators and hidden items are not counted. Runs down the whole tree.
+    /// </summary>
+    private static void NumberSelectionRibbonControls(ItemCollection items)
+    {
+        MenuItem[] visible = items.OfType<MenuItem>().Where(m => m.Visibility == Visibility.Visible).ToArray();
+        for (int i = 0; i < visible.Length; i++)
+        {
+            AutomationProperties.SetPositionInSet(visible[i], i + 1);
+            AutomationProperties.SetSizeOfSet(visible[i], visible.Length);
+            NumberSelectionRibbonControls(visible[i].Items);
+        }
     }
     private void OpenCommandPalette()
     {

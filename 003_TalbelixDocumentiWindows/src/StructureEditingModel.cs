@@ -245,9 +245,9 @@ internal static class StructureEditingModel
             throw new ArgumentException("Limite di 100 righe e 50 colonne per l’aggiunta nell’editor semplice.");
         var gridOperation = operation switch
         {
-            "add-row" => DocumentTableGridOperation.AddRow,
+            "add-row" => DocumentTableGridOperation.AppendRow,
             "remove-row" => DocumentTableGridOperation.RemoveRow,
-            "add-column" => DocumentTableGridOperation.AddColumn,
+            "add-column" => DocumentTableGridOperation.AppendColumn,
             "remove-column" => DocumentTableGridOperation.RemoveColumn,
             "insert-row" => DocumentTableGridOperation.InsertRow,
             "insert-column" => DocumentTableGridOperation.InsertColumn,

@@ -1,3 +1,4 @@
+using System.IO;
 using Core = Talbelix.Documenti.Core;
 
 namespace Talbelix.Documenti.Windows;

@@ -73,7 +73,7 @@ internal static class WpfVolumeBoundaries
 	{
 		CommandManager.AddPreviewExecutedHandler(editor, (_, args) =>
 		{
-			if (!Boundaries.TryGetValue(editor.Document, out _))
+			if (!Boundaries.TryGetValue(editor.Document, out var _))
 				return;
 			var command = args.Command;
 			var backward = command == EditingCommands.Backspace || command == EditingCommands.DeletePreviousWord;
