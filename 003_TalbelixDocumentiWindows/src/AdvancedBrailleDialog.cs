@@ -25,7 +25,7 @@ internal sealed class AdvancedBrailleDialog : Window
     readonly BrailleLayoutOptions _layoutBasis;
     readonly BrailleStructureOptions _structureBasis;
     readonly BraillePrintSelection _selectionBasis;
-    readonly BrailleContextPlan? _contexts;
+    BrailleContextPlan? _contexts;
     BrailleEditorialReview? _review;
     EmbosserDeviceProfile? _device;
     IReadOnlyDictionary<string, IReadOnlyList<int>>? _widths;
@@ -128,12 +128,14 @@ internal sealed class AdvancedBrailleDialog : Window
         Result(actions, "Brf", "Esporta BRF…", (_, _) => Export("brf"));
         Result(actions, "Pef", "Esporta PEF…", (_, _) => Export("pef"));
         Result(actions, "Proof", "Esporta bozza HTML da rivedere…", (_, _) => Export("html"));
-        Result(actions, "Coordinates", "Esporta coordinate delle celle…", (_, _) => Export("txt"));
+        Result(actions, "ViewPlusHandoff", "Esporta per ViewPlus e altri dispositivi a file…", (_, _) => Handoff());
         Result(actions, "DeviceJob", "Esporta lavoro per il dispositivo…", (_, _) => PrepareDeviceJob());
         Result(actions, "Print", "Invia a stampante RAW…", Print);
         Result(actions, "Inspect", "Esamina _celle…", (_, _) => Inspect(null));
         Result(actions, "OriginalIndex", "Indice delle pagine _originali…", (_, _) => OriginalPagesIndex());
         BrailleToolControls.Button(actions, "Pagine del libro _originale…", (_, _) => EditOriginalPages());
+        BrailleToolControls.Button(actions, "Punti di _abbreviazione…", (_, _) => EditAbbreviations());
+        BrailleToolControls.Button(actions, "Con_testi Braille…", (_, _) => EditContexts());
         BrailleToolControls.Button(actions, "Profilo _dispositivo…", (_, _) => ConfigureDevice());
         BrailleToolControls.Button(actions, "_Salva progetto…", (_, _) => SaveProject());
         BrailleToolControls.Button(actions, "_Chiudi", (_, _) => Close()).IsCancel = true;
@@ -340,7 +342,7 @@ internal sealed class AdvancedBrailleDialog : Window
                 "brf" => Brf(document).Bytes,
                 "pef" => Encoding.UTF8.GetBytes(new BrailleExportService().ToPef(document, title, "urn:talbelix:" + BrailleContexts.SourceFingerprint(_source), "it")),
                 "html" => Encoding.UTF8.GetBytes(BrailleProofHtml.Create(_prepared, _source, _plan.Selection.PageRange)),
-                _ => Encoding.UTF8.GetBytes(document.CoordinatePreview())
+                _ => throw new ArgumentException("Formato non riconosciuto.")
             };
             var dialog = new SaveFileDialog { Title = "Esporta " + kind.ToUpperInvariant(), FileName = title + "." + kind, Filter = $"File {kind.ToUpperInvariant()}|*.{kind}", DefaultExt = "." + kind, AddExtension = true, OverwritePrompt = true };
             if (dialog.ShowDialog(this) != true) return;
@@ -454,6 +456,39 @@ internal sealed class AdvancedBrailleDialog : Window
             Invalidate("Riferimenti alle pagine originali aggiornati: prepara di nuovo l'anteprima.");
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { _status.Text = ex.Message; }
+    }
+
+    void EditAbbreviations()
+    {
+        try
+        {
+            var dialog = new BrailleEditorialReviewDialog(_source, _review) { Owner = this };
+            dialog.ShowDialog();
+            if (!dialog.Accepted) return;
+            _review = dialog.Review; _dirty = true;
+            Invalidate("Punti di abbreviazione aggiornati: prepara di nuovo l'anteprima.");
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { _status.Text = ex.Message; }
+    }
+
+    void EditContexts()
+    {
+        try
+        {
+            var dialog = new BrailleContextsDialog(_source, _contexts, null) { Owner = this };
+            dialog.ShowDialog();
+            if (!dialog.Accepted) return;
+            _contexts = dialog.Plan; _dirty = true;
+            Invalidate("Contesti Braille aggiornati: prepara di nuovo l'anteprima.");
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { _status.Text = ex.Message; }
+    }
+
+    void Handoff()
+    {
+        if (_plan is null) return;
+        try { new EmbosserBrfHandoffDialog(Brf(_plan.Document), _plan.Document) { Owner = this }.ShowDialog(); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { _status.Text = "Consegna non preparata: " + ex.Message; }
     }
 
     void EditTableWidths()
