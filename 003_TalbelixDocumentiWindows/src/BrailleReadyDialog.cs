@@ -34,18 +34,7 @@ internal sealed class BrailleReadyDialog : Window
     public BrailleReadyDialog(LibLouisConfiguration? configuration, bool chooseFileOnOpen)
     {
         _configuration = configuration;
-        Title = "Braille già tradotto";
-        Width = 900; Height = 700; MinWidth = 560; MinHeight = 400;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Language = System.Windows.Markup.XmlLanguage.GetLanguage("it-IT");
-        DockPanel root = new() { Margin = new Thickness(12) };
-        Content = root;
-        WrapPanel actions = new();
-        DockPanel.SetDock(actions, Dock.Bottom);
-        root.Children.Add(actions);
-        DockPanel.SetDock(_status, Dock.Bottom);
-        root.Children.Add(_status);
-        AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        DockPanel root = BrailleToolControls.Frame(this, "Braille già tradotto", 900, 700, _status, out WrapPanel actions);
         StackPanel top = new();
         ScrollViewer scroll = new() { Content = top, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 220 };
         DockPanel.SetDock(scroll, Dock.Top);

@@ -31,6 +31,25 @@ internal static class BrailleToolControls
         return box;
     }
 
+    /// <summary>Common frame of the tool dialogs: Italian language, centred on the owner, with the
+    /// action buttons and a status line that screen readers announce docked at the bottom.</summary>
+    internal static DockPanel Frame(Window window, string title, double width, double height, TextBlock status, out WrapPanel actions)
+    {
+        window.Title = title;
+        window.Width = width; window.Height = height; window.MinWidth = Math.Min(width, 520); window.MinHeight = Math.Min(height, 400);
+        window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        window.Language = System.Windows.Markup.XmlLanguage.GetLanguage("it-IT");
+        var root = new DockPanel { Margin = new Thickness(12) };
+        window.Content = root;
+        actions = new WrapPanel();
+        DockPanel.SetDock(actions, Dock.Bottom);
+        root.Children.Add(actions);
+        DockPanel.SetDock(status, Dock.Bottom);
+        root.Children.Add(status);
+        AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        return root;
+    }
+
     /// <summary>Numbers are read in the user's culture, as the fields show them.</summary>
     internal static double Number(TextBox box) =>
         double.TryParse(box.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out double value) && double.IsFinite(value)
