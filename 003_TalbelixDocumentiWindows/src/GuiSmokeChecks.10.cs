@@ -75,7 +75,7 @@ internal static partial class GuiSmokeChecks
             var prepared = MainWindow.PrepareEbiblosCopyForSmokeTest(input, PreservedStyleTextEdit(recovered));
             if (prepared.ChangedFragments != 1 || prepared.PreservedSourceStyleProperties?.Count != 3 ||
                 prepared.Recovery.Formatting?.OmittedProperties.Count != 3 ||
-                prepared.Recovery.Document.Paragraphs[0].Style != ParagraphStyle.BodyText ||
+                prepared.Recovery.Document.Paragraphs[0].Style != ParagraphStyle.Normal ||
                 !prepared.Warnings.Any(w => w.Contains("non applicate", StringComparison.Ordinal))) throw new Exception("Proprietà native perse, omissioni nascoste o livello sorgente applicato come titolo.");
         });
 

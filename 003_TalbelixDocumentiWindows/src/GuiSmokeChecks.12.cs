@@ -323,7 +323,7 @@ internal static partial class GuiSmokeChecks
         test("Nuovo eBiblos: enfasi e allineamento dall’editor", () => {
             var source = new DocumentContent("Titolo", "Autrice",
                 new[] { new Paragraph("Testo proprio") { Formatting = new(
-                        ParagraphAlignment.Centered, 0, 0, 0, 0, 0, 1),
+                        ParagraphAlignment.Center, 0, 0, 0, 0, 0, 1),
                     Runs = new[] { new InlineSpan("Testo proprio", new InlineFormatting(
                         true, true, false, null, 13.5, "#123456", "it-IT"), null, null, null) } } });
             var read = WpfRichAdapter.Read(WpfRichAdapter.Create(source), source, source.Title, source.Author);
@@ -331,7 +331,7 @@ internal static partial class GuiSmokeChecks
             var p = result.Recovery.Document.Paragraphs.Single();
             // Run formatting is compared as a whole value, so bold, italic, the 13.5 size, colour
             // and language must all survive.
-            if (p.Text != "Testo proprio" || p.Formatting.Alignment != ParagraphAlignment.Centered ||
+            if (p.Text != "Testo proprio" || p.Formatting.Alignment != ParagraphAlignment.Center ||
                 p.Runs.Single().Formatting != source.Paragraphs[0].Runs.Single().Formatting)
                 throw new Exception("Stili editor non conservati nel nuovo eBiblos.");
             // The check requires the prepared result to still match the document that was read;

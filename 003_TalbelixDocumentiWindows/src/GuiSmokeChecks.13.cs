@@ -93,7 +93,7 @@ internal static partial class GuiSmokeChecks {
 		var document = WpfRichAdapter.Create(recovered.Document);
 		var readBack = WpfRichAdapter.Read(document, recovered.Document, "", "", null);
 		if (recovered.RecoveredHeadings != 1
-			|| readBack.Paragraphs[0].Style != ParagraphStyle.HeadingLevel9)
+			|| readBack.Paragraphs[0].Style != ParagraphStyle.Heading9)
 			throw new Exception("Titolo profondo non recuperato o perso nell'editor.");
 	});
 
@@ -138,7 +138,7 @@ internal static partial class GuiSmokeChecks {
 	{
 	test("Navigazione indice WPF: selezione UTF16 fra Run e Hyperlink con Unicode", () => {
 		const string text = "é😀 braille fine";
-		var paragraph = new Paragraph(text, ParagraphStyle.Paragraph) { Runs = [
+		var paragraph = new Paragraph(text, ParagraphStyle.Normal) { Runs = [
 			new InlineSpan("é😀 br"), new InlineSpan("aille", Url: "https://example.org"),
 			new InlineSpan(" fine")] };
 		var content = new DocumentContent("Libro", "",
@@ -168,7 +168,7 @@ internal static partial class GuiSmokeChecks {
 		converted.Blocks.Add(table);
 		// The source text uses "\n" where the WPF paragraph has a LineBreak, so offset 6 counts
 		// that break as one character.
-		var source = new Paragraph("prima\nbraille", ParagraphStyle.Paragraph);
+		var source = new Paragraph("prima\nbraille", ParagraphStyle.Normal);
 		var content = new DocumentContent("Libro", "", [source]);
 		// The table cell paragraph carries no mapping and must not be counted as a body paragraph,
 		// leaving exactly one.
@@ -240,13 +240,13 @@ internal static partial class GuiSmokeChecks {
 	{
 	test("Rigenerazione WPF: nuovi titoli e pagine NextPage ricalcolate", () => {
 		var original = new DocumentContent("Libro", "", [
-			new("Primo", ParagraphStyle.HeadingLevel1)]);
+			new("Primo", ParagraphStyle.Heading1)]);
 		var beforePagination = MainWindow.CaptureContentsPagination(original);
 		var preview = DocumentContents.Preview(original, new(
 			"Sommario", 1, 9, true), beforePagination);
 		DocumentContent oldContents = preview.CreateCopy();
 		DocumentContent edited = original with { Paragraphs = original.Paragraphs.Append(
-			new Paragraph("Nuovo", ParagraphStyle.HeadingLevel9) {
+			new Paragraph("Nuovo", ParagraphStyle.Heading9) {
 				SectionPageLayout = new DocumentPageLayout(210, 297, false, 30, 20, 20, 20,
 					10, 10, false, false)
 			}).ToArray() };
@@ -295,7 +295,7 @@ internal static partial class GuiSmokeChecks {
 		try {
 			window.Show();
 			window.EditorForSmokeTest.Document = WpfRichAdapter.Create(new DocumentContent("Libro", "", [
-				new("Primo", ParagraphStyle.HeadingLevel1)]));
+				new("Primo", ParagraphStyle.Heading1)]));
 			PumpEvents();
 			RichTextBox source = window.EditorForSmokeTest;
 			DocumentContent original = window.IndexSourceContentForSmokeTest(0);
@@ -306,7 +306,7 @@ internal static partial class GuiSmokeChecks {
 			DocumentContent oldContents = window.SubdocumentContentForSmokeTest;
 			string oldText = new TextRange(oldIndex.Document.ContentStart, oldIndex.Document.ContentEnd).Text;
 			source.Document = WpfRichAdapter.Create(original with { Paragraphs = original.Paragraphs.Append(
-				new Paragraph("Aggiunto", ParagraphStyle.HeadingLevel2)).ToArray() });
+				new Paragraph("Aggiunto", ParagraphStyle.Heading2)).ToArray() });
 			DocumentContent edited = window.IndexSourceContentForSmokeTest(0);
 			var plan = DocumentIndexRegeneration.Begin(edited, oldContents);
 			DocumentIndexRegenerationPreview newPreview =

@@ -107,7 +107,7 @@ internal static partial class GuiSmokeChecks
         {
             var document = WordBodyHyperlinkFidelity("https://example.org/body") with
             {
-                Tables = [new("tab", 1, [new([new DocumentTableCell([new Paragraph("Cella", ParagraphStyle.Paragraph)
+                Tables = [new("tab", 1, [new([new DocumentTableCell([new Paragraph("Cella", ParagraphStyle.Normal)
                 {
                     Runs = [new("Cella", null, null, null, "https://example.org/cell")]
                 }], 1)])])]
@@ -152,7 +152,7 @@ internal static partial class GuiSmokeChecks
     private static void RunLinkedSourceTextChecks(Action<string, Action> test)
     {
         var document = new DocumentContent("Copia collegata", "Autrice", [
-            new("Città🙂", ParagraphStyle.Paragraph)
+            new("Città🙂", ParagraphStyle.Normal)
             {
                 Bookmarks = ["Capitolo"],
                 Formatting = new(ParagraphAlignment.Left, 24.375, 0, -6, 0, 12, 1, false, ListKind.None, 0, null) { DetailedTabStops = [
@@ -357,7 +357,7 @@ internal static partial class GuiSmokeChecks
 
         test("Numerazione: nuovo blocco editor ha identità stabile e distinta", () =>
         {
-            var document = DocumentWithLists(new Paragraph("Normale", ParagraphStyle.Paragraph));
+            var document = DocumentWithLists(new Paragraph("Normale", ParagraphStyle.Normal));
             var flow = WpfRichAdapter.Create(document);
             foreach (string text in new[] { "A", "B" })
             {
@@ -396,7 +396,7 @@ internal static partial class GuiSmokeChecks
             // List ids and start numbers inside a cell must survive, and they must not leak into
             // the body paragraph.
             var cell = new DocumentTableCell([Paragraph("Uno", "c", 12), Paragraph("Due", "c")], 1);
-            var document = DocumentWithLists(new Paragraph("Corpo", ParagraphStyle.Paragraph)) with
+            var document = DocumentWithLists(new Paragraph("Corpo", ParagraphStyle.Normal)) with
             {
                 Tables = [new("t", 0, [new([cell])])]
             };

@@ -32,6 +32,9 @@ internal static partial class GuiSmokeChecks
     public static int Run(string outputPath, string? filter = null)
     {
         var checks = new List<CheckResult>();
+        var run = new SmokeRun { filter = filter, outputPath = outputPath, checks = checks };
+        // Sources shared by the editorial review, original pages and adapter checks below.
+        var editorial = new EditorialReviewChecks { editorialSource = DocumentContent.FromText("a.C. Il prof. Rossi.", "", ""), printPageSource = DocumentContent.FromText("a.C.\nTesto.\nFine.", "", "") };
         // Wraps one named check: any exception becomes a failed entry carrying its message, so one
         // failing check never stops the rest of the run.
         void Check(string name, Action action)
@@ -156,8 +159,8 @@ internal static partial class GuiSmokeChecks
             RunListNumberingChecks(Check);
             // The order of registration below is the order of execution and of entries in the
             // report.
-            Check("PNG Windows: decoder gestito reale, trasparenza e conservazione dei pixel", RunPngChecks);
-            Check("JPEG Windows: decoder gestito reale e orientamenti EXIF senza codec dei metadati", RunJpegChecks);
+            Check("PNG Windows: decoder gestito reale, trasparenza e conservazione dei pixel", run.PngRaster);
+            Check("JPEG Windows: decoder gestito reale e orientamenti EXIF senza codec dei metadati", run.JpegRaster);
             Check("Immagini Windows: budget prima del decoder e formati non supportati rifiutati", () =>
             {
                 // Bytes 16 to 19 of a PNG hold the IHDR width; writing 5000 there claims a huge
@@ -245,10 +248,10 @@ internal static partial class GuiSmokeChecks
                     PumpEvents();
                 }
             });
-            Check("Raster WPF: progetto riaperto, punti descritti e anteprima visiva ridimensionabile", RunRasterAccessibilityChecks);
-            Check("Raster WPF: conferma apre punti editabili in una nuova scena con annulla", RunRasterEditingChecks);
-            Check("Syvolor: importa preferenze e recuperi precedenti senza modificare gli originali", RunMigrationChecks);
-            Check("Syvolor: conserva le impostazioni nuove e importa una sola volta", RunMigrationPreservesChecks);
+            Check("Raster WPF: progetto riaperto, punti descritti e anteprima visiva ridimensionabile", TactileRasterDialogLoadsConfirmedProjectWithoutMutatingPreview);
+            Check("Raster WPF: conferma apre punti editabili in una nuova scena con annulla", TactileRasterDialogDeliversPointsOnlyAfterConfirmationInNewScene);
+            Check("Syvolor: importa preferenze e recuperi precedenti senza modificare gli originali", run.LegacyImport);
+            Check("Syvolor: conserva le impostazioni nuove e importa una sola volta", run.LegacyImportOnce);
             Check("Crediti: attribuzione e proprietà assembly Windows", () =>
             {
                 Assembly assembly = typeof(MainWindow).Assembly;
@@ -275,7 +278,7 @@ internal static partial class GuiSmokeChecks
                     about.Close();
                 }
             });
-            Check("Benvenuto: conferma locale persistente e separata dalle preferenze editor", RunWelcomeChecks);
+            Check("Benvenuto: conferma locale persistente e separata dalle preferenze editor", run.WelcomeOnFirstRun);
             Check("Braille già tradotto: importazione nativa Windows senza doppia trascrizione", () =>
             {
                 LibLouisConfiguration configuration = BundledBraille.CreateConfiguration(AppContext.BaseDirectory);
@@ -897,11 +900,11 @@ internal static partial class GuiSmokeChecks
                     PumpEvents();
                 }
             });
-            Check("Revisione abbreviazioni: scelte WPF esplicite, filtro e applicazione", RunEditorialDialogChecks);
-            Check("Revisione abbreviazioni: DLL Windows, punto 3 e annullamento senza modifiche", RunEditorialCancelChecks);
-            Check("Pagine originali: riferimenti WPF, filtro ed errori senza perdere abbreviazioni", RunPrintSelectionDialogChecks);
-            Check("Revisione WPF abbreviazioni conserva le pagine originali schema2", RunEditorialPrintSelectionChecks);
-            Check("Indice pagine originali WPF e DLL Windows raggiungono la pagina Braille", RunOriginalPageIndexChecks);
+            Check("Revisione abbreviazioni: scelte WPF esplicite, filtro e applicazione", editorial.ReviewDialogChoices);
+            Check("Revisione abbreviazioni: DLL Windows, punto 3 e annullamento senza modifiche", editorial.ReviewedBrailleOutput);
+            Check("Pagine originali: riferimenti WPF, filtro ed errori senza perdere abbreviazioni", editorial.Run1);
+            Check("Revisione WPF abbreviazioni conserva le pagine originali schema2", editorial.Run2);
+            Check("Indice pagine originali WPF e DLL Windows raggiungono la pagina Braille", editorial.Run3);
             Check("Progetto Braille WPF: salva, riapre tutte le impostazioni e rigenera con DLL Windows", () =>
             {
                 LibLouisConfiguration configuration = BundledBraille.CreateConfiguration(AppContext.BaseDirectory)
@@ -1301,7 +1304,7 @@ internal static partial class GuiSmokeChecks
                     PumpEvents();
                 }
             });
-            Check("Recupero eBiblos WPF: enfasi dimensione colore e allineamento nella nuova copia", RunEbiblosExtendedFormattingChecks);
+            Check("Recupero eBiblos WPF: enfasi dimensione colore e allineamento nella nuova copia", EditorInsertsEbiblosCopyStyledWithWpfModel);
             Check("Recupero eBiblos WPF: stile sconosciuto conserva testo e avviso", () =>
             {
                 byte[] file = FormattedEbiblosFixture(false);
@@ -1445,16 +1448,16 @@ internal static partial class GuiSmokeChecks
                     PumpEvents();
                 }
             });
-            var source = SampleDocument();
-            Check("Adapter WPF: creazione e lettura con Unicode e paragrafi", () => RunAdapterContentChecks(source));
-            Check("Adapter WPF: run grassetto, corsivo e link senza navigazione", RunAdapterRunChecks);
-            Check("Adapter WPF: 16 punti tipografici e colore RGB nel roundtrip", RunFontSizeFidelityChecks);
-            Check("Adapter WPF: metadati, note, segnalibri e riferimenti", RunMetadataChecks);
-            Check("Adapter WPF: tabella e immagine inline/blocco con descrizione", RunStructuredContentChecks);
-            Check("Adapter WPF: immagine blocco cancellata resta cancellata e testo aggiunto conservato", RunDeletedMediaEditChecks);
-            Check("Adapter WPF: testo aggiunto accanto a immagine blocco conservato", RunInsertedTextNearMediaChecks);
-            Check("Adapter WPF: immagine inline rimossa non resta negli allegati", RunRemovedInlineImageChecks);
-            Check("Adapter WPF: elenco annidato nella cella letto ricorsivamente", RunRecursiveTableCellChecks);
+            editorial.source = SampleDocument();
+            Check("Adapter WPF: creazione e lettura con Unicode e paragrafi", editorial.Run4);
+            Check("Adapter WPF: run grassetto, corsivo e link senza navigazione", editorial.Run5);
+            Check("Adapter WPF: 16 punti tipografici e colore RGB nel roundtrip", editorial.Run6);
+            Check("Adapter WPF: metadati, note, segnalibri e riferimenti", editorial.Run7);
+            Check("Adapter WPF: tabella e immagine inline/blocco con descrizione", editorial.Run8);
+            Check("Adapter WPF: immagine blocco cancellata resta cancellata e testo aggiunto conservato", editorial.Run9);
+            Check("Adapter WPF: testo aggiunto accanto a immagine blocco conservato", editorial.Run10);
+            Check("Adapter WPF: immagine inline rimossa non resta negli allegati", editorial.Run11);
+            Check("Adapter WPF: elenco annidato nella cella letto ricorsivamente", editorial.VerifyListInsideCell);
             // A read with no edits must keep the images and notes that nothing references.
             Check("Adapter WPF: allegati e note orfani preesistenti conservati", () =>
             {

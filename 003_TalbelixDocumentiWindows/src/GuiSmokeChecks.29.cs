@@ -63,8 +63,8 @@ internal static partial class GuiSmokeChecks
     internal static DocumentContent CreateColumnsDocument() => DocumentContent.FromText("Corpo", "", "") with
     {
         Tables = [new DocumentTable("colonne", 0, [new DocumentTableRow([
-            new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.OrdinaryText)], 1),
-            new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.OrdinaryText)], 1)])], "Didascalia", false)]
+            new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.Normal)], 1),
+            new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.Normal)], 1)])], "Didascalia", false)]
     };
 
     /// <summary>
@@ -93,10 +93,10 @@ internal static partial class GuiSmokeChecks
         DocumentContent.FromText("Corpo", "", "") with
         {
             Tables = [new DocumentTable("orizzontale", 0, [new DocumentTableRow([
-                new DocumentTableCell([new Paragraph("Titolo", ParagraphStyle.OrdinaryText)], 2)]),
+                new DocumentTableCell([new Paragraph("Titolo", ParagraphStyle.Normal)], 2)]),
                 new DocumentTableRow([
-                    new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.OrdinaryText)], 1),
-                    new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.OrdinaryText)], 1)])], null, true)]
+                    new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.Normal)], 1),
+                    new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.Normal)], 1)])], null, true)]
         };
 
     internal static LibLouisConfiguration CreateRepeatedHeaderConfiguration() =>
@@ -109,9 +109,9 @@ internal static partial class GuiSmokeChecks
         DocumentContent.FromText("Corpo", "", "") with
         {
             Tables = [new DocumentTable("ripetizioni", 0, [new DocumentTableRow([
-                new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.OrdinaryText)], 1)]),
+                new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.Normal)], 1)]),
                 new DocumentTableRow([
-                    new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.OrdinaryText)], 1)])], null, true)]
+                    new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.Normal)], 1)])], null, true)]
         };
 
     internal static LibLouisConfiguration CreateRowContinuationConfiguration() =>
@@ -121,7 +121,7 @@ internal static partial class GuiSmokeChecks
         DocumentContent.FromText("Corpo", "", "") with
         {
             Tables = [new DocumentTable("tabella", 1, [new DocumentTableRow([
-                new DocumentTableCell([new Paragraph("nome", ParagraphStyle.OrdinaryText)], 1)])], null, false)]
+                new DocumentTableCell([new Paragraph("nome", ParagraphStyle.Normal)], 1)])], null, false)]
         };
 
     /// <summary>
@@ -138,7 +138,7 @@ internal static partial class GuiSmokeChecks
         DocumentContent.FromText("Corpo", "", "") with
         {
             Tables = [new DocumentTable("tabella", 1, [new DocumentTableRow([
-                new DocumentTableCell([new Paragraph("documentazione", ParagraphStyle.OrdinaryText)], 1)])], null, false)]
+                new DocumentTableCell([new Paragraph("documentazione", ParagraphStyle.Normal)], 1)])], null, false)]
         };
 
     internal static CheckBox FindCellHyphenationCheckBox(AdvancedBrailleDialog dialog) =>
@@ -157,7 +157,7 @@ internal static partial class GuiSmokeChecks
         return DocumentContent.FromText("Corpo", "", "") with
         {
             Tables = [new DocumentTable("formula", 1, [new DocumentTableRow([
-                new DocumentTableCell([new Paragraph(span.Text, ParagraphStyle.OrdinaryText) { Runs = [span] }], 1)])], null, false)]
+                new DocumentTableCell([new Paragraph(span.Text, ParagraphStyle.Normal) { Runs = [span] }], 1)])], null, false)]
         };
     }
 
@@ -175,7 +175,7 @@ internal static partial class GuiSmokeChecks
         return DocumentContent.FromText("Corpo", "", "") with
         {
             Tables = [new DocumentTable("formula", 1, [new DocumentTableRow([
-                new DocumentTableCell([new Paragraph("Prima " + span.Text, ParagraphStyle.OrdinaryText)
+                new DocumentTableCell([new Paragraph("Prima " + span.Text, ParagraphStyle.Normal)
                 {
                     // A plain run precedes the formula span, so the cell mixes ordinary text and
                     // mathematics within one paragraph; the paragraph text is the concatenation of
@@ -196,12 +196,12 @@ internal static partial class GuiSmokeChecks
         {
             Tables = [
                 new DocumentTable("prima", 0, [new DocumentTableRow([
-                    new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.OrdinaryText)], 1),
-                    new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.OrdinaryText)], 1)])],
+                    new DocumentTableCell([new Paragraph("Nome", ParagraphStyle.Normal)], 1),
+                    new DocumentTableCell([new Paragraph("Valore", ParagraphStyle.Normal)], 1)])],
                     "Prima", false),
                 new DocumentTable("seconda", 1, [new DocumentTableRow([
-                    new DocumentTableCell([new Paragraph("Altra", ParagraphStyle.OrdinaryText)], 1),
-                    new DocumentTableCell([new Paragraph("Voce", ParagraphStyle.OrdinaryText)], 1)])], "Seconda", false)]
+                    new DocumentTableCell([new Paragraph("Altra", ParagraphStyle.Normal)], 1),
+                    new DocumentTableCell([new Paragraph("Voce", ParagraphStyle.Normal)], 1)])], "Seconda", false)]
         };
 
     internal static LibLouisConfiguration CreateVerticalMergeConfiguration() =>
@@ -216,7 +216,7 @@ internal static partial class GuiSmokeChecks
         {
             Tables = [new DocumentTable("verticale", 1, [
                 new DocumentTableRow([new DocumentTableCell([new Paragraph("Testo",
-                    ParagraphStyle.OrdinaryText)], 1) { RowSpan = 2 }]),
+                    ParagraphStyle.Normal)], 1) { RowSpan = 2 }]),
                 new DocumentTableRow([])], null, false)]
         };
 

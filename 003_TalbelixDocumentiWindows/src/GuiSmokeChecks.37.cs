@@ -12,7 +12,7 @@ namespace Talbelix.Documenti.Windows;
 
 internal static partial class GuiSmokeChecks
 {
-    private sealed partial class BrailleSession
+    private sealed partial class EditorialReviewChecks
     {
         internal void Run1()
         {

@@ -14,7 +14,7 @@ namespace Talbelix.Documenti.Windows
         {
             public System.Windows.Media.Color foreground;
         }
-        private sealed partial class el
+        private sealed partial class EditorialReviewChecks
         {
             internal void VerifyListInsideCell()
             {
@@ -43,11 +43,11 @@ namespace Talbelix.Documenti.Windows
         firstCell.Blocks.Add(loneSection);
         Talbelix.Documenti.Core.DocumentContent reread = WpfRichAdapter.Read(document, source, source.Title, source.Author);
         var listedCell = reread.Tables.Single().Rows.Single().Cells.Single();
-        aiq(listedCell.Paragraphs.Select(p => p.Text).SequenceEqual(["Prima voce nella cella", "Seconda voce nella cella"]),
+        Require(listedCell.Paragraphs.Select(p => p.Text).SequenceEqual(["Prima voce nella cella", "Seconda voce nella cella"]),
             "Contenuto dell'elenco nella cella perso o riordinato.");
         // Every paragraph must carry ordered list semantics with decimal numbering, matching the
         // Decimal marker style set above.
-        aiq(listedCell.Paragraphs.All(static p => p.BlockList is not null && p.BlockList.Kind is Talbelix.Documenti.Core.DocumentListKind.Ordered
+        Require(listedCell.Paragraphs.All(static p => p.BlockList is not null && p.BlockList.Kind is Talbelix.Documenti.Core.DocumentListKind.Ordered
             && p.BlockList.Counter?.Format == Talbelix.Documenti.Core.NumberingFormat.Decimal),
             "Semantica numerata dell'elenco nella cella persa.");
             }

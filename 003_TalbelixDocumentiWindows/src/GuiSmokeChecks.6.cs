@@ -49,8 +49,8 @@ internal static partial class GuiSmokeChecks
 
         test("Sommario WPF: liste e tabelle non confondono i riferimenti ai paragrafi del corpo", () =>
         {
-            var body = new Paragraph[] { new("Titolo", ParagraphStyle.Heading) { Formatting = new ParagraphFormatting(ParagraphAlignment.Left, 0, 0, 0, 0, 0, 1, false, ListKind.Ordered, 0, null) }, new("Testo", ParagraphStyle.Body) };
-            var table = new DocumentTable("t", 0, new[] { new DocumentTableRow(new[] { new DocumentTableCell(new[] { new Paragraph("Cella", ParagraphStyle.Heading) }, 1) }) }, null, false);
+            var body = new Paragraph[] { new("Titolo", ParagraphStyle.Heading1) { Formatting = new ParagraphFormatting(ParagraphAlignment.Left, 0, 0, 0, 0, 0, 1, false, ListKind.Ordered, 0, null) }, new("Testo", ParagraphStyle.Body) };
+            var table = new DocumentTable("t", 0, new[] { new DocumentTableRow(new[] { new DocumentTableCell(new[] { new Paragraph("Cella", ParagraphStyle.Heading1) }, 1) }) }, null, false);
             var content = new DocumentContent("Opera", "", body) { Tables = new[] { table } };
             var snapshot = MainWindow.CaptureContentsPagination(content);
             var preview = DocumentContents.Preview(content, null, snapshot);
@@ -66,7 +66,7 @@ internal static partial class GuiSmokeChecks
             try
             {
                 window.Show();
-                var source = new DocumentContent("Opera", "Autore", new[] { new Paragraph("Titolo", ParagraphStyle.Heading), new Paragraph("Corpo originale", ParagraphStyle.Body) });
+                var source = new DocumentContent("Opera", "Autore", new[] { new Paragraph("Titolo", ParagraphStyle.Heading1), new Paragraph("Corpo originale", ParagraphStyle.Body) });
                 window.EditorForSmokeTest.Document = WpfRichAdapter.Create(source);
                 // Pumping lets the assigned document load before the original editor is captured
                 // and compared.

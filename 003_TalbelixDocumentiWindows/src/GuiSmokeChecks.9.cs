@@ -150,7 +150,7 @@ test("eBiblos WPF: metadati applicati e dati conservati distinti nel rapporto ac
             var image = paragraph.Inlines.OfType<InlineUIContainer>().Select(x => x.Child).OfType<System.Windows.Controls.Image>().Single();
             if (image.Source == null || AutomationProperties.GetName(image) != "Immagine. Un punto recuperato") throw new Exception("Immagine non decodificata o senza nome accessibile.");
             var read = WpfRichAdapter.Read(document, result.Document, "", "");
-            if (read.Paragraphs[0].Style != ParagraphStyle.Heading || !read.Images.Single().Data.SequenceEqual(result.Document.Images.Single().Data)) throw new Exception("Conversione dall'editor perde struttura o byte dell'immagine.");
+            if (read.Paragraphs[0].Style != ParagraphStyle.Heading1 || !read.Images.Single().Data.SequenceEqual(result.Document.Images.Single().Data)) throw new Exception("Conversione dall'editor perde struttura o byte dell'immagine.");
         });
 
         test("eBiblos WPF: nessuna omissione dichiarata senza nascondere i limiti", () => {

@@ -47,7 +47,7 @@ internal static partial class GuiSmokeChecks
             // The target word is split across two runs with different formatting, and the first of
             // them carries a link, so the search has to match across run boundaries rather than
             // inside a single run.
-            var document = new DocumentContent("Opera", string.Empty, [new Paragraph(longText + "bersaglio", ParagraphStyle.Paragraph)
+            var document = new DocumentContent("Opera", string.Empty, [new Paragraph(longText + "bersaglio", ParagraphStyle.Normal)
             { Runs = [new(longText), new("bersa", new(Bold: true), null, null, "https://example.invalid/"), new("glio", new(false, true))] }]);
             var json = JsonSerializer.Serialize(document);
             var plan = DocumentAnalyticalIndex.Find(document, ["bersaglio"]);
@@ -67,8 +67,8 @@ internal static partial class GuiSmokeChecks
         {
             var document = new DocumentContent("Opera", string.Empty,
             [
-                new("cane nero", ParagraphStyle.Paragraph),
-                new("cane", ParagraphStyle.Paragraph) { PageBreakBefore = true },
+                new("cane nero", ParagraphStyle.Normal),
+                new("cane", ParagraphStyle.Normal) { PageBreakBefore = true },
             ]);
             // "cane" also matches inside "cane nero", so the first paragraph yields an occurrence
             // for both terms at the same position; the explicit page break before the second
