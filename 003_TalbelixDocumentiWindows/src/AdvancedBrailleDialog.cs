@@ -312,7 +312,8 @@ internal sealed class AdvancedBrailleDialog : Window
                 PaginatedBraille pages = new BrailleStructuredDocumentService().PreparePaginated(_source, _configuration, layout, structure, _review, _contexts);
                 return (pages, BraillePrintPlanBuilder.Build(pages, selection));
             });
-            if (!IsLoaded && !IsVisible && !SkipClosePromptForChecks) return;
+            // The window may have been closed while Liblouis ran; nothing is shown then.
+            if (!IsLoaded) return;
             _prepared = prepared; _plan = plan;
             var text = new StringBuilder(plan.Document.CoordinatePreview());
             foreach (BrailleOriginalPageLocation location in BrailleOriginalPages.Index(plan.Document))
