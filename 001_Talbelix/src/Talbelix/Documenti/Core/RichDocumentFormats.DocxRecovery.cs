@@ -4,6 +4,9 @@ using System.Xml.Linq;
 
 public static partial class RichDocumentFormats
 {
+    /// <summary>A reading copy of a DOCX whose tables hold tables: the inner tables become paragraphs of their cell.</summary>
+    public static LoadResult RecoverNestedWordTables(Stream input) => LoadDocx(input, new IRecoveryHandler());
+
     /// <summary>
     /// Paragraph, character and table style vanish rules are tri-state; an indeterminate identity or
     /// a conflicting duplicate in any applicable style layer fails closed.
