@@ -27,6 +27,11 @@ internal sealed record ContainerStyleCounts(
         return Fonts is null ? font == 0 : font < Fonts.Value;
     }
 
+    public bool A(int font, int paragraph) => IsValidFontAndParagraph(font, paragraph);
+
+    /// <summary>A tab move may only name a record already marked in the set of seen records.</summary>
+    public bool HasMarkedParagraphMoveAt(int record) => StyleRecords.Contains(record);
+
     public bool IsValidFontAndParagraph(int font, int paragraph)
     {
         if (!IsValidFontIndex(font) || paragraph < -1)

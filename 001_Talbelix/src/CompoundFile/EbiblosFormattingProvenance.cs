@@ -110,6 +110,18 @@ internal static partial class ParagraphFormatCodec
     /// Byte 7 marks a string value, which is written in the same length-prefixed form as a name.
     /// </summary>
     private static void WriteStringProperty(string aa, string ab, ref BinaryWriteContext ac) { WriteName(aa,ref ac); ac.output.WriteByte(7); WriteName(ab,ref ac); }
+    /// <summary>
+    /// A length in points written back as whole pixels at 96 DPI (Int32 tag 4), the unit the style
+    /// reader assumes; zero is left out, and a value that is not whole pixels or is negative where not
+    /// allowed is refused.
+    /// </summary>
+    private static void WriteMeasure(string aa, double ab, bool ac, ref BinaryWriteContext ad)
+    {
+        if (ab == 0) return;
+        var pixels = ab * 96d / 72d;
+        if (!double.IsFinite(pixels) || Math.Abs(pixels - Math.Round(pixels)) > 1e-7 || (!ac && pixels < 0) || Math.Abs(pixels) > 13_333) throw new InvalidDataException("Misura non rappresentabile in pixel interi.");
+        WriteName(aa,ref ad); ad.output.WriteByte(4); var bytes = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(bytes, checked((int)Math.Round(pixels))); ad.output.Write(bytes);
+    }
 
     private struct BinaryWriteContext { public MemoryStream output; }
 }

@@ -92,6 +92,21 @@ internal sealed partial class ListStyleRecovery
         return new ListStyle(definitions, (int)baseValue);
     }
     private static bool Isolation(ListLevel level) => level.Type is "rvlstUnicodeBullet" or "rvlstBullet";
+    /// <summary>
+    /// One list level row: ListType, FormatString (decimal) or FormatStringW (bullet), StartFrom and
+    /// the Options set, where rvloLevelReset means the parent level restarts it. Any other property or
+    /// value leaves the level unrecognised (null).
+    /// </summary>
+    private static ListLevel? ParseLevel(Dictionary<string, object?> fields)
+    {
+        if (fields.Keys.Any(key => key is not ("ListType" or "FormatString" or "FormatStringW" or "StartFrom" or "Options"))
+            || fields.GetValueOrDefault("ListType") is not string type) return null;
+        var format = (type is "rvlstUnicodeBullet" or "rvlstBullet" ? fields.GetValueOrDefault("FormatStringW") : fields.GetValueOrDefault("FormatString")) as string;
+        var start = fields.TryGetValue("StartFrom", out var rawStart) ? rawStart : 1L;
+        var options = fields.TryGetValue("Options", out var rawOptions) ? rawOptions as string[] : [];
+        if (string.IsNullOrEmpty(format) || start is not long first || first is < 0 or > 1000000 || options is null || options.Any(option => option != "rvloLevelReset")) return null;
+        return new ListLevel(type, format, (int)first, options.Contains("rvloLevelReset"));
+    }
     public bool TryRecoverMarker(string info, bool resynchronize, bool continueChild, out string prefix, out string reason)
     {
         prefix = ""; reason = "Stile o struttura dell'elenco fuori dal sottoinsieme verificato supportato."; LastRecoveredSource = null;

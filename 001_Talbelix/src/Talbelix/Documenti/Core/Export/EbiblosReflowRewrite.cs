@@ -35,6 +35,22 @@ namespace CompoundFile
         private static byte[] BuildRecordHeader(int recordNumber) => Encoding.ASCII.GetBytes("0 " + FormatInvariant(recordNumber) + " 0 8 0 0\r\n");
         private static string SerializeNormalized(DocumentContent content) => JsonSerializer.Serialize(DocumentNormalizer.NormalizeBibliography(content));
         private static InvalidDataException Rejected(string message) => new(message + " Per conservare la modifica, scegli Salva con nome e il formato Syvolor (.tadoc).");
+        /// <summary>
+        /// The reflow path applies only to a source whose metadata keeps a protected resume point
+        /// (one root ItemIndex); without it null lets the caller go on with the whole-body rewrite.
+        /// The resume point is never moved silently: a paragraph change that would have to move it
+        /// is refused here.
+        /// </summary>
+        internal static Talbelix.Documenti.Core.Export.EbiblosUniformBodyRewriteResult? TryProtectedEmptyFrame(byte[] source, EbiblosRecoveryResult recovery, DocumentContent edited, string inputFingerprint)
+        {
+            if (source.Length < 14 || !source.AsSpan(0, 10).SequenceEqual("EBIBLOS3\r\n"u8)) return null;
+            var size = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source.AsSpan(10, 4));
+            if (size > source.Length - 14) return null;
+            try { FindItemIndexOffset(source.AsSpan(14, (int)size)); }
+            catch (Exception exception) when (exception is InvalidDataException or XmlException) { return null; }
+            if (SerializeNormalized(recovery.Document with { Metadata = null }) == SerializeNormalized(edited with { Metadata = null })) throw Rejected("Il testo dei paragrafi è invariato.");
+            throw Rejected("Il documento conserva un punto di ripresa protetto: la modifica dei paragrafi non viene riscritta nella sorgente.");
+        }
         private static int FindItemIndexOffset(ReadOnlySpan<byte> data)
         {
             string xml = Encoding.UTF8.GetString(data);
