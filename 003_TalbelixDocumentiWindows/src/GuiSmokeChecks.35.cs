@@ -186,7 +186,7 @@ internal static partial class GuiSmokeChecks
         var dialog = new RichNoteEditorDialog(source, "n1");
         try
         {
-            ((System.Windows.Documents.Run)((System.Windows.Documents.Paragraph)NoteEditor(dialog).Document.Blocks.FirstBlock).Inlines.First(i => i is System.Windows.Documents.Run)).Text = "Nuova nota ";
+            ((System.Windows.Documents.Run)((System.Windows.Documents.Paragraph)NoteEditorBox(dialog).Document.Blocks.FirstBlock).Inlines.First(i => i is System.Windows.Documents.Run)).Text = "Nuova nota ";
             var edited = dialog.ReadParagraphs();
             // The first paragraph must keep its bold run, font size, indent, line height, image
             // and link after the text edit. The second paragraph was not touched, so it must be
@@ -202,7 +202,7 @@ internal static partial class GuiSmokeChecks
             Require(dialog.ReadParagraphs().Count == 0, "Nota vuota trasformata senza modifica.");
             // A table block cannot be stored in a note. Reading must fail with
             // InvalidDataException, and returning from the catch is the passing path.
-            NoteEditor(dialog).Document.Blocks.Add(new System.Windows.Documents.Table());
+            NoteEditorBox(dialog).Document.Blocks.Add(new System.Windows.Documents.Table());
             try { dialog.ReadParagraphs(); }
             catch (InvalidDataException) { return; }
             // Reached only if the table was dropped without any error.
@@ -219,7 +219,7 @@ internal static partial class GuiSmokeChecks
             PlaceOffscreen(dialog);
             dialog.Show();
             PumpEvents();
-            var editor = NoteEditor(dialog);
+            var editor = NoteEditorBox(dialog);
             // The editor must hold keyboard focus and have a name. Embedded controls,
             // drag-and-drop and Tab insertion must be off, and undo must be on.
             if (!editor.IsKeyboardFocusWithin || string.IsNullOrWhiteSpace(AutomationProperties.GetName(editor)) || editor.IsDocumentEnabled || editor.AllowDrop || editor.AcceptsTab || !editor.IsUndoEnabled) throw new Exception("Editor senza focus o configurazione accessibile prevista.");
@@ -262,5 +262,45 @@ internal static partial class GuiSmokeChecks
             Require(window.RecoveryCopyStateForSmokeTest("Prova-stili-recuperato.tadoc"), "Copia formattata non richiede salvataggio separato.");
         }
         finally { window.CloseWithoutSavingForSmokeTest(); PumpEvents(); }
+    }
+    /// <summary>
+    /// Note "n1" and the first cell of table "t" (two columns by two rows) hold the same rich
+    /// paragraph: a bold 3-point run, a linked run, a run naming an image the document does not
+    /// carry, indent -12 and line height 6; a plain paragraph follows.
+    /// </summary>
+    private static DocumentContent RichEditorSource()
+    {
+        static Talbelix.Documenti.Core.Paragraph[] Rich(string first) =>
+        [
+            new Talbelix.Documenti.Core.Paragraph(first + "ricca", ParagraphStyle.Normal)
+            {
+                Runs = [new InlineSpan(first, new InlineFormatting(Bold: true, FontSize: 3)), new InlineSpan("ricca", null, null, null, "https://example.invalid/"), new InlineSpan("", null, null, "missing-preserved")],
+                Formatting = new ParagraphFormatting(IndentLeft: -12, LineHeight: 6),
+            },
+            new Talbelix.Documenti.Core.Paragraph("Paragrafo intatto", ParagraphStyle.Normal),
+        ];
+        return DocumentContent.FromText("Corpo", "", "") with
+        {
+            Notes = [new DocumentNote("n1", Rich("Nota "), false)],
+            Tables = [new DocumentTable("t", 1, [
+                new DocumentTableRow([new DocumentTableCell(Rich("Cella "), 2) { RowSpan = 2 }, new DocumentTableCell([new Talbelix.Documenti.Core.Paragraph("Accanto")], 1)]),
+                new DocumentTableRow([new DocumentTableCell([new Talbelix.Documenti.Core.Paragraph("Sotto")], 1)])])],
+        };
+    }
+
+    private static void RunRichNoteEditorChecks(Action<string, Action> test)
+    {
+        var source = RichEditorSource();
+        test("Nota ricca WPF: apertura senza normalizzare i dati originali", () => RichNoteEditorPreservesOriginalWithoutNormalizingOnOpen(source));
+        test("Nota ricca WPF: modifica conserva stili, collegamenti e oggetti", () => RichNoteEditorPreservesRichParagraphsDuringSerializableEdits(source));
+        test("Nota ricca WPF: focus iniziale e annullamento accessibili", () => RichNoteEditorInitialFocusAndCancelAreAccessible(source));
+    }
+
+    private static void RunRichTableCellEditorChecks(Action<string, Action> test)
+    {
+        var checks = new RichCellChecks { source = RichEditorSource() };
+        test("Cella ricca WPF: contenuto intatto senza normalizzazione", () => RichTableCellEditorPreservesUntouchedContentAndRejectsTablesInCell(checks.source));
+        test("Cella ricca WPF: modifica conserva i dati originali", checks.EditKeepsOriginalData);
+        test("Cella ricca WPF: contratti accessibili e tabella nella cella rifiutata", checks.AccessibleEditorContract);
     }
 }

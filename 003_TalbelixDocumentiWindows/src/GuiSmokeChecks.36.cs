@@ -34,12 +34,14 @@ internal static partial class GuiSmokeChecks
 {
     private sealed partial class RichCellChecks
     {
+        public DocumentContent source;
+
         internal void EditKeepsOriginalData()
         {
             var dialog = new RichTableCellEditorDialog(source, DocumentTableCellEditing.Select(source, "t", 0, 0), false);
             try
             {
-                ((DocumentsParagraph)RichCellEditor(dialog).Document.Blocks.FirstBlock).Inlines.OfType<DocumentsRun>().First().Text = "Nuova cella ";
+                ((DocumentsParagraph)CellEditor(dialog).Document.Blocks.FirstBlock).Inlines.OfType<DocumentsRun>().First().Text = "Nuova cella ";
                 var paragraphs = dialog.ReadParagraphs();
                 // Only the first run of the first paragraph is replaced, so the trailing "ricca"
                 // must still be there. Its size, the image and the link must also survive. The
@@ -58,7 +60,7 @@ internal static partial class GuiSmokeChecks
             var dialog = new RichTableCellEditorDialog(source, DocumentTableCellEditing.Select(source, "t", 0, 0), false);
             try
             {
-                var editor = RichCellEditor(dialog);
+                var editor = CellEditor(dialog);
                 // The editor must not swallow Tab or accept drops, must keep undo, and must offer
                 // a Cancel button; the dialog must contain no check boxes.
                 if (AutomationProperties.GetAutomationId(editor) != "RichCellContent" || string.IsNullOrWhiteSpace(AutomationProperties.GetName(editor)) || editor.AcceptsTab || editor.AllowDrop || !editor.IsUndoEnabled ||

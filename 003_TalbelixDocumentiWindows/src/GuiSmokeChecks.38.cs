@@ -10,6 +10,8 @@ namespace Talbelix.Documenti.Windows
         {
             public System.Windows.Automation.Provider.ITextProvider provider;
         }
+        /// <summary>Whole text of the captured provider, read again at each call.</summary>
+        private static string ProviderText(ref TextProviderCapture capture) => capture.provider.DocumentRange.GetText(-1);
         private struct ForegroundCapture
         {
             public System.Windows.Media.Color foreground;
@@ -76,18 +78,18 @@ namespace Talbelix.Documenti.Windows
         var dialog = CreateDialog();
                 try
                 {
-                    if (afh(dialog, "RichCellPrevious").IsEnabled || !afh(dialog, "RichCellNext").IsEnabled
+                    if (CellEditorButton(dialog, "RichCellPrevious").IsEnabled || !CellEditorButton(dialog, "RichCellNext").IsEnabled
             || !dialog.Title.Contains("Cella 1 di 3", StringComparison.Ordinal))
                         throw new Exception("Prima cella o bordi errati.");
                     // The title names row 1, column 3 here and row 2, column 3 on the next move,
                     // so the area covered by the first cell's 2x2 span must never become its own
                     // step. The empty middle cell must stay empty rather than gain a paragraph.
                     dialog.MoveCell(1);
-                    if (!System.Windows.Automation.AutomationProperties.GetName(afg(dialog)).Contains("Riga 1, colonna 3", StringComparison.Ordinal)
-                        || dialog.ReadParagraphs().Count != 0 || !afh(dialog, "RichCellPrevious").IsEnabled)
+                    if (!System.Windows.Automation.AutomationProperties.GetName(CellEditor(dialog)).Contains("Riga 1, colonna 3", StringComparison.Ordinal)
+                        || dialog.ReadParagraphs().Count != 0 || !CellEditorButton(dialog, "RichCellPrevious").IsEnabled)
                         throw new Exception("Posizione coperta duplicata o cella vuota normalizzata.");
                     dialog.MoveCell(1);
-                    if (afh(dialog, "RichCellNext").IsEnabled || !dialog.Title.Contains("Riga 2, colonna 3", StringComparison.Ordinal)
+                    if (CellEditorButton(dialog, "RichCellNext").IsEnabled || !dialog.Title.Contains("Riga 2, colonna 3", StringComparison.Ordinal)
                         || dialog.ReadParagraphs()[0].Text != "Terza")
                         throw new Exception("Ultimo ancoraggio o limite errato.");
                     dialog.MoveCell(-1);
@@ -100,14 +102,14 @@ namespace Talbelix.Documenti.Windows
             {
         // This snapshot of the source is compared after the edits and after closing, to prove that
         // staging and cancelling leave it unchanged.
-        string before = aff(source);
+        string before = ToJson(source);
                 var dialog = CreateDialog();
                 try
                 {
-                    ((System.Windows.Documents.Paragraph)afg(dialog).Document.Blocks.FirstBlock).Inlines.OfType<System.Windows.Documents.Run>().First().Text = "Nuova ";
+                    ((System.Windows.Documents.Paragraph)CellEditor(dialog).Document.Blocks.FirstBlock).Inlines.OfType<System.Windows.Documents.Run>().First().Text = "Nuova ";
                     dialog.MoveCell(1);
                     dialog.MoveCell(1);
-                    ((System.Windows.Documents.Paragraph)afg(dialog).Document.Blocks.FirstBlock).Inlines.OfType<System.Windows.Documents.Run>().First().Text = "Terza nuova";
+                    ((System.Windows.Documents.Paragraph)CellEditor(dialog).Document.Blocks.FirstBlock).Inlines.OfType<System.Windows.Documents.Run>().First().Text = "Terza nuova";
                     var edited = dialog.ReadEditedDocument(source);
                     var anchors = Talbelix.Documenti.Core.DocumentTableCellEditing.Cells(edited, "consecutive");
                     var changed = anchors[0].Cell.Paragraphs[0];
@@ -119,7 +121,7 @@ namespace Talbelix.Documenti.Windows
                         && changed.EffectiveRuns[0].Formatting?.Bold != true && changed.EffectiveRuns[1].Link == "https://example.org/cella"
                         && changed.Bookmarks?.Single() == "cella-originale" && anchors[0].RowSpan == 2 && anchors[0].ColumnSpan == 2
                         && anchors[1].Cell.Paragraphs.Count == 0 && anchors[2].Cell.Paragraphs[0].Text == "Terza nuova"
-                        && aff(source) == before))
+                        && ToJson(source) == before))
                         throw new Exception("Staging modifica fonte formato o geometria.");
                     // Two moves back return to the first anchor. Its staged text must be shown
                     // again, with the second paragraph "Intatto" left as it was.
@@ -130,7 +132,7 @@ namespace Talbelix.Documenti.Windows
                 }
                 finally { dialog.Close(); }
         // Il rifiuto del dialogo non propaga mai testo, segnalibri o geometria locale nella sorgente.
-                if (aff(dialog.ReadEditedDocument(source)) != before || aff(source) != before)
+                if (ToJson(dialog.ReadEditedDocument(source)) != before || ToJson(source) != before)
                     throw new Exception("Annullamento conserva modifiche locali o altera sorgente.");
             }
             internal void VerifyAutomationText()
@@ -142,28 +144,28 @@ namespace Talbelix.Documenti.Windows
                     // and its text pattern work against a live, laid-out control.
                     PlaceOffscreen(dialog); dialog.Show(); PumpEvents();
                     TextProviderCapture capture;
-                    var box = afg(dialog);
+                    var box = CellEditor(dialog);
                     var peer = UIElementAutomationPeer.CreatePeerForElement(box) ?? throw new Exception("Peer UIA mancante.");
                     capture.provider = peer.GetPattern(PatternInterface.Text) as System.Windows.Automation.Provider.ITextProvider
                         ?? throw new Exception("Provider testo mancante.");
-                    if (!afi(ref capture).Contains("Prima cella", StringComparison.Ordinal))
+                    if (!ProviderText(ref capture).Contains("Prima cella", StringComparison.Ordinal))
                         throw new Exception("Testo iniziale UIA errato.");
                     // The text provider is captured once and reused. After the move it must read
                     // the new, empty cell rather than the appended "!". CanUndo being false means
                     // undo history starts fresh in each cell.
                     box.AppendText("!"); dialog.MoveCell(1); PumpEvents();
-                    if (!string.IsNullOrWhiteSpace(afi(ref capture)) || box.CanUndo)
+                    if (!string.IsNullOrWhiteSpace(ProviderText(ref capture)) || box.CanUndo)
                         throw new Exception("UIA legge la cella precedente o undo attraversa le celle.");
                     box.AppendText("Seconda"); PumpEvents();
-                    if (afi(ref capture) != "Seconda")
+                    if (ProviderText(ref capture) != "Seconda")
                         throw new Exception("UIA non legge la modifica della cella vuota.");
                     dialog.MoveCell(1); PumpEvents();
-                    if (afi(ref capture) != "Terza" || box.CanUndo)
+                    if (ProviderText(ref capture) != "Terza" || box.CanUndo)
                         throw new Exception("Testo UIA o undo errati nella terza cella.");
                     // Going back to the edited empty cell must give the same text through
                     // automation and through the model.
                     dialog.MoveCell(-1); PumpEvents();
-                    if (afi(ref capture) != "Seconda" || dialog.ReadParagraphs().Single().Text != "Seconda")
+                    if (ProviderText(ref capture) != "Seconda" || dialog.ReadParagraphs().Single().Text != "Seconda")
                         throw new Exception("Ritorno alla cella modificata non coerente fra UIA e modello.");
                 }
                 finally { dialog.Close(); }
@@ -173,7 +175,7 @@ namespace Talbelix.Documenti.Windows
         var dialog = CreateDialog();
                 try
                 {
-                    ((System.Windows.Documents.Paragraph)afg(dialog).Document.Blocks.FirstBlock).Inlines.OfType<System.Windows.Documents.Run>().First().Text = "Modifica ";
+                    ((System.Windows.Documents.Paragraph)CellEditor(dialog).Document.Blocks.FirstBlock).Inlines.OfType<System.Windows.Documents.Run>().First().Text = "Modifica ";
                     dialog.MoveCell(1);
                     bool changedSource = false;
                     try
@@ -208,7 +210,7 @@ namespace Talbelix.Documenti.Windows
             public GuiSmokeChecks.LinkedCopyScope scope;
             internal void VerifyValue()
             {
-                var writable = agp(scope.before);
+                var writable = HyperlinkFlow(scope.before);
                 writable.Item3.Text = value;
                 var document = WpfRichAdapter.Read(writable.Item1, scope.before, scope.before.Title, scope.before.Author);
                 var prepared = MainWindow.PrepareLinkedEbiblosCopyForSmokeTest(scope.source, document);
@@ -246,20 +248,20 @@ namespace Talbelix.Documenti.Windows
                 // Clearing the text is tested first. The resulting Bytes then become the source of
                 // a second rewrite, whose text includes an emoji outside the Basic Multilingual
                 // Plane.
-                var emptyLinked = agp(before);
+                var emptyLinked = HyperlinkFlow(before);
                 emptyLinked.Item3.Text = "";
                 var emptyDocument = WpfRichAdapter.Read(emptyLinked.Item1, before, before.Title, before.Author);
                 var emptyCopy = MainWindow.PrepareLinkedEbiblosCopyForSmokeTest(source, emptyDocument);
                 RequirePreserved(emptyCopy, "");
                 var editedDocument = emptyCopy.Recovery.Document;
-                var editedLinked = agp(editedDocument);
+                var editedLinked = HyperlinkFlow(editedDocument);
                 editedLinked.Item3.Text = "Nuova scrittura 😀";
                 var editedSource = WpfRichAdapter.Read(editedLinked.Item1, editedDocument, editedDocument.Title, editedDocument.Author);
                 RequirePreserved(MainWindow.PrepareLinkedEbiblosCopyForSmokeTest(emptyCopy.Bytes, editedSource), "Nuova scrittura 😀");
             }
             internal void VerifyUnchangedPass()
             {
-        var acceptedDocument = WpfRichAdapter.Read(agp(before).Item1, before, before.Title, before.Author);
+        var acceptedDocument = WpfRichAdapter.Read(HyperlinkFlow(before).Item1, before, before.Title, before.Author);
         var prepared = MainWindow.PrepareLinkedEbiblosCopyForSmokeTest(source, acceptedDocument);
         RequirePreserved(prepared, before.Paragraphs[0].Text);
         // A pass with no edits must return bytes identical to the source and report zero changed
@@ -271,7 +273,7 @@ namespace Talbelix.Documenti.Windows
             {
                 // Changing the link target together with the text must be refused, even though the
                 // text change alone would be allowed.
-                var changedText = agp(before);
+                var changedText = HyperlinkFlow(before);
                 changedText.Item3.Text = "Testo modificato più lungo";
                 changedText.Item2.NavigateUri = new Uri("https://example.org/destinazione-diversa");
                 var rewrittenDocument = WpfRichAdapter.Read(changedText.Item1, before, before.Title, before.Author);
@@ -291,7 +293,7 @@ namespace Talbelix.Documenti.Windows
             }
             internal void VerifyChangedFontRejected()
             {
-                var rewritten = agp(before);
+                var rewritten = HyperlinkFlow(before);
                 rewritten.Item3.Text = "Testo modificato più lungo";
                 // Turning bold off changes the font, so the rewrite must be refused.
                 rewritten.Item3.FontWeight = System.Windows.FontWeights.Normal;
@@ -310,7 +312,7 @@ namespace Talbelix.Documenti.Windows
             }
             internal void VerifyLegacyApiRejectsLinks()
             {
-                var unsafeEdit = agp(before);
+                var unsafeEdit = HyperlinkFlow(before);
                 unsafeEdit.Item3.Text = "Testo collegato allungato Ω";
                 var unsafeDocument = WpfRichAdapter.Read(unsafeEdit.Item1, before, before.Title, before.Author);
                 // The older entry point must refuse a text-only edit of linked text. Returning

@@ -108,9 +108,9 @@ internal static partial class GuiSmokeChecks
     {
         test("Composizione: testo del corpo ampliato e parola nella nota conservano entrambe le modifiche", () =>
         {
-            byte[] bytes = aeq();
+            byte[] bytes = NoteAndTableFixture();
             DocumentContent original = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            DocumentContent edited = aet(aer(original, ""));
+            DocumentContent edited = EditFirstNote(ReplaceFirstRunText(original));
             EbiblosComposedNestedRangeFormattingRewriteResult result = MainWindow.PrepareComposedRangeEbiblosCopyForSmokeTest(bytes, edited);
             EbiblosComposedNestedRangeFormattingSourceWriter.RequireCurrent(edited, result);
             if (result.BodyRewrite is null
@@ -125,9 +125,9 @@ internal static partial class GuiSmokeChecks
         });
         test("Composizione: testo del corpo ampliato e parola nella cella ereditata mantengono lo stile padre", () =>
         {
-            byte[] bytes = aeq();
+            byte[] bytes = NoteAndTableFixture();
             DocumentContent original = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            DocumentContent edited = aeu(aer(original, ""));
+            DocumentContent edited = EditFirstTableCell(ReplaceFirstRunText(original));
             EbiblosComposedNestedRangeFormattingRewriteResult result = MainWindow.PrepareComposedRangeEbiblosCopyForSmokeTest(bytes, edited);
             EbiblosComposedNestedRangeFormattingSourceWriter.RequireCurrent(edited, result);
             DocumentTableCell preparedCell = result.CanonicalDocument.Tables[0].Rows[0].Cells[0];
@@ -146,18 +146,18 @@ internal static partial class GuiSmokeChecks
         });
         test("Composizione: corpo nota e cella restano legati alla richiesta corrente prima della copia", () =>
         {
-            byte[] bytes = aeq();
+            byte[] bytes = NoteAndTableFixture();
             DocumentContent original = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            DocumentContent edited = aeu(aet(aer(original, "")));
+            DocumentContent edited = EditFirstTableCell(EditFirstNote(ReplaceFirstRunText(original)));
             EbiblosComposedNestedRangeFormattingRewriteResult result = MainWindow.PrepareComposedRangeEbiblosCopyForSmokeTest(bytes, edited);
             EbiblosComposedNestedRangeFormattingSourceWriter.RequireCurrent(edited, result);
             if (result.ChangedNestedFormattingRanges != 1 || result.ChangedInheritedFormattingRanges != 1)
             {
                 throw new Exception("Le due selezioni indipendenti non sono entrambe presenti.");
             }
-            DocumentContent later = aer(edited, "");
-            aev(() => EbiblosComposedNestedRangeFormattingSourceWriter.RequireCurrent(later, result));
-            aev(() => MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(bytes, edited));
+            DocumentContent later = ReplaceFirstRunText(edited, "");
+            ExpectStaleCompositeRejected(() => EbiblosComposedNestedRangeFormattingSourceWriter.RequireCurrent(later, result));
+            ExpectStaleCompositeRejected(() => MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(bytes, edited));
         });
     }
 
@@ -165,14 +165,14 @@ internal static partial class GuiSmokeChecks
     {
         test("Bibliografia e paragrafi: il modulo e Invio WPF si salvano nella stessa copia nativa", () =>
         {
-            byte[] bytes = aew();
+            byte[] bytes = SplitRunsFixture();
             DocumentContent original = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            EditorForm form = aey(original);
-            afa(form, "Titolo", "Titolo composto Ω");
-            afa(form, "Argomento", "Argomento composto");
+            EditorForm form = CreateBibliographicForm(original);
+            SetFormField(form, "Titolo", "Titolo composto Ω");
+            SetFormField(form, "Argomento", "Argomento composto");
             FlowDocument flow = WpfRichAdapter.Create(original);
-            afc(flow, 2);
-            DocumentContent edited = afb(flow, original, form);
+            SplitFirstParagraph(flow, 2);
+            DocumentContent edited = ReadWithForm(flow, original, form);
             EbiblosBibliographicParagraphTopologyRewriteResult result = MainWindow.PrepareComposedParagraphTopologyEbiblosCopyForSmokeTest(bytes, edited);
             EbiblosBibliographicParagraphTopologySourceWriter.RequireCurrent(edited, result);
             if (result.ChangedBibliographicFields != 2
@@ -190,15 +190,15 @@ internal static partial class GuiSmokeChecks
         });
         test("Bibliografia e paragrafi: campi cancellati e unione WPF preservano il testo originale", () =>
         {
-            byte[] bytes = aex();
+            byte[] bytes = BibliographicFixture();
             DocumentContent original = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            EditorForm form = aey(original);
-            afa(form, "Titolo", "");
-            afa(form, "Autore", "");
-            afa(form, "Argomento", "");
+            EditorForm form = CreateBibliographicForm(original);
+            SetFormField(form, "Titolo", "");
+            SetFormField(form, "Autore", "");
+            SetFormField(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(original);
-            afd(flow);
-            DocumentContent edited = afb(flow, original, form);
+            MergeFirstParagraphs(flow);
+            DocumentContent edited = ReadWithForm(flow, original, form);
             EbiblosBibliographicParagraphTopologyRewriteResult result = MainWindow.PrepareComposedParagraphTopologyEbiblosCopyForSmokeTest(bytes, edited);
             EbiblosBibliographicParagraphTopologySourceWriter.RequireCurrent(edited, result);
             if (edited.Title != ""
@@ -217,29 +217,29 @@ internal static partial class GuiSmokeChecks
         });
         test("Bibliografia e paragrafi: vuoto e spazio successivi restano richieste distinte e il vecchio percorso rifiuta la composizione", () =>
         {
-            byte[] bytes = aex();
+            byte[] bytes = BibliographicFixture();
             DocumentContent original = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            EditorForm form = aey(original);
-            afa(form, "Argomento", "");
+            EditorForm form = CreateBibliographicForm(original);
+            SetFormField(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(original);
-            afc(flow, 1);
-            DocumentContent edited = afb(flow, original, form);
+            SplitFirstParagraph(flow, 1);
+            DocumentContent edited = ReadWithForm(flow, original, form);
             EbiblosBibliographicParagraphTopologyRewriteResult prepared = MainWindow.PrepareComposedParagraphTopologyEbiblosCopyForSmokeTest(bytes, edited);
             EbiblosBibliographicParagraphTopologySourceWriter.RequireCurrent(edited, prepared);
-            afa(form, "Argomento", " ");
-            DocumentContent later = afb(flow, original, form);
+            SetFormField(form, "Argomento", " ");
+            DocumentContent later = ReadWithForm(flow, original, form);
             if (edited.Metadata.Subject != "" || later.Metadata.Subject != " ")
             {
                 throw new Exception("Il modulo non conserva l'input bibliografico grezzo.");
             }
-            afe(() => EbiblosBibliographicParagraphTopologySourceWriter.RequireCurrent(later, prepared));
-            afe(() => MainWindow.PrepareParagraphTopologyEbiblosCopyForSmokeTest(bytes, edited));
+            ExpectStaleBibliographicRejected(() => EbiblosBibliographicParagraphTopologySourceWriter.RequireCurrent(later, prepared));
+            ExpectStaleBibliographicRejected(() => MainWindow.PrepareParagraphTopologyEbiblosCopyForSmokeTest(bytes, edited));
         });
     }
 
     private static void RunConsecutiveTableCellChecks(Action<string, Action> test)
     {
-        fg checks = new fg();
+        CellEditorScope checks = new CellEditorScope();
         Paragraph firstCell = new("Prima cella", ParagraphStyle.Normal)
         {
             Runs = new[]
@@ -268,10 +268,10 @@ internal static partial class GuiSmokeChecks
                 }, null, false),
             },
         };
-        test("Celle consecutive: ancoraggi uniti coordinate accessibili e bordi", checks.dzv);
-        test("Celle consecutive: copia staged ricca e annullamento completo", checks.dzw);
-        test("Celle consecutive UIA: testo corrente e undo isolato attraversando celle vuote", checks.dzx);
-        test("Celle consecutive: fonte cambiata rifiutata prima dell’applicazione", checks.dzy);
+        test("Celle consecutive: ancoraggi uniti coordinate accessibili e bordi", checks.VerifyNavigation);
+        test("Celle consecutive: copia staged ricca e annullamento completo", checks.VerifyStagedEdits);
+        test("Celle consecutive UIA: testo corrente e undo isolato attraversando celle vuote", checks.VerifyAutomationText);
+        test("Celle consecutive: fonte cambiata rifiutata prima dell’applicazione", checks.VerifyChangedSourceRejected);
     }
 
     private static DocumentContent StaticContentsFixture()
