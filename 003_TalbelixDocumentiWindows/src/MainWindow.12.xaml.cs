@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Export;
 using Talbelix.Documenti.Core.Import;
+using Talbelix.Documenti.Windows.Security;
 
 namespace Talbelix.Documenti.Windows;
 
@@ -94,8 +95,8 @@ public partial class MainWindow : Window
             if (stories)
             {
                 var story = await Task.Run(() => richStories
-                    ? EbiblosPageStoryReconstruction.RecoverRichAndSwap(picker.FileName)
-                    : EbiblosPageStoryReconstruction.Recover(picker.FileName));
+                    ? EbiblosPageStoryReconstruction.PreviewRecognizedRichStories(snapshot!, catalog)
+                    : EbiblosPageStoryReconstruction.PreviewRecognizedStories(snapshot!, catalog));
                 // The content is taken again from the state rather than reusing the snapshot, so
                 // the change check just made guards exactly what is merged.
                 if (!IsLoaded || HasCurrentSourceChanged(snapshot) || state is null) return;
@@ -140,8 +141,8 @@ public partial class MainWindow : Window
                 // straight back to the enum value.
                 var destination = choices[target.SelectedIndex];
                 var story = await Task.Run(() =>
-                    EbiblosPageStoryReconstruction.RecoverVerifiedRichText(
-                        picker.FileName,
+                    EbiblosPageStoryReconstruction.PreviewRich(
+                        snapshot, catalog, selected.Id,
                         destination));
                 if (!IsLoaded || HasCurrentSourceChanged(snapshot)) return;
                 var recovered = EbiblosPageStoryReconstruction.Apply(GetContent(state), story);
@@ -224,8 +225,8 @@ public partial class MainWindow : Window
         {
             SetStatus("Verifica delle modifiche e costruzione della copia eBiblos in memoria.");
             var result = await Task.Run(() =>
-                EbiblosUniformBodyRewriteService.RewriteSearchReplace(
-                    sourcePicker.FileName,
+                EbiblosUniformBodySourceWriter.FromEditedDocumentWithConservativeFallback(
+                    File.ReadAllBytes(sourcePicker.FileName),
                     content));
             // The rewrite ran on content captured before the await; if the open document changed
             // since then the result no longer matches it and is discarded.

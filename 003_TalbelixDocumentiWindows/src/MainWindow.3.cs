@@ -303,6 +303,23 @@ public partial class MainWindow
 		}
 	}
 
+	// Entry points of the --smoke-test checks into the window.
+	internal RichTextBox EditorForSmokeTest => (Current ?? throw new InvalidOperationException("Nessuna scheda aperta.")).Editor;
+	internal DocumentContent SubdocumentContentForSmokeTest => GetContent(Current ?? throw new InvalidOperationException("Nessuna scheda aperta."));
+	/// <summary>True when the active tab is an unsaved copy that must be saved under a new name, suggested as given.</summary>
+	internal bool RecoveryCopyStateForSmokeTest(string suggestedFileName)
+		=> Current is { Dirty: true, RequireSaveAs: true } state && state.SuggestedFileName == suggestedFileName;
+	internal bool QuickFindDirtyForChecks => Current?.Dirty ?? false;
+	internal void QuickFindNextForChecks(string query) { FindText.Text = query; FindNext_Click(this, new RoutedEventArgs()); }
+	internal static bool SelectQuickMatchForChecks(RichTextBox editor, TextPointer start, string query) => SelectMatch(editor, start, query);
+	internal void ApplyStyleForSmokeTest(ParagraphStyle style) => ApplyStyle(style);
+	/// <summary>Closes the window without the save prompts, so a check never waits on a dialog.</summary>
+	internal void CloseWithoutSavingForSmokeTest()
+	{
+		foreach (var state in DocumentTabs.Items.Cast<TabItem>().Select(t => t.Tag).OfType<OpenDocument>()) state.Dirty = false;
+		Close();
+	}
+
 	internal void SetDocumentForWindowsAcceptanceSmokeTest(DocumentContent content)
 	{
 		var document = Current ?? throw new InvalidOperationException("Nessuna scheda per la prova Windows.");

@@ -101,7 +101,7 @@ internal static partial class GuiSmokeChecks
                 {
                     new ParagraphTabStop(0, TabStopAlignment.Left, TabStopLeader.None),
                     new ParagraphTabStop(
-                        72, TabStopAlignment.Center, TabStopLeader.Dot)
+                        72, TabStopAlignment.Center, TabStopLeader.Dots)
                 };
                 var content = WpfParagraphTabStopEditing.Apply(
                     flow,

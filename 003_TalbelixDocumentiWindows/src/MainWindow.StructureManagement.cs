@@ -128,7 +128,7 @@ public partial class MainWindow
             // the dispatcher; returning false once the window is unloaded tells the refresh to
             // stop. The pass counter is only touched from this callback, so calls are assumed to
             // come one at a time.
-            var result = await Task.Run(() => DocumentTextFields.RefreshStableAsync(source, source, (snapshotFingerprint, field) => { if (!IsLoaded) return false; if (pass > 0) Dispatcher.Invoke(() => InsertDocumentTextFieldValue(state, field.Kind, field.Bookmark)); pass++; return true; }));
+            var result = await Task.Run(() => DocumentTextFields.StabilizePageFields(source, CaptureTextFieldPagination));
             // The window may have closed during the background refresh; the result is then dropped
             // rather than applied to a document no longer shown.
             if (!IsLoaded) return;

@@ -66,7 +66,7 @@ public partial class MainWindow
             // Tables are kept only when anchored inside this section and are re-indexed relative
             // to the section's first paragraph; for example, a table after paragraph 14 in a
             // section starting at 10 is anchored after 4.
-            var tables = content.Tables?.Where(t => t.AfterParagraphIndex >= range.StartParagraphIndex && t.AfterParagraphIndex < range.EndParagraphIndex).Select(t => t with { AfterParagraphIndex = t.AfterParagraphIndex - range.StartParagraphIndex }).ToArray();
+            var tables = content.Tables?.Where(t => t.AnchorParagraphIndex >= range.StartParagraphIndex && t.AnchorParagraphIndex < range.EndParagraphIndex).Select(t => t with { AnchorParagraphIndex = t.AnchorParagraphIndex - range.StartParagraphIndex }).ToArray();
             var images = content.Images?.Select(i => i).ToArray();
             var sectionContent = content with { Paragraphs = paragraphs, PageLayout = range.Layout, Tables = tables, Images = images };
             var decorator = BuildPageDecorator(sectionContent);

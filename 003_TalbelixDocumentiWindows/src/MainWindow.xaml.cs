@@ -178,10 +178,9 @@ public partial class MainWindow : Window, IComponentConnector
                 {
                     // The contents and index are refreshed against the base text before the
                     // numbering is applied again, so their entries follow the new numbers.
-                    DocumentChapterNumbering.RestoreBase(source, preview);
-                    DocumentEmbeddedContents.Refresh(source, preview.Document);
-                    DocumentEmbeddedIndex.Refresh(source, preview.Document, false);
-                    return DocumentChapterNumbering.Apply(source, preview);
+                    return DocumentChapterNumbering.RefreshIndexesAsync(preview,
+                        document => Task.FromResult(CaptureContentsPagination(document)),
+                        (document, plan) => Task.FromResult(CaptureAnalyticalIndexPagination(document, plan)));
                 });
                 if (!IsLoaded) return;
                 state = Current ?? state; source = GetContent(state);
@@ -304,7 +303,9 @@ public partial class MainWindow : Window, IComponentConnector
             if (dialog.ShowDialog() != true) { state.Editor.Focus(); return; }
             DocumentContentsOptions options = dialog.Capture(); UpdateStatus();
             SetStatus("Ricostruzione del sommario selezionato con aggiornamento congiunto di campi e indici.");
-            DocumentContentsReplacementPreview preview = await Task.Run(() => DocumentContentsReplacement.Prepare(source, first, count, options));
+            DocumentContentsReplacementPreview preview = await Task.Run(() => DocumentContentsReplacement.PrepareAsync(source, first, count, options,
+                document => Task.FromResult(CaptureTextFieldPagination(document)), document => Task.FromResult(CaptureContentsPagination(document)),
+                (document, plan) => Task.FromResult(CaptureAnalyticalIndexPagination(document, plan))));
             if (!IsLoaded) return; UpdateStatus();
             EditorReview review = new("Verifica ricostruzione del sommario selezionato", preview.Description, true) { Owner = this };
             if (review.ShowDialog() != true) { state.Editor.Focus(); return; }
