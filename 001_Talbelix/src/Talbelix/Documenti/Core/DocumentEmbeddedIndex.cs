@@ -70,7 +70,7 @@ public static class DocumentEmbeddedIndex
         // Each row must hold only its own marker, plain text matching its runs, a single
         // formatting, and no embedded objects or section break, because rewriting the row would
         // otherwise lose them.
-        for(var i=0;i<block.Length;i++){var p=block[i];if(p.SectionPageLayout!=null||p.Bookmarks is not[var bookmark]||bookmark!=state.Rows[i].Marker||p.Runs is not null&&string.Concat(p.Runs.Select(r=>r.Text))!=p.Text||p.EffectiveRuns.Any(r=>r.Drawing!=null||r.Footnote!=null||r.Endnote!=null||r.Comment!=null||r.Change!=null)||p.EffectiveRuns.Select(r=>r.Formatting).Distinct().Count()>1)throw new InvalidDataException("Oggetti, sezioni, segnalibri o formattazioni miste nell’indice: operazione interrotta per preservarli.");}
+        for(var i=0;i<block.Length;i++){var p=block[i];if(p.SectionPageLayout!=null||p.Bookmarks is not[var bookmark]||bookmark!=state.Rows[i].Marker||p.Runs is not null&&string.Concat(p.Runs.Select(r=>r.Text))!=p.Text||p.EffectiveRuns.Any(r=>r.ImageId!=null||r.NoteId!=null)||p.EffectiveRuns.Select(r=>r.Formatting).Distinct().Count()>1)throw new InvalidDataException("Oggetti, sezioni, segnalibri o formattazioni miste nell’indice: operazione interrotta per preservarli.");}
         // Tables or images anchored inside the block would be dropped when the block is replaced,
         // so reading fails instead.
         if((doc.Tables??[]).Any(t=>t.AnchorParagraphIndex>=start&&t.AnchorParagraphIndex<start+block.Length)||(doc.Images??[]).Any(i=>i.AnchorParagraphIndex>=start&&i.AnchorParagraphIndex<start+block.Length))throw new InvalidDataException("Oggetto ancorato dentro l’indice: nessuna rimozione automatica.");
@@ -276,6 +276,8 @@ public static class DocumentEmbeddedIndex
         var result=Resolve(PrepareSearch(source,location.State.Settings),location,row);
         return result.Count==0?throw new InvalidDataException("Nessuna occorrenza attuale per la voce: aggiornare l’indice."):result;
     }
+    /// <summary>Label of one destination for a picker: paragraph number (from 1) and the text found there.</summary>
+    public static string OccurrenceHeading(DocumentIndexLocation location)=>$"Paragrafo {location.ParagraphIndex+1}: «{location.Text}»";
     internal static IReadOnlyDictionary<int,IReadOnlyList<DocumentIndexLocation>> MapEntryDestinations(DocumentContent source,EmbeddedIndexLocation location)
     {
         var plan=PrepareSearch(source,location.State.Settings);

@@ -288,6 +288,7 @@ public static class DocumentFormats
   }
   return names;
  }
+ internal const string CustomPropertyFormatId = "{D5CDD505-2E9C-101B-9397-08002B2CF9AE}";
  internal static void ValidateArchivePath(string path)
  {
   // A path is rejected if it is blank or rooted, if it contains a backslash or a drive or scheme

@@ -10,7 +10,7 @@ public static class LegacyWordText
     var buffer = copy.ToArray();
     if (buffer.AsSpan().StartsWith("PK\x03\x04"u8)) { var docx=DocumentFormats.ImportDocx(copy); return new(docx.Document,[..docx.Warnings,"Il file con estensione DOC contiene un documento DOCX. Salvare una nuova copia con l’estensione corretta."]); }
     if (buffer.AsSpan().StartsWith("{\\rtf"u8)) throw new InvalidDataException("Questo file .doc contiene testo RTF. Duplicare il file, dare alla copia l’estensione .rtf e usare il comando di apertura o importazione RTF."); 
-    if (!buffer.AsSpan().StartsWith([0xD0,0xCF,0x11,0xE0,0xA1,0xB1,0x1A,0xE1])) throw new InvalidDataException("Formato DOC non riconosciuto. Aprire il file nell’applicazione che lo ha creato e salvarne una copia DOCX.");
+    if (!buffer.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xD0,0xCF,0x11,0xE0,0xA1,0xB1,0x1A,0xE1])) throw new InvalidDataException("Formato DOC non riconosciuto. Aprire il file nell’applicazione che lo ha creato e salvarne una copia DOCX.");
     var cfb=new CompoundFile.CompoundFileReader(buffer); var fib=cfb.OpenStream("WordDocument");
     if (fib.Length<12 || U16(fib,0)!=0xA5EC) throw Damaged();
     int flags=U16(fib,10); if((flags&0x8300)!=0) throw new InvalidDataException("Il documento Word è cifrato. Dopo averlo aperto con la password in Word, salvare una copia DOCX accessibile a Syvolor.");

@@ -5,6 +5,107 @@ namespace Talbelix.Documenti.Core;
 
 public static partial class RichDocumentFormats
 {
+	public static LoadResult ImportDocx(Stream input) => LoadDocx(input, null);
+
+	/// <summary>
+	/// Writes a Word package: body paragraphs and tables, lists, notes, images, hyperlinks, fields,
+	/// sections with headers and footers, core and custom properties, and the complete model as
+	/// customXml/talbelix-v1.json, hashed over every other part so that a copy changed by another
+	/// program reopens from its Word content instead.
+	/// </summary>
+	public static void ExportDocx(DocumentContent document, Stream output)
+	{
+		DocumentModel.Validate(document);
+		XNamespace types = "http://schemas.openxmlformats.org/package/2006/content-types";
+		var parts = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+		var relationships = new List<XElement> { CreateRelationship("styles", RelationshipsNamespace + "styles", "styles.xml") };
+		var wordContents = DocumentWordContents.Preview(document);
+		var contentsLinks = DocumentContentsLinks.Preview(document).Links.ToDictionary(DelegateCache2.Instance.GetLinkParagraphIndex, DelegateCache2.Instance.GetLinkTargetBookmark);
+		var notes = document.Notes ?? [];
+		var state = new DocumentExportState
+		{
+			numberingInstances = [], wordContents = wordContents, excludedContentsHeadings = wordContents.ExcludedBodyHeadings.ToHashSet(),
+			hiddenChapterMarkers = DocumentChapterNumbering.ReadMarkerSet(document), document = document,
+			noteIds = notes.Where(n => !n.Endnote).Select(DelegateCache2.Instance.CreateNoteEntry).Concat(notes.Where(n => n.Endnote).Select(DelegateCache2.Instance.CreateNoteEntry)).ToDictionary(DelegateCache2.Instance.CreateAbstractNum, DelegateCache2.Instance.BuildTocItem, StringComparer.Ordinal),
+			imageRels = new(StringComparer.Ordinal), referenceTargets = DocumentTextFields.ReferenceTargets(document), internalTargets = DocumentInternalLinks.Targets(document),
+			linkRels = new(StringComparer.Ordinal), relationships = relationships, ContentTypesNamespace = types,
+		};
+		var imageTypes = new List<XElement>();
+		foreach (var (image, index) in (document.Images ?? []).Select((image, index) => (image, index + 1)))
+		{
+			var name = "image" + index + GetImageExtension(image.MediaType);
+			parts["word/media/" + name] = image.Data;
+			state.imageRels[image.Id] = "image" + index;
+			relationships.Add(CreateRelationship("image" + index, RelationshipsNamespace + "image", "media/" + name));
+			if (!imageTypes.Any(t => (string?)t.Attribute("Extension") == GetImageExtension(image.MediaType)[1..])) imageTypes.Add(state.CreateDefaultElement(image));
+		}
+		// Tables stand before the body paragraph they are anchored to; a section ends on the
+		// paragraph before the next one that carries its own page layout.
+		var numbering = state.AssignNumberingInstances(DocumentListSequences.Plan(document.Paragraphs));
+		var body = new XElement(WordNamespace + "body");
+		var layout = document.PageLayout; var context = 0; DocumentPageLayout? previous = null;
+		for (int i = 0; i <= document.Paragraphs.Count; i++)
+		{
+			foreach (var table in (document.Tables ?? []).Where(t => t.AnchorParagraphIndex == i)) body.Add(state.ConvertTable(table));
+			if (i == document.Paragraphs.Count) break;
+			var paragraph = document.Paragraphs[i];
+			if (i > 0 && paragraph.SectionPageLayout is { } next && body.Elements(WordNamespace + "p").LastOrDefault() is { } last)
+			{
+				var ending = BuildSectionProperties(layout, parts, relationships, context++, previous);
+				if (ending is not null) { var properties = last.Element(WordNamespace + "pPr"); if (properties is null) last.AddFirst(properties = new XElement(WordNamespace + "pPr")); properties.Add(ending); }
+				previous = layout; layout = next;
+			}
+			body.Add(state.ConvertParagraph(paragraph, numbering[i], contentsLinks.GetValueOrDefault(i), i));
+		}
+		body.Add(BuildSectionProperties(layout, parts, relationships, context, previous));
+		parts["word/document.xml"] = SerializeXml(new XDocument(new XElement(WordNamespace + "document", new XAttribute(XNamespace.Xmlns + "w", WordNamespace), new XAttribute(XNamespace.Xmlns + "r", RelationshipsNamespace),
+			new XAttribute(XNamespace.Xmlns + "wp", WordDrawingNamespace), new XAttribute(XNamespace.Xmlns + "a", DrawingMainNamespace), new XAttribute(XNamespace.Xmlns + "pic", PictureNamespace), body)));
+		foreach (var endnote in new[] { false, true })
+		{
+			var builder = new NoteBuilder { name = endnote ? "endnote" : "footnote", KindFilter = new NoteContext { endnote = endnote, Owner = state } };
+			var selected = notes.Where(builder.KindFilter.MatchesNoteKind).ToArray();
+			if (selected.Length == 0) continue;
+			parts["word/" + builder.name + "s.xml"] = SerializeXml(new XDocument(new XElement(WordNamespace + builder.name + "s", new XAttribute(XNamespace.Xmlns + "w", WordNamespace), new XAttribute(XNamespace.Xmlns + "r", RelationshipsNamespace), selected.Select(builder.CreateNoteElement))));
+			relationships.Add(CreateRelationship(builder.name + "s", RelationshipsNamespace + (builder.name + "s"), builder.name + "s.xml"));
+		}
+		if (state.numberingInstances.Count > 0)
+		{
+			parts["word/numbering.xml"] = SerializeXml(BuildNumberingPart(state.numberingInstances));
+			relationships.Add(CreateRelationship("numbering", RelationshipsNamespace + "numbering", "numbering.xml"));
+		}
+		var language = document.Metadata?.Language;
+		parts["word/styles.xml"] = SerializeXml(new XDocument(new XElement(WordNamespace + "styles", new XAttribute(XNamespace.Xmlns + "w", WordNamespace),
+			string.IsNullOrEmpty(language) ? null : new XElement(WordNamespace + "docDefaults", new XElement(WordNamespace + "rPrDefault", new XElement(WordNamespace + "rPr", new XElement(WordNamespace + "lang", new XAttribute(WordNamespace + "val", language))))),
+			Enumerable.Range(1, 9).Select(DelegateCache2.Instance.CreateHeadingStyle),
+			wordContents.Enabled ? Enumerable.Range(1, 9).Select(level => new XElement(WordNamespace + "style", new XAttribute(WordNamespace + "type", "paragraph"), new XAttribute(WordNamespace + "styleId", DocumentWordContents.ExcludedStylePrefix + level),
+				new XElement(WordNamespace + "name", new XAttribute(WordNamespace + "val", "heading " + level + " (fuori sommario)")), new XElement(WordNamespace + "basedOn", new XAttribute(WordNamespace + "val", "Heading" + level)),
+				new XElement(WordNamespace + "pPr", new XElement(WordNamespace + "outlineLvl", new XAttribute(WordNamespace + "val", 9))))) : null)));
+		parts["word/_rels/document.xml.rels"] = SerializeXml(new XDocument(new XElement(PackageRelationshipsNamespace + "Relationships", relationships)));
+		XNamespace core = "http://schemas.openxmlformats.org/package/2006/metadata/core-properties";
+		var metadata = document.Metadata;
+		parts["docProps/core.xml"] = SerializeXml(new XDocument(new XElement(core + "coreProperties", new XAttribute(XNamespace.Xmlns + "dc", DublinCoreNamespace),
+			new XElement(DublinCoreNamespace + "title", document.Title), new XElement(DublinCoreNamespace + "creator", document.Author),
+			string.IsNullOrEmpty(language) ? null : new XElement(DublinCoreNamespace + "language", language),
+			metadata?.Subject is { } subject ? new XElement(DublinCoreNamespace + "subject", subject) : null,
+			metadata?.Description is { } description ? new XElement(DublinCoreNamespace + "description", description) : null)));
+		parts["_rels/.rels"] = SerializeXml(new XDocument(new XElement(PackageRelationshipsNamespace + "Relationships",
+			CreateRelationship("document", RelationshipsNamespace + "officeDocument", "word/document.xml"),
+			CreateRelationship("core", "http://schemas.openxmlformats.org/package/2006/relationships/metadata/core-properties", "docProps/core.xml"))));
+		parts["[Content_Types].xml"] = SerializeXml(new XDocument(new XElement(types + "Types",
+			new XElement(types + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
+			new XElement(types + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")),
+			new XElement(types + "Default", new XAttribute("Extension", "json"), new XAttribute("ContentType", "application/json")), imageTypes,
+			parts.Keys.Where(DelegateCache2.Instance.IsWordPartXml).Order(StringComparer.Ordinal).Select(state.CreateOverrideElement),
+			new XElement(types + "Override", new XAttribute("PartName", "/docProps/core.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.core-properties+xml")))));
+		if (metadata is not null) AddCustomProperties(parts, metadata);
+		// The hash covers every part written so far; the model copy is added after, so it is never
+		// part of its own hash.
+		var model = SerializeDocumentJson(document, ComputeContentHash(parts));
+		using var archive = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true);
+		foreach (var part in parts) WriteEntry(archive, part.Key, part.Value);
+		WriteEntry(archive, "customXml/talbelix-v1.json", model);
+	}
+
 	private static LoadResult LoadDocx(Stream input, IRecoveryHandler? recovery)
 	{
 		var state = new DocxParser();

@@ -272,6 +272,31 @@ public static partial class RichDocumentFormats
         return(Text("Publisher",document,warnings),Text("Copyright",document,warnings));
     }
 
+    /// <summary>
+    /// Bullet and decimal levels are kept; any other numFmt (letters, roman numerals, none) is
+    /// marked unsupported so the importer refuses it instead of guessing numbers. A missing start
+    /// counts as 1.
+    /// </summary>
+    private static ListLevel ReadListLevel(XElement level,int ilvl)
+    {
+        var format=(string?)level.Element(WordNamespace+"numFmt")?.Attribute(WordNamespace+"val")??"decimal";
+        var startText=(string?)level.Element(WordNamespace+"start")?.Attribute(WordNamespace+"val");
+        var start=startText is null?1:ParseWordInt(startText,"start",true);
+        return format switch{"bullet"=>new ListLevel(ListKind.Bullet,start,null),"decimal"=>new ListLevel(ListKind.Numbered,start,null),_=>new ListLevel(ListKind.None,start,"formato "+format+" al livello "+ilvl)};
+    }
+    /// <summary>
+    /// The value of one named text property; a repeated name or a non-text value gives a warning
+    /// and null.
+    /// </summary>
+    private static string? Text(string name,XDocument document,List<string> warnings)
+    {
+        var matches=document.Root!.Elements(CustomProps+"property").Where(p=>(string?)p.Attribute("name")==name).Take(2).ToArray();
+        if(matches.Length==0)return null;
+        var value=matches.Length==1?matches[0].Element(PropertyTypes+"lpwstr"):null;
+        if(value is null){warnings.Add("Proprietà Word "+name+" ripetuta o non testuale: non applicata.");return null;}
+        return value.Value;
+    }
+
     private static string GetPageFieldName(string instruction)
     {
         if(instruction is null||instruction.Length>256)throw new InvalidDataException("Istruzione del campo di pagina assente o oltre256caratteri.");

@@ -55,7 +55,7 @@ public static partial class RichDocumentFormats
             // The image prefix grows per chapter ("epub-1", "epub-2", ...), keeping generated ids
             // from separate chapters apart. Image paths resolve against the chapter's own path,
             // not the package path.
-            var chapterParagraphs = ParseXhtmlParagraphs(ch.Content, images, tables, notes, warnings, budget, (path, rel, mime, width, height) => LoadImage(entries, DocumentFormats.ResolveEpubPath(path, rel), mime, width, height), "epub-" + (++imageIndex).ToString(CultureInfo.InvariantCulture), globalIds);
+            var chapterParagraphs = ParseXhtmlParagraphs(ch.Content, images, tables, notes, warnings, budget, (path, rel, mime, width, height) => LoadImage(entries, DocumentFormats.ResolveEpubPath(ch.Path, path), rel, mime, width, height), "epub-" + (++imageIndex).ToString(CultureInfo.InvariantCulture), globalIds);
             // Each chapter parse numbers table anchors from zero within that chapter, so tables
             // added by this chapter are shifted by the paragraph count already collected; a table
             // at local index 3 after 40 earlier paragraphs anchors at 43.
@@ -86,8 +86,8 @@ public static partial class RichDocumentFormats
     {
         var exporter = new ExportState { document = document, imagePaths = imagePaths };
         var links = DocumentContentsLinks.Preview(exporter.document);
-        var linkBySource = links.Links.ToDictionary(link => link.SourceParagraphIndex, link => link.TargetAnchor);
-        exporter.contentsTargets = links.Links.Select(link => link.TargetAnchor).ToHashSet(StringComparer.Ordinal);
+        var linkBySource = links.Links.ToDictionary(link => link.ParagraphIndex, link => link.TargetBookmark);
+        exporter.contentsTargets = links.Links.Select(link => link.TargetBookmark).ToHashSet(StringComparer.Ordinal);
         exporter.hiddenChapterMarkers = DocumentChapterNumbering.ReadMarkerSet(exporter.document);
         var normalized = DocumentIndexLinks.ApplyIndexLinks(exporter.document);
         exporter.internalTargets = DocumentInternalLinks.Targets(normalized);
@@ -129,7 +129,7 @@ public static partial class RichDocumentFormats
                     new XElement(XhtmlNamespace + "tbody", table.Rows.Select((r, y) =>
                      new XElement(XhtmlNamespace + "tr", r.Cells.Select(c =>
                      {
-                         var element = new XElement(XhtmlNamespace + (c.Header ? "th" : "td"));
+                         var element = new XElement(XhtmlNamespace + (y < table.HeaderRowCount ? "th" : "td"));
                          if (c.ColumnSpan != 1) element.Add(new XAttribute("colspan", c.ColumnSpan));
                          if (c.RowSpan != 1) element.Add(new XAttribute("rowspan", c.RowSpan));
                          element.Add(c.Text);
@@ -138,7 +138,7 @@ public static partial class RichDocumentFormats
             )));
                 last = null;
             }
-            foreach (var image in (exporter.document.Images ?? Array.Empty<DocumentImage>()).Where(img => img.ParagraphIndex == i)) { body.Add(exporter.CreateImageElement(image.Id)); last = null; }
+            foreach (var image in (exporter.document.Images ?? Array.Empty<DocumentImage>()).Where(img => img.AnchorParagraphIndex == i)) { body.Add(exporter.CreateImageElement(image.Id)); last = null; }
             // Paragraphs come from the index-link normalized copy while list positions come from
             // the original document, so both must keep the same paragraph count and order.
             if (i < exporter.document.Paragraphs.Count) exporter.AppendListParagraph(body, normalized.Paragraphs[i], listPositions[i], ref last, ref itemCounter, "p" + i, linkBySource.GetValueOrDefault(i));

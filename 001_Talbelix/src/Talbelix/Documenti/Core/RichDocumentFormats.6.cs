@@ -87,7 +87,7 @@ public static partial class RichDocumentFormats
             if (token.Field is DocumentPageField field)
             {
                 paragraph.Add(new XElement(WordNamespace + "fldSimple",
-                    new XAttribute(WordNamespace + "instr", field == DocumentPageField.Page ? "PAGE" : "NUMPAGES"),
+                    new XAttribute(WordNamespace + "instr", field == DocumentPageField.PageNumber ? "PAGE" : "NUMPAGES"),
                     new XAttribute(WordNamespace + "dirty", true),
                     new XElement(WordNamespace + "r", CreateRunProperties(story.Formatting), new XElement(WordNamespace + "t", "1"))));
             }
@@ -271,7 +271,7 @@ public static partial class RichDocumentFormats
 
     internal static bool IsNoteContainer(XElement element)
     {
-        return c(element);
+        return EpubTypes(element).Any(t => t is "footnote" or "endnote" or "rearnote" or "note") || (string?)element.Attribute("role") is "doc-footnote" or "doc-endnote";
     }
 
     internal static bool IsNoteReturnParagraph(XElement element)
@@ -296,7 +296,7 @@ public static partial class RichDocumentFormats
     internal static bool IsSkippedElement(XElement element)
     {
         string name = element.Name.LocalName;
-        return name == "nav" || name == "script" || name == "style" || name == "table" || c(element);
+        return name == "nav" || name == "script" || name == "style" || name == "table" || IsNoteContainer(element);
     }
 
     internal static bool IsStandaloneListItem(XElement element)

@@ -7,6 +7,84 @@ namespace Talbelix.Documenti.Core;
 
 public static partial class RichDocumentFormats
 {
+    /// <summary>
+    /// Legge una lunghezza CSS o un attributo numerico ("12pt", "18px", "1.15", "-18pt"); unità
+    /// diverse da pt/px, valori non finiti o illeggibili danno il valore di ripiego.
+    /// </summary>
+    internal static double ParseCssLength(string? value, double fallback)
+    {
+        var text = value?.Trim().ToLowerInvariant();
+        if (string.IsNullOrEmpty(text)) return fallback;
+        if (text.EndsWith("pt", StringComparison.Ordinal) || text.EndsWith("px", StringComparison.Ordinal)) text = text[..^2].TrimEnd();
+        return ParseFiniteDouble(text, fallback);
+    }
+
+    /// <summary>
+    /// Divide l'attributo style in proprietà "nome: valore"; i nomi sono ridotti in minuscolo e
+    /// l'ultima dichiarazione di una proprietà vince.
+    /// </summary>
+    internal static Dictionary<string, string> ParseInlineStyle(string? style)
+        => (style ?? "").Split(';').Select(DelegateCache2.Instance.SplitKeyValue).Where(DelegateCache2.Instance.HasTwoParts)
+            .GroupBy(DelegateCache2.Instance.GetNormalizedKey, StringComparer.Ordinal)
+            .ToDictionary(DelegateCache2.Instance.GetElementGroupKey, DelegateCache2.Instance.CountElementGroup, StringComparer.Ordinal);
+
+    private static IEnumerable<string> EpubTypes(XElement element)
+        => ((string?)element.Attribute(Epub + "type") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+
+    /// <summary>Richiamo di nota: epub:type="noteref" oppure role="doc-noteref".</summary>
+    internal static bool IsNoteReferenceAnchor(XElement element)
+        => element.Name.LocalName == "a" && (EpubTypes(element).Contains("noteref") || (string?)element.Attribute("role") == "doc-noteref");
+
+    /// <summary>Nota finale: epub:type endnote/rearnote oppure role="doc-endnote".</summary>
+    private static bool IsEndnoteBlock(XElement block)
+        => EpubTypes(block).Any(t => t is "endnote" or "rearnote") || (string?)block.Attribute("role") == "doc-endnote";
+
+    /// <summary>
+    /// Legge l'HTML come XML ben formato (XHTML): il DOCTYPE è ignorato, nessuna entità esterna
+    /// viene risolta e l'annidamento resta limitato come per le parti degli archivi.
+    /// </summary>
+    private static XDocument LoadHtmlXml(MemoryStream buffer)
+    {
+        var settings = new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore, XmlResolver = null, MaxCharactersInDocument = 8 * 1048576, MaxCharactersFromEntities = 1024 };
+        try
+        {
+            using (var measuring = System.Xml.XmlReader.Create(buffer, settings)) while (measuring.Read()) if (measuring.Depth > 128) throw new InvalidDataException("XML con annidamento eccessivo.");
+            buffer.Position = 0;
+            using var reader = System.Xml.XmlReader.Create(buffer, settings);
+            return XDocument.Load(reader, LoadOptions.PreserveWhitespace);
+        }
+        catch (System.Xml.XmlException exception)
+        {
+            throw new InvalidDataException("Il file HTML non è XHTML ben formato: salvarlo come XHTML e riprovare.", exception);
+        }
+    }
+
+    /// <summary>
+    /// Collegamenti fra capitoli: ogni rimando a un altro capitolo dell'EPUB punta a un'ancora
+    /// unica nel libro (quella esistente se portabile, altrimenti una nuova) e diventa "#ancora".
+    /// Restituisce le ancore così riservate.
+    /// </summary>
+    private static IReadOnlySet<string> ReservedAnchors(List<SpineItem> chapters, List<string> warnings)
+    {
+        var registry = new DocumentRegistry { reserved = new HashSet<string>(StringComparer.Ordinal), documents = new Dictionary<string, ChapterBody>(StringComparer.Ordinal) };
+        foreach (var chapter in chapters) if (!registry.documents.ContainsKey(chapter.Path)) registry.documents.Add(chapter.Path, DelegateCache2.Instance.BuildChapterBody(chapter));
+        foreach (var body in registry.documents.Values) foreach (var attribute in DelegateCache2.Instance.GetBodyElements(body).SelectMany(DelegateCache2.Instance.GetFilteredAttributes)) registry.reserved.Add(attribute.Value);
+        var anchors = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var (path, chapter) in registry.documents.ToArray())
+            foreach (var link in chapter.Body.Descendants().Where(DelegateCache2.Instance.IsTopLevelLink).ToArray())
+            {
+                var href = (string?)link.Attribute("href");
+                if (href is null || href.StartsWith('#') || IsSafeUri(href)) continue;
+                var target = ResolveInternalLink(path, href, ref registry);
+                if (target is null) { warnings.Add("Collegamento a un capitolo EPUB non risolto: " + href + "."); continue; }
+                var name = (string?)target.Attribute("id");
+                if (name is null || !DocumentInternalLinks.IsPortableBookmark(name)) { name = CreateUniqueId("epub_ancora_", ref registry); target.SetAttributeValue("id", name); }
+                link.SetAttributeValue("href", "#" + name);
+                anchors.Add(name);
+            }
+        return anchors;
+    }
+
     private sealed class ExportState
     {
         public HashSet<string> contentsTargets = null!;

@@ -5,6 +5,45 @@ namespace Talbelix.Documenti.Core;
 
 public static partial class RichDocumentFormats
 {
+    /// <summary>
+    /// Immagine di un capitolo EPUB letta dall'archivio: oltre <see cref="DocumentLimits.MaxImageBytes"/>
+    /// è respinta; PNG e JPEG sono verificati e prendono le proprie dimensioni in pixel.
+    /// </summary>
+    private static DocumentImage LoadImage(Dictionary<string, ZipArchiveEntry> entries, string path, string id, string alt, double width, double height)
+    {
+        var bytes = ReadEntryBytes(DocumentFormats.GetRequiredEntry(entries, path));
+        return CreateImage(bytes, id, alt, width, height, DocumentLimits.MaxImageBytes, (long)DocumentLimits.MaxImageDimension * DocumentLimits.MaxImageDimension);
+    }
+
+    /// <summary>
+    /// Immagine HTML incorporata come data URI base64; una sorgente esterna dà null (immagine non
+    /// caricata). I limiti di byte e di pixel sono quelli passati dal chiamante.
+    /// </summary>
+    private static DocumentImage? Embed(string source, string id, string alt, int maxBytes, int maxPixels)
+    {
+        var parsed = new DataImageParser { warnings = new List<string>() }.ParseDataImage(source, id, alt, 320, 240);
+        return parsed is null ? null : CreateImage(parsed.Data, id, alt, parsed.Width, parsed.Height, maxBytes, maxPixels);
+    }
+
+    private static DocumentImage CreateImage(byte[] bytes, string id, string alt, double width, double height, long maxBytes, long maxPixels)
+    {
+        if (bytes.Length > maxBytes) throw new InvalidDataException("Immagine oltre il limite consentito.");
+        var data = bytes.AsSpan();
+        string media = data.StartsWith((ReadOnlySpan<byte>)[0x89, 0x50, 0x4E, 0x47]) ? "image/png" : data.StartsWith((ReadOnlySpan<byte>)[0xFF, 0xD8]) ? "image/jpeg"
+            : data.StartsWith("GIF8"u8) ? "image/gif" : data.StartsWith("BM"u8) ? "image/bmp"
+            : data.StartsWith((ReadOnlySpan<byte>)[0x49, 0x49, 0x2A, 0]) || data.StartsWith((ReadOnlySpan<byte>)[0x4D, 0x4D, 0, 0x2A]) ? "image/tiff"
+            : throw new InvalidDataException("Formato immagine non supportato: usare PNG, JPEG, GIF, BMP o TIFF.");
+        if (media is "image/png" or "image/jpeg")
+        {
+            Tactile.RasterImageHeader header;
+            try { header = Tactile.RasterImageHeader.Inspect(bytes); }
+            catch (ArgumentException exception) { throw new InvalidDataException("Immagine danneggiata: " + exception.Message, exception); }
+            if ((long)header.Width * header.Height > maxPixels) throw new InvalidDataException("Immagine oltre il limite di pixel consentito.");
+            width = header.Width; height = header.Height;
+        }
+        return new DocumentImage(id, media, bytes, alt, width, height);
+    }
+
     private sealed partial class AbstractNumBuilder
     {
         /// <summary>

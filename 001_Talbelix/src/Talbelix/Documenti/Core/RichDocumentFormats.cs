@@ -8,6 +8,22 @@ namespace Talbelix.Documenti.Core;
 
 public static partial class RichDocumentFormats
 {
+    internal static readonly XNamespace WordNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+    internal static readonly XNamespace XhtmlNamespace = "http://www.w3.org/1999/xhtml";
+    internal static readonly XNamespace RelationshipsNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    internal static readonly XNamespace PackageRelationshipsNamespace = "http://schemas.openxmlformats.org/package/2006/relationships";
+    internal static readonly XNamespace DublinCoreNamespace = "http://purl.org/dc/elements/1.1/";
+    internal static readonly XNamespace opfNamespace = "http://www.idpf.org/2007/opf";
+    internal static readonly XNamespace DrawingMainNamespace = "http://schemas.openxmlformats.org/drawingml/2006/main";
+    internal static readonly XNamespace WordDrawingNamespace = "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing";
+    internal static readonly XNamespace PictureNamespace = "http://schemas.openxmlformats.org/drawingml/2006/picture";
+    internal static readonly XNamespace Epub = "http://www.idpf.org/2007/ops";
+    internal static readonly XNamespace CustomProps = "http://schemas.openxmlformats.org/officeDocument/2006/custom-properties";
+    internal static readonly XNamespace PropertyTypes = "http://schemas.openxmlformats.org/officeDocument/2006/docPropsVTypes";
+    private static readonly System.Text.UTF8Encoding Utf8 = new(false);
+    /// <summary>Opzioni JSON di document.json (TADOC); ModelSha256 usa invece quelle predefinite.</summary>
+    internal static readonly JsonSerializerOptions JsonOptions = new() { MaxDepth = 128 };
+
     public static void ExportTadoc(DocumentContent document, Stream output)
     {
         DocumentModel.Validate(document);
@@ -154,10 +170,10 @@ public static partial class RichDocumentFormats
     {
         if (!entries.TryGetValue(snapshotPath, out var snapshot)) return null;
         var envelope = ReadEnvelope(snapshot, out int convertedOmml);
-        // The hash covers every entry except those under "snapshots/", so the snapshot that stores
-        // it does not enter its own input. Any other entry changed by another program makes the
+        // The hash covers every entry except the snapshot itself (and directory entries), so the
+        // snapshot that stores it does not enter its own input. Any other entry changed by another program makes the
         // snapshot count as stale.
-        string currentHash = ComputeContentHash(entries.Where(pair => !pair.Key.StartsWith("snapshots/", StringComparison.Ordinal))
+        string currentHash = ComputeContentHash(entries.Where(new PackageEntryFilter { snapshotPath = snapshotPath }.IsPackageFile)
             .ToDictionary(pair => pair.Key, pair => ReadEntryBytes(pair.Value)));
         // On a mismatch the caller gets null plus a warning rather than an exception, so the
         // regular content is read instead of stale extra properties.

@@ -8,7 +8,7 @@ public enum DocumentPageField { PageNumber, PageCount }
 public enum DocumentTableGridOperation { AppendRow, RemoveRow, AppendColumn, RemoveColumn, InsertRow, InsertColumn }
 public enum CaseConversion { Upper, Lower, Title }
 public enum DifferenceKind { Equal, Added, Removed }
-public enum ListKind { None, Bullet, Numbered }
+public enum ListKind { None, Bullet, Numbered, Bulleted = Bullet }
 public enum ParagraphAlignment { Left, Center, Right, Justify }
 public enum TabStopAlignment { Left, Center, Right, Decimal }
 public enum TabStopLeader { None, Dots, Dashes, Underline }
@@ -22,7 +22,9 @@ public enum ParagraphStyle
     /// <summary>
     /// Normal must stay 0 and Heading1 to Heading9 must keep the values 1 to 9.
     /// </summary>
-    Normal, Heading1, Heading2, Heading3, Heading4, Heading5, Heading6, Heading7, Heading8, Heading9
+    Normal, Heading1, Heading2, Heading3, Heading4, Heading5, Heading6, Heading7, Heading8, Heading9,
+    /// <summary>Altro nome del corpo del testo (stesso valore di Normal).</summary>
+    Body = Normal
 }
 
 /// <summary>
