@@ -433,7 +433,7 @@ public partial class MainWindow : Window
                 : (int?)null;
             SetStatus("Preparazione del sommario nel documento completo.");
             var plan = await Task.Run(() => DocumentEmbeddedContents.Prepare(
-                source, options, insertionIndex));
+                source, insertionIndex, options));
             if (!IsLoaded)
             {
                 return;

@@ -350,7 +350,7 @@ public partial class MainWindow
     {
         var content = GetContent(state);
         if (state.Editor.Selection.IsEmpty && (content.Tables?.Count > 0 || content.Notes?.Count > 0 || content.Images?.Count > 0
-            || (content.PageLayout?.Stories().Any(p => p is not null && !string.IsNullOrEmpty(p.PlainText())) == true)))
+            || (content.PageLayout is { } layout && DocumentPages.Stories(layout).Any(p => p is not null && !string.IsNullOrEmpty(DocumentPages.PlainText(p))))))
         {
             text = "";
             MessageBox.Show(this, "Il documento contiene tabelle, note, immagini o testate di stampa. Usa Strumenti, Prepara copia testuale completa per Braille e audio, poi verifica il risultato. Puoi anche selezionare esplicitamente un tratto di testo.",
