@@ -19,11 +19,11 @@ internal static partial class GuiSmokeChecks
         test("Paragrafi nativi: apertura invariata conserva byte e tutti i contatori",
             () =>
             {
-                var source = CreateNativeParagraphStyleSource(withTabs: false);
-                var flow = WpfRichAdapter.Create(source.Content);
+                var source = CreateParagraphFormattingFixture(tabs: false);
+                var flow = WpfRichAdapter.Create(source.Document);
                 var copy = MainWindow.PrepareParagraphFormattingEbiblosCopyForSmokeTest(
                     source.Bytes,
-                    GraphForSmokeCopy(flow, source.Content));
+                    ReadParagraphEditor(flow, source.Document));
                 // With no edit, the copy must report no changes and add no paragraph styles, and
                 // its bytes must equal the source exactly; any normalisation on open would fail
                 // this.
@@ -34,33 +34,33 @@ internal static partial class GuiSmokeChecks
             });
         test("Paragrafi nativi: allineamento del solo paragrafo centrale", () =>
         {
-            var source = CreateNativeParagraphStyleSource(withTabs: false);
-            var flow = WpfRichAdapter.Create(source.Content);
+            var source = CreateParagraphFormattingFixture(tabs: false);
+            var flow = WpfRichAdapter.Create(source.Document);
             // Only the middle of the three paragraphs is changed. The check below confirms
             // paragraphs 0 and 2 keep their signatures, so a style shared with them was not
             // changed in place.
             flow.Blocks.OfType<Paragraph>().ElementAt(1).TextAlignment =
                 TextAlignment.Right;
-            var edited = GraphForSmokeCopy(flow, source.Content);
-            AssertNativeCanonicalEquals(source.Bytes, edited, 0, 0);
-            if (Signature(edited.Paragraphs[0])
-                != Signature(source.Content.Paragraphs[0])
-                || Signature(edited.Paragraphs[2])
-                != Signature(source.Content.Paragraphs[2]))
+            var edited = ReadParagraphEditor(flow, source.Document);
+            AssertParagraphFormattingCopy(source.Bytes, edited, 0, 0);
+            if (SerializeParagraphDocument(edited.Paragraphs[0])
+                != SerializeParagraphDocument(source.Document.Paragraphs[0])
+                || SerializeParagraphDocument(edited.Paragraphs[2])
+                != SerializeParagraphDocument(source.Document.Paragraphs[2]))
                 throw new Exception("Stile condiviso cambiato negli altri paragrafi.");
         });
         test("Paragrafi nativi: rientri e spaziature dalla selezione editor", () =>
         {
-            var source = CreateNativeParagraphStyleSource(withTabs: false);
-            var flow = WpfRichAdapter.Create(source.Content);
+            var source = CreateParagraphFormattingFixture(tabs: false);
+            var flow = WpfRichAdapter.Create(source.Document);
             var paragraph = flow.Blocks.OfType<Paragraph>().ElementAt(1);
             // Geometry is applied only to the range of paragraph 1 and produces a new content
             // copy; the flow and source content are passed in and are not the result.
             var content = WpfRichAdapter.ApplyParagraphGeometryToCopy(
                 flow,
-                source.Content,
-                source.Content.Title,
-                source.Content.Author,
+                source.Document,
+                source.Document.Title,
+                source.Document.Author,
                 paragraph.ContentStart,
                 paragraph.ContentEnd,
                 new ParagraphFormatting(
@@ -75,25 +75,25 @@ internal static partial class GuiSmokeChecks
                     ListKind.None,
                     0,
                     null));
-            AssertNativeCanonicalEquals(source.Bytes, content, 0, 0);
+            AssertParagraphFormattingCopy(source.Bytes, content, 0, 0);
         });
         test("Paragrafi nativi: azzeramento esplicito della geometria", () =>
         {
-            var source = CreateNativeParagraphStyleSource(withTabs: false);
-            var flow = WpfRichAdapter.Create(source.Content);
+            var source = CreateParagraphFormattingFixture(tabs: false);
+            var flow = WpfRichAdapter.Create(source.Document);
             var paragraph = flow.Blocks.OfType<Paragraph>().ElementAt(1);
             // Setting margin and indent to zero is an explicit value, not an absent one; the
             // comparison uses the same zero counters as any other geometry edit.
             paragraph.Margin = new Thickness(0);
             paragraph.TextIndent = 0;
-            var edited = GraphForSmokeCopy(flow, source.Content);
-            AssertNativeCanonicalEquals(source.Bytes, edited, 0, 0);
+            var edited = ReadParagraphEditor(flow, source.Document);
+            AssertParagraphFormattingCopy(source.Bytes, edited, 0, 0);
         });
         test("Tabulazioni: comando applica posizioni allineamento e riempimento alla selezione",
             () =>
             {
-                var source = CreateNativeParagraphStyleSource(withTabs: false);
-                var flow = WpfRichAdapter.Create(source.Content);
+                var source = CreateParagraphFormattingFixture(tabs: false);
+                var flow = WpfRichAdapter.Create(source.Document);
                 var paragraph = flow.Blocks.OfType<Paragraph>().ElementAt(1);
                 // One stop at position 0 and one centred stop at 72 with dot leader; the readback
                 // below must reproduce both through a fresh adapter round trip.
@@ -105,34 +105,34 @@ internal static partial class GuiSmokeChecks
                 };
                 var content = WpfParagraphTabStopEditing.Apply(
                     flow,
-                    source.Content,
+                    source.Document,
                     paragraph.ContentStart,
                     paragraph.ContentEnd,
                     tabs);
-                AssertNativeCanonicalEquals(source.Bytes, content, 0, 0);
-                var readback = GraphForSmokeCopy(
+                AssertParagraphFormattingCopy(source.Bytes, content, 0, 0);
+                var readback = ReadParagraphEditor(
                     WpfRichAdapter.Create(content), content);
-                if (Signature(readback) != Signature(content)
-                    || Signature(content.Paragraphs[0])
-                    != Signature(source.Content.Paragraphs[0]))
+                if (SerializeParagraphDocument(readback) != SerializeParagraphDocument(content)
+                    || SerializeParagraphDocument(content.Paragraphs[0])
+                    != SerializeParagraphDocument(source.Document.Paragraphs[0]))
                     throw new Exception("Tabulazioni o selezione perse nell'adapter.");
             });
         test("Tabulazioni: svuotare rimuove entrambi i metadati dal solo paragrafo scelto",
             () =>
             {
-                var source = CreateNativeParagraphStyleSource(withTabs: true);
-                var flow = WpfRichAdapter.Create(source.Content);
+                var source = CreateParagraphFormattingFixture(tabs: true);
+                var flow = WpfRichAdapter.Create(source.Document);
                 var paragraph = flow.Blocks.OfType<Paragraph>().ElementAt(1);
                 // An empty array clears the tabs of the selected paragraph only; both TabStops and
                 // DetailedTabStops must become null there, while paragraph 0 keeps its detailed
                 // stops.
                 var edited = WpfParagraphTabStopEditing.Apply(
                     flow,
-                    source.Content,
+                    source.Document,
                     paragraph.ContentStart,
                     paragraph.ContentEnd,
                     Array.Empty<ParagraphTabStop>());
-                AssertNativeCanonicalEquals(source.Bytes, edited, 0, 0);
+                AssertParagraphFormattingCopy(source.Bytes, edited, 0, 0);
                 var formatting = edited.Paragraphs[1].Formatting;
                 if (formatting is null
                     || formatting.TabStops is not null
@@ -172,7 +172,7 @@ internal static partial class GuiSmokeChecks
             });
         test("Tabulazioni: selezione della cella conserva il corpo", () =>
         {
-            var source = CreateNativeParagraphStyleSource(withTabs: false);
+            var source = CreateParagraphFormattingFixture(tabs: false);
             // The table cell reuses body paragraph 0, so a selection inside the cell must change
             // only the cell copy and leave the body paragraphs' signature unchanged.
             var table = new DocumentTable(
@@ -182,12 +182,12 @@ internal static partial class GuiSmokeChecks
                     new DocumentTableRow(new[]
                     {
                         new DocumentTableCell(
-                            new[] { source.Content.Paragraphs[0] }, 1)
+                            new[] { source.Document.Paragraphs[0] }, 1)
                     })
                 },
                 null,
                 false);
-            var withTable = source.Content with
+            var withTable = source.Document with
             {
                 Tables = new[] { table }
             };
@@ -207,8 +207,8 @@ internal static partial class GuiSmokeChecks
                 });
             // The body must match the input and the cell's only tab stop must be at 48, showing
             // the edit reached the cell and not the body paragraph it was built from.
-            if (Signature(content.Paragraphs)
-                    != Signature(withTable.Paragraphs)
+            if (SerializeParagraphDocument(content.Paragraphs)
+                    != SerializeParagraphDocument(withTable.Paragraphs)
                 || content.Tables[0].Rows[0].Cells[0].Paragraphs[0].Formatting
                     .TabStops!.Single() != 48)
                 throw new Exception("La selezione delle celle cambia il corpo.");
@@ -216,8 +216,8 @@ internal static partial class GuiSmokeChecks
         test("Paragrafi nativi: testo font e paragrafo compongono con contatori distinti",
             () =>
             {
-                var source = CreateNativeParagraphStyleSource(withTabs: false);
-                var flow = WpfRichAdapter.Create(source.Content);
+                var source = CreateParagraphFormattingFixture(tabs: false);
+                var flow = WpfRichAdapter.Create(source.Document);
                 var paragraph = flow.Blocks.OfType<Paragraph>().ElementAt(1);
                 paragraph.TextAlignment = TextAlignment.Justify;
                 var run = paragraph.Inlines.OfType<Run>().First();
@@ -226,17 +226,17 @@ internal static partial class GuiSmokeChecks
                 // and the paragraph edit are each expected to count 1.
                 run.Text += " città 😀";
                 run.FontWeight = System.Windows.FontWeights.Bold;
-                var edited = GraphForSmokeCopy(flow, source.Content);
-                AssertNativeCanonicalEquals(source.Bytes, edited, 1, 1);
+                var edited = ReadParagraphEditor(flow, source.Document);
+                AssertParagraphFormattingCopy(source.Bytes, edited, 1, 1);
             });
         test("Paragrafi nativi: percorso98 conserva il rifiuto dell'allineamento modificato",
             () =>
             {
-                var source = CreateNativeParagraphStyleSource(withTabs: false);
-                var flow = WpfRichAdapter.Create(source.Content);
+                var source = CreateParagraphFormattingFixture(tabs: false);
+                var flow = WpfRichAdapter.Create(source.Document);
                 flow.Blocks.OfType<Paragraph>().ElementAt(1).TextAlignment =
                     TextAlignment.Left;
-                var edited = GraphForSmokeCopy(flow, source.Content);
+                var edited = ReadParagraphEditor(flow, source.Document);
                 try
                 {
                     // Moving paragraph 1 to Left alignment is an edit the inline-formatting path
@@ -256,15 +256,15 @@ internal static partial class GuiSmokeChecks
         test("Intervalli nativi: parola in grassetto diventa tre record senza cambiare testo",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: false);
+                var source = CreateRangeFixture(linked: false);
                 // A snapshot of the source bytes taken before preparation; the check below
                 // compares against it to prove that preparing the copy leaves the input array
                 // untouched.
                 var bytes = source.Bytes.ToArray();
-                var flow = WpfRichAdapter.Create(source.Content);
-                var paragraph = FirstRangeParagraph(flow);
-                SelectMiddleWord(paragraph);
-                var edited = RangeGraphForSmokeCopy(flow, source.Content);
+                var flow = WpfRichAdapter.Create(source.Document);
+                var paragraph = SingleParagraph(flow);
+                BoldMiddleWord(paragraph);
+                var edited = ReadRangeEditor(flow, source.Document);
                 var rewrite = MainWindow.PrepareRangeFormattingEbiblosCopyForSmokeTest(
                     source.Bytes, edited);
                 // Bolding the middle word splits one source fragment into three records: the
@@ -277,7 +277,7 @@ internal static partial class GuiSmokeChecks
                     || rewrite.ChangedFragments != 0
                     || !MainWindow.HasEbiblosCopyChanges(rewrite)
                     || rewrite.CanonicalDocument.Paragraphs[0].Text
-                        != source.Content.Paragraphs[0].Text
+                        != source.Document.Paragraphs[0].Text
                     || !source.Bytes.AsSpan().SequenceEqual(bytes))
                     throw new Exception(
                         "Testo o contatori degli intervalli errati.");
@@ -289,16 +289,16 @@ internal static partial class GuiSmokeChecks
         test("Intervalli nativi: suddivisione di un hyperlink conserva destinazione esatta",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: true);
-                var flow = WpfRichAdapter.Create(source.Content);
-                var paragraph = FirstRangeParagraph(flow);
-                SelectMiddleWord(paragraph);
+                var source = CreateRangeFixture(linked: true);
+                var flow = WpfRichAdapter.Create(source.Document);
+                var paragraph = SingleParagraph(flow);
+                BoldMiddleWord(paragraph);
                 var rewrite = MainWindow.PrepareRangeFormattingEbiblosCopyForSmokeTest(
                     source.Bytes,
-                    RangeGraphForSmokeCopy(flow, source.Content));
+                    ReadRangeEditor(flow, source.Document));
                 // Every piece the hyperlink is cut into must point to exactly the original
                 // destination; the word split yields three pieces, hence RecoveredLinks 3.
-                var expected = source.Content.Paragraphs[0].Runs[0].Link;
+                var expected = source.Document.Paragraphs[0].Runs[0].Link;
                 if (rewrite.CanonicalDocument.Paragraphs[0].Runs.Any(
                         r => r.Link != expected)
                     || rewrite.Recovery.RecoveredLinks != 3)
@@ -308,12 +308,12 @@ internal static partial class GuiSmokeChecks
         test("Intervalli nativi: allineamento e bibliografia si compongono con la selezione",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: false);
-                var flow = WpfRichAdapter.Create(source.Content);
-                var paragraph = FirstRangeParagraph(flow);
+                var source = CreateRangeFixture(linked: false);
+                var flow = WpfRichAdapter.Create(source.Document);
+                var paragraph = SingleParagraph(flow);
                 paragraph.TextAlignment = TextAlignment.Center;
-                SelectMiddleWord(paragraph);
-                var edited = RangeGraphForSmokeCopy(flow, source.Content) with
+                BoldMiddleWord(paragraph);
+                var edited = ReadRangeEditor(flow, source.Document) with
                 {
                     Title = "Titolo aggiornato"
                 };
@@ -334,13 +334,13 @@ internal static partial class GuiSmokeChecks
         test("Intervalli nativi: solo raggruppamento senza modifiche conserva i byte",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: false);
-                var paragraph = source.Content.Paragraphs[0];
+                var source = CreateRangeFixture(linked: false);
+                var paragraph = source.Document.Paragraphs[0];
                 var run = paragraph.Runs[0];
                 // The single run is split in two with the same formatting, and the concatenated
                 // text "prima " + "parola dopo" is unchanged. A grouping like this changes nothing
                 // visible, so it must produce no new records and leave the bytes identical.
-                var split = source.Content with
+                var split = source.Document with
                 {
                     Paragraphs = new[]
                     {
@@ -366,25 +366,25 @@ internal static partial class GuiSmokeChecks
         test("Intervalli nativi: testo cambiato insieme alla segmentazione viene rifiutato",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: false);
-                var flow = WpfRichAdapter.Create(source.Content);
-                SelectMiddleWord(FirstRangeParagraph(flow));
+                var source = CreateRangeFixture(linked: false);
+                var flow = WpfRichAdapter.Create(source.Document);
+                BoldMiddleWord(SingleParagraph(flow));
                 // Appending "!" changes the text in the same edit that re-segments runs; the range
                 // path admits segmentation only when the text is unchanged, so it must throw.
-                FirstRangeParagraph(flow).Inlines.Add(new Run("!"));
+                SingleParagraph(flow).Inlines.Add(new Run("!"));
                 ExpectInvalidData(() =>
                     MainWindow.PrepareRangeFormattingEbiblosCopyForSmokeTest(
                         source.Bytes,
-                        RangeGraphForSmokeCopy(flow, source.Content)));
+                        ReadRangeEditor(flow, source.Document)));
             });
         test("Intervalli nativi: input cambiato dopo la preparazione blocca il salvataggio",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: false);
-                var flow = WpfRichAdapter.Create(source.Content);
-                var paragraph = FirstRangeParagraph(flow);
-                SelectMiddleWord(paragraph);
-                var edited = RangeGraphForSmokeCopy(flow, source.Content);
+                var source = CreateRangeFixture(linked: false);
+                var flow = WpfRichAdapter.Create(source.Document);
+                var paragraph = SingleParagraph(flow);
+                BoldMiddleWord(paragraph);
+                var edited = ReadRangeEditor(flow, source.Document);
                 var result = MainWindow.PrepareRangeFormattingEbiblosCopyForSmokeTest(
                     source.Bytes, edited);
                 // The title is changed only after preparation, so the prepared result no longer
@@ -397,11 +397,11 @@ internal static partial class GuiSmokeChecks
         test("Intervalli nativi: byte della preparazione modificati vengono rifiutati",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: false);
-                var flow = WpfRichAdapter.Create(source.Content);
-                var paragraph = FirstRangeParagraph(flow);
-                SelectMiddleWord(paragraph);
-                var edited = RangeGraphForSmokeCopy(flow, source.Content);
+                var source = CreateRangeFixture(linked: false);
+                var flow = WpfRichAdapter.Create(source.Document);
+                var paragraph = SingleParagraph(flow);
+                BoldMiddleWord(paragraph);
+                var edited = ReadRangeEditor(flow, source.Document);
                 var result = MainWindow.PrepareRangeFormattingEbiblosCopyForSmokeTest(
                     source.Bytes, edited);
                 // Flipping one bit of the last prepared byte is enough to make the bytes differ
@@ -415,11 +415,11 @@ internal static partial class GuiSmokeChecks
         test("Intervalli nativi: il percorso99 conserva il rifiuto del nuovo raggruppamento",
             () =>
             {
-                var source = CreateNativeRangeFormattingSource(withLink: false);
-                var flow = WpfRichAdapter.Create(source.Content);
-                var paragraph = FirstRangeParagraph(flow);
-                SelectMiddleWord(paragraph);
-                var edited = RangeGraphForSmokeCopy(flow, source.Content);
+                var source = CreateRangeFixture(linked: false);
+                var flow = WpfRichAdapter.Create(source.Document);
+                var paragraph = SingleParagraph(flow);
+                BoldMiddleWord(paragraph);
+                var edited = ReadRangeEditor(flow, source.Document);
                 // The paragraph-formatting path receives an edit that only re-splits runs for
                 // bold; that path must keep refusing range changes, so the new range path does not
                 // widen what it admits.
