@@ -238,7 +238,7 @@ internal static partial class GuiSmokeChecks
         string[] destinations = ["https://EXAMPLE.org/uno?q=%22s%c3%ac%22&x=2#voce", "mailto:nome@example.org?subject=Prova%20%C3%A0"];
         foreach (var destination in destinations) test($"Destinazioni codificate: editor e nuovo eBiblos conservano la stringa {destination}", () =>
         {
-            var source = Content(destination);
+            var source = AddressDocument(destination);
             var flow = WpfRichAdapter.Create(source);
             var link = ((WpfParagraph)flow.Blocks.FirstBlock).Inlines.OfType<Hyperlink>().Single();
             // OriginalString is compared so that the host in capitals and the percent escapes,
@@ -250,7 +250,7 @@ internal static partial class GuiSmokeChecks
         });
         test("Destinazioni codificate: cambio esplicito non normalizza percentuali e maiuscole", () =>
         {
-            var source = Content("https://example.org/old");
+            var source = AddressDocument("https://example.org/old");
             var flow = WpfRichAdapter.Create(source);
             ((WpfParagraph)flow.Blocks.FirstBlock).Inlines.OfType<Hyperlink>().Single().NavigateUri = new Uri("https://EXAMPLE.org/uno?q=%22s%c3%ac%22&x=2#voce");
             if (WpfRichAdapter.Read(flow, source, source.Title, source.Author).Paragraphs[0].Runs[0].Link != "https://EXAMPLE.org/uno?q=%22s%c3%ac%22&x=2#voce") throw new Exception("Modifica riscritta.");

@@ -21,7 +21,7 @@ internal static partial class GuiSmokeChecks
     {
         test("Destinazione: URI interno modificato prevale su vecchio Tag", () =>
         {
-            var document = WordBodyHyperlinkFidelity("#target");
+            var document = BookmarkedLinkDocument("#target");
             var flow = WpfRichAdapter.Create(document);
             var link = ((System.Windows.Documents.Paragraph)flow.Blocks.FirstBlock).Inlines.OfType<Hyperlink>().Single();
             link.NavigateUri = new Uri("#changed", UriKind.Relative);
@@ -33,7 +33,7 @@ internal static partial class GuiSmokeChecks
 
         test("Destinazione: URI esterno cancellato resta rimosso", () =>
         {
-            var document = WordBodyHyperlinkFidelity("https://example.org/old");
+            var document = BookmarkedLinkDocument("https://example.org/old");
             var flow = WpfRichAdapter.Create(document);
             var link = ((System.Windows.Documents.Paragraph)flow.Blocks.FirstBlock).Inlines.OfType<Hyperlink>().Single();
             link.NavigateUri = null;
@@ -48,7 +48,7 @@ internal static partial class GuiSmokeChecks
 
         test("Destinazione: Run estratto da Hyperlink resta testo semplice", () =>
         {
-            var document = WordBodyHyperlinkFidelity("https://example.org/old");
+            var document = BookmarkedLinkDocument("https://example.org/old");
             var flow = WpfRichAdapter.Create(document);
             var paragraph = (System.Windows.Documents.Paragraph)flow.Blocks.FirstBlock;
             var link = paragraph.Inlines.OfType<Hyperlink>().Single();
@@ -67,7 +67,7 @@ internal static partial class GuiSmokeChecks
 
         test("Destinazione: mailto visibile accessibile e modificabile", () =>
         {
-            var document = WordBodyHyperlinkFidelity("mailto:nome@example.org");
+            var document = BookmarkedLinkDocument("mailto:nome@example.org");
             var flow = WpfRichAdapter.Create(document);
             var link = ((System.Windows.Documents.Paragraph)flow.Blocks.FirstBlock).Inlines.OfType<Hyperlink>().Single();
             // A mailto link must still get an accessible name, because its visible text may not
@@ -83,7 +83,7 @@ internal static partial class GuiSmokeChecks
 
         test("Destinazione: Span annidato e LineBreak conservano il collegamento", () =>
         {
-            var document = WordBodyHyperlinkFidelity("https://example.org/old");
+            var document = BookmarkedLinkDocument("https://example.org/old");
             var flow = WpfRichAdapter.Create(document);
             // The hyperlink is treated as a Span so its children can be replaced with a nested
             // span holding a line break.
@@ -105,7 +105,7 @@ internal static partial class GuiSmokeChecks
 
         test("Destinazione: cella conserva modifica senza toccare il corpo", () =>
         {
-            var document = WordBodyHyperlinkFidelity("https://example.org/body") with
+            var document = BookmarkedLinkDocument("https://example.org/body") with
             {
                 Tables = [new("tab", 1, [new([new DocumentTableCell([new Paragraph("Cella", ParagraphStyle.Normal)
                 {
@@ -125,7 +125,7 @@ internal static partial class GuiSmokeChecks
 
         test("Destinazione: nota conserva rimozione e stile originario", () =>
         {
-            var document = WordBodyHyperlinkFidelity("https://example.org/note");
+            var document = BookmarkedLinkDocument("https://example.org/note");
             var flow = WpfRichAdapter.Create(document);
             // The snapshots are taken before the edit, so the notes read back afterwards can bring
             // back the original style.
@@ -139,7 +139,7 @@ internal static partial class GuiSmokeChecks
 
         test("Destinazione: riferimento non reso resta inerte e conservato", () =>
         {
-            var document = WordBodyHyperlinkFidelity("unsupported:original");
+            var document = BookmarkedLinkDocument("unsupported:original");
             var flow = WpfRichAdapter.Create(document);
             // A scheme the editor does not render creates no Hyperlink, yet its reference must
             // still be there when the flow is read back.
@@ -173,76 +173,22 @@ internal static partial class GuiSmokeChecks
         // buffer in place would show up against this snapshot.
         var sourceCopy = source.ToArray();
         var before = prepared.Recovery.Document;
+        // The checks run on one scope holding the source bytes, their independent copy and the
+        // recovered document; each one prepares its copy through the editor's linked writer.
+        var scope = new LinkedCopyScope { before = before, source = source, sourceCopy = sourceCopy };
         {
             // One value is longer and one shorter than the source text, and both include
             // multi-code-unit characters, so the writer has to handle text growing and shrinking.
             foreach (string value in new[] { "Città più lunga Ω 👩‍💻 á", "X" })
             {
                 test($"Copia eBiblos collegata: testo editor Unicode cresce o si riduce: {value}",
-                    () => TryWriteLinkedBytes(source, before, before with { Paragraphs =
-                        [before.Paragraphs[0] with { Runs = [before.Paragraphs[0].Runs[0] with { Text = value }] }] }, "copia sincrona"));
+                    new LinkedValueScope { value = value, scope = scope }.VerifyValue);
             }
-            test("Copia eBiblos collegata: svuotamento e nuova scrittura conservano il collegamento", () =>
-            {
-                var delete = ChangeRun(before, "");
-                // An emptied run must get past validation to the writer. A result that does not
-                // block justification counts here as an early rejection.
-                if (Validate(source, before, delete) is { BlocksJustification: false })
-                    throw new Exception("Svuotamento bloccato prima del writer.");
-                // Write the emptied text first, then write new text over that output and not over
-                // the source, so that the link survives two writes in a row.
-                var deleted = EbiblosLinkedDocumentWriter.WriteFormattedDocument(source, delete);
-                var inserted = ChangeRun(delete, "sostituzione 🙂");
-                var output = EbiblosLinkedDocumentWriter.WriteFormattedDocument(deleted, inserted);
-                // The new text is still checked against the original source and snapshot. A result
-                // that blocks justification means the rewrite was not kept.
-                if (Validate(source, before, inserted) is not { BlocksJustification: false })
-                    throw new Exception("Nuova scrittura non conservata.");
-                TableRoundTripEqual(inserted, EbiblosLinkedDocumentWriter.ReadFormattedDocument(output, out _));
-            });
-            test("Copia eBiblos collegata: editor invariato conserva ogni byte originale", () =>
-            {
-                var outputs = EbiblosLinkedDocumentWriter.WriteFormattedDocument(source,
-                    new[] { (EbiblosDocumentIdentity.Embedded("asmn-dettaglio"), before) },
-                    Enumerable.Repeat(3.5, 60_000).ToArray());
-                // Passing the unchanged document must give back the source bytes one for one. The
-                // 60,000 repeated widths check that a long extra argument does not force a
-                // rewrite.
-                Assert(outputs[0].Span.SequenceEqual(source), "Byte originali persi.");
-            });
-            test("Copia eBiblos collegata: cambio destinazione resta escluso dal profilo sorgente", () =>
-            {
-                var changed = before with { Paragraphs =
-                    [before.Paragraphs[0] with { Runs = [before.Paragraphs[0].Runs[0] with
-                        { Link = "https://example.org/Città?query=%20%22%25&x=1#nuovo" }] }] };
-                var read = EbiblosLinkedDocumentWriter.ReadFormattedDocument(source, out _);
-                // The snapshot must differ from the document read back from the bytes. The only
-                // other check is that a changed link compares equal to itself, so a link change
-                // alone never counts as a source mismatch.
-                Assert(!LinkSourceProfilesEqual(before, read) && LinkSourceProfilesEqual(changed, changed), "Il cambio destinazione non è motivo sufficiente da solo.");
-            });
-            test("Copia eBiblos collegata: cambio carattere resta escluso dal profilo sorgente", () =>
-            {
-                var changed = before with { Paragraphs =
-                    [before.Paragraphs[0] with { Runs = [before.Paragraphs[0].Runs[0] with
-                        { Formatting = before.Paragraphs[0].Runs[0].Formatting! with { FontFamily = "Times New Roman" } }] }] };
-                // The only check is that a changed font family compares equal to itself, so a font
-                // change alone is never refused.
-                Assert(LinkSourceProfilesEqual(changed, changed), "Cambio carattere bloccato.");
-            });
-            test("Copia eBiblos collegata: percorso precedente conserva il rifiuto della crescita Jump", () =>
-            {
-                var longText = before with { Paragraphs =
-                    [before.Paragraphs[0] with { Runs = [before.Paragraphs[0].Runs[0] with { Text = "Città più lunga Ω 👩‍💻 á" }] }] };
-                // The same longer text is sent down the copy path, the attribute path and the
-                // style path, so that each one answers growth in the same way.
-                TryWriteLinkedBytes(source, before, longText, "copia sincrona");
-                TryWritePropertyBytes(source, before, longText, "attributo", value => ReplaceAttributeString(
-                    source, "trackchanges_deletedText_0", before.Paragraphs[0].Runs[0].Text, value));
-                TryWriteStyleBytes(
-                    source, before, longText, "stile",
-                    value => value);
-            });
+            test("Copia eBiblos collegata: svuotamento e nuova scrittura conservano il collegamento", scope.VerifyEmptyThenRewrite);
+            test("Copia eBiblos collegata: editor invariato conserva ogni byte originale", scope.VerifyUnchangedPass);
+            test("Copia eBiblos collegata: cambio destinazione resta escluso dal profilo sorgente", scope.VerifyChangedDestinationRejected);
+            test("Copia eBiblos collegata: cambio carattere resta escluso dal profilo sorgente", scope.VerifyChangedFontRejected);
+            test("Copia eBiblos collegata: percorso precedente conserva il rifiuto della crescita Jump", scope.VerifyLegacyApiRejectsLinks);
         }
     }
 
@@ -252,68 +198,68 @@ internal static partial class GuiSmokeChecks
         {
             // Only the first item carries a start number. Later items with the same id continue
             // from it.
-            var document = DocumentWithLists(Paragraph("Uno", "lista-a", 12), Paragraph("Due", "lista-a"));
+            var document = ListDocument(OrderedListItem("Uno", "lista-a", 12), OrderedListItem("Due", "lista-a"));
             var flow = WpfRichAdapter.Create(document);
             if (flow.Blocks.OfType<System.Windows.Documents.List>().Single().StartIndex != 12)
                 throw new Exception("Inizio visuale errato.");
-            AssertListsRoundTripEqual(document, ReadListDocument(flow, document));
+            AssertSameListData(document, ReadListFlow(flow, document));
         });
 
         test("Numerazione: due liste adiacenti restano separate", () =>
         {
-            var document = DocumentWithLists(Paragraph("Prima", "a", 1), Paragraph("Seconda", "b", 1));
+            var document = ListDocument(OrderedListItem("Prima", "a", 1), OrderedListItem("Seconda", "b", 1));
             var flow = WpfRichAdapter.Create(document);
             // Two adjacent lists with different ids must not be merged into one WPF List.
             if (flow.Blocks.OfType<System.Windows.Documents.List>().Count() != 2)
                 throw new Exception("Due identità fuse.");
-            AssertListsRoundTripEqual(document, ReadListDocument(flow, document));
+            AssertSameListData(document, ReadListFlow(flow, document));
         });
 
         test("Numerazione: riavvio esplicito crea un blocco distinto", () =>
         {
-            var document = DocumentWithLists(Paragraph("Uno", "a", 9), Paragraph("Due", "a"), Paragraph("Tre", "a", 3));
+            var document = ListDocument(OrderedListItem("Uno", "a", 9), OrderedListItem("Due", "a"), OrderedListItem("Tre", "a", 3));
             var flow = WpfRichAdapter.Create(document);
             // A new start number inside the same id starts a separate List block, so this gives
             // two blocks starting at 9 and 3.
             if (!flow.Blocks.OfType<System.Windows.Documents.List>().Select(l => l.StartIndex).SequenceEqual([9, 3]))
                 throw new Exception("Riavvio perso.");
-            AssertListsRoundTripEqual(document, ReadListDocument(flow, document));
+            AssertSameListData(document, ReadListFlow(flow, document));
         });
 
         test("Numerazione: modifica del testo conserva le due identità", () =>
         {
-            var document = DocumentWithLists(Paragraph("Uno", "a", 9), Paragraph("Due", "a"), Paragraph("Tre", "b", 1));
+            var document = ListDocument(OrderedListItem("Uno", "a", 9), OrderedListItem("Due", "a"), OrderedListItem("Tre", "b", 1));
             var flow = WpfRichAdapter.Create(document);
             flow.Blocks.OfType<System.Windows.Documents.List>().First().ListItems.FirstListItem
                 .Blocks.OfType<System.Windows.Documents.Paragraph>().Single().Inlines.OfType<Run>().First().Text = "Modificato";
-            var read = ReadListDocument(flow, document);
+            var read = ReadListFlow(flow, document);
             // The numbers come from each id and its start: 9 and 10 for "a", then 1 for "b".
-            if (!DocumentLogicalListNumbers(read).SequenceEqual([9, 10, 1]) ||
+            if (!ListOrdinals(read).SequenceEqual([9, 10, 1]) ||
                 read.Paragraphs[0].Formatting!.ListSequenceId != "a")
                 throw new Exception("Numeri cambiati dopo modifica testo.");
         });
 
         test("Numerazione: StartIndex modificato rientra nel modello", () =>
         {
-            var document = DocumentWithLists(Paragraph("Uno", "a", 9), Paragraph("Due", "a"));
+            var document = ListDocument(OrderedListItem("Uno", "a", 9), OrderedListItem("Due", "a"));
             var flow = WpfRichAdapter.Create(document);
             flow.Blocks.OfType<System.Windows.Documents.List>().Single().StartIndex = 20;
-            var read = ReadListDocument(flow, document);
-            if (!DocumentLogicalListNumbers(read).SequenceEqual([20, 21]) ||
+            var read = ReadListFlow(flow, document);
+            if (!ListOrdinals(read).SequenceEqual([20, 21]) ||
                 read.Paragraphs[0].Formatting!.ListStartNumber != 20)
                 throw new Exception("Inizio modificato ignorato.");
         });
 
         test("Numerazione: cancellare il primo elemento conserva l'inizio corrente", () =>
         {
-            var document = DocumentWithLists(Paragraph("Uno", "a", 9), Paragraph("Due", "a"));
+            var document = ListDocument(OrderedListItem("Uno", "a", 9), OrderedListItem("Due", "a"));
             var flow = WpfRichAdapter.Create(document);
             var list = flow.Blocks.OfType<System.Windows.Documents.List>().Single();
             // After the first item is removed, the item that remains takes over the list's current
             // start of 9.
             list.ListItems.Remove(list.ListItems.FirstListItem);
-            var read = ReadListDocument(flow, document);
-            if (!DocumentLogicalListNumbers(read).SequenceEqual([9]) ||
+            var read = ReadListFlow(flow, document);
+            if (!ListOrdinals(read).SequenceEqual([9]) ||
                 read.Paragraphs[0].Formatting!.ListStartNumber != 9)
                 throw new Exception("Il primo elemento rimasto perde l'inizio.");
         });
@@ -324,14 +270,14 @@ internal static partial class GuiSmokeChecks
             // differs from it.
             foreach (int value in new[] { 1, 9 })
             {
-                var document = DocumentWithLists(Paragraph("Precedente"), Paragraph("Primo", null, value), Paragraph("Rimasto"));
+                var document = ListDocument(OrderedListItem("Precedente"), OrderedListItem("Primo", null, value), OrderedListItem("Rimasto"));
                 var flow = WpfRichAdapter.Create(document);
                 var list = flow.Blocks.OfType<System.Windows.Documents.List>().Last();
                 list.ListItems.Remove(list.ListItems.FirstListItem);
-                var read = ReadListDocument(flow, document);
+                var read = ReadListFlow(flow, document);
                 // The paragraph before the list is numbered 1, and the item that remains keeps the
                 // removed item's start value.
-                if (!DocumentLogicalListNumbers(read).SequenceEqual([1, value]) ||
+                if (!ListOrdinals(read).SequenceEqual([1, value]) ||
                     read.Paragraphs[1].Formatting!.ListStartNumber != value)
                     throw new Exception("Ripartenza senza identità persa eliminando il primo elemento.");
             }
@@ -339,7 +285,7 @@ internal static partial class GuiSmokeChecks
 
         test("Numerazione: togliere il blocco lista rimuove anche i metadati", () =>
         {
-            var document = DocumentWithLists(Paragraph("Uno", "a", 9));
+            var document = ListDocument(OrderedListItem("Uno", "a", 9));
             var flow = WpfRichAdapter.Create(document);
             var list = flow.Blocks.OfType<System.Windows.Documents.List>().Single();
             var item = list.ListItems.FirstListItem;
@@ -349,7 +295,7 @@ internal static partial class GuiSmokeChecks
             item.Blocks.Remove(paragraph);
             flow.Blocks.Remove(list);
             flow.Blocks.Add(paragraph);
-            var read = ReadListDocument(flow, document);
+            var read = ReadListFlow(flow, document);
             var formatting = read.Paragraphs[0].Formatting;
             if (formatting is null || formatting.ListKind != ListKind.None || formatting.ListSequenceId is not null || formatting.ListStartNumber is not null)
                 throw new Exception("Paragrafo normale conserva metadati lista.");
@@ -357,7 +303,7 @@ internal static partial class GuiSmokeChecks
 
         test("Numerazione: nuovo blocco editor ha identità stabile e distinta", () =>
         {
-            var document = DocumentWithLists(new Paragraph("Normale", ParagraphStyle.Normal));
+            var document = ListDocument(new Paragraph("Normale", ParagraphStyle.Normal));
             var flow = WpfRichAdapter.Create(document);
             foreach (string text in new[] { "A", "B" })
             {
@@ -371,19 +317,19 @@ internal static partial class GuiSmokeChecks
             }
             // Reading twice must give the same new ids. Lists created in the editor must not
             // receive new ids on every read.
-            var first = ReadListDocument(flow, document);
-            var second = ReadListDocument(flow, document);
-            AssertListsRoundTripEqual(first, second);
+            var first = ReadListFlow(flow, document);
+            var second = ReadListFlow(flow, document);
+            AssertSameListData(first, second);
             if (first.Paragraphs[1].Formatting!.ListSequenceId == first.Paragraphs[2].Formatting!.ListSequenceId ||
-                !DocumentLogicalListNumbers(first).SequenceEqual([4, 4]))
+                !ListOrdinals(first).SequenceEqual([4, 4]))
                 throw new Exception("Identità nuove instabili o fuse.");
         });
 
         test("Numerazione: caso storico senza proprietà mantiene JSON e sequenza", () =>
         {
-            var document = DocumentWithLists(Paragraph("Uno"), Paragraph("Due"));
-            var read = ReadListDocument(WpfRichAdapter.Create(document), document);
-            AssertListsRoundTripEqual(document, read);
+            var document = ListDocument(OrderedListItem("Uno"), OrderedListItem("Due"));
+            var read = ReadListFlow(WpfRichAdapter.Create(document), document);
+            AssertSameListData(document, read);
             var json = JsonSerializer.Serialize(read);
             // Documents that had no list properties must serialize without them, so older JSON
             // keeps its shape.
@@ -395,13 +341,13 @@ internal static partial class GuiSmokeChecks
         {
             // List ids and start numbers inside a cell must survive, and they must not leak into
             // the body paragraph.
-            var cell = new DocumentTableCell([Paragraph("Uno", "c", 12), Paragraph("Due", "c")], 1);
-            var document = DocumentWithLists(new Paragraph("Corpo", ParagraphStyle.Normal)) with
+            var cell = new DocumentTableCell([OrderedListItem("Uno", "c", 12), OrderedListItem("Due", "c")], 1);
+            var document = ListDocument(new Paragraph("Corpo", ParagraphStyle.Normal)) with
             {
                 Tables = [new("t", 0, [new([cell])])]
             };
-            var read = ReadListDocument(WpfRichAdapter.Create(document), document);
-            AssertListsRoundTripEqual(document, read);
+            var read = ReadListFlow(WpfRichAdapter.Create(document), document);
+            AssertSameListData(document, read);
         });
     }
 }
