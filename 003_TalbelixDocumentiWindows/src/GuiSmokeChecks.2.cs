@@ -20,12 +20,12 @@ static partial class GuiSmokeChecks
         // Empty fields stay distinct from absent metadata and from whitespace.
         test("Bibliografia vuota: Argomento cancellato e parola in grassetto conservano la richiesta del modulo", () =>
         {
-            (byte[] sourceBytes, DocumentContent sourceDocument) = BuildBibliographicEmptyValuesSource(false);
-            EditorForm form = OpenEmptyValuesEditor(sourceDocument);
-            ReplaceEditorMetadataValue(form, "Argomento", "");
+            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbibliosFixture(false);
+            EditorForm form = BibliographicDialog(sourceDocument);
+            Set(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(sourceDocument);
-            ApplyBibliographicEmptyFormatting(flow, false);
-            DocumentContent document = ReadEditorDocument(flow, sourceDocument, form);
+            ApplyBoldToWords(flow, false);
+            DocumentContent document = Read(flow, sourceDocument, form);
             // Readback keeps the raw form string "", not null. Title and author were not touched
             // and must match the source.
             if (document.Metadata.Subject != "" ||
@@ -50,14 +50,14 @@ static partial class GuiSmokeChecks
 
         test("Bibliografia vuota: titolo autore e argomento cancellati si compongono con la selezione multiparagrafo", () =>
         {
-            (byte[] sourceBytes, DocumentContent sourceDocument) = BuildBibliographicEmptyValuesSource(true);
-            EditorForm form = OpenEmptyValuesEditor(sourceDocument);
-            ReplaceEditorMetadataValue(form, "Titolo", "   ");
-            ReplaceEditorMetadataValue(form, "Autore", "");
-            ReplaceEditorMetadataValue(form, "Argomento", "");
+            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbibliosFixture(true);
+            EditorForm form = BibliographicDialog(sourceDocument);
+            Set(form, "Titolo", "   ");
+            Set(form, "Autore", "");
+            Set(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(sourceDocument);
-            ApplyBibliographicEmptyFormatting(flow, true);
-            DocumentContent document = ReadEditorDocument(flow, sourceDocument, form);
+            ApplyBoldToWords(flow, true);
+            DocumentContent document = Read(flow, sourceDocument, form);
             // Readback keeps the raw strings exactly, including the three spaces in the title.
             if (document.Title != "   " || document.Author != "" ||
                 document.Metadata.Subject != "")
@@ -85,13 +85,13 @@ static partial class GuiSmokeChecks
         // Treating the two as equal would let a stale prepared copy be written.
         test("Bibliografia vuota: Argomento cambia da vuoto a spazi dopo la preparazione e blocca la copia", () =>
         {
-            (byte[] sourceBytes, DocumentContent sourceDocument) = BuildBibliographicEmptyValuesSource(true);
-            EditorForm form = OpenEmptyValuesEditor(sourceDocument);
-            ReplaceEditorMetadataValue(form, "Argomento", "");
+            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbibliosFixture(true);
+            EditorForm form = BibliographicDialog(sourceDocument);
+            Set(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(sourceDocument);
-            ApplyBibliographicEmptyFormatting(flow, true);
+            ApplyBoldToWords(flow, true);
             DocumentContent prepared =
-                ReadEditorDocument(flow, sourceDocument, form);
+                Read(flow, sourceDocument, form);
             EbiblosMultiPayloadRangeFormattingRewriteResult preparedReceipt =
                 MainWindow.PrepareMultiPayloadEbiblosCopyForSmokeTest(sourceBytes, prepared);
             EbiblosMultiPayloadRangeFormattingSourceWriter.RequireCurrent(
@@ -100,14 +100,14 @@ static partial class GuiSmokeChecks
 
             // The flow is left untouched, so only the metadata field differs between the prepared
             // and later documents.
-            ReplaceEditorMetadataValue(form, "Argomento", " ");
-            DocumentContent later = ReadEditorDocument(flow, sourceDocument, form);
+            Set(form, "Argomento", " ");
+            DocumentContent later = Read(flow, sourceDocument, form);
             // Both raw values must survive readback. If the form trimmed or collapsed whitespace,
             // "" and " " would compare equal and the rejection below would prove nothing.
             if (later.Metadata.Subject != " " || prepared.Metadata.Subject != "")
                 throw new Exception("Il modulo non conserva la differenza grezza fra stringa vuota e spazio.");
 
-            ExpectEmptyValuesRejection(() =>
+            Rejected(() =>
                 EbiblosMultiPayloadRangeFormattingSourceWriter.RequireCurrent(
                     later,
                     preparedReceipt));
@@ -123,14 +123,14 @@ static partial class GuiSmokeChecks
         // Native metadata and a physical paragraph-boundary change share one copy.
         test("Bibliografia e inserimento: il modulo e il nuovo blocco WPF si compongono nella stessa copia", () =>
         {
-            byte[] bytes = BuildBibliographicMiddleParagraphSpliceCombinedSource();
+            byte[] bytes = HybridSectionSplitSource();
             DocumentContent source = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            EditorForm form = OpenSpliceEditor(source);
-            ReplaceSpliceMetadataValue(form, "Titolo", "Titolo composto Ω");
-            ReplaceSpliceMetadataValue(form, "Argomento", "Argomento composto");
+            EditorForm form = TitleAndSubjectDialog(source);
+            SetTitleOrSubject(form, "Titolo", "Titolo composto Ω");
+            SetTitleOrSubject(form, "Argomento", "Argomento composto");
             FlowDocument flow = WpfRichAdapter.Create(source);
-            ApplyMiddleParagraphSpliceRange(flow, source);
-            DocumentContent document = ReadSpliceEditorDocument(flow, source, form);
+            InsertEditedParagraph(flow, source);
+            DocumentContent document = ReadTitleAndSubject(flow, source, form);
             EbiblosBibliographicParagraphSpliceRewriteResult prepared =
                 MainWindow.PrepareBibliographicSpliceEbiblosCopyForSmokeTest(bytes, document);
             EbiblosBibliographicParagraphSpliceSourceWriter.RequireCurrent(document, prepared);
@@ -149,15 +149,15 @@ static partial class GuiSmokeChecks
 
         test("Bibliografia e rimozione: titolo cancellato e primo blocco eliminato preservano il suffisso", () =>
         {
-            byte[] bytes = BuildBibliographicMiddleParagraphSpliceCombinedSource();
+            byte[] bytes = HybridSectionSplitSource();
             DocumentContent source = EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            EditorForm form = OpenSpliceEditor(source);
-            ReplaceSpliceMetadataValue(form, "Titolo", "");
+            EditorForm form = TitleAndSubjectDialog(source);
+            SetTitleOrSubject(form, "Titolo", "");
             FlowDocument flow = WpfRichAdapter.Create(source);
             // Removing the first block forces a splice at the document start. The remaining
             // paragraph must then be the source's second paragraph, unchanged.
             flow.Blocks.Remove(flow.Blocks.FirstBlock);
-            DocumentContent document = ReadSpliceEditorDocument(flow, source, form);
+            DocumentContent document = ReadTitleAndSubject(flow, source, form);
             EbiblosBibliographicParagraphSpliceRewriteResult prepared =
                 MainWindow.PrepareBibliographicSpliceEbiblosCopyForSmokeTest(bytes, document);
             EbiblosBibliographicParagraphSpliceSourceWriter.RequireCurrent(document, prepared);
@@ -179,16 +179,16 @@ static partial class GuiSmokeChecks
         // carries bibliographic edits.
         test("Bibliografia e splice: vuoto e spazio dopo la preparazione restano richieste distinte", () =>
         {
-            byte[] bytes = BuildBibliographicMiddleParagraphSpliceCombinedSource();
+            byte[] bytes = HybridSectionSplitSource();
             DocumentContent source =
                 EbiblosTextRecovery.FromBytes(bytes, true).Document;
-            EditorForm form = OpenSpliceEditor(source);
-            ReplaceSpliceMetadataValue(form, "Titolo", "Altro titolo");
-            ReplaceSpliceMetadataValue(form, "Argomento", "");
+            EditorForm form = TitleAndSubjectDialog(source);
+            SetTitleOrSubject(form, "Titolo", "Altro titolo");
+            SetTitleOrSubject(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(source);
-            ApplyMiddleParagraphSpliceRange(flow, source);
+            InsertEditedParagraph(flow, source);
             DocumentContent prepared =
-                ReadSpliceEditorDocument(flow, source, form);
+                ReadTitleAndSubject(flow, source, form);
             EbiblosBibliographicParagraphSpliceRewriteResult preparedReceipt =
                 MainWindow.PrepareBibliographicSpliceEbiblosCopyForSmokeTest(
                     bytes,
@@ -198,19 +198,19 @@ static partial class GuiSmokeChecks
                 preparedReceipt);
 
             // This edit happens after preparation, so the receipt must no longer match.
-            ReplaceSpliceMetadataValue(form, "Argomento", " ");
-            DocumentContent later = ReadSpliceEditorDocument(flow, source, form);
+            SetTitleOrSubject(form, "Argomento", " ");
+            DocumentContent later = ReadTitleAndSubject(flow, source, form);
             if (prepared.Metadata.Subject != "" ||
                 later.Metadata.Subject != " ")
                 throw new Exception("Input grezzo del modulo normalizzato prematuramente.");
-            ExpectSpliceRejection(() =>
+            ExpectInvalidData(() =>
                 EbiblosBibliographicParagraphSpliceSourceWriter.RequireCurrent(
                     later,
                     preparedReceipt));
             // The middle-paragraph path is given the prepared document, not the later one. The
             // rejection expected here comes from the bibliographic change itself, not from the
             // post-preparation edit.
-            ExpectSpliceRejection(() =>
+            ExpectInvalidData(() =>
                 MainWindow.PrepareMiddleParagraphEbiblosCopyForSmokeTest(
                     bytes,
                     prepared));
@@ -221,10 +221,10 @@ static partial class GuiSmokeChecks
     {
         test("Colonne Braille: percorso semplice mantiene tabelle e attiva l’opzione condivisa", () =>
         {
-            DocumentContent source = BuildPointSixColumnTableChecksDocument();
+            DocumentContent source = CreateColumnsDocument();
             if (!BrailleColumnTables.CanPrepareSource(source))
                 throw new Exception("Sorgente semplice non riconosciuta.");
-            var dialog = new AdvancedBrailleDialog(source, ColumnChecksBrailleOptions())
+            var dialog = new AdvancedBrailleDialog(source, CreateColumnsConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -244,12 +244,12 @@ static partial class GuiSmokeChecks
         // still has a table and the option is off must throw.
         test("Colonne Braille: progetto riaperto e controllo accessibile invalida la preparazione", () =>
         {
-            var stored = BrailleWorkProjects.Create(BuildPointSixColumnTableChecksDocument(),
+            var stored = BrailleWorkProjects.Create(CreateColumnsDocument(),
                 new BrailleLayoutOptions(40,25,1,1,0,0,"",true,false,1),
                 new BrailleStructureOptions(2,2,true,true,true){ParallelTables=true},
                 new BraillePrintSelection("",BraillePageParity.All,false,1,true),null,
-                ColumnChecksBrailleOptions(),null,null);
-            var dialog = new AdvancedBrailleDialog(stored,ColumnChecksBrailleOptions())
+                CreateColumnsConfiguration(),null,null);
+            var dialog = new AdvancedBrailleDialog(stored,CreateColumnsConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -297,7 +297,7 @@ static partial class GuiSmokeChecks
         test("Colonne Braille: nessuna nuova opzione implicita per documento ordinario", () =>
         {
             var source = DocumentContent.FromText("Testo", "", "");
-            var dialog = new AdvancedBrailleDialog(source, ColumnChecksBrailleOptions())
+            var dialog = new AdvancedBrailleDialog(source, CreateColumnsConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -331,7 +331,7 @@ static partial class GuiSmokeChecks
                 throw new Exception("La chiusura ha applicato cambiamenti.");
         });
 
-        test("Contesti WPF: aggiunta matematica e applicazione esplicita", new Action(RunBrailleContextDialogScenario.Run));
+        test("Contesti WPF: aggiunta matematica e applicazione esplicita", new Action(ContextsDialogWaitsForApply));
 
         // The initial range already covers characters 0 to 3 of paragraph 1. Adding another range
         // must be refused as an overlap, leaving one row.
@@ -364,21 +364,21 @@ static partial class GuiSmokeChecks
             finally { dialog.Close(); }
         });
 
-        test("Contesti WPF: riapertura nel progetto della preparazione", new Action(RunBrailleContextDialogScenario.RunProjectScenario));
+        test("Contesti WPF: riapertura nel progetto della preparazione", new Action(AdvancedDialogOpensWithContextsClean));
     }
 
     static void RunBrailleHorizontalMergeChecks(Action<string, Action> test)
     {
         test("Unioni orizzontali Braille: sorgente mantiene geometria e scelta coerente", () =>
         {
-            DocumentContent source = BuildBrailleHorizontalMergeChecksDocument();
+            DocumentContent source = CreateHorizontalMergeDocument();
             // The merged-cell source must fail the default profile and pass only when horizontal
             // merges are allowed. This is what makes the dialog enable HorizontalTableMerges at
             // open.
             if (BrailleColumnTables.CanPrepareSource(source) ||
                 !BrailleColumnTables.CanPrepareSource(source, true))
                 throw new Exception("Selezione del profilo geometrico errata.");
-            var dialog = new AdvancedBrailleDialog(source, HorizontalMergeChecksBrailleOptions())
+            var dialog = new AdvancedBrailleDialog(source, CreateHorizontalMergeConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -397,13 +397,13 @@ static partial class GuiSmokeChecks
 
         test("Unioni orizzontali Braille: progetto riaperto conserva opzione senza modifica implicita", () =>
         {
-            var stored = BrailleWorkProjects.Create(BuildBrailleHorizontalMergeChecksDocument(),
+            var stored = BrailleWorkProjects.Create(CreateHorizontalMergeDocument(),
                 new BrailleLayoutOptions(40,25,1,1,0,0,"",true,false,1),
                 new BrailleStructureOptions(2,2,true,true,true)
                     { ParallelTables = true, HorizontalTableMerges = true },
                 new BraillePrintSelection("",BraillePageParity.All,false,1,true),null,
-                HorizontalMergeChecksBrailleOptions(),null,null);
-            var dialog = new AdvancedBrailleDialog(stored, HorizontalMergeChecksBrailleOptions())
+                CreateHorizontalMergeConfiguration(),null,null);
+            var dialog = new AdvancedBrailleDialog(stored, CreateHorizontalMergeConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -421,8 +421,8 @@ static partial class GuiSmokeChecks
         // and make capture throw. Switching it back on must restore a valid project.
         test("Unioni orizzontali Braille: controllo accessibile invalida e rifiuta perdita della struttura", () =>
         {
-            var dialog = new AdvancedBrailleDialog(BuildBrailleHorizontalMergeChecksDocument(),
-                HorizontalMergeChecksBrailleOptions()) { SkipClosePromptForChecks = true };
+            var dialog = new AdvancedBrailleDialog(CreateHorizontalMergeDocument(),
+                CreateHorizontalMergeConfiguration()) { SkipClosePromptForChecks = true };
             try
             {
                 PlaceOffscreen(dialog);
@@ -468,7 +468,7 @@ static partial class GuiSmokeChecks
         test("Intestazioni Braille ripetute: scelta iniziale esplicita e assente dal progetto ordinario", () =>
         {
             var dialog = new AdvancedBrailleDialog(
-                BuildBrailleRepeatedHeaderChecksDocument(), RepeatedHeaderChecksBrailleOptions())
+                CreateRepeatedHeaderDocument(), CreateRepeatedHeaderConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -482,13 +482,13 @@ static partial class GuiSmokeChecks
         test("Intestazioni Braille ripetute: progetto ripristina scelta condivisa senza modifica implicita", () =>
         {
             var stored = BrailleWorkProjects.Create(
-                BuildBrailleRepeatedHeaderChecksDocument(),
+                CreateRepeatedHeaderDocument(),
                 new BrailleLayoutOptions(40,25,1,1,0,0,"",true,false,1),
                 new BrailleStructureOptions(2,2,true,true,true)
                     { ParallelTables = true, RepeatTableHeaders = true },
                 new BraillePrintSelection("",BraillePageParity.All,false,1,true),null,
-                RepeatedHeaderChecksBrailleOptions(),null,null);
-            var dialog = new AdvancedBrailleDialog(stored, RepeatedHeaderChecksBrailleOptions())
+                CreateRepeatedHeaderConfiguration(),null,null);
+            var dialog = new AdvancedBrailleDialog(stored, CreateRepeatedHeaderConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -505,7 +505,7 @@ static partial class GuiSmokeChecks
         test("Intestazioni Braille ripetute: controllo nominato e cambiamento invalida la preparazione", () =>
         {
             var dialog = new AdvancedBrailleDialog(
-                BuildBrailleRepeatedHeaderChecksDocument(), RepeatedHeaderChecksBrailleOptions())
+                CreateRepeatedHeaderDocument(), CreateRepeatedHeaderConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
@@ -544,11 +544,11 @@ static partial class GuiSmokeChecks
         test("Continuazione righe: scelta esplicita accessibile e ripristino progetto", () =>
         {
             var dialog = new AdvancedBrailleDialog(
-                BuildBrailleTableContinuationChecksDocument(), TableContinuationChecksBrailleOptions())
+                CreateRowContinuationDocument(), CreateRowContinuationConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
-                CheckBox check = FindContinuationCheck(dialog);
+                CheckBox check = FindRowContinuationCheckBox(dialog);
                 if (check.IsChecked.GetValueOrDefault() || !check.IsEnabled ||
                     string.IsNullOrWhiteSpace(AutomationProperties.GetName(check)))
                     throw new Exception("Scelta iniziale o accessibilità incoerenti.");
@@ -560,18 +560,18 @@ static partial class GuiSmokeChecks
             }
             finally { dialog.Close(); }
 
-            var stored = BrailleWorkProjects.Create(BuildBrailleTableContinuationChecksDocument(),
+            var stored = BrailleWorkProjects.Create(CreateRowContinuationDocument(),
                 new BrailleLayoutOptions(40,25,1,1,0,0,"",true,false,1),
                 new BrailleStructureOptions(2,2,true,true,true)
                     { ParallelTables = true, TableRowContinuation = true },
                 new BraillePrintSelection("",BraillePageParity.All,false,1,true),null,
-                TableContinuationChecksBrailleOptions(),null,null);
-            var reopened = new AdvancedBrailleDialog(stored, TableContinuationChecksBrailleOptions())
+                CreateRowContinuationConfiguration(),null,null);
+            var reopened = new AdvancedBrailleDialog(stored, CreateRowContinuationConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
                 if (reopened.ProjectIsDirty ||
-                    !FindContinuationCheck(reopened).IsChecked.GetValueOrDefault() ||
+                    !FindRowContinuationCheckBox(reopened).IsChecked.GetValueOrDefault() ||
                     !reopened.CaptureProject().Data.Structure.TableRowContinuation.GetValueOrDefault())
                     throw new Exception("Ripristino incoerente.");
             }
@@ -582,11 +582,11 @@ static partial class GuiSmokeChecks
         test("Continuazione righe: disabilitata senza tabelle", () =>
         {
             var dialog = new AdvancedBrailleDialog(
-                DocumentContent.FromText("Testo", "", ""), TableContinuationChecksBrailleOptions())
+                DocumentContent.FromText("Testo", "", ""), CreateRowContinuationConfiguration())
                 { SkipClosePromptForChecks = true };
             try
             {
-                if (FindContinuationCheck(dialog).IsEnabled ||
+                if (FindRowContinuationCheckBox(dialog).IsEnabled ||
                     dialog.ReadStructureOptionsForChecks().TableRowContinuation.HasValue)
                     throw new Exception("Scelta attiva senza tabelle.");
             }

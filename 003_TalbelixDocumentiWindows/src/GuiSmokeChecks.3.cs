@@ -21,13 +21,13 @@ internal static partial class GuiSmokeChecks
     {
         test("Sillabazione celle: scelta accessibile indipendente e invalidazione condivisa", () =>
         {
-            var dialog = new AdvancedBrailleDialog(SmokePlainTableContent(), SmokeBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(CreateCellHyphenationDocument(), CreateCellHyphenationConfiguration());
             // Every dialog in these checks is dirty or closed in finally. This flag lets Close run
             // without the unsaved-changes prompt, which would otherwise block the run.
             dialog.SkipClosePromptForChecks = true;
             try
             {
-                var hyphenation = SmokeTableCellHyphenationControl(dialog);
+                var hyphenation = FindCellHyphenationCheckBox(dialog);
                 if (hyphenation.IsChecked.GetValueOrDefault() || !hyphenation.IsEnabled ||
                     string.IsNullOrWhiteSpace(AutomationProperties.GetName(hyphenation)))
                     throw new Exception("Default o nome accessibile errati.");
@@ -53,16 +53,16 @@ internal static partial class GuiSmokeChecks
                 TableCellHyphenation = true,
                 ItalianHyphenationExceptions = "pa-u-ra"
             };
-            var dialog = new AdvancedBrailleDialog(BrailleWorkProjects.Create(SmokePlainTableContent(),
+            var dialog = new AdvancedBrailleDialog(BrailleWorkProjects.Create(CreateCellHyphenationDocument(),
                 new BrailleLayoutOptions(40, 25, 1, 1, 0, 0, "", true, false, 1), structure,
-                new BraillePrintSelection(""), null, SmokeBrailleConfiguration()), SmokeBrailleConfiguration());
+                new BraillePrintSelection(""), null, CreateCellHyphenationConfiguration()), CreateCellHyphenationConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
                 var restored = dialog.CaptureProject().Data.Structure;
                 // Opening a saved project must not count as a change. The control and the captured
                 // structure must match what was saved, including the hyphenation exceptions text.
-                if (dialog.ProjectIsDirty || SmokeTableCellHyphenationControl(dialog).IsChecked != true ||
+                if (dialog.ProjectIsDirty || FindCellHyphenationCheckBox(dialog).IsChecked != true ||
                     restored.TableCellHyphenation != true || restored.ItalianHyphenation != null ||
                     restored.ItalianHyphenationExceptions != "pa-u-ra")
                     throw new Exception("Progetto riaperto incoerente.");
@@ -71,13 +71,13 @@ internal static partial class GuiSmokeChecks
         });
         test("Sillabazione celle: controllo disabilitato su documento senza tabelle", () =>
         {
-            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), SmokeBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), CreateCellHyphenationConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
                 // With no tables the control is disabled and the option stays null, so nothing
                 // table-specific gets into the project.
-                if (SmokeTableCellHyphenationControl(dialog).IsEnabled ||
+                if (FindCellHyphenationCheckBox(dialog).IsEnabled ||
                     dialog.ReadStructureOptionsForChecks().TableCellHyphenation != null)
                     throw new Exception("Opzione tabellare attivata senza tabelle.");
             }
@@ -93,18 +93,18 @@ internal static partial class GuiSmokeChecks
     {
         test("Formule nelle celle: percorso diretto, controllo accessibile e invalidazione", () =>
         {
-            var source = SmokeMathTableContent();
+            var source = CreateMathematicsDocument();
             // This source must be rejected when the extra flag is missing and accepted when it is
             // added. That proves the fourth argument alone opens the direct path for tables with
             // formulas.
             if (BrailleColumnTables.CanPrepareSource(source, true, true) ||
                 !BrailleColumnTables.CanPrepareSource(source, true, true, true))
                 throw new Exception("Percorso matematico incoerente.");
-            var dialog = new AdvancedBrailleDialog(source, SmokeMathBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(source, CreateMathematicsConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
-                var control = SmokeTableMathControl(dialog);
+                var control = FindMathematicsCheckBox(dialog);
                 if (control.IsChecked != true || !control.IsEnabled ||
                     string.IsNullOrWhiteSpace(AutomationProperties.GetName(control)))
                     throw new Exception("Riconoscimento o accessibilità mancanti.");
@@ -129,10 +129,10 @@ internal static partial class GuiSmokeChecks
                 ParallelTables = true,
                 TableMathematics = true
             };
-            var project = BrailleWorkProjects.Create(SmokeMathTableContent(),
+            var project = BrailleWorkProjects.Create(CreateMathematicsDocument(),
                 new BrailleLayoutOptions(40, 25, 1, 1, 0, 0, "", true, false, 1),
-                structure, new BraillePrintSelection(""), null, SmokeMathBrailleConfiguration());
-            var dialog = new AdvancedBrailleDialog(project, SmokeMathBrailleConfiguration());
+                structure, new BraillePrintSelection(""), null, CreateMathematicsConfiguration());
+            var dialog = new AdvancedBrailleDialog(project, CreateMathematicsConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
@@ -140,7 +140,7 @@ internal static partial class GuiSmokeChecks
                 // The reopened project must be clean with the box checked. TableCellHyphenation
                 // stays null because the table options are stored independently, and HasFormulas
                 // confirms the formulas survive in the restored source.
-                if (dialog.ProjectIsDirty || SmokeTableMathControl(dialog).IsChecked != true ||
+                if (dialog.ProjectIsDirty || FindMathematicsCheckBox(dialog).IsChecked != true ||
                     restored.Data.Structure.TableMathematics != true || restored.Data.Structure.TableCellHyphenation != null ||
                     !DocumentMath.HasFormulas(restored.Data.Source))
                     throw new Exception("Progetto matematico riaperto incoerente.");
@@ -149,11 +149,11 @@ internal static partial class GuiSmokeChecks
         });
         test("Formule nelle celle: controllo disabilitato senza tabelle", () =>
         {
-            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), SmokeMathBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), CreateMathematicsConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
-                if (SmokeTableMathControl(dialog).IsEnabled ||
+                if (FindMathematicsCheckBox(dialog).IsEnabled ||
                     dialog.ReadStructureOptionsForChecks().TableMathematics != null)
                     throw new Exception("Opzione disponibile senza tabelle.");
             }
@@ -169,17 +169,17 @@ internal static partial class GuiSmokeChecks
     {
         test("Testo misto nelle celle: percorso diretto, controllo accessibile e invalidazione", () =>
         {
-            var source = SmokeMixedMathTableContent();
+            var source = CreateMixedMathematicsDocument();
             // Same pattern one level deeper. Four flags are not enough for mixed text in cells;
             // only the fifth flag makes this source preparable.
             if (BrailleColumnTables.CanPrepareSource(source, true, true, true) ||
                 !BrailleColumnTables.CanPrepareSource(source, true, true, true, true))
                 throw new Exception("Percorso matematico incoerente.");
-            var dialog = new AdvancedBrailleDialog(source, SmokeMixedMathBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(source, CreateMixedMathematicsConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
-                var control = SmokeTableMixedMathControl(dialog);
+                var control = FindMixedMathematicsCheckBox(dialog);
                 if (control.IsChecked != true || !control.IsEnabled ||
                     string.IsNullOrWhiteSpace(AutomationProperties.GetName(control)))
                     throw new Exception("Riconoscimento o accessibilità mancanti.");
@@ -202,10 +202,10 @@ internal static partial class GuiSmokeChecks
                 TableMathematics = true,
                 TableMixedMathematics = true
             };
-            var project = BrailleWorkProjects.Create(SmokeMixedMathTableContent(),
+            var project = BrailleWorkProjects.Create(CreateMixedMathematicsDocument(),
                 new BrailleLayoutOptions(40, 25, 1, 1, 0, 0, "", true, false, 1),
-                structure, new BraillePrintSelection(""), null, SmokeMixedMathBrailleConfiguration());
-            var dialog = new AdvancedBrailleDialog(project, SmokeMixedMathBrailleConfiguration());
+                structure, new BraillePrintSelection(""), null, CreateMixedMathematicsConfiguration());
+            var dialog = new AdvancedBrailleDialog(project, CreateMixedMathematicsConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
@@ -213,7 +213,7 @@ internal static partial class GuiSmokeChecks
                 // TableMathematics is also set in the saved structure, but this check only
                 // requires TableMixedMathematics and its control to come back. Cell hyphenation
                 // must still be null.
-                if (dialog.ProjectIsDirty || SmokeTableMixedMathControl(dialog).IsChecked != true ||
+                if (dialog.ProjectIsDirty || FindMixedMathematicsCheckBox(dialog).IsChecked != true ||
                     restored.Data.Structure.TableMixedMathematics != true || restored.Data.Structure.TableCellHyphenation != null ||
                     !DocumentMath.HasFormulas(restored.Data.Source))
                     throw new Exception("Progetto matematico riaperto incoerente.");
@@ -222,11 +222,11 @@ internal static partial class GuiSmokeChecks
         });
         test("Testo misto nelle celle: controllo disabilitato senza tabelle", () =>
         {
-            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), SmokeMixedMathBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), CreateMixedMathematicsConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
-                if (SmokeTableMixedMathControl(dialog).IsEnabled ||
+                if (FindMixedMathematicsCheckBox(dialog).IsEnabled ||
                     dialog.ReadStructureOptionsForChecks().TableMixedMathematics != null)
                     throw new Exception("Opzione disponibile senza tabelle.");
             }
@@ -240,101 +240,9 @@ internal static partial class GuiSmokeChecks
     /// </summary>
     private static void RunBrailleTableWidthChecks(Action<string, Action> test)
     {
-        test("Larghezze Braille: applicazione condivisa conserva snapshot e invalida la preparazione", () =>
-        {
-            var dialog = new AdvancedBrailleDialog(SmokePlainTableContent(), SmokeBrailleConfiguration());
-            dialog.SkipClosePromptForChecks = true;
-            var previewStarted = false;
-            string notice = "";
-            dialog.PreparationStarted += _ => previewStarted = true;
-            dialog.PreparationNotice += status => notice = status;
-            try
-            {
-                var first = SmokeFindControlWithAutomationId<TextBox>(dialog, "BrailleTableWidthTable0");
-                var second = SmokeFindControlWithAutomationId<TextBox>(dialog, "BrailleTableWidthTable1");
-                var apply = SmokeFindControlWithAutomationId<Button>(dialog, "BrailleTableWidthApply");
-                first.Text = "12";
-                second.Text = "13";
-                apply.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                // Applying the widths must start a preparation, post exactly this notice and drop
-                // the current preview. This check also expects the project to stay clean after the
-                // apply.
-                if (!previewStarted || notice != "Preparazione invalidata; anteprima da rinnovare." ||
-                    dialog.ProjectIsDirty || dialog.Preview != null)
-                    throw new Exception("L’applicazione non ha invalidato la preparazione attuale.");
-                var request = dialog.CreateRequest();
-                // The request is built after the widths are applied. Changing its layout and then
-                // the draft text box must not reach what the request already holds, so the later
-                // edits must leave its widths unchanged.
-                request.Layout.TextSize = 72;
-                first.Text = "18";
-                if (request.Structure.EffectiveColumnWidths().SequenceEqual([20, 20, 10, 10]))
-                    throw new Exception("I bozze modificate hanno alterato la preparazione in corso.");
-            }
-            finally { dialog.Close(); }
-        });
-        test("Larghezze Braille: progetto riaperto conserva le scelte senza modifica implicita", () =>
-        {
-            var structure = new BrailleStructureOptions(2, 2, true, true, true) { ColumnWidth = 12 };
-            // With these arrays the reopened boxes must show "12" for table 0 and "10" for table
-            // 1. Reopening must leave TableColumnWidths exactly equal to what was saved.
-            structure.SetTableColumnWidths(0, [12, 0, 7, 7]);
-            structure.SetTableColumnWidths(1, [0, 10, 8, 8]);
-            var project = BrailleWorkProjects.Create(SmokePlainTableContent(),
-                new BrailleLayoutOptions(40, 25, 1, 1, 0, 0, "", true, false, 1), structure,
-                new BraillePrintSelection(""), null, SmokeBrailleConfiguration());
-            var dialog = new AdvancedBrailleDialog(project, SmokeBrailleConfiguration());
-            dialog.SkipClosePromptForChecks = true;
-            try
-            {
-                var restored = dialog.CaptureProject();
-                if (dialog.ProjectIsDirty || SmokeFindControlWithAutomationId<TextBox>(dialog, "BrailleTableWidthTable0").Text != "12" ||
-                    SmokeFindControlWithAutomationId<TextBox>(dialog, "BrailleTableWidthTable1").Text != "10" ||
-                    !project.Data.Structure.TableColumnWidths.SequenceEqual(restored.Data.Structure.TableColumnWidths))
-                    throw new Exception("Le scelte riaperte o la disponibilità hanno modificato il progetto.");
-            }
-            finally { dialog.Close(); }
-        });
-        test("Larghezze Braille: campi accessibili, bozze per tabella e applicazione invalida atomica", () =>
-        {
-            var dialog = new AdvancedBrailleDialog(SmokePlainTableContent(), SmokeBrailleConfiguration());
-            dialog.SkipClosePromptForChecks = true;
-            string notice = "";
-            dialog.PreparationNotice += status => notice = status;
-            try
-            {
-                var first = SmokeFindControlWithAutomationId<TextBox>(dialog, "BrailleTableWidthTable0");
-                var second = SmokeFindControlWithAutomationId<TextBox>(dialog, "BrailleTableWidthTable1");
-                var apply = SmokeFindControlWithAutomationId<Button>(dialog, "BrailleTableWidthApply");
-                // Both width fields need an accessible name. Apply starts disabled because there
-                // is no draft yet.
-                if (string.IsNullOrWhiteSpace(AutomationProperties.GetName(first)) ||
-                    string.IsNullOrWhiteSpace(AutomationProperties.GetName(second)) || apply.IsEnabled)
-                    throw new Exception("Nomi accessibili o bozze iniziali errati.");
-                first.Text = "12";
-                second.Text = "13";
-                // Typing a draft must not rebuild the text box, so the control found again must be
-                // the same instance. The notice must also switch to the "ready to apply" text and
-                // the Apply button must become enabled.
-                if (!ReferenceEquals(SmokeFindControlWithAutomationId<TextBox>(dialog, "BrailleTableWidthTable0"), first) ||
-                    !string.Equals(notice, "Larghezze pronte; applicale per aggiornare.", StringComparison.Ordinal) || !apply.IsEnabled)
-                    throw new Exception("Una bozza ha ricostruito il controllo o non è pronta all’applicazione.");
-                apply.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                // After a per-table apply, the single ColumnWidth must be 0 and each table must
-                // hold one profile built from its draft. The project must be dirty, the preview
-                // dropped and the invalidation notice posted.
-                if (!dialog.ProjectIsDirty || dialog.Preview != null || dialog.CaptureProject().Data.Structure.ColumnWidth != 0 ||
-                    !dialog.CaptureProject().Data.Structure.TableColumnWidths.SequenceEqual([new WidthProfile(12, 7, 7), new WidthProfile(10, 8, 8)]) ||
-                    notice != "Preparazione invalidata; anteprima da rinnovare.")
-                    throw new Exception("Applicazione per-tabella, profilo unico o stato invalidato incoerente.");
-                first.Text = "18";
-                // Changing a draft after applying must not change the stored width for table 0,
-                // which stays 12.
-                if (dialog.CaptureProject().Data.Structure.TableColumnWidths[0].Value != 12)
-                    throw new Exception("Una bozza successiva ha modificato la preparazione già applicata.");
-            }
-            finally { dialog.Close(); }
-        });
+        test("Larghezze Braille: applicazione condivisa conserva snapshot e invalida la preparazione", TableWidthsAreSnapshotted);
+        test("Larghezze Braille: progetto riaperto conserva le scelte senza modifica implicita", ReopenedTableWidthsMatch);
+        test("Larghezze Braille: campi accessibili, bozze per tabella e applicazione invalida atomica", TableWidthsDialogKeepsDraft);
     }
 
     /// <summary>
@@ -345,16 +253,16 @@ internal static partial class GuiSmokeChecks
     {
         test("Unioni verticali Braille: percorso diretto e controllo accessibile con invalidazione", () =>
         {
-            var source = SmokeVerticalMergeTableContent();
+            var source = CreateVerticalMergeDocument();
             // Here the second flag alone must fail and the third must succeed. That ties the
             // direct path for vertical merges to that single flag.
             if (BrailleColumnTables.CanPrepareSource(source, true) || !BrailleColumnTables.CanPrepareSource(source, true, true))
                 throw new Exception("Percorso diretto incoerente.");
-            var dialog = new AdvancedBrailleDialog(source, SmokeVerticalMergeBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(source, CreateVerticalMergeConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
-                var control = SmokeTableVerticalMergesControl(dialog);
+                var control = FindVerticalMergesCheckBox(dialog);
                 if (control.IsChecked != true || !control.IsEnabled || string.IsNullOrWhiteSpace(AutomationProperties.GetName(control)))
                     throw new Exception("Riconoscimento o nome accessibile assente.");
                 control.IsChecked = false;
@@ -375,17 +283,17 @@ internal static partial class GuiSmokeChecks
                 ParallelTables = true,
                 VerticalTableMerges = true
             };
-            var project = BrailleWorkProjects.Create(SmokeVerticalMergeTableContent(),
+            var project = BrailleWorkProjects.Create(CreateVerticalMergeDocument(),
                 new BrailleLayoutOptions(40, 25, 1, 1, 0, 0, "", true, false, 1), structure,
-                new BraillePrintSelection(""), null, SmokeVerticalMergeBrailleConfiguration());
-            var dialog = new AdvancedBrailleDialog(project, SmokeVerticalMergeBrailleConfiguration());
+                new BraillePrintSelection(""), null, CreateVerticalMergeConfiguration());
+            var dialog = new AdvancedBrailleDialog(project, CreateVerticalMergeConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
                 var restored = dialog.CaptureProject().Data.Structure;
                 // Only vertical merges were saved, so horizontal merges and cell hyphenation must
                 // come back as null.
-                if (dialog.ProjectIsDirty || SmokeTableVerticalMergesControl(dialog).IsChecked != true ||
+                if (dialog.ProjectIsDirty || FindVerticalMergesCheckBox(dialog).IsChecked != true ||
                     restored.VerticalTableMerges != true || restored.HorizontalTableMerges != null || restored.TableCellHyphenation != null)
                     throw new Exception("Politica riaperta incoerente.");
             }
@@ -393,11 +301,11 @@ internal static partial class GuiSmokeChecks
         });
         test("Unioni verticali Braille: controllo disabilitato senza tabelle", () =>
         {
-            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), SmokeVerticalMergeBrailleConfiguration());
+            var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Testo"), CreateVerticalMergeConfiguration());
             dialog.SkipClosePromptForChecks = true;
             try
             {
-                if (SmokeTableVerticalMergesControl(dialog).IsEnabled || dialog.ReadStructureOptionsForChecks().VerticalTableMerges != null)
+                if (FindVerticalMergesCheckBox(dialog).IsEnabled || dialog.ReadStructureOptionsForChecks().VerticalTableMerges != null)
                     throw new Exception("Scelta disponibile senza tabelle.");
             }
             finally { dialog.Close(); }

@@ -75,7 +75,7 @@ internal static partial class GuiSmokeChecks
 
     internal static void TableWidthsAreSnapshotted()
     {
-        var dialog = new AdvancedBrailleDialog(TableDocument(), BundledConfiguration()) { SkipClosePromptForChecks = true };
+        var dialog = new AdvancedBrailleDialog(CreateCaptionedTablesDocument(), BundledBrailleConfiguration()) { SkipClosePromptForChecks = true };
         var widths = new[] { 8, 8 };
         try
         {
@@ -107,12 +107,12 @@ internal static partial class GuiSmokeChecks
             TableColumnWidths = new Dictionary<string, IReadOnlyList<int>> { { "prima", new[] { 8, 8 } } }
         };
         var dialog = new AdvancedBrailleDialog(
-            BrailleWorkProjects.Create(TableDocument(),
+            BrailleWorkProjects.Create(CreateCaptionedTablesDocument(),
                 new BrailleLayoutOptions(40, 25, 1, 1, 0, 0, "", true, false, 1),
                 structure,
                 new BraillePrintSelection("", BraillePageParity.All, false, 1, true),
-                null, BundledConfiguration(), null, null),
-            BundledConfiguration()) { SkipClosePromptForChecks = true };
+                null, BundledBrailleConfiguration(), null, null),
+            BundledBrailleConfiguration()) { SkipClosePromptForChecks = true };
         try
         {
             // A project reopened with saved widths must start clean and show the same widths in
@@ -130,7 +130,7 @@ internal static partial class GuiSmokeChecks
 
     internal static void TableWidthsDialogKeepsDraft()
     {
-        var dialog = new BrailleTableWidthsDialog(TableDocument(), null, 38);
+        var dialog = new BrailleTableWidthsDialog(CreateCaptionedTablesDocument(), null, 38);
         try
         {
             PlaceOffscreen(dialog);
