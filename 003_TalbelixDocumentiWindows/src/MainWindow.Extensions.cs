@@ -277,6 +277,9 @@ public partial class MainWindow
             }
         });
 
+        AddCommand(view, "Vista di _lettura…", () => { if (Current is { } state) new ReadingViewDialog(GetContent(state)) { Owner = this }.ShowDialog(); });
+        AddCommand(view, "_Aspetto e leggibilità…", () => new AppearanceDialog { Owner = this }.ShowDialog());
+
         var tools = (MenuItem)MainMenu.Items.OfType<MenuItem>().First(m => m.Header.ToString() == "_Strumenti");
         AddCommand(tools, "Aggiorna campi, sommario e indici…", RefreshDocumentDerivedContent);
         AddCommand(tools, "Campi del documento: aggiorna i valori", RefreshDocumentTextFields);
