@@ -1,0 +1,118 @@
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Talbelix.Documenti.Core;
+using Talbelix.Documenti.Core.Export;
+using Talbelix.Documenti.Core.Import;
+using Xunit;
+
+namespace Talbelix.Tests;
+
+/// <summary>Job 13 (eBiblos recovery) through the Mac engine, and the byte rules it rests on.</summary>
+public class EbiblosTests
+{
+    private static byte[] U(string text) => Encoding.UTF8.GetBytes(text);
+    private static byte[] W(string text) => Encoding.Unicode.GetBytes(text + "\u2029");
+    private static byte[] Blob(byte[] bytes) { var length = new byte[4]; BinaryPrimitives.WriteInt32LittleEndian(length, bytes.Length); return [.. length, .. bytes]; }
+    private static byte[] Short(string text) => [checked((byte)text.Length), .. U(text)];
+
+    /// <summary>
+    /// EBIBLOS3 container as the reader parses it: metadata XML, RVF version, one text and one
+    /// paragraph style collection, two text records and, optionally, one subdocument resource named
+    /// "header" whose child inherits the styles.
+    /// </summary>
+    private static byte[] Source(bool subdocument = false)
+    {
+        byte[] child = [.. U("-8 1 3 2\r\n0 1 0 8 0 0\r\n"), .. W("Testata del libro")];
+        return [.. U("EBIBLOS3\r\n"), .. Blob(U("<Biblos><Bibliography><title>Libro di prova</title></Bibliography></Biblos>")),
+            .. U("-8 1 3 2\r\n-9 2 0 0 2 0 1\r\nBodyStyle\r\n"), .. Blob([0x0E, 1, .. Short("Style"), 0x0B, 0, 0, 0]),
+            .. U("-9 2 0 0 2 0 2\r\nBodyStyle\r\n"), .. Blob([0x0E, 1, .. Short("Alignment"), 7, .. Short("rvaLeft"), 0, 0]),
+            .. U("0 1 0 8 0 0\r\n"), .. W("Prima riga recuperata"), .. U("0 1 0 8 0 0\r\n"), .. W("Seconda riga"),
+            .. (subdocument ? [.. U("-9 2 0 0 2 0 8\r\nheader\r\n"), .. Blob(child)] : Array.Empty<byte>())];
+    }
+
+    private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
+    private static string[] Texts(JsonElement document) => document.GetProperty("paragraphs").EnumerateArray().Select(p => p.GetProperty("text").GetString()!).ToArray();
+
+    private static JsonElement Recover(byte[] source)
+    {
+        var (code, reply) = Engine.Run(new { operation = "recover-ebiblos", data = Convert.ToBase64String(source) });
+        Assert.True(code == 0 && reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        return reply.GetProperty("document");
+    }
+
+    [Fact]
+    public void RecoverEbiblosReadsTextAndTitle()
+    {
+        var document = Recover(Source());
+        Assert.Equal("Libro di prova", document.GetProperty("title").GetString());
+        Assert.Equal(["Prima riga recuperata", "Seconda riga"], Texts(document));
+    }
+
+    [Fact]
+    public void EbiblosReportDescribesTheLedger()
+    {
+        var document = Recover(Source());
+        var (code, reply) = Engine.Run(new { operation = "ebiblos-report", snapshot = document.GetProperty("snapshot").GetString() });
+        Assert.True(code == 0, reply.ToString());
+        Assert.Equal("valid", reply.GetProperty("state").GetString());
+        Assert.Contains("Registro di recupero eBiblos, schema 1", reply.GetProperty("report").GetString());
+    }
+
+    [Fact]
+    public void SubdocumentsCatalogAndCopyReadTheEmbeddedText()
+    {
+        var source = Source(subdocument: true);
+        var spec = new { mode = "manual", sourceData = Convert.ToBase64String(source), sourceSha256 = Hash(source), linked = false };
+        var (code, reply) = Engine.Run(new { operation = "ebiblos-subdocuments", ebiblosSpec = spec });
+        Assert.True(code == 0 && reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        var item = reply.GetProperty("catalog").GetProperty("items").EnumerateArray().Single();
+        Assert.Equal("header", item.GetProperty("name").GetString());
+        Assert.True(item.GetProperty("hasCopy").GetBoolean() && item.GetProperty("state").GetInt32() == (int)EbiblosSubdocumentState.Complete, reply.ToString());
+
+        var id = item.GetProperty("id").GetString();
+        (code, reply) = Engine.Run(new { operation = "ebiblos-subdocument-copy", ebiblosSpec = new { spec.mode, spec.sourceData, spec.sourceSha256, linked = false, occurrenceId = id } });
+        Assert.True(code == 0 && reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        Assert.Equal(["Testata del libro"], Texts(reply.GetProperty("document")));
+    }
+
+    [Fact]
+    public void ReconstructionAssignsTheSubdocumentToTheHeader()
+    {
+        var source = Source(subdocument: true);
+        var parent = Recover(source);
+        var (code, reply) = Engine.Run(new { operation = "page-settings", snapshot = parent.GetProperty("snapshot").GetString(), expectedModelSha256 = parent.GetProperty("modelSha256").GetString(), pageSettings = new Dictionary<string, string>() });
+        Assert.True(code == 0, reply.ToString());
+        var paged = reply.GetProperty("document");
+        var spec = new { mode = "manual", sourceData = Convert.ToBase64String(source), sourceSha256 = Hash(source), linked = true, occurrenceId = "", destination = 0, rich = false };
+        (code, reply) = Engine.Run(new { operation = "ebiblos-subdocuments", ebiblosSpec = new { spec.mode, spec.sourceData, spec.sourceSha256, linked = false } });
+        var id = reply.GetProperty("catalog").GetProperty("items")[0].GetProperty("id").GetString();
+        (code, reply) = Engine.Run(new { operation = "ebiblos-reconstruction", snapshot = paged.GetProperty("snapshot").GetString(), expectedModelSha256 = paged.GetProperty("modelSha256").GetString(), ebiblosSpec = new { spec.mode, spec.sourceData, spec.sourceSha256, spec.linked, occurrenceId = id, spec.destination, spec.rich } });
+        Assert.True(code == 0 && reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        Assert.Contains("Testata del libro", reply.GetProperty("reconstruction").GetProperty("description").GetString());
+    }
+
+    [Fact]
+    public void ChangedSourceIsRefused()
+    {
+        var source = Source(subdocument: true);
+        var spec = new { mode = "manual", sourceData = Convert.ToBase64String(source), sourceSha256 = Hash(Source()), linked = false };
+        var (code, reply) = Engine.Run(new { operation = "ebiblos-subdocuments", ebiblosSpec = spec });
+        Assert.False(code == 0 && reply.TryGetProperty("ok", out var ok) && ok.GetBoolean(), reply.ToString());
+        Assert.Throws<InvalidDataException>(() => EbiblosSubdocumentRecovery.FromBytes(source, Hash(Source())));
+    }
+
+    [Fact]
+    public void EditedTextIsSplicedIntoTheSourceBytes()
+    {
+        var source = Source();
+        var recovered = EbiblosTextRecovery.FromBytes(source, true).Document;
+        var paragraph = recovered.Paragraphs[1];
+        var edited = recovered with { Paragraphs = [recovered.Paragraphs[0], paragraph with { Text = "Seconda riga corretta", Runs = [paragraph.Runs![0] with { Text = "Seconda riga corretta" }] }] };
+        var result = EbiblosStructuredLinkedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, edited);
+        var prefix = source.Length - W("Seconda riga").Length;
+        Assert.True(result.Bytes.AsSpan(0, prefix).SequenceEqual(source.AsSpan(0, prefix)));
+        Assert.Equal(["Prima riga recuperata", "Seconda riga corretta"], EbiblosTextRecovery.FromBytes(result.Bytes, true).Document.Paragraphs.Select(p => p.Text));
+    }
+}
