@@ -1,0 +1,167 @@
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace Talbelix.Tests;
+
+/// <summary>The Mac engine's document jobs (GUIDE jobs 1-5): open and save in every format, edit, text tools, accessibility, indexes.</summary>
+public class DocumentsTests
+{
+    private static readonly object[] Paragraphs =
+    [
+        new { text = "Capitolo uno", style = 1, alignment = 0, runs = new object[] { new { text = "Capitolo uno" } } },
+        new { text = "Testo con corsivo.", style = 0, alignment = 0, runs = new object[] { new { text = "Testo con " }, new { text = "corsivo", italic = true }, new { text = "." } } },
+        new { text = "Sezione", style = 2, alignment = 0, runs = new object[] { new { text = "Sezione" } } },
+        new { text = "Fine.", style = 0, alignment = 0, runs = new object[] { new { text = "Fine." } } },
+    ];
+
+    private static string Encode(string format)
+    {
+        var (code, reply) = Engine.Run(new { operation = "encode", format, title = "Libro", author = "Autrice", paragraphs = Paragraphs });
+        Assert.Equal(0, code);
+        return reply.GetProperty("base64").GetString()!;
+    }
+
+    private static JsonElement Decode(string format, string base64)
+    {
+        var (code, reply) = Engine.Run(new { operation = "decode", format, data = base64 });
+        Assert.True(code == 0, reply.ToString());
+        return reply.GetProperty("document");
+    }
+
+    private static string[] Texts(JsonElement document) => document.GetProperty("paragraphs").EnumerateArray().Select(p => p.GetProperty("text").GetString()!).ToArray();
+
+    private static (string Snapshot, string Sha) Opened()
+    {
+        var document = Decode("tadoc", Encode("tadoc"));
+        return (document.GetProperty("snapshot").GetString()!, document.GetProperty("modelSha256").GetString()!);
+    }
+
+    private static string WithoutEntry(string base64, string entry)
+    {
+        using var output = new MemoryStream();
+        using (var source = new ZipArchive(new MemoryStream(Convert.FromBase64String(base64))))
+        using (var target = new ZipArchive(output, ZipArchiveMode.Create, true))
+            foreach (var item in source.Entries.Where(e => e.FullName != entry))
+            {
+                using var from = item.Open(); using var to = target.CreateEntry(item.FullName).Open(); from.CopyTo(to);
+            }
+        return Convert.ToBase64String(output.ToArray());
+    }
+
+    [Fact]
+    public void TadocAndDocxRoundTripKeepTextStylesAndRuns()
+    {
+        foreach (var format in new[] { "tadoc", "docx" })
+        {
+            var document = Decode(format, Encode(format));
+            Assert.Equal(["Capitolo uno", "Testo con corsivo.", "Sezione", "Fine."], Texts(document));
+            Assert.Equal(2, document.GetProperty("paragraphs")[2].GetProperty("style").GetInt32());
+            Assert.True(document.GetProperty("paragraphs")[1].GetProperty("runs")[1].GetProperty("italic").GetBoolean());
+            Assert.Equal("Autrice", document.GetProperty("author").GetString());
+        }
+        // Without the model copy the Word body itself is read, with the same text, headings and emphasis.
+        var word = Decode("docx", WithoutEntry(Encode("docx"), "customXml/talbelix-v1.json"));
+        Assert.Equal(["Capitolo uno", "Testo con corsivo.", "Sezione", "Fine."], Texts(word));
+        Assert.Equal(1, word.GetProperty("paragraphs")[0].GetProperty("style").GetInt32());
+        Assert.True(word.GetProperty("paragraphs")[1].GetProperty("runs")[1].GetProperty("italic").GetBoolean());
+        Assert.Equal(["Capitolo uno", "Testo con corsivo.", "Sezione", "Fine."], Texts(Decode("txt", Encode("txt"))));
+    }
+
+    [Fact]
+    public void EpubHtmlRtfTexAndDocOpen()
+    {
+        var (snapshot, sha) = Opened();
+        foreach (var format in new[] { "epub", "html" })
+        {
+            var (code, reply) = Engine.Run(new { operation = "export-preview", snapshot, expectedModelSha256 = sha, format });
+            Assert.True(code == 0, reply.ToString());
+            var data = reply.GetProperty("value").GetProperty("base64").GetString()!;
+            if (format == "epub") data = WithoutEntry(data, "EPUB/talbelix-v1.json");
+            var document = Decode(format, data);
+            Assert.Equal(["Capitolo uno", "Testo con corsivo.", "Sezione", "Fine."], Texts(document));
+            Assert.Equal(2, document.GetProperty("paragraphs")[2].GetProperty("style").GetInt32());
+        }
+        var rtf = Decode("rtf", Convert.ToBase64String(Encoding.ASCII.GetBytes(@"{\rtf1\ansi Primo \b forte\b0 .\par Secondo \'e8 qui.\par}")));
+        Assert.Equal(["Primo forte.", "Secondo è qui."], Texts(rtf));
+        var tex = Decode("tex", Convert.ToBase64String(Encoding.UTF8.GetBytes("\\title{Appunti}\\begin{document}\n\\section{Introduzione}\nTesto con \\textbf{forte}. % nota\n\\begin{itemize}\n\\item uno\n\\end{itemize}\n\\end{document}")));
+        Assert.Equal("Appunti", tex.GetProperty("title").GetString());
+        Assert.Equal(["Introduzione", "Testo con forte.", "uno"], Texts(tex));
+        Assert.Equal(2, tex.GetProperty("paragraphs")[0].GetProperty("style").GetInt32());
+        // A .doc that is really a DOCX package opens, with a notice to save it under the right extension.
+        var doc = Decode("doc", Encode("docx"));
+        Assert.Equal("Capitolo uno", Texts(doc)[0]);
+        Assert.Contains(doc.GetProperty("warnings").EnumerateArray(), w => w.GetString()!.Contains("DOCX"));
+    }
+
+    [Fact]
+    public void BadInputsAndChangedDocumentsAreRefused()
+    {
+        var (doc, docReply) = Engine.Run(new { operation = "decode", format = "doc", data = Convert.ToBase64String("non è un documento"u8.ToArray()) });
+        Assert.Equal(1, doc);
+        Assert.StartsWith("Formato DOC non riconosciuto", docReply.GetProperty("error").GetString());
+        var (recovered, recoveredReply) = Engine.Run(new { operation = "recover-tadoc", data = Encode("tadoc"), expectedModelSha256 = "00" });
+        Assert.Equal(1, recovered);
+        Assert.Equal("Il modello recuperato non corrisponde al registro.", recoveredReply.GetProperty("error").GetString());
+        var (snapshot, _) = Opened();
+        var (stale, _) = Engine.Run(new { operation = "accessibility-review", snapshot, expectedModelSha256 = "0000" });
+        Assert.Equal(1, stale);
+        var (html, htmlReply) = Engine.Run(new { operation = "decode", format = "html", data = Convert.ToBase64String("<html><body><p>aperto"u8.ToArray()) });
+        Assert.Equal(1, html);
+        Assert.Contains("XHTML", htmlReply.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void EditingDocumentPropertiesChangesTheTitle()
+    {
+        var (snapshot, sha) = Opened();
+        var (code, reply) = Engine.Run(new { operation = "document-properties", snapshot, expectedModelSha256 = sha, properties = new Dictionary<string, string> { ["title"] = "Nuovo titolo" } });
+        Assert.True(code == 0, reply.ToString());
+        Assert.Equal("Nuovo titolo", reply.GetProperty("document").GetProperty("title").GetString());
+        Assert.Equal(4, reply.GetProperty("document").GetProperty("paragraphs").GetArrayLength());
+    }
+
+    [Fact]
+    public void TextStatisticsCountWords()
+    {
+        var (code, reply) = Engine.Run(new { operation = "text-utility", command = "statistics", text = "Una frase. Due parole." });
+        Assert.Equal(0, code);
+        Assert.StartsWith("Parole: 4.", reply.GetProperty("string").GetString());
+    }
+
+    [Fact]
+    public void AccessibilityReviewAndAccessibleCopy()
+    {
+        var (snapshot, sha) = Opened();
+        var (code, reply) = Engine.Run(new { operation = "accessibility-review", snapshot, expectedModelSha256 = sha });
+        Assert.Equal(0, code);
+        Assert.Equal(0, reply.GetProperty("review").GetProperty("totalIssues").GetInt32());
+        var (copy, copyReply) = Engine.Run(new { operation = "accessible-copy", snapshot, expectedModelSha256 = sha });
+        Assert.True(copy == 0, copyReply.ToString());
+        Assert.Equal("Libro", copyReply.GetProperty("document").GetProperty("title").GetString());
+    }
+
+    [Fact]
+    public void ContentsReportAndEmbeddedContentsNavigateToTheirHeadings()
+    {
+        var (snapshot, sha) = Opened();
+        var report = new { mode = "contents", includePages = false, reportParagraphIndex = 2 };
+        var (code, reply) = Engine.Run(new { operation = "index-copy", snapshot, expectedModelSha256 = sha, indexSpec = report });
+        Assert.True(code == 0, reply.ToString());
+        var copy = reply.GetProperty("document");
+        var (navigate, targets) = Engine.Run(new { operation = "index-navigate", snapshot = copy.GetProperty("snapshot").GetString(), expectedModelSha256 = copy.GetProperty("modelSha256").GetString(), data = snapshot, indexSpec = report });
+        Assert.Equal(0, navigate);
+        Assert.Equal(2, targets.GetProperty("targets")[0].GetProperty("paragraphIndex").GetInt32());
+        var embedded = new { mode = "insert-contents", includePages = false, insertionIndex = 0, reportParagraphIndex = 2 };
+        (code, reply) = Engine.Run(new { operation = "index-copy", snapshot, expectedModelSha256 = sha, indexSpec = embedded });
+        Assert.True(code == 0, reply.ToString());
+        var inserted = reply.GetProperty("document");
+        var (describe, described) = Engine.Run(new { operation = "describe-snapshot", snapshot = inserted.GetProperty("snapshot").GetString() });
+        Assert.Equal(0, describe);
+        Assert.Equal(["Sommario", "Capitolo uno", "Sezione", "Capitolo uno"], Texts(described.GetProperty("document")).Take(4));
+        (navigate, targets) = Engine.Run(new { operation = "index-embedded-navigate", snapshot = inserted.GetProperty("snapshot").GetString(), expectedModelSha256 = inserted.GetProperty("modelSha256").GetString(), indexSpec = embedded });
+        Assert.Equal(0, navigate);
+        Assert.Equal(5, targets.GetProperty("targets")[0].GetProperty("paragraphIndex").GetInt32());
+    }
+}
