@@ -286,6 +286,7 @@ public partial class MainWindow
         AddCommand(tools, "Campi del documento: gestisci…", ManageDocumentTextFields);
         AddCommand(tools, "Braille: _impagina ed esporta BRF o PEF…", () =>
             AdvancedBraille_Click(this, new RoutedEventArgs()));
+        AddCommand(tools, "Apri Braille già tradotto…", () => new BrailleReadyDialog(_brailleConfiguration, true) { Owner = this }.ShowDialog());
         AddCommand(tools, "Formula matematica o chimica in Braille italiano…", OpenMathBraille);
         AddCommand(tools, "Matematica: formule recuperate dal documento…", OpenRecoveredFormulas);
         AddCommand(tools, "Spartito MusicXML in Braille…", OpenMusicBraille);
