@@ -41,7 +41,7 @@ internal static class MacTactileRaster
         {
             project,
             projectSha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(project))),
-            drawing.SourceSha256,
+            declaredSourceSha256 = drawing.SourceSha256,
             sourceSha256 = hash,
             drawing.Title,
             drawing.Description,
@@ -53,7 +53,7 @@ internal static class MacTactileRaster
             drawing.HeightMm,
             drawing.DotRows,
             rowDescriptions = Enumerable.Range(1, drawing.Rows).Select(row => TactileRaster.DescribeRow(drawing, row)).ToArray(),
-            description = drawing.Describe(),
+            summary = drawing.Describe(),
             svgBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(TactileRaster.ToSvg(drawing))),
             sceneJson = TactileSceneService.ToJson(scene)
         }
