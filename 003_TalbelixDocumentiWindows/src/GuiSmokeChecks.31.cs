@@ -7,6 +7,7 @@ using Talbelix.Documenti.Core.Export;
 using System.Text.Json;
 using Talbelix.Documenti.Core.Braille;
 using Paragraph = Talbelix.Documenti.Core.Paragraph;
+using System.IO;
 namespace Talbelix.Documenti.Windows;
 internal static partial class GuiSmokeChecks {
     internal static DocumentContent AddressDocument(string destination) => new DocumentContent("Indirizzi", "", [
@@ -47,7 +48,7 @@ internal static partial class GuiSmokeChecks {
     /// <summary>
     /// ListStartNumber left null means the sequence uses its default start.
     /// </summary>
-    internal static Paragraph OrderedListItem(string text,string? id=null,int? start=null)=>new Paragraph(text){Formatting=new ParagraphFormatting(ParagraphAlignment.Left,0,0,0,0,0,1,false,ListKind.Ordered){ListSequenceId=id,ListStartNumber=start}};
+    internal static Paragraph OrderedListItem(string text,string? id=null,int? start=null)=>new Paragraph(text){Formatting=new ParagraphFormatting(ParagraphAlignment.Left,0,0,0,0,0,1,false,ListKind.Numbered){ListSequenceId=id,ListStartNumber=start}};
     internal static DocumentContent ListDocument(params Paragraph[] p)=>new DocumentContent("Elenchi","Autrice",p);
     internal static DocumentContent ReadListFlow(System.Windows.Documents.FlowDocument f,DocumentContent d)=>WpfRichAdapter.Read(f,d,d.Title,d.Author);
     /// <summary>

@@ -76,7 +76,7 @@ bool tabs=false)
 // any field dropped on the round trip shows up in the model comparison.
 var format=new ParagraphFormatting(ParagraphAlignment.Center,18,9,-3,6,12,1);
 if(tabs)format=format with{TabStops=new[]{36.0},DetailedTabStops=new[]{
-new ParagraphTabStop(36,TabStopAlignment.Center,TabStopLeader.Dot)}};
+new ParagraphTabStop(36,TabStopAlignment.Center,TabStopLeader.Dots)}};
 // Three identical-format paragraphs, each split into two spans, so that a single-paragraph edit
 // can be told apart from the others.
 var paragraphs=Enumerable.Range(0,3).Select(i=>

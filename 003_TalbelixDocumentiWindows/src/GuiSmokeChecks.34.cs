@@ -20,8 +20,8 @@ internal static partial class GuiSmokeChecks
             PlaceOffscreen(dialog);
             dialog.Show();
             PumpEvents();
-            TextBoxByLabel(dialog, "Posizione").Text = "7";
-            TextBoxByLabel(dialog, "_Lunghezza").Text = "3";
+            FindTextBox(dialog, "Posizione").Text = "7";
+            FindTextBox(dialog, "_Lunghezza").Text = "3";
             Descendants(dialog).OfType<ComboBox>().Single().SelectedIndex = 1;
             ClickButton(dialog, "A_ggiungi intervallo");
             // Adding a range only edits the dialog's proposal; Accepted and Plan must stay unset
@@ -268,7 +268,7 @@ internal static partial class GuiSmokeChecks
 
     internal static void HyphenationOffByDefault()
     {
-        var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("documentazione", "", ""), HyphenationConfiguration())
+        var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("documentazione", "", ""), BundledBrailleConfiguration())
             { SkipClosePromptForChecks = true };
         try
         {
@@ -286,7 +286,7 @@ internal static partial class GuiSmokeChecks
 
     internal static void HyphenationSurvivesReopen()
     {
-        var dialog = new AdvancedBrailleDialog(HyphenationProject(), HyphenationConfiguration()) { SkipClosePromptForChecks = true };
+        var dialog = new AdvancedBrailleDialog(CreateBrailleWorkProject(), BundledBrailleConfiguration()) { SkipClosePromptForChecks = true };
         try
         {
             if (dialog.ReadStructureOptionsForChecks().ItalianHyphenation != true
@@ -302,7 +302,7 @@ internal static partial class GuiSmokeChecks
 
     internal static void HyphenationExceptionsAreValidated()
     {
-        var project = HyphenationProject();
+        var project = CreateBrailleWorkProject();
         var source = project.Data.Source;
         var layout = project.Data.Layout;
         // Exception rules are kept while hyphenation itself is null, to confirm inactive rules are
@@ -313,8 +313,8 @@ internal static partial class GuiSmokeChecks
             ItalianHyphenationExceptions = "pa-u-ra"
         };
         project = BrailleWorkProjects.Create(source, layout, structure, project.Data.Selection,
-            null, HyphenationConfiguration(), null, null);
-        var dialog = new AdvancedBrailleDialog(project, HyphenationConfiguration()) { SkipClosePromptForChecks = true };
+            null, BundledBrailleConfiguration(), null, null);
+        var dialog = new AdvancedBrailleDialog(project, BundledBrailleConfiguration()) { SkipClosePromptForChecks = true };
         try
         {
             if (dialog.ReadStructureOptionsForChecks().ItalianHyphenationExceptions != "pa-u-ra"
@@ -375,7 +375,7 @@ internal static partial class GuiSmokeChecks
 
     internal static void HyphenationCanBeDisabled()
     {
-        var dialog = new AdvancedBrailleDialog(HyphenationProject(), HyphenationConfiguration()) { SkipClosePromptForChecks = true };
+        var dialog = new AdvancedBrailleDialog(CreateBrailleWorkProject(), BundledBrailleConfiguration()) { SkipClosePromptForChecks = true };
         try
         {
             PlaceOffscreen(dialog);

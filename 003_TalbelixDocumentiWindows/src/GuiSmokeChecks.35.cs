@@ -98,7 +98,7 @@ internal static partial class GuiSmokeChecks
     {
         var original = TactileScene.Empty;
         var originalJson = TactileSceneService.ToJson(original);
-        var ellipseDialog = new TactileCurveDialog(original);
+        var ellipseDialog = new TactileCurveDialog(original, null);
         try
         {
             PlaceOffscreen(ellipseDialog);
@@ -138,8 +138,8 @@ internal static partial class GuiSmokeChecks
             if (Descendants(functionDialog).OfType<TextBox>().Any(t => string.IsNullOrWhiteSpace(AutomationProperties.GetName(t))) || functionDialog.CanApply) throw new Exception("Campi senza nome o applicazione prematura.");
             // PrepareAsync is awaited to completion here so that CanApply and Result are settled
             // before they are read.
-            WaitFor(functionDialog.PrepareAsync());
-            if (!functionDialog.CanApply || functionDialog.Result?.Elements.Single().Kind != TactileKind.Plot || TactileSceneService.ToJson(functionOrigin) != functionJson) throw new Exception("Preflight incompleto o origine modificata.");
+            WaitForTask(functionDialog.PrepareAsync());
+            if (!functionDialog.CanApply || functionDialog.Result?.Elements.Single().Kind != TactileKind.FunctionPlot || TactileSceneService.ToJson(functionOrigin) != functionJson) throw new Exception("Preflight incompleto o origine modificata.");
         }
         finally { functionDialog.Close(); }
     }
@@ -160,7 +160,7 @@ internal static partial class GuiSmokeChecks
             // The formula changes before PrepareAsync, so the result must show the new expression
             // while keeping the original Id and rotation.
             modified.SetFormulaForChecks("x^2");
-            WaitFor(modified.PrepareAsync());
+            WaitForTask(modified.PrepareAsync());
             var result = modified.Result?.Elements.Single();
             if (result?.Id != plot.Id || result.Plot?.RotationDegrees != 20 || result.Plot.Options.Expression != "x^2") throw new Exception("Modifica perde parametri.");
         }
@@ -254,7 +254,7 @@ internal static partial class GuiSmokeChecks
             PumpEvents();
             // The styles are read back from the live WPF document, not from the recovered model,
             // so a loss during the load into WPF is caught.
-            var paragraph = WpfRichAdapter.Read((window.EditorForSmokeTest ?? throw new InvalidOperationException("Editor assente.")).Document, recovered.Document).Paragraphs.Single();
+            var paragraph = WpfRichAdapter.Read((window.EditorForSmokeTest ?? throw new InvalidOperationException("Editor assente.")).Document, recovered.Document, recovered.Document.Title, recovered.Document.Author).Paragraphs.Single();
             var run = paragraph.EffectiveRuns.Single(r => r.Text == "Copia formattata").Formatting;
             Require(run is not null && run.Bold && run.Italic && run.Underline && run.FontSize == 13.5 && run.Color == "#123456" && paragraph.Formatting?.Alignment == Talbelix.Documenti.Core.ParagraphAlignment.Center, "Stili recuperati non presenti nel documento WPF reale.");
             // The recovered copy takes a derived name and must be marked as needing its own save,

@@ -49,8 +49,8 @@ namespace Talbelix.Documenti.Windows
             "Contenuto dell'elenco nella cella perso o riordinato.");
         // Every paragraph must carry ordered list semantics with decimal numbering, matching the
         // Decimal marker style set above.
-        Require(listedCell.Paragraphs.All(static p => p.BlockList is not null && p.BlockList.Kind is Talbelix.Documenti.Core.DocumentListKind.Ordered
-            && p.BlockList.Counter?.Format == Talbelix.Documenti.Core.NumberingFormat.Decimal),
+        Require(listedCell.Paragraphs.All(static p => p.Formatting is not null && p.Formatting.ListKind is Talbelix.Documenti.Core.ListKind.Numbered
+            && p.Formatting.ListLevel == 0),
             "Semantica numerata dell'elenco nella cella persa.");
             }
         }

@@ -23,12 +23,8 @@ using WpfButton = System.Windows.Controls.Button;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 using Paragraph = Talbelix.Documenti.Core.Paragraph;
 using Talbelix.Documenti.Core;
-using Talbelix.Documenti.Core.Automation;
 using Talbelix.Documenti.Core.Export;
-using Talbelix.Documenti.Core.Fonts;
 using Talbelix.Documenti.Core.Import;
-using Talbelix.Documenti.Pdf;
-using Talbelix.Documenti.Windows.Automation;
 
 namespace Talbelix.Documenti.Windows;
 
@@ -47,7 +43,7 @@ internal static partial class GuiSmokeChecks
                     Runs = [new InlineSpan(
                         "Sito",
                         new InlineFormatting(Bold: true),
-                        Href: "https://example.invalid/")]
+                        Link: "https://example.invalid/")]
                 }]);
                 DocumentContent source = new(
                     "Sezioni",
@@ -130,9 +126,9 @@ internal static partial class GuiSmokeChecks
     private static void RunEbiblosExplicitStyleUnitsChecks(Action<string, Action> test)
     {
         test("Salvataggio eBiblos: unità twip conservate con provenienza finale", static () =>
-            PreservesExplicitStyleUnit(1,"twips"));
+            CheckExplicitStyleUnitsPreserved(1,"twips"));
         test("Salvataggio eBiblos: unità EMU conservate con provenienza finale", static () =>
-            PreservesExplicitStyleUnit(2,"EMU"));
+            CheckExplicitStyleUnitsPreserved(2,"EMU"));
         test("Salvataggio eBiblos: unità non riconosciute rifiutate nel ridimensionamento", static () =>
         {
             byte[] source=ExplicitStyleUnitsFixture(9);DocumentContent document=EbiblosTextRecovery.FromBytes(source,true).Document;
@@ -156,7 +152,7 @@ internal static partial class GuiSmokeChecks
     private static void RunEbiblosInitializedTextChecks(Action<string, Action> test)
     {
         test("Salvataggio eBiblos: inizializzazione verificata e indice iniziale conservati",
-            static () => PreservesParagraphLayout(InitializedTextFixture()));
+            static () => InitializedCopyKeepsTabsAndGeometry());
         test("Salvataggio eBiblos: indice diverso da zero fuori dal profilo iniziale", static () =>
         {
             byte[] source=InitializedTextFixture("1");
