@@ -58,6 +58,7 @@ public class BrailleTests
         var prepared = Ok(new { operation = "braille-prepare", snapshot, expectedModelSha256 = sha }).GetProperty("result");
         Assert.True(prepared.GetProperty("pages").GetInt32() > 2);
         Assert.NotEmpty(Convert.FromBase64String(prepared.GetProperty("brf").GetString()!));
+        Ok(new { operation = "braille-project-open", data = prepared.GetProperty("project").GetString() });
         var volumes = Ok(new { operation = "braille-volumes", snapshot, expectedModelSha256 = sha, volumePageLimit = 2 }).GetProperty("result");
         Assert.True(volumes.GetProperty("volumeCount").GetInt32() > 1);
         var proof = Ok(new { operation = "braille-proof", snapshot, expectedModelSha256 = sha }).GetProperty("result");
@@ -75,7 +76,9 @@ public class BrailleTests
     [Fact]
     public void ReadyBrailleOpensBrfAndPefAndTheirParts()
     {
-        Assert.Equal(2, Ok(new { operation = "ready-braille", format = "brf", data = Brf() }).GetProperty("pages").GetArrayLength());
+        var brf = Ok(new { operation = "ready-braille", format = "brf", data = Brf() });
+        Assert.Equal(2, brf.GetProperty("pageCount").GetInt32());
+        Assert.StartsWith("⠏⠁⠛⠑⠀⠼⠁", brf.GetProperty("unicode").GetString());
         var pef = Ok(new { operation = "ready-braille", format = "pef", data = B64(Pef) });
         Assert.Contains("1 volumi, 2 sezioni, 3 pagine", pef.ToString());
         var part = Ok(new { operation = "extract-pef-part", data = B64(Pef), pefPart = new { volume = 1, section = 2 } });
@@ -86,7 +89,7 @@ public class BrailleTests
     [Fact]
     public void PrinterJobAndHandoffFromAReadyBrf()
     {
-        Assert.True(Ok(new { operation = "printer-catalog" }).ToString().Contains("index-basic-d-v5"));
+        Assert.Contains("index-basic-d-v5", Ok(new { operation = "printer-catalog" }).ToString());
         var device = new { modelId = "manual", paperWidthMm = 280, paperHeightMm = 300, cellsPerLine = 40, linesPerPage = 25, encoding = 1, configurationConfirmed = true };
         var job = Ok(new { operation = "printer-prepare", printerSpec = new { mode = "job", device, readyData = Brf(), readyFormat = "brf" } });
         Assert.True(job.GetProperty("canSubmit").GetBoolean(), job.ToString());

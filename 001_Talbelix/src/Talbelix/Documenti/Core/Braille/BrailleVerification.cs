@@ -13,7 +13,7 @@ public static class BrailleVerification
         Assert(LibLouisNative.EncodeInput("Aè", 2).Length is 4, "widechar16 counts UTF-16 units");
         Assert(LibLouisNative.EncodeInput("Aè", 4).Length is 8, "widechar32 counts scalars");
         Assert(LibLouisNative.EncodeInput("😀", 4).Length is 4, "supplementary scalar uses one widechar32");
-        Assert(() => BraillePreparationService.ValidateSourceText(""), "invalid Unicode rejected");
+        Assert(() => BraillePreparationService.ValidateSourceText("\uD800"), "invalid Unicode rejected");
         Assert(() => BraillePreparationService.ValidateSourceText("a\0b"), "embedded NUL rejected");
         Assert(() => BraillePreparationService.ValidateSourceText("a\tb"), "tab requires explicit conversion");
         BraillePreparationService.ValidateSourceText("a\r\n\nè😀");
