@@ -4,7 +4,7 @@ namespace Talbelix.Documenti.Core;
 
 public sealed record EmbeddedIndexRow(
 	string Marker,
-	string EntryId);
+	string? EntryId);
 
 public sealed record EmbeddedIndexState(
 	int Schema,
