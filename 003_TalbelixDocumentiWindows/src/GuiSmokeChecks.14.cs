@@ -133,7 +133,7 @@ internal static partial class GuiSmokeChecks
         test("Cella ereditata: selezione dal dialogo usa il nuovo percorso e conserva testo e geometria", () =>
         {
             byte[] sourceBytes = InheritedCellSourceBytes();
-            DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, applyCorrections: true).Document;
+            DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, true).Document;
             DocumentContent edited = ApplyInheritedCellSelection(source);
             EbiblosInheritedNestedRangeFormattingRewriteResult result = MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(sourceBytes, edited);
             // Throws if the result does not belong to this edited document.
@@ -155,7 +155,7 @@ internal static partial class GuiSmokeChecks
         test("Cella ereditata: apertura senza modifiche mantiene byte e percorso104", () =>
         {
             byte[] sourceBytes = InheritedCellSourceBytes();
-            DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, applyCorrections: true).Document;
+            DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, true).Document;
             EbiblosInheritedNestedRangeFormattingRewriteResult result = MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(sourceBytes, source);
             EbiblosInheritedNestedRangeFormattingSourceWriter.RequireCurrent(source, result);
             // Opening without edits must report no changes and return the source bytes unchanged,
@@ -170,7 +170,7 @@ internal static partial class GuiSmokeChecks
         test("Cella ereditata: richiesta successiva e percorso precedente restano protetti", () =>
         {
             byte[] sourceBytes = InheritedCellSourceBytes();
-            DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, applyCorrections: true).Document;
+            DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, true).Document;
             DocumentContent edited = ApplyInheritedCellSelection(source);
             EbiblosInheritedNestedRangeFormattingRewriteResult result = MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(sourceBytes, edited);
             // The with-expression copies the document with a new title, so the earlier result no
@@ -195,7 +195,7 @@ internal static partial class GuiSmokeChecks
         // The source bytes come from the writer itself, so recovery and rewrite are compared
         // against a file the writer produced.
         byte[] cleanBytes = EbiblosFormattedDocumentWriter.Prepare(cleanSource).Bytes;
-        DocumentContent source = EbiblosTextRecovery.FromBytes(cleanBytes, applyCorrections: true).Document;
+        DocumentContent source = EbiblosTextRecovery.FromBytes(cleanBytes, true).Document;
         test("Lingua recuperata: no-op eBiblos dopo lettura editor", () =>
         {
             FlowDocument roundTripDocument = WpfRichAdapter.Create(source);
@@ -241,7 +241,7 @@ internal static partial class GuiSmokeChecks
                 .Concat(Encoding.UTF8.GetBytes("-8 1 3 2\r\n0 1 0 8 0 0\r\n"))
                 .Concat(Encoding.Unicode.GetBytes("Testo\u2029"))
                 .ToArray();
-            DocumentContent noStyleSource = EbiblosTextRecovery.FromBytes(minimal, applyCorrections: true).Document;
+            DocumentContent noStyleSource = EbiblosTextRecovery.FromBytes(minimal, true).Document;
             DocumentContent readBack = WpfRichAdapter.Read(WpfRichAdapter.Create(noStyleSource), noStyleSource, noStyleSource.Title, noStyleSource.Author);
             // Values missing from the source must come back as null, not as empty collections or
             // default formatting, and the write must reproduce the input bytes.

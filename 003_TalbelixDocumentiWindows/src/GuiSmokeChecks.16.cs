@@ -31,10 +31,10 @@ internal static partial class GuiSmokeChecks
                         [
                             new DocumentTableRow(
                             [
-                                Cell("Unita", 2, 2),
-                                Cell("Da rimuovere"),
+                                SpanningCell("Unita", 2, 2),
+                                SpanningCell("Da rimuovere"),
                             ]),
-                            new DocumentTableRow([Cell("Destra")]),
+                            new DocumentTableRow([SpanningCell("Destra")]),
                         ],
                         missingXhtmlDimensions: true),
                 ],
@@ -75,7 +75,7 @@ internal static partial class GuiSmokeChecks
                             [
                                 new DocumentTableCell(
                                     [new Paragraph("Unita")],
-                                    columnSpan: 2) { RowSpan = 2 },
+                                    ColumnSpan: 2) { RowSpan = 2 },
                             ]),
                             new DocumentTableRow([]),
                         ]),
@@ -118,7 +118,7 @@ internal static partial class GuiSmokeChecks
                             [
                                 new DocumentTableCell(
                                     [new Paragraph("Unita")],
-                                    columnSpan: 2) { RowSpan = 2 },
+                                    ColumnSpan: 2) { RowSpan = 2 },
                             ]),
                             new DocumentTableRow([]),
                         ]),
@@ -156,7 +156,7 @@ internal static partial class GuiSmokeChecks
                             [
                                 new DocumentTableCell(
                                     [new Paragraph("Originale")],
-                                    columnSpan: 2),
+                                    ColumnSpan: 2),
                             ]),
                         ]),
                 ],
@@ -193,8 +193,8 @@ internal static partial class GuiSmokeChecks
                         "tabella",
                         1,
                         [
-                            new DocumentTableRow([GridEditorCell("A"), GridEditorCell("B")]),
-                            new DocumentTableRow([GridEditorCell("C"), GridEditorCell("D")]),
+                            new DocumentTableRow([SimpleCell("A"), SimpleCell("B")]),
+                            new DocumentTableRow([SimpleCell("C"), SimpleCell("D")]),
                         ]),
                 ],
             };
@@ -236,12 +236,12 @@ internal static partial class GuiSmokeChecks
         // inserted before it.
         test("Paragrafi interni: il nuovo blocco WPF sposta il suffisso senza cambiarne i byte", () =>
         {
-            var importSource = GuiSmokeMiddleParagraphBytes();
+            var importSource = EbiblosFormattedFixture();
             var document = EbiblosTextRecovery.FromBytes(
-                importSource, preserveOriginalLegacyBytes: true).Document;
+                importSource, true).Document;
             var flow = WpfRichAdapter.Create(document);
-            AddWpfGuiParagraphAfter(flow, document, 1, "Centro città á 😀");
-            var edited = RoundTripWpfGuiMiddleParagraphDocument(flow, document);
+            InsertParagraph(flow, document, 1, "Centro città á 😀");
+            var edited = ReadInsertedFlow(flow, document);
 
             var result = MainWindow.PrepareMiddleParagraphEbiblosCopyForSmokeTest(importSource, edited);
             // RequireCurrent must accept the pair it was prepared from. The later test relies on
@@ -268,12 +268,12 @@ internal static partial class GuiSmokeChecks
         // source record 5 to output record 3 (5 − 2). The old second paragraph becomes the first.
         test("Paragrafi interni: rimuovere il primo blocco WPF elimina esattamente i suoi due record nativi", () =>
         {
-            var importSource = GuiSmokeMiddleParagraphBytes();
+            var importSource = EbiblosFormattedFixture();
             var document = EbiblosTextRecovery.FromBytes(
-                importSource, preserveOriginalLegacyBytes: true).Document;
+                importSource, true).Document;
             var flow = WpfRichAdapter.Create(document);
             flow.Blocks.Remove(flow.Blocks.FirstBlock);
-            var edited = RoundTripWpfGuiMiddleParagraphDocument(flow, document);
+            var edited = ReadInsertedFlow(flow, document);
 
             var result = MainWindow.PrepareMiddleParagraphEbiblosCopyForSmokeTest(importSource, edited);
             EbiblosMiddleParagraphSourceWriter.RequireCurrent(edited, result);
@@ -294,12 +294,12 @@ internal static partial class GuiSmokeChecks
         // make preparation itself fail.
         test("Paragrafi interni: la modifica successiva e il prefisso alterato bloccano il risultato preparato", () =>
         {
-            var importSource = GuiSmokeMiddleParagraphBytes();
+            var importSource = EbiblosFormattedFixture();
             var document = EbiblosTextRecovery.FromBytes(
-                importSource, preserveOriginalLegacyBytes: true).Document;
+                importSource, true).Document;
             var flow = WpfRichAdapter.Create(document);
-            AddWpfGuiParagraphAfter(flow, document, 1, "Centro");
-            var prepared = RoundTripWpfGuiMiddleParagraphDocument(flow, document);
+            InsertParagraph(flow, document, 1, "Centro");
+            var prepared = ReadInsertedFlow(flow, document);
             var result = MainWindow.PrepareMiddleParagraphEbiblosCopyForSmokeTest(importSource, prepared);
             EbiblosMiddleParagraphSourceWriter.RequireCurrent(prepared, result);
 
@@ -307,14 +307,14 @@ internal static partial class GuiSmokeChecks
             // differs from `prepared` only in the text of that paragraph.
             flow.Blocks.OfType<WpfParagraph>().ElementAt(1).Inlines.OfType<Run>().First().Text =
                 "Centro successivo";
-            var later = RoundTripWpfGuiMiddleParagraphDocument(flow, document);
-            ExpectSmokeFailure(() =>
+            var later = ReadInsertedFlow(flow, document);
+            ExpectStaleOperationRejected(() =>
                 EbiblosMiddleParagraphSourceWriter.RequireCurrent(later, result));
 
             flow.Blocks.OfType<WpfParagraph>().First().Inlines.OfType<Run>().First().Text =
                 "Prefisso cambiato";
-            var prefixChanged = RoundTripWpfGuiMiddleParagraphDocument(flow, document);
-            ExpectSmokeFailure(() =>
+            var prefixChanged = ReadInsertedFlow(flow, document);
+            ExpectStaleOperationRejected(() =>
                 MainWindow.PrepareMiddleParagraphEbiblosCopyForSmokeTest(importSource, prefixChanged));
         });
     }
@@ -328,11 +328,11 @@ internal static partial class GuiSmokeChecks
         // must stay as they were.
         test("Paragrafi multipli eBiblos: selezione nel paragrafo centrale conserva tutti i paragrafi", () =>
         {
-            var (bytes, document) = ImportMultiPayloadGuiDocument();
+            var (bytes, document) = CollapsedEbiblosFixture();
             var flow = WpfRichAdapter.Create(document);
-            AddWpfGuiMultiPayloadMiddleBold(flow);
+            BoldSecondParagraphWord(flow);
 
-            var edited = RoundTripWpfGuiMultiPayloadDocument(flow, document);
+            var edited = ReadBoldFlow(flow, document);
             var result = MainWindow.PrepareMultiPayloadEbiblosCopyForSmokeTest(bytes, edited);
 
             if (!MainWindow.HasEbiblosCopyChanges(result)
@@ -357,9 +357,9 @@ internal static partial class GuiSmokeChecks
         // No source record may be expanded.
         test("Paragrafi multipli eBiblos: nessuna modifica conserva il file originale", () =>
         {
-            var (bytes, document) = ImportMultiPayloadGuiDocument();
+            var (bytes, document) = CollapsedEbiblosFixture();
             var flow = WpfRichAdapter.Create(document);
-            var edited = RoundTripWpfGuiMultiPayloadDocument(flow, document);
+            var edited = ReadBoldFlow(flow, document);
 
             var result = MainWindow.PrepareMultiPayloadEbiblosCopyForSmokeTest(bytes, edited);
 
@@ -375,13 +375,13 @@ internal static partial class GuiSmokeChecks
         // make the recalculation guard reject the pair.
         test("Paragrafi multipli eBiblos: il controllo attuale rifiuta input successivo diverso", () =>
         {
-            var (bytes, document) = ImportMultiPayloadGuiDocument();
+            var (bytes, document) = CollapsedEbiblosFixture();
             var flow = WpfRichAdapter.Create(document);
-            AddWpfGuiMultiPayloadMiddleBold(flow);
-            var edited = RoundTripWpfGuiMultiPayloadDocument(flow, document);
+            BoldSecondParagraphWord(flow);
+            var edited = ReadBoldFlow(flow, document);
             var result = MainWindow.PrepareMultiPayloadEbiblosCopyForSmokeTest(bytes, edited);
 
-            ExpectMultiPayloadSmokeFailure(() =>
+            ExpectModifiedPreparationRejected(() =>
                 EbiblosMultiPayloadRangeFormattingSourceWriter.RequireCurrent(
                     edited with { Title = "Altro" }, result));
         });
@@ -390,16 +390,16 @@ internal static partial class GuiSmokeChecks
         // RequireCurrent is then expected to fail for the same edited document.
         test("Paragrafi multipli eBiblos: il controllo attuale rifiuta byte successivi diversi", () =>
         {
-            var (bytes, document) = ImportMultiPayloadGuiDocument();
+            var (bytes, document) = CollapsedEbiblosFixture();
             var flow = WpfRichAdapter.Create(document);
-            AddWpfGuiMultiPayloadMiddleBold(flow);
-            var edited = RoundTripWpfGuiMultiPayloadDocument(flow, document);
+            BoldSecondParagraphWord(flow);
+            var edited = ReadBoldFlow(flow, document);
             var result = MainWindow.PrepareMultiPayloadEbiblosCopyForSmokeTest(bytes, edited);
 
             var alteredBytes = result.Bytes;
             alteredBytes[^1] ^= 0x01;
 
-            ExpectMultiPayloadSmokeFailure(() =>
+            ExpectModifiedPreparationRejected(() =>
                 EbiblosMultiPayloadRangeFormattingSourceWriter.RequireCurrent(
                     edited, result));
         });
@@ -410,13 +410,13 @@ internal static partial class GuiSmokeChecks
         {
             // The single-range formatting path still refuses a
             // multi-payload edit.
-            var (bytes, document) = ImportMultiPayloadGuiDocument();
+            var (bytes, document) = CollapsedEbiblosFixture();
             var flow = WpfRichAdapter.Create(document);
-            AddWpfGuiMultiPayloadMiddleBold(flow);
+            BoldSecondParagraphWord(flow);
 
-            ExpectMultiPayloadSmokeFailure(() =>
+            ExpectModifiedPreparationRejected(() =>
                 MainWindow.PrepareRangeFormattingEbiblosCopyForSmokeTest(
-                    bytes, RoundTripWpfGuiMultiPayloadDocument(flow, document)));
+                    bytes, ReadBoldFlow(flow, document)));
         });
     }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
@@ -13,11 +14,11 @@ internal static partial class GuiSmokeChecks
     {
         test("Formattazione eBiblos: nessuna modifica conserva byte e contatori distinti", () =>
         {
-            var (nativeBytes, model) = CreateNativeAllRunsDocument();
-            var (rich, _) = CreateNativeAllRunsRich(model);
+            var (nativeBytes, model) = CreateSegmentedFixture();
+            var (rich, _) = CreateEditorWithMiddleRun(model);
             var result = MainWindow.PrepareInlineFormattingEbiblosCopyForSmokeTest(
                 nativeBytes,
-                ProjectInlineModelOntoNativeDocument(rich, model));
+                ReadSegmentedEditor(rich, model));
             // An untouched projection must round-trip exactly: no reported changes, no added font
             // styles, and output bytes identical to the native input.
             if (MainWindow.HasEbiblosCopyChanges(result)
@@ -28,11 +29,11 @@ internal static partial class GuiSmokeChecks
 
         test("Formattazione eBiblos: solo grassetto raggiunge il salvataggio senza contare testo", () =>
         {
-            var (nativeBytes, model) = CreateNativeAllRunsDocument();
-            var (rich, keyboardRun) = CreateNativeAllRunsRich(model);
+            var (nativeBytes, model) = CreateSegmentedFixture();
+            var (rich, keyboardRun) = CreateEditorWithMiddleRun(model);
             keyboardRun.FontWeight = FontWeights.Bold;
-            var edited = ProjectInlineModelOntoNativeDocument(rich, model);
-            AssertSmokeInlineCopy(nativeBytes, edited, 0, 1);
+            var edited = ReadSegmentedEditor(rich, model);
+            AssertInlineFormattingCopy(nativeBytes, edited, 0, 1);
             // Only the middle run was bolded; the neighbouring runs must keep their own formatting
             // and not pick up the shared style.
             if (edited.Paragraphs[0].Runs[0].Formatting != model.Paragraphs[0].Runs[0].Formatting
@@ -42,8 +43,8 @@ internal static partial class GuiSmokeChecks
 
         test("Formattazione eBiblos: font colore lingua e dimensione conservati dal Run", () =>
         {
-            var (nativeBytes, model) = CreateNativeAllRunsDocument();
-            var (rich, run) = CreateNativeAllRunsRich(model);
+            var (nativeBytes, model) = CreateSegmentedFixture();
+            var (rich, run) = CreateEditorWithMiddleRun(model);
             run.FontStyle = FontStyles.Italic;
             run.TextDecorations = TextDecorations.Underline;
             // Several properties change on one run, yet the expected counts stay (0, 1), so these
@@ -52,44 +53,44 @@ internal static partial class GuiSmokeChecks
             run.FontSize = 18;
             run.Foreground = new SolidColorBrush(Color.FromRgb(0x12, 0x34, 0x56));
             run.Language = XmlLanguage.GetLanguage("en-US");
-            var edited = ProjectInlineModelOntoNativeDocument(rich, model);
-            AssertSmokeInlineCopy(nativeBytes, edited, 0, 1);
+            var edited = ReadSegmentedEditor(rich, model);
+            AssertInlineFormattingCopy(nativeBytes, edited, 0, 1);
         });
 
         test("Formattazione eBiblos: testo e stile compongono con contatori separati", () =>
         {
-            var (nativeBytes, model) = CreateNativeAllRunsDocument();
-            var (rich, run) = CreateNativeAllRunsRich(model);
+            var (nativeBytes, model) = CreateSegmentedFixture();
+            var (rich, run) = CreateEditorWithMiddleRun(model);
             // The appended text includes an emoji, a surrogate pair in UTF-16, so a text change
             // and a style change land in the same run and are counted separately (1, 1).
             run.Text += " testo aggiunto 😀";
             run.FontWeight = FontWeights.Bold;
-            AssertSmokeInlineCopy(nativeBytes, ProjectInlineModelOntoNativeDocument(rich, model), 1, 1);
+            AssertInlineFormattingCopy(nativeBytes, ReadSegmentedEditor(rich, model), 1, 1);
         });
 
         test("Formattazione eBiblos: selezione dell'intero Run deve conservare la segmentazione", () =>
         {
-            var (nativeBytes, model) = CreateNativeAllRunsDocument();
-            var (rich, run) = CreateNativeAllRunsRich(model);
+            var (nativeBytes, model) = CreateSegmentedFixture();
+            var (rich, run) = CreateEditorWithMiddleRun(model);
             // Bolding through a TextRange covering the whole run is a different WPF path from
             // setting the property directly, and must still leave the native segmentation
             // unchanged.
             new System.Windows.Documents.TextRange(run.ContentStart, run.ContentEnd)
                 .ApplyPropertyValue(System.Windows.Documents.TextElement.FontWeightProperty, FontWeights.Bold);
-            AssertSmokeInlineCopy(nativeBytes, ProjectInlineModelOntoNativeDocument(rich, model), 0, 1);
+            AssertInlineFormattingCopy(nativeBytes, ReadSegmentedEditor(rich, model), 0, 1);
         });
 
         test("Formattazione eBiblos: selezione parziale che divide il Run viene rifiutata", () =>
         {
-            var (nativeBytes, model) = CreateNativeAllRunsDocument();
-            var (rich, run) = CreateNativeAllRunsRich(model);
+            var (nativeBytes, model) = CreateSegmentedFixture();
+            var (rich, run) = CreateEditorWithMiddleRun(model);
             // Offsets 2 and 5 fall inside the run, so bolding this range divides one native
             // fragment into several.
             var start = run.ContentStart.GetPositionAtOffset(2)!;
             var end = run.ContentStart.GetPositionAtOffset(5)!;
             new System.Windows.Documents.TextRange(start, end)
                 .ApplyPropertyValue(System.Windows.Documents.TextElement.FontWeightProperty, FontWeights.Bold);
-            var edited = ProjectInlineModelOntoNativeDocument(rich, model);
+            var edited = ReadSegmentedEditor(rich, model);
             // If the projection still has three runs, the partial selection did not split the run,
             // so the rejection below would go untested; fail instead of passing vacuously.
             if (edited.Paragraphs[0].Runs.Count == 3)
@@ -109,8 +110,8 @@ internal static partial class GuiSmokeChecks
 
         test("Formattazione eBiblos: percorso97 conserva il rifiuto del cambio stile", () =>
         {
-            var (nativeBytes, model) = CreateNativeAllRunsDocument();
-            var (rich, run) = CreateNativeAllRunsRich(model);
+            var (nativeBytes, model) = CreateSegmentedFixture();
+            var (rich, run) = CreateEditorWithMiddleRun(model);
             run.FontWeight = FontWeights.Bold;
             try
             {
@@ -118,7 +119,7 @@ internal static partial class GuiSmokeChecks
                 // formatting path above.
                 MainWindow.PrepareNestedEbiblosCopyForSmokeTest(
                     nativeBytes,
-                    ProjectInlineModelOntoNativeDocument(rich, model));
+                    ReadSegmentedEditor(rich, model));
             }
             catch (InvalidDataException)
             {
@@ -162,8 +163,8 @@ internal static partial class GuiSmokeChecks
                 .Inlines.OfType<Hyperlink>().Single()
                 .Inlines.OfType<Run>().Single();
             runCollegato.FontWeight = FontWeights.Bold;
-            var edited = ProjectInlineModelOntoNativeDocument(rich, recovery.Recovery.Document);
-            AssertSmokeInlineCopy(recovery.Bytes, edited, 0, 1);
+            var edited = ReadSegmentedEditor(rich, recovery.Recovery.Document);
+            AssertInlineFormattingCopy(recovery.Bytes, edited, 0, 1);
             // Bolding the linked run must leave its destination unchanged.
             if (edited.Paragraphs[0].Runs[0].Link != destinazione)
                 throw new Exception("Destinazione collegata modificata.");
