@@ -351,7 +351,7 @@ namespace Talbelix.Documenti.Core
                 {
                     // The table id is derived from its position, e.g. the third table gets
                     // "table-2". result.Count records the paragraph index at which the table sits.
-                    this.tables.Add(RichDocumentFormats.ReadTable(context.element, "table-" + this.tables.Count.ToString(), this.result.Count, new Func<XElement, Paragraph>(this.ToParagraph), this.tableBudget));
+                    this.tables.Add(RichDocumentFormats.ReadHtmlTable(context.element, "table-" + this.tables.Count.ToString(), this.result.Count, new Func<XElement, Paragraph>(this.ToParagraph), this.tableBudget));
                     return;
                 }
 

@@ -42,11 +42,16 @@ public static partial class RichDocumentFormats
 		// Tables stand before the body paragraph they are anchored to; a section ends on the
 		// paragraph before the next one that carries its own page layout.
 		var numbering = state.AssignNumberingInstances(DocumentListSequences.Plan(document.Paragraphs));
+		var placedImages = document.Paragraphs.Concat(notes.SelectMany(n => n.Paragraphs)).Concat((document.Tables ?? []).SelectMany(t => t.Rows).SelectMany(r => r.Cells).SelectMany(c => c.Paragraphs))
+			.SelectMany(p => p.EffectiveRuns).Select(r => r.ImageId).OfType<string>().ToHashSet(StringComparer.Ordinal);
 		var body = new XElement(WordNamespace + "body");
 		var layout = document.PageLayout; var context = 0; DocumentPageLayout? previous = null;
 		for (int i = 0; i <= document.Paragraphs.Count; i++)
 		{
 			foreach (var table in (document.Tables ?? []).Where(t => t.AnchorParagraphIndex == i)) body.Add(state.ConvertTable(table));
+			// An image anchored to the paragraph but not placed in any run gets a paragraph of its own.
+			foreach (var image in (document.Images ?? []).Where(image => image.AnchorParagraphIndex == i && !placedImages.Contains(image.Id)))
+				body.Add(new XElement(WordNamespace + "p", new XElement(WordNamespace + "r", BuildInlineDrawing(image, state.imageRels[image.Id], ++state.drawingSequence))));
 			if (i == document.Paragraphs.Count) break;
 			var paragraph = document.Paragraphs[i];
 			if (i > 0 && paragraph.SectionPageLayout is { } next && body.Elements(WordNamespace + "p").LastOrDefault() is { } last)
