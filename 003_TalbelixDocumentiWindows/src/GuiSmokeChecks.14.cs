@@ -1,3 +1,4 @@
+using System.IO;
 using System.Buffers.Binary;
 using System.Text;
 using System.Windows.Documents;
@@ -18,7 +19,7 @@ internal static partial class GuiSmokeChecks
     {
         test("Ritorno indice WPF: scheda voce e focus ripristinati dopo il salto", () =>
         {
-            OnWindow((window, original, reportEditor, report) =>
+            WithContentsCopy((window, original, reportEditor, report) =>
             {
                 // Jump from the original editor into the report. This must register exactly one
                 // return entry while the original editor stays active.
@@ -53,7 +54,7 @@ internal static partial class GuiSmokeChecks
 
         test("Ritorno indice WPF: storia limitata32 con duplicati consecutivi collassati", () =>
         {
-            OnWindow((window, original, reportEditor, report) =>
+            WithContentsCopy((window, original, reportEditor, report) =>
             {
                 for (int index = 1; index <= 40; index++)
                 {
@@ -87,7 +88,7 @@ internal static partial class GuiSmokeChecks
 
         test("Ritorno indice WPF: rapporto modificato rifiutato senza spostare il focus", () =>
         {
-            OnWindow((window, original, reportEditor, report) =>
+            WithContentsCopy((window, original, reportEditor, report) =>
             {
                 window.NavigateIndexForSmokeTest(report, 1, 0, 0);
                 // Adding a block after the jump changes the report. The return must be refused
@@ -108,7 +109,7 @@ internal static partial class GuiSmokeChecks
 
         test("Ritorno indice WPF: rapporto chiuso non viene riaperto", () =>
         {
-            OnWindow((window, original, reportEditor, report) =>
+            WithContentsCopy((window, original, reportEditor, report) =>
             {
                 window.NavigateIndexForSmokeTest(report, 1, 0, 0);
                 // Closing the report between the jump and the return must make the return fail
@@ -132,9 +133,9 @@ internal static partial class GuiSmokeChecks
     {
         test("Cella ereditata: selezione dal dialogo usa il nuovo percorso e conserva testo e geometria", () =>
         {
-            byte[] sourceBytes = InheritedCellSourceBytes();
+            byte[] sourceBytes = EbiblosTableFixture();
             DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, true).Document;
-            DocumentContent edited = ApplyInheritedCellSelection(source);
+            DocumentContent edited = ItalicizeFirstCellWord(source);
             EbiblosInheritedNestedRangeFormattingRewriteResult result = MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(sourceBytes, edited);
             // Throws if the result does not belong to this edited document.
             EbiblosInheritedNestedRangeFormattingSourceWriter.RequireCurrent(edited, result);
@@ -154,7 +155,7 @@ internal static partial class GuiSmokeChecks
 
         test("Cella ereditata: apertura senza modifiche mantiene byte e percorso104", () =>
         {
-            byte[] sourceBytes = InheritedCellSourceBytes();
+            byte[] sourceBytes = EbiblosTableFixture();
             DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, true).Document;
             EbiblosInheritedNestedRangeFormattingRewriteResult result = MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(sourceBytes, source);
             EbiblosInheritedNestedRangeFormattingSourceWriter.RequireCurrent(source, result);
@@ -169,15 +170,15 @@ internal static partial class GuiSmokeChecks
 
         test("Cella ereditata: richiesta successiva e percorso precedente restano protetti", () =>
         {
-            byte[] sourceBytes = InheritedCellSourceBytes();
+            byte[] sourceBytes = EbiblosTableFixture();
             DocumentContent source = EbiblosTextRecovery.FromBytes(sourceBytes, true).Document;
-            DocumentContent edited = ApplyInheritedCellSelection(source);
+            DocumentContent edited = ItalicizeFirstCellWord(source);
             EbiblosInheritedNestedRangeFormattingRewriteResult result = MainWindow.PrepareInheritedRangeEbiblosCopyForSmokeTest(sourceBytes, edited);
             // The with-expression copies the document with a new title, so the earlier result no
             // longer matches it and RequireCurrent must throw.
-            ExpectRejected(() => EbiblosInheritedNestedRangeFormattingSourceWriter.RequireCurrent(edited with { Title = "Titolo successivo" }, result));
+            ExpectStalePreparationRejected(() => EbiblosInheritedNestedRangeFormattingSourceWriter.RequireCurrent(edited with { Title = "Titolo successivo" }, result));
             // The older nested-range path must refuse a source whose cell formatting is inherited.
-            ExpectRejected(() => MainWindow.PrepareNestedRangeEbiblosCopyForSmokeTest(sourceBytes, edited));
+            ExpectStalePreparationRejected(() => MainWindow.PrepareNestedRangeEbiblosCopyForSmokeTest(sourceBytes, edited));
         });
     }
 
@@ -391,12 +392,12 @@ internal static partial class GuiSmokeChecks
     private static void RunItalianHyphenationChecks(Action<string, Action> test)
     {
         test("Sillabazione: opzione iniziale disattivata e nessun nuovo campo nel progetto",
-            () => RunSta(EmptyProject.AssertDefaultProject));
+            () => HyphenationOffByDefault());
         test("Sillabazione: riapertura conserva il valore usato sia da anteprima sia da salvataggio",
-            () => RunSta(EmptyProject.AssertReopenedProject));
+            () => HyphenationSurvivesReopen());
         test("Eccezioni personali: progetto conserva regole inattive e modifica invalida",
-            () => RunSta(EmptyProject.AssertProjectOfficialOptions));
+            () => HyphenationExceptionsAreValidated());
         test("Sillabazione: controllo nominato, disattivazione invalida la preparazione",
-            () => RunSta(EmptyProject.AssertDocumentState));
+            () => HyphenationCanBeDisabled());
     }
 }

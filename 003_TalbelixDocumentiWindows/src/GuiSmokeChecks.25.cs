@@ -1,4 +1,6 @@
+using System.IO;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -43,7 +45,7 @@ internal static partial class GuiSmokeChecks
                 // pick the line holding the caret rather than the first one.
                 int separator = classic.IndexOf("3/4 + 1/8", StringComparison.Ordinal) + 2;
                 source.CaretIndex = separator;
-                Click(read);
+                InvokeButton(read);
                 Check(reading.Text.Contains("numeratore 3, denominatore 4", StringComparison.Ordinal) && reading.Text.Contains("numeratore 1, denominatore 8", StringComparison.Ordinal) && !reading.Text.Contains("Risultato esatto", StringComparison.Ordinal), "La lettura deve esporre i termini della riga senza calcolo.");
                 var bindings = source.InputBindings.OfType<KeyBinding>().ToArray();
                 var readKey = bindings.Single(k => k.Key == System.Windows.Input.Key.Enter && k.Modifiers == System.Windows.Input.ModifierKeys.Control);
@@ -56,7 +58,7 @@ internal static partial class GuiSmokeChecks
                 ((IToggleProvider)UIElementAutomationPeer.CreatePeerForElement(enable).GetPattern(PatternInterface.Toggle)).Toggle();
                 PumpEvents();
                 Check(enable.IsChecked == true && solve.IsEnabled, "Il controllo di calcolo non segue lo stato dichiarato.");
-                Click(solve);
+                InvokeButton(solve);
                 // 3/4 + 1/8 = 6/8 + 1/8 = 7/8, and the source text must stay exactly as it was.
                 Check(reading.Text == "Risultato esatto: 7 / 8. Numeratore 7; denominatore 8." && source.Text == classic, "Il risultato esatto non deve modificare il foglio.");
                 enable.IsChecked = false;
@@ -67,10 +69,10 @@ internal static partial class GuiSmokeChecks
                 // Offset 2 falls inside "\frac", so reading must take the whole line, including
                 // the "\frac{1}{8}" term, and not just the text near the caret.
                 source.CaretIndex = 2;
-                Click(read);
+                InvokeButton(read);
                 Check(reading.Text.Contains("numeratore 1, denominatore 8", StringComparison.Ordinal) && !solve.IsEnabled, "Il foglio deve leggere LaTeX senza abilitare il calcolo.");
                 enable.IsChecked = true;
-                Click(solve);
+                InvokeButton(solve);
                 Check(reading.Text.Contains("7 / 8", StringComparison.Ordinal) && source.Text == @"\frac{3}{4}+\frac{1}{8}", "Il calcolo LaTeX conserva il sorgente.");
                 hc.IsChecked = true;
                 // The size list holds plain integers, so 40 is selected by value; both text boxes
@@ -185,7 +187,7 @@ internal static partial class GuiSmokeChecks
             var dialog = new BrailleReadingCopyDialog(originalValue); try
             {
                 PlaceOffscreen(dialog); dialog.Show(); PumpEvents();
-                dialog.ChooseOptionsForChecks(Core.Braille.BrailleTableReadingMode.FullAndAbbreviated, Core.Braille.BrailleNotePlacement.AtNoteReference);
+                dialog.ChooseOptionsForChecks(Core.Braille.BrailleTableReadingMode.RepeatColumnHeaders, Core.Braille.BrailleNotePlacement.AfterSourceBlock);
                 PumpEvents();
                 // Changing options must make the old preview unacceptable until it is rebuilt.
                 if (dialog.CanAcceptForChecks) throw new Exception("Vecchia anteprima applicabile con opzioni cambiate.");
@@ -203,7 +205,7 @@ internal static partial class GuiSmokeChecks
             var source = SampleForStructuredCopy(); var dialog = new BrailleReadingCopyDialog(source);
             try
             {
-                PlaceOffscreen(dialog); dialog.Show(); PumpEvents(); dialog.ChooseOptionsForChecks(Core.Braille.BrailleTableReadingMode.FullAndAbbreviated, Core.Braille.BrailleNotePlacement.AtNoteReference); dialog.RebuildForChecks();
+                PlaceOffscreen(dialog); dialog.Show(); PumpEvents(); dialog.ChooseOptionsForChecks(Core.Braille.BrailleTableReadingMode.RepeatColumnHeaders, Core.Braille.BrailleNotePlacement.AfterSourceBlock); dialog.RebuildForChecks();
                 var prepared = dialog.Preview.Document;
                 // The prepared preview goes through the editor adapter and back, and the plain
                 // text must come out the same before it is paginated for BRF.
@@ -225,7 +227,7 @@ internal static partial class GuiSmokeChecks
             // queued to run once the modal loop is idle; cancel then makes ShowDialog return
             // false.
             dialog.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() =>
-            { dialog.ChooseOptionsForChecks(Core.Braille.BrailleTableReadingMode.FullAndAbbreviated, Core.Braille.BrailleNotePlacement.AtNoteReference); dialog.RebuildForChecks();
+            { dialog.ChooseOptionsForChecks(Core.Braille.BrailleTableReadingMode.RepeatColumnHeaders, Core.Braille.BrailleNotePlacement.AfterSourceBlock); dialog.RebuildForChecks();
                 var cancel = Descendants(dialog).OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == "CancelBrailleReadingCopy");
                 cancel.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); }));
             if (dialog.ShowDialog() != false || System.Text.Json.JsonSerializer.Serialize(source) != original) throw new Exception("Annullamento o originale alterati.");

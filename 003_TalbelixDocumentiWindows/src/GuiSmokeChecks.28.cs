@@ -206,7 +206,7 @@ internal static partial class GuiSmokeChecks
     }
 
     /// <summary>Fallisce esplicitamente quando un'asserzione strutturale non è soddisfatta.</summary>
-    internal static void True(bool value, string message)
+    internal static void Check(bool value, string message)
     {
         if (!value) throw new InvalidOperationException(message);
     }
