@@ -66,6 +66,8 @@ public static partial class EbiblosTextRecovery
         state.AddLedgerEntry(start, state.cursor.Position - start, "Versione RVF " + version + ".", EbiblosRecoveryDisposition.Applied);
 
         var textFragments = 0; var unresolved = new List<EbiblosNestedUnresolved>();
+        var contexts = new List<EbiblosContextEvent>(); var notes = new List<DocumentNote>(); var tables = new List<DocumentTable>();
+        var metadata = xml is null ? null : new EbiblosMetadataBuilder(xml, xmlBytes);
         while (!state.cursor.End)
         {
             if (state.records >= MaximumRecords) throw new InvalidDataException("Troppi record RVF nel documento.");
@@ -99,21 +101,25 @@ public static partial class EbiblosTextRecovery
             else
             {
                 // Other records: strings - 1 lines, then the payload (binary block for query 2,
-                // one line otherwise).
+                // one more line otherwise).
                 var lines = new List<string>();
+                var body = state.cursor.Position;
                 for (var index = 0; index < strings - 1; index++) lines.Add(state.cursor.ReadUtf8Line(65536));
                 byte[] payload = context.query == 2 ? state.cursor.ReadBinaryObject() : [];
-                string? hex = context.query == 2 ? null : state.cursor.ReadAsciiLine();
+                string? last = context.query == 2 ? null : state.cursor.ReadUtf8Line(MaximumTextUnits);
+                if (last is not null) lines.Add(last);
                 var recordLength = state.cursor.Position - context.recordOffset;
-                if (context.kind == -9 && int.TryParse(context.match.Groups[6].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var subtype))
+                var bodyBytes = data.AsMemory(body, state.cursor.Position - body);
+                var rest = context.match.Groups[6].Success ? context.match.Groups[6].Value : "";
+                if (context.kind == -9 && int.TryParse(rest, NumberStyles.None, CultureInfo.InvariantCulture, out var subtype))
                 {
                     context.propertySubtype = subtype;
                     if (subtype is 1 or 2)
                     {
                         if (state.formatting is { } formatting)
                         {
-                            if (hex is null) formatting.LoadStyles(subtype, payload); else formatting.LoadStylesFromHex(subtype, hex);
-                            if (subtype == 1) { if (hex is null) state.linkRecovery.ReadTextStyles(payload); else state.linkRecovery.ReadHexTextStyles(hex); }
+                            if (last is null) formatting.LoadStyles(subtype, payload); else formatting.LoadStylesFromHex(subtype, last);
+                            if (subtype == 1) { if (last is null) state.linkRecovery.ReadTextStyles(payload); else state.linkRecovery.ReadHexTextStyles(last); }
                             else formatting.BuildParagraphs();
                         }
                         context.disposition = EbiblosRecoveryDisposition.PartiallyApplied;
@@ -128,15 +134,64 @@ public static partial class EbiblosTextRecovery
                     }
                     else
                     {
+                        metadata?.AddPreservedProperty(state.records, context.recordOffset, subtype, lines.ToArray(), last is null ? payload : null);
                         context.disposition = EbiblosRecoveryDisposition.PreservedInert;
                         context.recordDescription = $"Proprietà RVF (sottotipo {subtype}) conservata senza applicazione.";
                     }
+                }
+                else if (context.kind == -2)
+                {
+                    // A checkpoint waits for the next text: it becomes a bookmark only at the exact
+                    // start of that paragraph, otherwise it is reported and kept as original data.
+                    if (state.pendingCheckpoint is { } previous) { state.ReportCheckpointWarning(previous, "Seguito da un altro checkpoint prima del testo."); state.pendingCheckpoint = null; }
+                    if (RvfLinkRecovery.TryReadCheckpoint(tag, rest.Split(' '), lines, out var checkpoint, out var reason) && checkpoint is not null)
+                        state.pendingCheckpoint = (checkpoint, state.records, context.recordOffset);
+                    else if (state.checkpointWarnings.Count < 16) state.checkpointWarnings.Add($"Checkpoint al record {state.records} conservato senza applicazione: {reason}");
+                    context.disposition = EbiblosRecoveryDisposition.PreservedInert;
+                    context.recordDescription = "Checkpoint originale conservato.";
+                }
+                else if (context.kind == EbiblosContexts.RecordType)
+                {
+                    // Braille contexts are recorded as events and never applied; the text around
+                    // them stays contiguous so their boundaries can be mapped later.
+                    contexts.Add(EbiblosContexts.AnalyzeRecord(state.records, context.recordOffset, context.query, lines,
+                        Convert.ToHexString(SHA256.HashData(data.AsSpan(context.recordOffset, recordLength)))));
+                    context.disposition = EbiblosRecoveryDisposition.PreservedInert;
+                    context.recordDescription = "Contesto Braille originale conservato: da ricostruire prima della preparazione Braille.";
+                }
+                else if (context.kind is RvfNoteRecovery.Footnote or RvfNoteRecovery.Endnote && state.allowNotes)
+                {
+                    var frame = RvfNoteRecovery.Frame(context.kind, strings, context.para, context.flags, context.query, bodyBytes, version, context.recordOffset, tag, rest);
+                    if (frame.ConsumedBytes != bodyBytes.Length) throw new InvalidDataException("Nota RVF non delimitata dal proprio record.");
+                    var child = new NoteChildContext { recordContext = context }.ParseChild(frame.EmbeddedRvf);
+                    var id = "ebiblos-note-" + state.records.ToString(CultureInfo.InvariantCulture);
+                    notes.Add(new DocumentNote(id, child.Document?.Paragraphs ?? [new Paragraph("")], context.kind == RvfNoteRecovery.Endnote));
+                    state.AppendText("", context.para, context.flags, false, frame.Parameters.TextStyle, null, context.recordOffset, 0, "richiamo di nota", "0", id);
+                    state.warnings.AddRange(child.Warnings.Take(Math.Max(0, 128 - state.warnings.Count)));
+                    context.disposition = child.HasUnsupportedContent || child.HasUnresolvedContexts ? EbiblosRecoveryDisposition.PartiallyApplied : EbiblosRecoveryDisposition.Applied;
+                    context.recordDescription = state.DescribeNote(frame.Parameters.ItemName ?? "");
+                }
+                else if (context.kind == RvfTableRecovery.RecordType && state.allowNotes)
+                {
+                    var decoded = RvfTableRecovery.Decode(RvfTableRecovery.Frame(context.kind, strings, context.para, context.flags, context.query, bodyBytes, version, context.recordOffset, tag, rest));
+                    var environment = new NoteChildContext { recordContext = context };
+                    var incomplete = false;
+                    var rows = Enumerable.Range(0, decoded.RowCount).Select(row => new DocumentTableRow(decoded.Cells.Where(cell => cell.Row == row).Select(cell =>
+                    {
+                        var child = cell.HasEmbeddedData ? environment.ParseChild(cell.EmbeddedRvf) : null;
+                        incomplete |= child is { HasUnsupportedContent: true } or { HasUnresolvedContexts: true };
+                        return new DocumentTableCell(child?.Document?.Paragraphs ?? [new Paragraph("")], cell.ColumnSpan) { RowSpan = cell.RowSpan };
+                    }).ToArray())).ToArray();
+                    tables.Add(new DocumentTable("ebiblos-table-" + state.records.ToString(CultureInfo.InvariantCulture), state.paragraphs.Count, rows));
+                    context.disposition = incomplete ? EbiblosRecoveryDisposition.PartiallyApplied : EbiblosRecoveryDisposition.Applied;
+                    context.recordDescription = state.DescribeTable($"{decoded.RowCount} righe, {decoded.ColumnCount} colonne.");
                 }
                 else context.AddUnrecoveredMarker($"Record RVF di tipo {context.kind} non ricostruito.");
             }
             context.Commit();
         }
 
+        if (state.pendingCheckpoint is { } unapplied) state.ReportCheckpointWarning(unapplied, "Nessun testo successivo.");
         state.formatting?.BuildParagraphs();
         var paragraphs = state.paragraphs.Select(state.BuildParagraph).ToList();
         if (paragraphs.Count == 0) paragraphs.Add(new Paragraph(""));
@@ -144,7 +199,7 @@ public static partial class EbiblosTextRecovery
         DocumentContent document;
         if (xml is not null)
         {
-            var built = new EbiblosMetadataBuilder(xml, xmlBytes).BuildMetadata(sha, recoverFormatting);
+            var built = metadata!.BuildMetadata(sha, recoverFormatting);
             metadataReport = built.Report;
             document = new DocumentContent(built.Title, built.Creator, paragraphs) { Metadata = built.Metadata };
         }
@@ -152,6 +207,10 @@ public static partial class EbiblosTextRecovery
         {
             Metadata = new DocumentMetadata("it") { Custom = new SortedDictionary<string, string>(StringComparer.Ordinal) { ["talbelix.recovery"] = "ebiblos-nested", ["talbelix.source.sha256"] = sha } }
         };
+        document = document with { Notes = notes.Count == 0 ? null : notes.ToArray(), Tables = tables.Count == 0 ? null : tables.ToArray() };
+        var contextReport = contexts.Count == 0 ? null : EbiblosContexts.BuildReport(contexts);
+        if (contextReport is not null)
+            document = document with { Metadata = document.Metadata! with { Custom = new SortedDictionary<string, string>(document.Metadata.Custom!.ToDictionary(static x => x.Key, static x => x.Value), StringComparer.Ordinal) { [EbiblosContexts.MetadataKey] = EbiblosContexts.SerializeReport(contextReport) } } };
         if (unresolved.Count > 0) document = EbiblosNestedRecovery.Attach(document, unresolved);
         DocumentModel.Validate(document);
         var ledger = new EbiblosRecoveryLedger(1, sha, data.Length, state.ledgerEntries.Sum(static entry => entry.SourceByteLength),
@@ -163,7 +222,8 @@ public static partial class EbiblosTextRecovery
         return new EbiblosRecoveryResult(document, sha, data.Length, container ? "EBIBLOS3" : "", version, state.records, textFragments,
             new SortedDictionary<int, int>(state.omitted), warnings)
         {
-            Formatting = formattingReport, MetadataRecovery = metadataReport, Ledger = ledger, Issues = state.issues.ToArray(),
+            Formatting = formattingReport, MetadataRecovery = metadataReport, Ledger = ledger, Issues = state.issues.ToArray(), Contexts = contextReport,
+            RecoveredNotes = notes.Count, RecoveredTables = tables.Count, RecoveredTableCells = tables.Sum(static t => t.Rows.Sum(static r => r.Cells.Count)),
             RecoveredLinks = state.recoveredLinks, UnresolvedTags = state.unresolvedTags, RecoveredBookmarks = state.recoveredBookmarks,
             NestedBudget = new(state.embeddedBytes, state.nestedObjectBudget.ParagraphsUsed, state.nestedObjectBudget.RunsUsed, state.nestedObjectBudget.CharactersUsed, state.inheritedStyleWork),
             SubdocumentCandidates = state.subdocumentCandidates.ToArray()
