@@ -33,7 +33,7 @@ internal static partial class GuiSmokeChecks
         {
             DetailedTabStops =
             [
-                new ParagraphTabStop(24.375, TabStopAlignment.Decimal, TabStopLeader.Dot)
+                new ParagraphTabStop(24.375, TabStopAlignment.Decimal, TabStopLeader.Dots)
             ]
         };
         Core.Paragraph paragraph = new(
@@ -55,10 +55,10 @@ internal static partial class GuiSmokeChecks
             // A plain read-back with no edits must give the exact original geometry, including the
             // negative first-line indent, the sub-unit side values and the decimal tab stop at
             // 24.375. Any rounding on the way into WPF and back would fail here.
-            Require(Signature(read.Paragraphs[0].Formatting) == Signature(geometry), "Geometria originale persa.");
+            Require(SerializeParagraphDocument(read.Paragraphs[0].Formatting) == SerializeParagraphDocument(geometry), "Geometria originale persa.");
             ((Run)((Paragraph)flow.Blocks.FirstBlock).Inlines.OfType<Run>().Single()).Text = "Nuovo città🙂";
             read = WpfRichAdapter.Read(flow, basis, basis.Title, basis.Author);
-            Require(read.Paragraphs[0].Text == "Nuovo città🙂" && Signature(read.Paragraphs[0].Formatting) == Signature(geometry),
+            Require(read.Paragraphs[0].Text == "Nuovo città🙂" && SerializeParagraphDocument(read.Paragraphs[0].Formatting) == SerializeParagraphDocument(geometry),
                 "Il testo altera la geometria.");
         });
         test("Geometria: modifiche reali dirette restano distinguibili", () =>
@@ -98,7 +98,7 @@ internal static partial class GuiSmokeChecks
             Require(value is not null
                 && value.IndentLeft == 0
                 && value.LineHeight == 5
-                && Signature(WpfRichAdapter.Read(flow, basis, basis.Title, basis.Author).Paragraphs[0].Formatting) == Signature(geometry),
+                && SerializeParagraphDocument(WpfRichAdapter.Read(flow, basis, basis.Title, basis.Author).Paragraphs[0].Formatting) == SerializeParagraphDocument(geometry),
                 "Applicazione esplicita persa o originale modificato.");
             // A fresh Create/Read round trip of the applied copy must still carry the explicit
             // line height of 5.
@@ -132,7 +132,7 @@ internal static partial class GuiSmokeChecks
             // Only the cell paragraph may take the 0.5 line height. The body paragraph must keep
             // the original signature.
             Require(applied.Tables![0].Rows[0].Cells[0].Paragraphs[0].Formatting!.LineHeight == .5
-                && Signature(applied.Paragraphs[0].Formatting) == Signature(geometry),
+                && SerializeParagraphDocument(applied.Paragraphs[0].Formatting) == SerializeParagraphDocument(geometry),
                 "Selezione cella/corpo confusa.");
         });
         test("Geometria: percorso note preserva origine anche cambiando testo", () =>
@@ -144,7 +144,7 @@ internal static partial class GuiSmokeChecks
             Run run = (Run)((Paragraph)flow.Blocks.FirstBlock).Inlines.OfType<Run>().Single();
             run.Text = "Nota nuova";
             var notes = WpfRichAdapter.ReadNoteParagraphs(flow, mapping);
-            Require(notes[0].Text == "Nota nuova" && Signature(notes[0].Formatting) == Signature(geometry),
+            Require(notes[0].Text == "Nota nuova" && SerializeParagraphDocument(notes[0].Formatting) == SerializeParagraphDocument(geometry),
                 "Geometria nota alterata.");
         });
         test("Geometria: modifica diretta e Undo mantengono origine", () =>
@@ -173,7 +173,7 @@ internal static partial class GuiSmokeChecks
                 editor.Undo();
                 // After Undo, the read-back must match the original signature exactly, not just
                 // the left indent.
-                Require(Signature(WpfRichAdapter.Read(editor.Document, basis, basis.Title, basis.Author).Paragraphs[0].Formatting) == Signature(geometry),
+                Require(SerializeParagraphDocument(WpfRichAdapter.Read(editor.Document, basis, basis.Title, basis.Author).Paragraphs[0].Formatting) == SerializeParagraphDocument(geometry),
                     "Undo non ripristina la geometria originale.");
             }
             finally { window.Close(); PumpEvents(); }
@@ -185,11 +185,11 @@ internal static partial class GuiSmokeChecks
         {
             // Each topology test builds its own source bytes and recovered document, so edits in
             // one test cannot leak into another.
-            byte[] source = CreateEbiblosDocumentBytes();
+            byte[] source = TopologyFixtureBytes();
             DocumentContent basis = EbiblosTextRecovery.FromBytes(source, true).Document;
             FlowDocument flow = WpfRichAdapter.Create(basis);
-            SplitParagraphForComposition(flow);
-            DocumentContent edited = ReadEbiblosCopy(flow, basis);
+            SplitFirstParagraph(flow);
+            DocumentContent edited = ReadTopologyDocument(flow, basis);
             EbiblosParagraphTopologyRewriteResult prepared =
                 MainWindow.PrepareParagraphTopologyEbiblosCopyForSmokeTest(source, edited);
             // RequireCurrent is called first so the prepared result is tied to this edited
@@ -207,11 +207,11 @@ internal static partial class GuiSmokeChecks
         });
         test("Paragrafi nativi: unione dei blocchi WPF conserva testo e accessori dei font originali", () =>
         {
-            byte[] source = CreateEbiblosDocumentBytes();
+            byte[] source = TopologyFixtureBytes();
             DocumentContent basis = EbiblosTextRecovery.FromBytes(source, true).Document;
             FlowDocument flow = WpfRichAdapter.Create(basis);
-            MergeFirstTwoParagraphs(flow);
-            DocumentContent edited = ReadEbiblosCopy(flow, basis);
+            MergeFirstParagraphs(flow);
+            DocumentContent edited = ReadTopologyDocument(flow, basis);
             EbiblosParagraphTopologyRewriteResult prepared =
                 MainWindow.PrepareParagraphTopologyEbiblosCopyForSmokeTest(source, edited);
             EbiblosParagraphTopologySourceWriter.RequireCurrent(edited, prepared);
@@ -227,22 +227,22 @@ internal static partial class GuiSmokeChecks
         });
         test("Paragrafi nativi: richiesta successiva e percorso precedente restano vincolati", () =>
         {
-            byte[] source = CreateEbiblosDocumentBytes();
+            byte[] source = TopologyFixtureBytes();
             DocumentContent basis = EbiblosTextRecovery.FromBytes(source, true).Document;
             FlowDocument flow = WpfRichAdapter.Create(basis);
-            SplitParagraphForComposition(flow);
-            DocumentContent edited = ReadEbiblosCopy(flow, basis);
+            SplitFirstParagraph(flow);
+            DocumentContent edited = ReadTopologyDocument(flow, basis);
             EbiblosParagraphTopologyRewriteResult prepared =
                 MainWindow.PrepareParagraphTopologyEbiblosCopyForSmokeTest(source, edited);
             EbiblosParagraphTopologySourceWriter.RequireCurrent(edited, prepared);
 
             // Any later change to the edited document, even to the title only, must make the
             // earlier prepared result stale.
-            RequireStale(() => EbiblosParagraphTopologySourceWriter.RequireCurrent(
+            ExpectTopologyRejected(() => EbiblosParagraphTopologySourceWriter.RequireCurrent(
                 edited with { Title = "Titolo successivo" }, prepared));
             // A prepared topology result must not be reused on the composed-range path. That
             // request must be refused as stale.
-            RequireStale(() => MainWindow.PrepareComposedRangeEbiblosCopyForSmokeTest(source, edited));
+            ExpectTopologyRejected(() => MainWindow.PrepareComposedRangeEbiblosCopyForSmokeTest(source, edited));
         });
     }
     private static void RunPefChecks(Action<string, Action> test)
@@ -254,7 +254,7 @@ internal static partial class GuiSmokeChecks
             BrailleReadyDialog dialog = new(null, false); const string xml = "<pef xmlns='http://www.daisy.org/ns/2008/pef' version='2008-1'><head><meta xmlns:dc='http://purl.org/dc/elements/1.1/'><dc:identifier>urn:own:gui</dc:identifier><dc:format>application/x-pef+xml</dc:format><dc:title>Prova PEF</dc:title></meta></head><body><volume cols='8' rows='4' rowgap='0' duplex='true'><section><page><row>⠁⠀⠃</row></page><page/></section></volume></body></pef>";
             try
             {
-                PlaceOffscreen(dialog); dialog.Show(); PumpEvents(); using MemoryStream stream = Pef(xml);
+                PlaceOffscreen(dialog); dialog.Show(); PumpEvents(); using MemoryStream stream = Utf8Stream(xml);
                 dialog.LoadPefDocument(stream);
                 PefBrailleDocument? document = dialog.ImportedPef;
                 Require(document is not null && document.Title == "Prova PEF" && dialog.ImportedPef.Pages.Count == 2, "Struttura PEF non caricata.");
@@ -273,7 +273,7 @@ internal static partial class GuiSmokeChecks
             BrailleReadyDialog dialog = new(null, false);
             try
             {
-                using MemoryStream stream = Pef("<pef xmlns='http://www.daisy.org/ns/2008/pef' version='2008-1'><head><meta xmlns:dc='http://purl.org/dc/elements/1.1/'><dc:identifier>urn:own:gui</dc:identifier><dc:format>application/x-pef+xml</dc:format><dc:title>Prova PEF</dc:title></meta></head><body><volume cols='8' rows='4' rowgap='0' duplex='true'><section><page><row>⠁</row></page></section><section duplex='false'><page><row>⠃</row></page></section></volume></body></pef>");
+                using MemoryStream stream = Utf8Stream("<pef xmlns='http://www.daisy.org/ns/2008/pef' version='2008-1'><head><meta xmlns:dc='http://purl.org/dc/elements/1.1/'><dc:identifier>urn:own:gui</dc:identifier><dc:format>application/x-pef+xml</dc:format><dc:title>Prova PEF</dc:title></meta></head><body><volume cols='8' rows='4' rowgap='0' duplex='true'><section><page><row>⠁</row></page></section><section duplex='false'><page><row>⠃</row></page></section></volume></body></pef>");
                 dialog.LoadPefDocument(stream);
                 foreach (string encoding in new[] { "unicode", "brf" })
                 {
@@ -290,14 +290,14 @@ internal static partial class GuiSmokeChecks
             BrailleReadyDialog dialog = new(null, false);
             try
             {
-                using MemoryStream valid = Pef("<pef xmlns='http://www.daisy.org/ns/2008/pef' version='2008-1'><head><meta xmlns:dc='http://purl.org/dc/elements/1.1/'><dc:identifier>urn:own:gui</dc:identifier><dc:format>application/x-pef+xml</dc:format><dc:title>Prova PEF</dc:title></meta></head><body><volume cols='8' rows='4' rowgap='0' duplex='true'><section><page><row>⠁</row></page></section></volume></body></pef>");
+                using MemoryStream valid = Utf8Stream("<pef xmlns='http://www.daisy.org/ns/2008/pef' version='2008-1'><head><meta xmlns:dc='http://purl.org/dc/elements/1.1/'><dc:identifier>urn:own:gui</dc:identifier><dc:format>application/x-pef+xml</dc:format><dc:title>Prova PEF</dc:title></meta></head><body><volume cols='8' rows='4' rowgap='0' duplex='true'><section><page><row>⠁</row></page></section></volume></body></pef>");
                 // The valid result and its export bytes are kept so they can be compared after the
                 // failed load.
                 dialog.LoadPefDocument(valid); PefBrailleDocument? result = dialog.ImportedPef; byte[] export = dialog.PrepareExport("pef");
                 bool rejected = false;
                 // A bare root element must be rejected without replacing the document already
                 // loaded. The same instance and the same bytes are expected afterwards.
-                try { using MemoryStream invalid = Pef("<pef/>"); dialog.LoadPefDocument(invalid); }
+                try { using MemoryStream invalid = Utf8Stream("<pef/>"); dialog.LoadPefDocument(invalid); }
                 catch (BraillePreparationException) { rejected = true; }
                 Require(rejected
                     && ReferenceEquals(result, dialog.ImportedPef)
@@ -312,13 +312,13 @@ internal static partial class GuiSmokeChecks
             try
             {
                 PlaceOffscreen(dialog); dialog.Show(); PumpEvents();
-                using MemoryStream valid = Pef("<pef xmlns='http://www.daisy.org/ns/2008/pef' version='2008-1'><head><meta xmlns:dc='http://purl.org/dc/elements/1.1/'><dc:identifier>urn:own:gui</dc:identifier><dc:format>application/x-pef+xml</dc:format><dc:title>Prova PEF</dc:title></meta></head><body><volume cols='8' rows='4' rowgap='0' duplex='true'><section><page><row>⠁</row></page></section></volume></body></pef>");
+                using MemoryStream valid = Utf8Stream("<pef xmlns='http://www.daisy.org/ns/2008/pef' version='2008-1'><head><meta xmlns:dc='http://purl.org/dc/elements/1.1/'><dc:identifier>urn:own:gui</dc:identifier><dc:format>application/x-pef+xml</dc:format><dc:title>Prova PEF</dc:title></meta></head><body><volume cols='8' rows='4' rowgap='0' duplex='true'><section><page><row>⠁</row></page></section></volume></body></pef>");
                 dialog.LoadPefDocument(valid);
                 // Changing the encoding selection must clear both imported results, so no stale
                 // PEF can be exported under the new format.
                 Descendants(dialog).OfType<ComboBox>().Single(c => AutomationProperties.GetName(c) == "Codifica del file Braille").SelectedIndex = 1;
                 Require(dialog.ImportedPef is null && dialog.ImportedDocument is null, "Risultato del vecchio formato ancora esportabile.");
-                using MemoryStream plain = Pef("⠃"); dialog.LoadDocument(plain, BrailleReadyEncoding.Unicode);
+                using MemoryStream plain = Utf8Stream("⠃"); dialog.LoadDocument(plain, BrailleReadyEncoding.UnicodeUtf8);
                 // Unicode export of a single cell is expected to end with one newline.
                 Require(dialog.ImportedPef is null && Encoding.UTF8.GetString(dialog.PrepareExport("unicode")) == "⠃\n", "Apertura Unicode dopo PEF non conserva le nuove celle.");
                 // Once no PEF is loaded, the manual grid must be editable again.
@@ -350,5 +350,5 @@ internal static partial class GuiSmokeChecks
             throw new Exception("Enfasi eliminata dal writer testuale.");
         });
     }
-    private static EmbosserDeviceProfile JulietProfile() => new("enabling-juliet-120", 215.9, 279.4, 40, 25, 6, false, EmbosserFileEncoding.Unicode, false, false, false, true);
+    private static EmbosserDeviceProfile JulietProfile() => new("enabling-juliet-120", 215.9, 279.4, 40, 25, 6, false, EmbosserFileEncoding.NorthAmericanBrfSixDot, false, false, false, true);
 }

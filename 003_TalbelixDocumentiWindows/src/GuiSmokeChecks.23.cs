@@ -286,7 +286,7 @@ internal static partial class GuiSmokeChecks
                 // the second form feed makes an empty page, giving three pages in all with the
                 // first holding two rows.
                 using var input = new MemoryStream(Encoding.ASCII.GetBytes("CASA  \r\n\r\n\f\f#A\r\n"));
-                BrailleReadyDocument imported = BrailleReadyImport.Read(input, BrailleReadyEncoding.Brf, configuration);
+                BrailleReadyDocument imported = BrailleReadyImport.Read(input, BrailleReadyEncoding.NorthAmericanAscii6, configuration);
                 // The trailing spaces must survive as blank cells, and the middle page must hold
                 // exactly one empty row.
                 Require(imported.Pages.Count == 3 && imported.Pages[0].Rows[0] == "⠉⠁⠎⠁⠀⠀" && imported.Pages[0].Rows.Count == 2
@@ -296,7 +296,7 @@ internal static partial class GuiSmokeChecks
                 // alter them.
                 PaginatedBraille grid = BrailleReadyImport.ToGrid(imported, 10, 4, false);
                 using var brf = new MemoryStream(new BrailleExportService().ToBrf(grid, configuration, BraillePrinterProfile.GenericBrf(grid.Options)).Bytes);
-                BrailleReadyDocument reread = BrailleReadyImport.Read(brf, BrailleReadyEncoding.Brf, configuration);
+                BrailleReadyDocument reread = BrailleReadyImport.Read(brf, BrailleReadyEncoding.NorthAmericanAscii6, configuration);
                 Require(reread.Pages.Count == 3 && reread.Pages[0].Rows[0].StartsWith(imported.Pages[0].Rows[0], StringComparison.Ordinal), "Copia BRF modifica le celle originali.");
             });
             Check("Braille già tradotto: dialogo esplorabile e cambio codifica invalida i risultati", () =>
@@ -314,7 +314,7 @@ internal static partial class GuiSmokeChecks
                     // The second page holds a cell with all eight dots, which BRF cannot
                     // represent.
                     using var stream = new MemoryStream(Encoding.UTF8.GetBytes("⠁\n\f⣿\n"));
-                    dialog.LoadDocument(stream, BrailleReadyEncoding.Unicode, null);
+                    dialog.LoadDocument(stream, BrailleReadyEncoding.UnicodeUtf8, null);
                     PumpEvents();
                     elements.OfType<ComboBox>().Single(b => AutomationProperties.GetName(b) == "Pagina Braille importata").SelectedIndex = 1;
                     PumpEvents();
@@ -607,7 +607,7 @@ internal static partial class GuiSmokeChecks
                     ?? throw new InvalidOperationException("Componente assente.");
                 // The profile goes through the project, the reopened dialog and the profile
                 // editor; record equality must hold at each step.
-                var profile = new EmbosserDeviceProfile("index-basic-d-v5", 210, 297, 40, 25, 6, false, EmbosserFileEncoding.Brf, false, false, false, true);
+                var profile = new EmbosserDeviceProfile("index-basic-d-v5", 210, 297, 40, 25, 6, false, EmbosserFileEncoding.NorthAmericanBrfSixDot, false, false, false, true);
                 var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("casa", "", ""), configuration) { SkipClosePromptForChecks = true };
                 dialog.UseDeviceProfileForChecks(profile);
                 BrailleWorkProject project = dialog.CaptureProject();
@@ -633,7 +633,7 @@ internal static partial class GuiSmokeChecks
                     // The plan is taken from the 10 by 4 pages and starts unconfirmed; no
                     // confirmation is assumed.
                     Require(!captured.ConfigurationConfirmed && captured.CellsPerLine == 10 && captured.LinesPerPage == 4
-                        && captured.DeviceDots == 6 && !captured.Duplex && captured.Encoding == EmbosserFileEncoding.Brf,
+                        && captured.DeviceDots == 6 && !captured.Duplex && captured.Encoding == EmbosserFileEncoding.NorthAmericanBrfSixDot,
                         "Il dialogo non acquisisce il piano senza conferma implicita.");
                     Require(elements.OfType<TextBox>()
                         .Where(b => AutomationProperties.GetAutomationId(b) is "BrfHandoffColumns" or "BrfHandoffRows")

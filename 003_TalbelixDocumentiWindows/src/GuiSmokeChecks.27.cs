@@ -64,7 +64,7 @@ internal static partial class GuiSmokeChecks
             // In the generic creation combo, the Function kind must be disabled, and a dedicated
             // button must exist in its place. The button is matched by its exact caption with an
             // ordinal comparison.
-            try { PlaceOffscreen(d); d.Show(); PumpEvents(); if (Descendants(d).OfType<ComboBox>().Single().Items.Cast<ComboBoxItem>().Single(i => (TactileKind)i.Tag == TactileKind.Function).IsEnabled || !Descendants(d).OfType<Button>().Any(b => "Grafico di funzione…".Equals(b.Content?.ToString(), StringComparison.Ordinal))) throw new Exception("Comando o protezione mancanti."); } finally { d.Close(); }
+            try { PlaceOffscreen(d); d.Show(); PumpEvents(); if (Descendants(d).OfType<ComboBox>().Single().Items.Cast<ComboBoxItem>().Single(i => (TactileKind)i.Tag == TactileKind.FunctionPlot).IsEnabled || !Descendants(d).OfType<Button>().Any(b => "Grafico di funzione…".Equals(b.Content?.ToString(), StringComparison.Ordinal))) throw new Exception("Comando o protezione mancanti."); } finally { d.Close(); }
         });
     }
 
@@ -190,7 +190,7 @@ internal static partial class GuiSmokeChecks
             string body = string.Concat(Enumerable.Repeat("Testo lungo per occupare più pagine. ", 900));
             InlineSpan page = DocumentTextFields.CreatePageField(d, DocumentTextField.PageNumber);
             InlineSpan total = DocumentTextFields.CreatePageField(d, DocumentTextField.PageCount);
-            InlineSpan reference = DocumentTextFields.CreatePageField(d, DocumentTextField.PageReference, "destinazione");
+            InlineSpan reference = DocumentTextFields.CreatePageField(d, DocumentTextField.BookmarkPage, "destinazione");
             InlineSpan[] runs =
             [
                 new(body), page, new(" / "), total, new(". Vedi "), reference

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 
 using System.Windows;
@@ -24,11 +25,11 @@ internal static partial class GuiSmokeChecks
         {
             // A non-ASCII title checks that the field text survives unchanged.
             var document = DocumentContent.FromText(string.Empty, "Titolo Ω", string.Empty);
-            var field = DocumentTextFields.Create(document, DocumentTextField.DocumentTitle, new InlineFormatting(
+            var field = DocumentTextFields.Create(document, DocumentTextField.Title, new InlineFormatting(
                 Bold: true,
                 Italic: true,
                 Underline: true,
-                FontFamily: "Arial",
+                FontName: "Arial",
                 FontSizePt: 17.5,
                 ForegroundColor: "#1A2B3C",
                 Language: "it-IT"));
@@ -56,7 +57,7 @@ internal static partial class GuiSmokeChecks
             var dialog = new FieldFormattingDialog(new InlineFormatting(
                 Bold: true,
                 Underline: true,
-                FontFamily: "Arial",
+                FontName: "Arial",
                 FontSizePt: 17.5,
                 ForegroundColor: "#1A2B3C",
                 Language: "it-IT"));
@@ -89,9 +90,9 @@ internal static partial class GuiSmokeChecks
         test("Corpo uniforme: testo WPF nuovo e numero paragrafi diverso producono una copia con provenienza nuova",
             () =>
             {
-                var source = UniformBodySource(false);
-                var recovered = EbiblosTextRecovery.FromBytes(source, requireEbiblos: true).Document;
-                var edited = UniformReplacementDocument(UniformBodyFlow(recovered), recovered);
+                var source = UniformBodyFixtureBytes(false);
+                var recovered = EbiblosTextRecovery.FromBytes(source, true).Document;
+                var edited = ReadUniformBodyDocument(CreateUniformBodyDocument(recovered), recovered);
                 var result = MainWindow.PrepareUniformBodyEbiblosCopyForSmokeTest(source, edited);
                 EbiblosUniformBodySourceWriter.RequireCurrent(edited, result);
                 // An empty source record map means no native record identity is carried into
@@ -104,9 +105,9 @@ internal static partial class GuiSmokeChecks
         test("Corpo uniforme: un paragrafo diventa due e i run nuovi uguali si normalizzano soltanto nella copia",
             () =>
             {
-                var source = UniformBodySource(true);
-                var recovered = EbiblosTextRecovery.FromBytes(source, requireEbiblos: true).Document;
-                var edited = UniformReplacementDocument(UniformBodyFlow(recovered), recovered);
+                var source = UniformBodyFixtureBytes(true);
+                var recovered = EbiblosTextRecovery.FromBytes(source, true).Document;
+                var edited = ReadUniformBodyDocument(CreateUniformBodyDocument(recovered), recovered);
                 var result = MainWindow.PrepareUniformBodyEbiblosCopyForSmokeTest(source, edited);
                 EbiblosUniformBodySourceWriter.RequireCurrent(edited, result);
                 if (result.ReplacedSourceParagraphs != 1 || result.ReplacedSourceNativeTextRecords != 2
@@ -119,21 +120,21 @@ internal static partial class GuiSmokeChecks
         test("Corpo uniforme: richiesta successiva e vecchio percorso rifiutano testo e struttura non correnti",
             () =>
             {
-                var bytes = UniformBodySource(true);
-                var recovered = EbiblosTextRecovery.FromBytes(bytes, requireEbiblos: true).Document;
-                var flow = UniformBodyFlow(recovered);
-                var edited = UniformReplacementDocument(flow, recovered);
+                var bytes = UniformBodyFixtureBytes(true);
+                var recovered = EbiblosTextRecovery.FromBytes(bytes, true).Document;
+                var flow = CreateUniformBodyDocument(recovered);
+                var edited = ReadUniformBodyDocument(flow, recovered);
                 var prepared = MainWindow.PrepareUniformBodyEbiblosCopyForSmokeTest(bytes, edited);
                 EbiblosUniformBodySourceWriter.RequireCurrent(edited, prepared);
                 // The flow is edited after preparation, so the prepared result no longer matches
                 // the current text.
                 flow.Blocks.OfType<FlowParagraph>().First().Inlines.OfType<Run>().First().Text = "Testo successivo";
-                var later = UniformReplacementDocument(flow, recovered);
+                var later = ReadUniformBodyDocument(flow, recovered);
                 // The same prepared result has to be refused once the text has moved on.
-                RejectedAsStale(() => EbiblosUniformBodySourceWriter.RequireCurrent(later, prepared));
+                ExpectUniformBodyRejected(() => EbiblosUniformBodySourceWriter.RequireCurrent(later, prepared));
                 // The older splice path also has to refuse a document whose body went through
                 // uniform replacement.
-                RejectedAsStale(() => MainWindow.PrepareBibliographicSpliceEbiblosCopyForSmokeTest(bytes, edited));
+                ExpectUniformBodyRejected(() => MainWindow.PrepareBibliographicSpliceEbiblosCopyForSmokeTest(bytes, edited));
             });
     }
 
@@ -145,7 +146,7 @@ internal static partial class GuiSmokeChecks
         test("Controlli Word: testo e campo recuperati arrivano al modello WPF", () =>
         {
             var document = DocumentContent.FromText(string.Empty, "Titolo Ω", string.Empty);
-            var field = DocumentTextFields.Create(document, DocumentTextField.DocumentTitle, new InlineFormatting(Bold: true));
+            var field = DocumentTextFields.Create(document, DocumentTextField.Title, new InlineFormatting(Bold: true));
             document = document with { Paragraphs = [new Paragraph(field.Text, ParagraphStyle.Body) { Runs = [field] }] };
             using var source = new MemoryStream();
             RichDocumentFormats.ExportDocx(document, source);
@@ -188,7 +189,7 @@ internal static partial class GuiSmokeChecks
             var flow = WpfRichAdapter.Create(recovered);
             var visuallyRepresented = WpfRichAdapter.Read(flow, recovered, recovered.Title, recovered.Author, null);
             if (visuallyRepresented.Paragraphs.Single().Text != document.Title
-                || visuallyRepresented.Paragraphs.Single().EffectiveRuns.Single().TextField != DocumentTextField.DocumentTitle)
+                || visuallyRepresented.Paragraphs.Single().EffectiveRuns.Single().TextField != DocumentTextField.Title)
                 throw new Exception("Contenuto o campo perso nel passaggio al modello WPF.");
         });
     }
@@ -224,7 +225,7 @@ internal static partial class GuiSmokeChecks
     /// <summary>Costruisce la fixture eBiblos minimale e il suo modello recuperato.</summary>
     internal static (byte[] Bytes, DocumentContent Expected) FormatReplacementEbibliosFixture(bool multiple)
     {
-        var format = new InlineFormatting(FontFamily: "Arial", FontSizePt: 10, Language: "it-IT");
+        var format = new InlineFormatting(FontName: "Arial", FontSizePt: 10, Language: "it-IT");
         var sources = multiple
             ? new[] { "prima parola dopo", "seconda parola dopo" }
             : new[] { "prima parola dopo" };
@@ -266,7 +267,7 @@ internal static partial class GuiSmokeChecks
         // survive.
         multiParagraph.Write(bytes.AsSpan(last.SourceByteOffset + last.SourceByteLength));
         var changed = multiParagraph.ToArray();
-        return (changed, EbiblosTextRecovery.FromBytes(changed, requireEbiblos: true).Document);
+        return (changed, EbiblosTextRecovery.FromBytes(changed, true).Document);
     }
 
     /// <summary>
