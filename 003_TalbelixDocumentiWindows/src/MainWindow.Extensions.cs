@@ -292,6 +292,8 @@ public partial class MainWindow
         AddCommand(tools, "Spartito MusicXML in Braille…", OpenMusicBraille);
         AddCommand(tools, "_Dattilobraille a sei tasti…", () => BrailleTyping_Click(this, new RoutedEventArgs()));
         AddCommand(tools, "Disegno _tattile sperimentale…", () => TactileGraphics_Click(this, new RoutedEventArgs()));
+        AddCommand(tools, "Disegno tattile da _immagine a punti…", () =>
+        { var raster = new TactileRasterDialog { Owner = this }; if (raster.ShowDialog() != true || raster.ResultScene is null) return; var scene = new TactileSceneDialog { Owner = this }; scene.CommitGeometryResult(raster.ResultScene); scene.ShowDialog(); });
         AddCommand(tools, "Prepara copia testuale completa per Braille e audio…", CreateAccessibleTextCopy);
         AddCommand(tools, "Braille: prepara copia con note, tabelle e formule…", CreateBrailleReadingCopy);
         AddCommand(tools, "Prepara tabulazioni per Braille…", PrepareTabsForBraille);
