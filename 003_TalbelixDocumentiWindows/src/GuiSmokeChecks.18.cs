@@ -26,52 +26,52 @@ namespace Talbelix.Documenti.Windows
                 test("eBiblos annidato: apertura editor e salvataggio invariato conservano tutti i byte", () =>
                 {
                     byte[] original = Convert.FromBase64String(encoded);
-                    DocumentContent reference = RoundTrip(original);
+                    DocumentContent reference = RecoverDocument(original);
                     FlowDocument opened = WpfRichAdapter.Create(reference);
                     DocumentContent saved = WpfRichAdapter.Read(
                         opened, reference, reference.Title, reference.Author, null);
                     byte[] prepared = MainWindow.PrepareNestedEbiblosCopyForSmokeTest(
                         original, saved).Bytes;
                     if (!prepared.AsSpan().SequenceEqual(original) ||
-                        Fingerprint(saved) != Fingerprint(reference))
+                        SerializeNoteDocument(saved) != SerializeNoteDocument(reference))
                     { throw new Exception("Passaggio editor invariato altera il modello nativo."); }
                 });
             }
             test("eBiblos annidato: modifica nota WPF mantiene identità, tipo e stili", () =>
             {
                 byte[] original = Convert.FromBase64String(simpleFootnoteNote);
-                DocumentContent reference = RoundTrip(original);
-                VerifyNestedRewrite(original, WithFootnoteText(reference, "", false));
+                DocumentContent reference = RecoverDocument(original);
+                AssertNestedCopy(original, EditFirstNote(reference, "", false));
             });
             test("eBiblos annidato: cella WPF cresce conservando unioni e oggetti", () =>
             {
                 byte[] original = Convert.FromBase64String(tabularCellSource);
-                DocumentContent reference = RoundTrip(original);
+                DocumentContent reference = RecoverDocument(original);
                 FlowDocument opened = WpfRichAdapter.Create(reference);
                 Table table = opened.Blocks.OfType<Table>().First();
                 TableCell cell = table.RowGroups[0].Rows[0].Cells[0];
-                Run sourceRun = cell.Blocks.OfType<Paragraph>()
-                    .SelectMany(p => CollectRuns(p.Inlines))
+                Run sourceRun = cell.Blocks.OfType<System.Windows.Documents.Paragraph>()
+                    .SelectMany(p => EnumerateRuns(p.Inlines))
                     .First(r => r.Text.Length > 0);
                 sourceRun.Text += " Testo aggiunto Ω 😀";
                 DocumentContent saved = WpfRichAdapter.Read(
                     opened, reference, reference.Title, reference.Author, null);
-                VerifyNestedRewrite(original, saved);
+                AssertNestedCopy(original, saved);
             });
             test("eBiblos annidato: frammento della nota svuotato e riempito dopo rilettura", () =>
             {
                 byte[] original = Convert.FromBase64String(simpleFootnoteNote);
-                DocumentContent reference = RoundTrip(original);
+                DocumentContent reference = RecoverDocument(original);
                 var emptiedCopy =
-                    MainWindow.PrepareNestedEbiblosCopyForSmokeTest(original, WithFootnoteText(reference, "", false));
+                    MainWindow.PrepareNestedEbiblosCopyForSmokeTest(original, EditFirstNote(reference, "", false));
                 const string replacement = "Nota ripristinata Ω";
-                VerifyNestedRewrite(emptiedCopy.Bytes,
-                    WithFootnoteText(emptiedCopy.Recovery.Document, replacement, false));
+                AssertNestedCopy(emptiedCopy.Bytes,
+                    EditFirstNote(emptiedCopy.Recovery.Document, replacement, false));
             });
             test("eBiblos annidato: cambio di stile della nota richiede altro formato", () =>
             {
                 byte[] original = Convert.FromBase64String(simpleFootnoteNote);
-                DocumentContent changed = WithFootnoteText(RoundTrip(original), "Nuova nota", true);
+                DocumentContent changed = EditFirstNote(RecoverDocument(original), "Nuova nota", true);
                 try
                 {
                     MainWindow.PrepareNestedEbiblosCopyForSmokeTest(original, changed);
@@ -82,7 +82,7 @@ namespace Talbelix.Documenti.Windows
             test("eBiblos annidato: percorso precedente conserva rifiuto della modifica della nota", () =>
             {
                 byte[] original = Convert.FromBase64String(simpleFootnoteNote);
-                DocumentContent rewritten = WithFootnoteText(RoundTrip(original), "Nota molto più lunga Ω", false);
+                DocumentContent rewritten = EditFirstNote(RecoverDocument(original), "Nota molto più lunga Ω", false);
                 try
                 {
                     MainWindow.PrepareStructuredLinkedEbiblosCopyForSmokeTest(original, rewritten);

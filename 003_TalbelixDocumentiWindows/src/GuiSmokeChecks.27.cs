@@ -24,7 +24,7 @@ internal static partial class GuiSmokeChecks
             var p = new TactileFunctionDialog(TactileScene.Empty);
             PlaceOffscreen(p);
             p.Show();
-            WaitPumping(p.PrepareAsync());
+            WaitForTask(p.PrepareAsync());
             // Decoding the PNG shows the plot produced a readable image. The 10-character minimum
             // rejects an empty or placeholder automation name.
             if (BitmapFrame.Create(new MemoryStream(p.Plot.PngBytes)) is null || p.ChartImageAutomationName.Length < 10)
@@ -36,14 +36,14 @@ internal static partial class GuiSmokeChecks
             var p = new TactileFunctionDialog(TactileScene.Empty);
             // The formula is changed after a plot is ready. Any change must clear Result and
             // CanApply, so that a stale plot cannot be applied.
-            try { PlaceOffscreen(p); p.Show(); WaitPumping(p.PrepareAsync()); p.SetFormulaForChecks("x^2"); if (p.Result is not null || p.CanApply) throw new Exception("Risultato obsoleto applicabile."); } finally { p.Close(); }
+            try { PlaceOffscreen(p); p.Show(); WaitForTask(p.PrepareAsync()); p.SetFormulaForChecks("x^2"); if (p.Result is not null || p.CanApply) throw new Exception("Risultato obsoleto applicabile."); } finally { p.Close(); }
         });
         test("Funzioni WPF: formula non ammessa lascia la scena invariata", () =>
         {
             var scene = TactileScene.Empty; var p = new TactileFunctionDialog(scene);
             // The formula is set before PrepareAsync so it is the one evaluated. The scene passed
             // in must still have no elements afterwards.
-            try { PlaceOffscreen(p); p.Show(); p.SetFormulaForChecks("System.IO.File(x)"); WaitPumping(p.PrepareAsync()); if (p.Result is not null || p.CanApply || scene.Elements.Count != 0) throw new Exception("Formula invalida applicata."); } finally { p.Close(); }
+            try { PlaceOffscreen(p); p.Show(); p.SetFormulaForChecks("System.IO.File(x)"); WaitForTask(p.PrepareAsync()); if (p.Result is not null || p.CanApply || scene.Elements.Count != 0) throw new Exception("Formula invalida applicata."); } finally { p.Close(); }
         });
         test("Funzioni WPF: chiusura durante il calcolo impedisce risultati tardivi", () =>
         {
@@ -53,11 +53,11 @@ internal static partial class GuiSmokeChecks
             // The dialog closes while the slow formula is still being computed. The task is still
             // awaited afterwards, so a result that arrives late must be dropped and not stored in
             // Result.
-            var task = p.PrepareAsync(); p.Close(); WaitPumping(task); if (p.Result is not null) throw new Exception("Risultato restituito dopo chiusura.");
+            var task = p.PrepareAsync(); p.Close(); WaitForTask(task); if (p.Result is not null) throw new Exception("Risultato restituito dopo chiusura.");
         });
         // The rotation marker is put before the formula text so that recalculation must keep both
         // the element's identity and its rotation.
-        test("Funzioni WPF: ricalcolo mantiene identità e rotazione", () => { WaitPumping(FunctionIdentityAsync(2, "x")); WaitPumping(FunctionIdentityAsync(4, TactileFunctionTransform.RotationMarker + "15 x")); });
+        test("Funzioni WPF: ricalcolo mantiene identità e rotazione", () => { WaitForTask(FunctionIdentityAsync(2, "x")); WaitForTask(FunctionIdentityAsync(4, TactileFunctionTransform.RotationMarker + "15 x")); });
         test("Funzioni WPF: comando dedicato protegge creazione generica", () =>
         {
             var d = new TactileSceneDialog { SkipClosePromptForChecks = true };
@@ -72,13 +72,13 @@ internal static partial class GuiSmokeChecks
     {
         test("Paragrafi finali: un blocco WPF aggiunto conserva ogni byte della fonte", () =>
         {
-            var original = TailSource();
+            var original = FinalRequestFixtureBytes();
             var document = Talbelix.Documenti.Core.Import.EbiblosTextRecovery.FromBytes(original, true).Document;
             var flow = WpfRichAdapter.Create(document);
             // The appended text mixes accented letters and an emoji. This exercises non-ASCII and
             // surrogate-pair encoding in the new native record.
-            AddParagraphAfterLast(flow, document, "Coda città á 😀");
-            var edited = ReadSmoke(flow, document);
+            AppendParagraphWithText(flow, document, "Coda città á 😀");
+            var edited = ReadFinalRequestDocument(flow, document);
             var prepared = MainWindow.PrepareTailParagraphEbiblosCopyForSmokeTest(original, edited);
             Talbelix.Documenti.Core.Export.EbiblosTailParagraphSourceWriter.RequireCurrent(edited, prepared);
             // Every byte of the original must survive as an unchanged prefix. Only one paragraph
@@ -89,10 +89,10 @@ internal static partial class GuiSmokeChecks
         });
         test("Paragrafi finali: rimuovere l'ultimo blocco WPF conserva i paragrafi precedenti", () =>
         {
-            var original = TailSource();
+            var original = FinalRequestFixtureBytes();
             var document = Talbelix.Documenti.Core.Import.EbiblosTextRecovery.FromBytes(original, true).Document;
             var flow = WpfRichAdapter.Create(document); flow.Blocks.Remove(flow.Blocks.LastBlock);
-            var edited = ReadSmoke(flow, document);
+            var edited = ReadFinalRequestDocument(flow, document);
             var prepared = MainWindow.PrepareTailParagraphEbiblosCopyForSmokeTest(original, edited);
             Talbelix.Documenti.Core.Export.EbiblosTailParagraphSourceWriter.RequireCurrent(edited, prepared);
             if (prepared.RemovedTailParagraphs != 1 || prepared.RemovedNativeTextRecords != 1 ||
@@ -101,23 +101,23 @@ internal static partial class GuiSmokeChecks
         });
         test("Paragrafi finali: la richiesta successiva e la modifica del prefisso bloccano la copia", () =>
         {
-            var original = TailSource();
+            var original = FinalRequestFixtureBytes();
             var document = Talbelix.Documenti.Core.Import.EbiblosTextRecovery.FromBytes(original, true).Document;
             var flow = WpfRichAdapter.Create(document);
-            AddParagraphAfterLast(flow, document, "Coda");
-            var edited = ReadSmoke(flow, document);
+            AppendParagraphWithText(flow, document, "Coda");
+            var edited = ReadFinalRequestDocument(flow, document);
             var prepared = MainWindow.PrepareTailParagraphEbiblosCopyForSmokeTest(original, edited);
             Talbelix.Documenti.Core.Export.EbiblosTailParagraphSourceWriter.RequireCurrent(edited, prepared);
             flow.Blocks.OfType<Paragraph>().Last().Inlines.OfType<Run>().First().Text = "Coda successiva";
-            var later = ReadSmoke(flow, document);
+            var later = ReadFinalRequestDocument(flow, document);
             // The prepared copy is tied to the document it was built from. Editing the appended
             // paragraph afterwards must invalidate it.
-            Throws(() => Talbelix.Documenti.Core.Export.EbiblosTailParagraphSourceWriter.RequireCurrent(later, prepared));
+            ExpectFinalRequestRejected(() => Talbelix.Documenti.Core.Export.EbiblosTailParagraphSourceWriter.RequireCurrent(later, prepared));
             flow.Blocks.OfType<Paragraph>().First().Inlines.OfType<Run>().First().Text = "Prefisso cambiato";
-            var changed = ReadSmoke(flow, document);
+            var changed = ReadFinalRequestDocument(flow, document);
             // Changing the first paragraph touches the preserved prefix. Preparing a tail-only
             // copy must then be refused entirely.
-            Throws(() => MainWindow.PrepareTailParagraphEbiblosCopyForSmokeTest(original, changed));
+            ExpectFinalRequestRejected(() => MainWindow.PrepareTailParagraphEbiblosCopyForSmokeTest(original, changed));
         });
     }
 

@@ -24,10 +24,10 @@ internal static partial class GuiSmokeChecks
     {
         test("Appunti quotidiani: testo formattato e link interni alla sessione conservati", () =>
         {
-            var editor = CreateClipboardEditor();
+            var editor = CreateLinkedSelectionEditor();
             // The consent callback throws, so this passes only if an authentic session copy is
             // accepted without asking for consent.
-            Check(WpfClipboardPolicy.TryPreparePaste(CopyToClipboardData(editor), _ => throw new InvalidOperationException("Consenso richiesto per dati interni esatti."),
+            Check(WpfClipboardPolicy.TryPreparePaste(CopyPlainSelection(editor), _ => throw new InvalidOperationException("Consenso richiesto per dati interni esatti."),
                     out var data, out var selectedFormat), "Copia autentica rifiutata.");
             Check(selectedFormat == DataFormats.Xaml && data is not null, "Il contenuto interno viene degradato a testo.");
 
@@ -53,7 +53,7 @@ internal static partial class GuiSmokeChecks
 
         test("Appunti quotidiani: marchio copiato e XAML alterato non autorizzano markup esterno", () =>
         {
-            var authentic = CopyToClipboardData(CreateClipboardEditor());
+            var authentic = CopyPlainSelection(CreateLinkedSelectionEditor());
             var forged = new DataObject();
             foreach (var name in authentic.GetFormats(false).Where(name => name != DataFormats.Xaml))
                 forged.SetData(name, authentic.GetData(name, false)!, false);
@@ -76,7 +76,7 @@ internal static partial class GuiSmokeChecks
 
         test("Appunti quotidiani: rich esterno annullato conserva selezione e documento", () =>
         {
-            var editor = CreateClipboardEditor();
+            var editor = CreateLinkedSelectionEditor();
             var selectedText = editor.Selection.Text;
             var external = new DataObject();
             external.SetData(DataFormats.UnicodeText, "esterno", false);
@@ -138,8 +138,8 @@ internal static partial class GuiSmokeChecks
         {
             // Two copies in a row: the second registration must revoke the first, so only the most
             // recent copy of the session is trusted.
-            var first = CopyToClipboardData(CreateClipboardEditor());
-            var second = CopyToClipboardData(CreateClipboardEditor());
+            var first = CopyPlainSelection(CreateLinkedSelectionEditor());
+            var second = CopyPlainSelection(CreateLinkedSelectionEditor());
             // The consent callback returns false, so a result of true here could only come from a
             // still-valid session token.
             Check(!WpfClipboardPolicy.TryPreparePaste(first, _ => false, out _, out _),
