@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -139,7 +140,7 @@ internal static partial class GuiSmokeChecks {
 	test("Navigazione indice WPF: selezione UTF16 fra Run e Hyperlink con Unicode", () => {
 		const string text = "é😀 braille fine";
 		var paragraph = new Paragraph(text, ParagraphStyle.Normal) { Runs = [
-			new InlineSpan("é😀 br"), new InlineSpan("aille", Url: "https://example.org"),
+			new InlineSpan("é😀 br"), new InlineSpan("aille", Link: "https://example.org"),
 			new InlineSpan(" fine")] };
 		var content = new DocumentContent("Libro", "",
 			new[] { paragraph });

@@ -57,7 +57,7 @@ internal static partial class GuiSmokeChecks
         });
         // The rotation marker is put before the formula text so that recalculation must keep both
         // the element's identity and its rotation.
-        test("Funzioni WPF: ricalcolo mantiene identità e rotazione", () => { WaitForTask(FunctionIdentityAsync(2, "x")); WaitForTask(FunctionIdentityAsync(4, TactileFunctionTransform.RotationMarker + "15 x")); });
+        test("Funzioni WPF: ricalcolo mantiene identità e rotazione", TactileFunctionDialogModifiesExistingPlotWithPreservedIdentity);
         test("Funzioni WPF: comando dedicato protegge creazione generica", () =>
         {
             var d = new TactileSceneDialog { SkipClosePromptForChecks = true };

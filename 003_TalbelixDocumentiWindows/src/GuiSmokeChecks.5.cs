@@ -40,7 +40,7 @@ internal static partial class GuiSmokeChecks
                 restored.Load(stream, DataFormats.Xaml);
                 // The empty DocumentContent is just the base that the adapter reads into; all the
                 // checked runs come from the loaded XAML.
-                var document = WpfRichAdapter.Read(restore, DocumentContent.FromText("", "", ""));
+                var document = WpfRichAdapter.Read(restore, DocumentContent.FromText("", "", ""), "", "");
                 Check(document.Paragraphs.SelectMany(p => p.EffectiveRuns).Any(r => r.Text.Contains("Testo", StringComparison.Ordinal)
                     && r.Formatting?.Bold == true), "Grassetto perso nel trasferimento interno.");
                 Check(document.Paragraphs.SelectMany(p => p.EffectiveRuns).Any(r => r.Link == "https://example.org/documento"
@@ -222,7 +222,7 @@ internal static partial class GuiSmokeChecks
             source, contents.StartParagraphIndex + 1);
         var paragraphs = source.Paragraphs.ToArray();
         var heading = paragraphs[contentsHeading];
-        var page = DocumentTextFields.CreatePageField(source, DocumentTextField.CurrentPage);
+        var page = DocumentTextFields.CreatePageField(source, DocumentTextField.PageNumber);
         var pages = DocumentTextFields.CreatePageField(source, DocumentTextField.PageCount);
         var parts = new[]
         {

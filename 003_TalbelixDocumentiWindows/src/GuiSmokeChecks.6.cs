@@ -49,7 +49,7 @@ internal static partial class GuiSmokeChecks
 
         test("Sommario WPF: liste e tabelle non confondono i riferimenti ai paragrafi del corpo", () =>
         {
-            var body = new Paragraph[] { new("Titolo", ParagraphStyle.Heading1) { Formatting = new ParagraphFormatting(ParagraphAlignment.Left, 0, 0, 0, 0, 0, 1, false, ListKind.Ordered, 0, null) }, new("Testo", ParagraphStyle.Body) };
+            var body = new Paragraph[] { new("Titolo", ParagraphStyle.Heading1) { Formatting = new ParagraphFormatting(ParagraphAlignment.Left, 0, 0, 0, 0, 0, 1, false, ListKind.Numbered, 0, null) }, new("Testo", ParagraphStyle.Body) };
             var table = new DocumentTable("t", 0, new[] { new DocumentTableRow(new[] { new DocumentTableCell(new[] { new Paragraph("Cella", ParagraphStyle.Heading1) }, 1) }) }, null, false);
             var content = new DocumentContent("Opera", "", body) { Tables = new[] { table } };
             var snapshot = MainWindow.CaptureContentsPagination(content);
@@ -91,7 +91,7 @@ internal static partial class GuiSmokeChecks
     {
         test("Elenchi WPF: voci contigue e liste separate conservano conteggi indipendenti", () =>
         {
-            var content = new DocumentContent("", "", new[] { MakeList("A", 0), MakeList("B", 0), new Paragraph("Fine", ParagraphStyle.Body), MakeList("C", 0) });
+            var content = new DocumentContent("", "", new[] { ListParagraph("A", 0), ListParagraph("B", 0), new Paragraph("Fine", ParagraphStyle.Body), ListParagraph("C", 0) });
             var document = WpfRichAdapter.Create(content);
             var lists = document.Blocks.OfType<System.Windows.Documents.List>().ToArray();
             // The body paragraph "Fine" splits the items into two lists. The first groups A and B,
@@ -103,7 +103,7 @@ internal static partial class GuiSmokeChecks
 
         test("Elenchi WPF: ritorno dal livello interno riprende il contatore del padre", () =>
         {
-            var lists = WpfRichAdapter.Create(new DocumentContent("", "", new[] { MakeList("A", 0), MakeList("Sotto", 1), MakeList("B", 0) })).Blocks.OfType<System.Windows.Documents.List>().ToArray();
+            var lists = WpfRichAdapter.Create(new DocumentContent("", "", new[] { ListParagraph("A", 0), ListParagraph("Sotto", 1), ListParagraph("B", 0) })).Blocks.OfType<System.Windows.Documents.List>().ToArray();
             // The nested item forms its own list starting at 1. The following level-0 item starts
             // at 2, so the parent count resumes instead of restarting.
             if (lists.Length != 3 || !lists.Select(l => l.StartIndex).SequenceEqual(new[] { 1, 1, 2 })) { throw new Exception("Ripresa del padre errata."); }
@@ -115,11 +115,11 @@ internal static partial class GuiSmokeChecks
             {
                 new DocumentTableRow(new[]
                 {
-                    new DocumentTableCell(new[] { MakeList("C", 0), MakeList("D", 0) }, 1),
-                    new DocumentTableCell(new[] { MakeList("E", 0) }, 1)
+                    new DocumentTableCell(new[] { ListParagraph("C", 0), ListParagraph("D", 0) }, 1),
+                    new DocumentTableCell(new[] { ListParagraph("E", 0) }, 1)
                 })
             }, null, false);
-            var content = new DocumentContent("", "", new[] { MakeList("A", 0), MakeList("B", 0) }) { Tables = new[] { table } };
+            var content = new DocumentContent("", "", new[] { ListParagraph("A", 0), ListParagraph("B", 0) }) { Tables = new[] { table } };
             var document = WpfRichAdapter.Create(content);
             var bodyLists = document.Blocks.OfType<System.Windows.Documents.List>().ToArray();
             // Both body lists starting at 1 shows that the table breaks the run of items, so
@@ -132,7 +132,7 @@ internal static partial class GuiSmokeChecks
             var read = WpfRichAdapter.Read(document, content, "", "", null);
             // Cell items must keep their list information after reading back, otherwise saving
             // would turn them into plain paragraphs.
-            if (read.Tables.Single().Rows[0].Cells[0].Paragraphs.Any(p => p.ListInfo is null)) { throw new Exception("Lista cella persa alla lettura."); }
+            if (read.Tables.Single().Rows[0].Cells[0].Paragraphs.Any(IsNotNumberedList)) { throw new Exception("Lista cella persa alla lettura."); }
         });
 
         test("Elenchi WPF: testo fisso recuperato non diventa numerazione automatica", () =>

@@ -17,7 +17,7 @@ internal static partial class GuiSmokeChecks
         {
             // The field reference points at run 1 of paragraph 0, which is the "{pagina}" run. It
             // keeps its own italic formatting next to the bold hyperlinked run.
-            var header = DocumentPages.FromRichParagraphs([new Paragraph("Sito {pagina}", ParagraphStyle.Normal) { Runs = [new InlineSpan("Sito ", new InlineFormatting(Bold: true), Hyperlink: "https://example.invalid/testata"), new InlineSpan("{pagina}", new InlineFormatting(Italic: true))] }], [new DocumentPageFieldReference(0, 1, DocumentPageField.CurrentPage)]);
+            var header = DocumentPages.FromRichParagraphs([new Paragraph("Sito {pagina}", ParagraphStyle.Normal) { Runs = [new InlineSpan("Sito ", new InlineFormatting(Bold: true), Link: "https://example.invalid/testata"), new InlineSpan("{pagina}", new InlineFormatting(Italic: true))] }], [new DocumentPageFieldReference(0, 1, DocumentPageField.PageNumber)]);
             var content = new DocumentContent("Link testate", "", [new Paragraph("Uno", ParagraphStyle.Normal), new Paragraph("Due", ParagraphStyle.Normal) { PageBreakBefore = true }]) { PageLayout = new DocumentPageLayout(210, 297, false, 20, 20, 20, 20, 10, 10, false, false, header) };
             // Snapshot taken before any layout work, so that a paginator or editor writing back
             // into the model shows up as a JSON difference.
@@ -31,7 +31,7 @@ internal static partial class GuiSmokeChecks
         {
             // Field references at run 1 and run 3 match the "{pagina}" and "{pagine}" runs. Each
             // keeps a different formatting that must survive.
-            var header = DocumentPages.FromRichParagraphs([new Paragraph("Pagina {pagina} di {pagine}", ParagraphStyle.Normal) { Runs = [new InlineSpan("Pagina "), new InlineSpan("{pagina}", new InlineFormatting(Bold: true)), new InlineSpan(" di "), new InlineSpan("{pagine}", new InlineFormatting(Italic: true))] }], [new DocumentPageFieldReference(0, 1, DocumentPageField.CurrentPage), new DocumentPageFieldReference(0, 3, DocumentPageField.PageCount)]);
+            var header = DocumentPages.FromRichParagraphs([new Paragraph("Pagina {pagina} di {pagine}", ParagraphStyle.Normal) { Runs = [new InlineSpan("Pagina "), new InlineSpan("{pagina}", new InlineFormatting(Bold: true)), new InlineSpan(" di "), new InlineSpan("{pagine}", new InlineFormatting(Italic: true))] }], [new DocumentPageFieldReference(0, 1, DocumentPageField.PageNumber), new DocumentPageFieldReference(0, 3, DocumentPageField.PageCount)]);
             var content = new DocumentContent("Campi", "", [new Paragraph("Uno", ParagraphStyle.Normal), new Paragraph("Due", ParagraphStyle.Normal) { PageBreakBefore = true }]) { PageLayout = new DocumentPageLayout(210, 297, false, 20, 20, 20, 20, 10, 10, false, false, header) };
             var before = JsonSerializer.Serialize(content);
             var paginator = MainWindow.CreatePagePaginator(content);
