@@ -32,6 +32,13 @@ public class EbiblosTests
             .. (subdocument ? [.. U("-9 2 0 0 2 0 8\r\nheader\r\n"), .. Blob(child)] : Array.Empty<byte>())];
     }
 
+    /// <summary>Body text followed by a footnote whose child RVF inherits the parent styles.</summary>
+    private static byte[] SourceWithNote()
+    {
+        byte[] child = [.. U("-8 1 3 2\r\n0 1 0 8 0 0\r\n"), .. W("Testo della nota")];
+        return [.. Source(), .. U("-203 8 -1 9 2 0\r\n0\r\n0\r\n0\r\nno-protect\r\n0\r\n1\r\nnota\r\n"), .. Blob(child)];
+    }
+
     private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
     private static string[] Texts(JsonElement document) => document.GetProperty("paragraphs").EnumerateArray().Select(p => p.GetProperty("text").GetString()!).ToArray();
 
@@ -114,5 +121,19 @@ public class EbiblosTests
         var prefix = source.Length - W("Seconda riga").Length;
         Assert.True(result.Bytes.AsSpan(0, prefix).SequenceEqual(source.AsSpan(0, prefix)));
         Assert.Equal(["Prima riga recuperata", "Seconda riga corretta"], EbiblosTextRecovery.FromBytes(result.Bytes, true).Document.Paragraphs.Select(p => p.Text));
+    }
+
+    [Fact]
+    public void EditedNoteTextIsSplicedIntoItsFrame()
+    {
+        var source = SourceWithNote();
+        var recovered = EbiblosTextRecovery.FromBytes(source, true).Document;
+        var note = recovered.Notes!.Single();
+        var paragraph = note.Paragraphs[0];
+        var edited = recovered with { Notes = [note with { Paragraphs = [paragraph with { Text = "Nota ampliata e corretta", Runs = [paragraph.Runs![0] with { Text = "Nota ampliata e corretta" }] }] }] };
+        var result = EbiblosNestedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, edited);
+        var reread = EbiblosTextRecovery.FromBytes(result.Bytes, true).Document;
+        Assert.Equal("Nota ampliata e corretta", reread.Notes!.Single().Paragraphs.Single().Text);
+        Assert.Equal(recovered.Paragraphs.Select(p => p.Text), reread.Paragraphs.Select(p => p.Text));
     }
 }

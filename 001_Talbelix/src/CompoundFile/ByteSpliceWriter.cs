@@ -75,23 +75,23 @@ internal static class ByteSpliceWriter
 
     internal static RvfNoteFrame Read(byte[] source, EbiblosRecoveryEntry entry, string rvfVersion)
     {
-        var (fields, body, tag, rest) = Header(source, entry);
-        return RvfNoteRecovery.Frame(fields[0], fields[1], fields[2], fields[3], fields[4], body, rvfVersion, entry.SourceByteOffset, tag, rest);
+        var (fields, body, bodyOffset, tag, rest) = Header(source, entry);
+        return RvfNoteRecovery.Frame(fields[0], fields[1], fields[2], fields[3], fields[4], body, rvfVersion, bodyOffset, tag, rest);
     }
     internal static RvfNoteFrame A(byte[] source, EbiblosRecoveryEntry entry, string rvfVersion) => Read(source, entry, rvfVersion);
     internal static RvfNoteFrame ReadEmbeddedRvfFrame(byte[] source, EbiblosRecoveryEntry entry, string rvfVersion) => Read(source, entry, rvfVersion);
 
     internal static RvfTableDecoded ReadTable(byte[] source, EbiblosRecoveryEntry entry, string rvfVersion)
     {
-        var (fields, body, tag, rest) = Header(source, entry);
-        return RvfTableRecovery.Decode(RvfTableRecovery.Frame(fields[0], fields[1], fields[2], fields[3], fields[4], body, rvfVersion, entry.SourceByteOffset, tag, rest));
+        var (fields, body, bodyOffset, tag, rest) = Header(source, entry);
+        return RvfTableRecovery.Decode(RvfTableRecovery.Frame(fields[0], fields[1], fields[2], fields[3], fields[4], body, rvfVersion, bodyOffset, tag, rest));
     }
     internal static RvfTableDecoded a(byte[] source, EbiblosRecoveryEntry entry, string rvfVersion) => ReadTable(source, entry, rvfVersion);
     internal static RvfTableDecoded ReadRvfFrame(byte[] source, EbiblosRecoveryEntry entry, string rvfVersion) => ReadTable(source, entry, rvfVersion);
 
     // Header line "type strings paragraph flags query tag [rest]" of the entry; the body runs from
-    // after its CRLF to the end of the entry.
-    private static (int[] Fields, ReadOnlyMemory<byte> Body, string Tag, string RestOfHeader) Header(byte[] source, EbiblosRecoveryEntry entry)
+    // after its CRLF to the end of the entry, and frame offsets are counted from its absolute start.
+    private static (int[] Fields, ReadOnlyMemory<byte> Body, int BodyOffset, string Tag, string RestOfHeader) Header(byte[] source, EbiblosRecoveryEntry entry)
     {
         if (entry.SourceByteOffset < 0 || entry.SourceByteLength <= 0 || entry.SourceByteLength > source.Length - entry.SourceByteOffset)
             throw new InvalidDataException("Record del registro fuori dalla sorgente.");
@@ -104,6 +104,6 @@ internal static class ByteSpliceWriter
         for (int index = 0; index < 5; index++)
             if (!int.TryParse(match.Groups[index + 1].Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out fields[index])) throw new InvalidDataException("Parametro RVF oltre i limiti.");
         if (fields[0] != entry.RecordType) throw new InvalidDataException("Tipo del record diverso dal registro.");
-        return (fields, record[(end + 2)..], match.Groups["tag"].Value, match.Groups[6].Success ? match.Groups[6].Value : "");
+        return (fields, record[(end + 2)..], entry.SourceByteOffset + end + 2, match.Groups["tag"].Value, match.Groups[6].Success ? match.Groups[6].Value : "");
     }
 }

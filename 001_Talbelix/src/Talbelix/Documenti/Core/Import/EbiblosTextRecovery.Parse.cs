@@ -161,7 +161,7 @@ public static partial class EbiblosTextRecovery
                 }
                 else if (context.kind is RvfNoteRecovery.Footnote or RvfNoteRecovery.Endnote && state.allowNotes)
                 {
-                    var frame = RvfNoteRecovery.Frame(context.kind, strings, context.para, context.flags, context.query, bodyBytes, version, context.recordOffset, tag, rest);
+                    var frame = RvfNoteRecovery.Frame(context.kind, strings, context.para, context.flags, context.query, bodyBytes, version, body, tag, rest);
                     if (frame.ConsumedBytes != bodyBytes.Length) throw new InvalidDataException("Nota RVF non delimitata dal proprio record.");
                     var child = new NoteChildContext { recordContext = context }.ParseChild(frame.EmbeddedRvf);
                     var id = "ebiblos-note-" + state.records.ToString(CultureInfo.InvariantCulture);
@@ -173,7 +173,7 @@ public static partial class EbiblosTextRecovery
                 }
                 else if (context.kind == RvfTableRecovery.RecordType && state.allowNotes)
                 {
-                    var decoded = RvfTableRecovery.Decode(RvfTableRecovery.Frame(context.kind, strings, context.para, context.flags, context.query, bodyBytes, version, context.recordOffset, tag, rest));
+                    var decoded = RvfTableRecovery.Decode(RvfTableRecovery.Frame(context.kind, strings, context.para, context.flags, context.query, bodyBytes, version, body, tag, rest));
                     var environment = new NoteChildContext { recordContext = context };
                     var incomplete = false;
                     var rows = Enumerable.Range(0, decoded.RowCount).Select(row => new DocumentTableRow(decoded.Cells.Where(cell => cell.Row == row).Select(cell =>
