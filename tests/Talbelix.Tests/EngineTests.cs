@@ -81,6 +81,58 @@ public class EngineTests
         Assert.False(refusal.GetProperty("ok").GetBoolean());
     }
 
+    private static (string Snapshot, string Sha) Document()
+    {
+        object P(string text, int style = 0) => new { text, style, alignment = 0, runs = new[] { new { text } } };
+        var (_, encoded) = Engine.Run(new { operation = "encode", format = "tadoc", title = "Prova", author = "Mac", paragraphs = new[] { P("Capitolo primo", 1), P("La casa è bella. Il gatto dorme.") } });
+        var (_, decoded) = Engine.Run(new { operation = "decode", format = "tadoc", data = encoded.GetProperty("base64").GetString() });
+        var document = decoded.GetProperty("document");
+        return (document.GetProperty("snapshot").GetString()!, document.GetProperty("modelSha256").GetString()!);
+    }
+
+    [Fact]
+    public void ProductionArchiveOpensAsVerifiedPrintRunAndRefusesATamperedCopy()
+    {
+        var (snapshot, sha) = Document();
+        var (code, reply) = Engine.Run(new { operation = "braille-production-archive", snapshot, expectedModelSha256 = sha });
+        Assert.Equal(0, code);
+        var archive = reply.GetProperty("result").GetProperty("proof").GetString()!;
+        var (opened, ready) = Engine.Run(new { operation = "ready-braille", format = "tiratura", data = archive });
+        Assert.Equal(0, opened);
+        Assert.Equal(1, ready.GetProperty("pageCount").GetInt32());
+        Assert.StartsWith("Archivio di tiratura verificato", ready.GetProperty("report").GetString());
+        var (_, printer) = Engine.Run(new { operation = "printer-project", format = "tiratura", data = archive });
+        Assert.Equal(40, printer.GetProperty("cellsPerLine").GetInt32());
+        using var changed = new MemoryStream();
+        changed.Write(Convert.FromBase64String(archive));
+        using (var zip = new ZipArchive(changed, ZipArchiveMode.Update, true))
+        {
+            var proof = zip.GetEntry("bozza.html")!; proof.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("bozza.html").Open()); writer.Write("<html>altra bozza</html>");
+        }
+        var (refused, refusal) = Engine.Run(new { operation = "ready-braille", format = "tiratura", data = Convert.ToBase64String(changed.ToArray()) });
+        Assert.Equal(1, refused);
+        Assert.Contains("bozza.html", refusal.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void BodyEditingKeepsNoteMarkersProtected()
+    {
+        var (snapshot, sha) = Document();
+        var (_, created) = Engine.Run(new { operation = "note-create", snapshot, expectedModelSha256 = sha, paragraphIndex = 1, noteId = "n1" });
+        var document = created.GetProperty("document");
+        var body = document.GetProperty("body").GetProperty("text").GetString()!;
+        var marker = body.IndexOf("[nota 1]", StringComparison.Ordinal);
+        Assert.True(marker > 0);
+        object Edit(int start, int length) => new { operation = "body-edit", snapshot = document.GetProperty("snapshot").GetString(), expectedModelSha256 = document.GetProperty("modelSha256").GetString(), bodyEdit = new { command = "replace", start, length, text = "x" } };
+        var (refused, refusal) = Engine.Run(Edit(marker - 2, 5));
+        Assert.Equal(1, refused);
+        Assert.StartsWith("Note, immagini, formule", refusal.GetProperty("error").GetString());
+        var (code, edited) = Engine.Run(Edit(0, 8));
+        Assert.Equal(0, code);
+        Assert.StartsWith("x primo", edited.GetProperty("document").GetProperty("body").GetProperty("text").GetString());
+    }
+
     /// <summary>A grey 8-bit PNG of the given size: signature, IHDR, one zlib IDAT, IEND.</summary>
     private static byte[] Png(int width, int height)
     {
