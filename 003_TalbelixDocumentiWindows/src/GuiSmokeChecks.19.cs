@@ -1,5 +1,6 @@
 namespace Talbelix.Documenti.Windows;
 
+using System.IO;
 using System.Text.Json;
 using System.Windows.Controls;
 using CoreDoc = Talbelix.Documenti.Core;
@@ -10,13 +11,13 @@ internal static partial class GuiSmokeChecks
     {
         test("Intervalli note: selezione del dialogo ricco conserva testo link e stile locale", () =>
         {
-            var source = NoteEbiblos();
+            var source = NestedNotesFixtureBytes();
             var document = CoreDoc.Import.EbiblosTextRecovery.FromBytes(source, true).Document;
             var note = document.Notes[0];
             var dialog = new RichNoteEditorDialog(document, note.Id);
             try
             {
-                ApplyBold(EditorOf(dialog), 11);
+                BoldSixCharacters(FindRichTextBox(dialog), 11);
                 var paragraphs = dialog.ReadParagraphs();
                 var edited = document with
                 {
@@ -48,14 +49,14 @@ internal static partial class GuiSmokeChecks
 
         test("Intervalli celle: selezione del dialogo ricco conserva gli ancoraggi uniti", () =>
         {
-            var source = TableEbiblos();
+            var source = NestedTableFixtureBytes();
             var document = CoreDoc.Import.EbiblosTextRecovery.FromBytes(source, true).Document;
             var table = document.Tables[0];
             var context = CoreDoc.DocumentTableCellEditing.Select(document, table.Id, 0, 0);
             var dialog = new RichTableCellEditorDialog(document, context, false);
             try
             {
-                ApplyBold(EditorOf(dialog), 6);
+                BoldSixCharacters(FindRichTextBox(dialog), 6);
                 var paragraphs = dialog.ReadParagraphs();
                 // Rows and cells are copied to arrays so only cell 0,0 is replaced through
                 // with-expressions, and the parsed table keeps its original rows.
@@ -77,7 +78,7 @@ internal static partial class GuiSmokeChecks
                     throw new Exception("Selezione o geometria cella non conservate.");
                 // Changing only the title after preparation must make RequireCurrent throw, which
                 // shows the result is tied to the exact document it was built from.
-                Expect(() => CoreDoc.Export.EbiblosNestedRangeFormattingSourceWriter.RequireCurrent(edited with { Title = "Altro" }, result));
+                ExpectInconsistentNestedPreparation(() => CoreDoc.Export.EbiblosNestedRangeFormattingSourceWriter.RequireCurrent(edited with { Title = "Altro" }, result));
             }
             finally
             {
@@ -86,7 +87,7 @@ internal static partial class GuiSmokeChecks
         });
         test("Intervalli annidati: comando senza modifiche conserva la delega103 e tutti i byte", () =>
         {
-            var source = NoteEbiblos();
+            var source = NestedNotesFixtureBytes();
             var document = CoreDoc.Import.EbiblosTextRecovery.FromBytes(source, true).Document;
             var result = MainWindow.PrepareNestedRangeEbiblosCopyForSmokeTest(source, document);
             // With no edits the result must report no changes and no nested scopes, and its bytes
@@ -112,13 +113,13 @@ internal static partial class GuiSmokeChecks
             var dialog = new RichNoteEditorDialog(document, "nota-propria104");
             try
             {
-                ApplyBold(EditorOf(dialog), 6);
+                BoldSixCharacters(FindRichTextBox(dialog), 6);
                 var updated = dialog.ReadParagraphs()[0];
                 // Every run after the split must still carry the source font, size, background and
                 // language, and at least one run must be bold.
                 if (updated.Text != paragraph.Text
                     || updated.EffectiveRuns.All(s => s.Formatting?.Bold != true)
-                    || updated.EffectiveRuns.Any(s => s.Formatting is not { FontFamily: "Arial", FontSize: 3, BackgroundColor: null, Language: "IT-it" }))
+                    || updated.EffectiveRuns.Any(IsNotTinyItalianSpan))
                     throw new Exception("Lo split rigoroso perde attributi sorgente o enfasi.");
             }
             finally { dialog.Close(); }

@@ -149,7 +149,7 @@ internal static partial class GuiSmokeChecks {
             // Positional arguments, in order: model "manual", 210 x 297 mm paper, 40 cells per
             // line, 25 lines, then the remaining options; ConfigurationConfirmed is false, so the
             // summary must say "no".
-            EmbosserDeviceProfile profile = new("manual", 210, 297, 40, 25, 6, false, EmbosserFileEncoding.Wide, false, false, false, false);
+            EmbosserDeviceProfile profile = new("manual", 210, 297, 40, 25, 6, false, EmbosserFileEncoding.Unconfirmed, false, false, false, false);
             ProblemReport brailleReport = ProblemReport.Create(
                 new BraillePreparationException("Testo del documento privato"), profile);
             if (!brailleReport.Summary.Contains("40 celle, 25 righe") ||

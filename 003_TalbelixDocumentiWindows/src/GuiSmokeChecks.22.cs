@@ -26,7 +26,7 @@ internal static partial class GuiSmokeChecks
             var raw = QueueFixture("Locale", ["RAW", "NT EMF 1.008"]);
             var unknownFormat = QueueFixture("Locale", null);
             var text = QueueFixture("Locale", ["TEXT"]);
-            if (!raw.CanUseRaw || raw.RawSupport != BrailleRawSupport.Ready ||
+            if (!raw.CanUseRaw || raw.RawSupport != BrailleRawSupport.Supported ||
                 !unknownFormat.CanUseRaw || text.CanUseRaw || unknownFormat.RawSupport != BrailleRawSupport.Unknown)
                 throw new Exception("Formato predefinito o lettura incompleta causano un falso rifiuto.");
             // Swapping only the driver name shows that a PDF driver is rejected even when RAW is
@@ -216,11 +216,11 @@ internal static partial class GuiSmokeChecks
             var document = new FlowDocument(paragraph);
             var start = first.ContentStart.GetPositionAtOffset(1);
             var inside = QuickFind.Find(document, start, "uno");
-            if (inside == null || Text(inside) != "UNO" ||
+            if (inside == null || MatchedText(inside) != "UNO" ||
                 inside.Start.CompareTo(second.ContentStart) != 0)
                 throw new InvalidOperationException("Lo start interno al primo Run ritorna all'occorrenza precedente o perde l'offset corretto.");
             var next = QuickFind.Find(document, inside.End, "uno");
-            if (next == null || Text(next) != "uno" ||
+            if (next == null || MatchedText(next) != "uno" ||
                 next.Start.CompareTo(second.ContentStart.GetPositionAtOffset(4)) != 0)
                 throw new InvalidOperationException("La successiva ricerca non parte dalla fine della selezione reale.");
             // Searching from the last match's end must return null, because wrapping to the start
@@ -285,8 +285,8 @@ internal static partial class GuiSmokeChecks
             var document = new FlowDocument(paragraph);
             // Case folding applies to the accented letter and to omega, while the surrogate-pair
             // emoji in its own Italic run is matched as a whole.
-            Match(document, document.ContentStart, "CITTÀ 😀 ω", "città 😀 Ω");
-            Match(document, document.ContentStart, "😀", "😀");
+            AssertQuickFind(document, document.ContentStart, "CITTÀ 😀 ω", "città 😀 Ω");
+            AssertQuickFind(document, document.ContentStart, "😀", "😀");
             // Lone high or low surrogates, including one trailing after a letter, are invalid
             // queries and must find nothing instead of matching half a pair.
             foreach (var invalidQuery in new[] { "\uD83D", "\uDE00", "a\uD83D" })
@@ -307,7 +307,7 @@ internal static partial class GuiSmokeChecks
             foreach (var query in new[] { "parola", "trame", "olatra" })
                 if (QuickFind.Find(document, document.ContentStart, query) != null)
                     throw new InvalidOperationException("Ricerca attraversa una separazione strutturale: " + query);
-            Match(document, document.ContentStart, "ola", "ola");
+            AssertQuickFind(document, document.ContentStart, "ola", "ola");
             if (XamlWriter.Save(document) != before)
                 throw new InvalidOperationException("Ricerca modifica i separatori del documento.");
         });
@@ -331,7 +331,7 @@ internal static partial class GuiSmokeChecks
             foreach (var query in new[] { "parola", "trame", "olatra" })
                 if (QuickFind.Find(document, document.ContentStart, query) != null)
                     throw new InvalidOperationException("Ricerca concatena celle o elementi elenco: " + query);
-            Match(document, document.ContentStart, "par", "par");
+            AssertQuickFind(document, document.ContentStart, "par", "par");
             var before = XamlWriter.Save(document);
             var match = QuickFind.Find(document, document.ContentStart, "me");
             if (match == null || match.Start.CompareTo(item.ContentStart) != 0 || match.End.CompareTo(item.ContentEnd) != 0 ||
@@ -352,7 +352,7 @@ internal static partial class GuiSmokeChecks
             foreach (var query in new[] { "parola", "nome-oggetto-invisibile-al-testo" })
                 if (QuickFind.Find(document, document.ContentStart, query) != null)
                     throw new InvalidOperationException("Il mapper concatena oltre l'oggetto o ne legge l'etichetta come testo del corpo.");
-            Match(document, document.ContentStart, "ola", "ola");
+            AssertQuickFind(document, document.ContentStart, "ola", "ola");
             if (XamlWriter.Save(document) != before)
                 throw new InvalidOperationException("La ricerca modifica l'oggetto inline.");
         });

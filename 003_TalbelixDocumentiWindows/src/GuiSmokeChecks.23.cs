@@ -564,7 +564,7 @@ internal static partial class GuiSmokeChecks
                 // the modal dialog is up and idle.
                 review.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() =>
                 {
-                    CancelCopyDescendants(review).OfType<Button>()
+                    LogicalTree(review).OfType<Button>()
                         .Single(b => AutomationProperties.GetAutomationId(b) == "CancelBrailleReadingCopy")
                         .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 }));
@@ -580,7 +580,7 @@ internal static partial class GuiSmokeChecks
                 var review = new BrailleReadingCopyDialog(document) { Opacity = 0, ShowInTaskbar = false, Left = -20000, Top = -20000 };
                 review.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() =>
                 {
-                    AcceptCopyDescendants(review).OfType<Button>()
+                    LogicalTreeItems(review).OfType<Button>()
                         .Single(b => AutomationProperties.GetAutomationId(b) == "AcceptBrailleReadingCopy")
                         .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 }));
@@ -760,7 +760,7 @@ internal static partial class GuiSmokeChecks
                 LibLouisConfiguration configuration = BundledBraille.CreateConfiguration(AppContext.BaseDirectory)
                     ?? throw new InvalidOperationException("Liblouis assente.");
                 var dialog = new AdvancedBrailleDialog(DocumentContent.FromText("Prova", "", ""), configuration);
-                DependencyObject[] elements = BrailleDialogDescendants(dialog).ToArray();
+                DependencyObject[] elements = LogicalTreeNodes(dialog).ToArray();
                 Button[] exports = elements.OfType<Button>()
                     .Where(b => AutomationProperties.GetAutomationId(b).StartsWith("PreparedBrailleAction-", StringComparison.Ordinal)
                         && (b.Content?.ToString()?.StartsWith("Esporta", StringComparison.Ordinal) ?? false))
@@ -1091,17 +1091,17 @@ internal static partial class GuiSmokeChecks
                     dialog.Show();
                     PumpEvents();
                     TextBox[] fields = Descendants(dialog).OfType<TextBox>().ToArray();
-                    SetTextField(fields, "Spostamento X, mm:", "5");
-                    SetTextField(fields, "Fattore di scala uniforme:", "2");
-                    SetTextField(fields, "Perno X, mm:", "100");
-                    SetTextField(fields, "Perno Y, mm:", "100");
+                    SetMetadataField("Spostamento X, mm:", "5", fields);
+                    SetMetadataField("Fattore di scala uniforme:", "2", fields);
+                    SetMetadataField("Perno X, mm:", "100", fields);
+                    SetMetadataField("Perno Y, mm:", "100", fields);
                     TactileElement transformed = dialog.BuildResult().Elements.Single();
                     // The expected values are a radius of 10 for a radius of 20 at a factor of 2
                     // with the pivot at the centre, an X moved by 5, and a stroke of 0.5 that the
                     // scale does not change.
                     Require(transformed.X == 105 && transformed.Y == 100 && transformed.Radius == 10 && transformed.StrokeWidth == 0.5, "Campi di scala/perno/spostamento non applicati correttamente.");
                     // A factor of zero must be refused and the source scene kept.
-                    SetTextField(fields, "Fattore di scala uniforme:", "0");
+                    SetMetadataField("Fattore di scala uniforme:", "0", fields);
                     bool rejected = false;
                     try
                     {

@@ -30,8 +30,8 @@ internal static partial class GuiSmokeChecks
                 Italic: true,
                 Underline: true,
                 FontName: "Arial",
-                FontSizePt: 17.5,
-                ForegroundColor: "#1A2B3C",
+                FontSize: 17.5,
+                Color: "#1A2B3C",
                 Language: "it-IT"));
             document = document with { Paragraphs = [new Paragraph(field.Text, ParagraphStyle.Body) { Runs = [field] }] };
             var flow = WpfRichAdapter.Create(document);
@@ -58,8 +58,8 @@ internal static partial class GuiSmokeChecks
                 Bold: true,
                 Underline: true,
                 FontName: "Arial",
-                FontSizePt: 17.5,
-                ForegroundColor: "#1A2B3C",
+                FontSize: 17.5,
+                Color: "#1A2B3C",
                 Language: "it-IT"));
             try
             {
@@ -225,7 +225,7 @@ internal static partial class GuiSmokeChecks
     /// <summary>Costruisce la fixture eBiblos minimale e il suo modello recuperato.</summary>
     internal static (byte[] Bytes, DocumentContent Expected) FormatReplacementEbibliosFixture(bool multiple)
     {
-        var format = new InlineFormatting(FontName: "Arial", FontSizePt: 10, Language: "it-IT");
+        var format = new InlineFormatting(FontName: "Arial", FontSize: 10, Language: "it-IT");
         var sources = multiple
             ? new[] { "prima parola dopo", "seconda parola dopo" }
             : new[] { "prima parola dopo" };
