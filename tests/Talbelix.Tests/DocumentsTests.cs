@@ -16,6 +16,9 @@ public class DocumentsTests
         new { text = "Fine.", style = 0, alignment = 0, runs = new object[] { new { text = "Fine." } } },
     ];
 
+    /// <summary>A 4 by 3 red PNG.</summary>
+    private const string RedPng = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAADCAIAAAA7ljmRAAAAEElEQVR4nGP4z8AARww4OQD1MQv1NXv7ggAAAABJRU5ErkJggg==";
+
     private static string Encode(string format)
     {
         var (code, reply) = Engine.Run(new { operation = "encode", format, title = "Libro", author = "Autrice", paragraphs = Paragraphs });
@@ -93,6 +96,37 @@ public class DocumentsTests
         var doc = Decode("doc", Encode("docx"));
         Assert.Equal("Capitolo uno", Texts(doc)[0]);
         Assert.Contains(doc.GetProperty("warnings").EnumerateArray(), w => w.GetString()!.Contains("DOCX"));
+    }
+
+    [Fact]
+    public void ExportsKeepTablesNotesImagesAndLinksForOtherReaders()
+    {
+        var (snapshot, sha) = Opened();
+        void Edit(object request)
+        {
+            var json = JsonSerializer.SerializeToNode(request)!.AsObject();
+            json["snapshot"] = snapshot; json["expectedModelSha256"] = sha;
+            var (code, reply) = Engine.Run(json.ToJsonString());
+            Assert.True(code == 0, reply.ToString());
+            (snapshot, sha) = (reply.GetProperty("document").GetProperty("snapshot").GetString()!, reply.GetProperty("document").GetProperty("modelSha256").GetString()!);
+        }
+        Edit(new { operation = "table-create", rows = 2, columns = 2, caption = "Tab", paragraphIndex = 1 });
+        Edit(new { operation = "note-create", paragraphIndex = 1, paragraphs = new[] { new { text = "Nota uno", style = 0, alignment = 0, runs = new[] { new { text = "Nota uno" } } } } });
+        Edit(new { operation = "image-create", paragraphIndex = 3, data = RedPng, altText = "Quadrato" });
+        Edit(new { operation = "bookmark-add", paragraphIndex = 2, bookmark = "sezione" });
+        Edit(new { operation = "link-create", paragraphIndex = 3, destination = "#sezione", text = "vai" });
+        foreach (var (format, copy) in new[] { ("docx", "customXml/talbelix-v1.json"), ("epub", "EPUB/talbelix-v1.json"), ("html", "") })
+        {
+            var (code, reply) = Engine.Run(new { operation = "export-preview", snapshot, expectedModelSha256 = sha, format });
+            Assert.True(code == 0, reply.ToString());
+            var data = reply.GetProperty("value").GetProperty("base64").GetString()!;
+            // Read as another program's copy would be: without the model copy.
+            var document = Decode(format, copy.Length == 0 ? data : WithoutEntry(data, copy));
+            Assert.Equal("Tab", document.GetProperty("tables")[0].GetProperty("caption").GetString());
+            Assert.Equal("Nota uno", document.GetProperty("notes")[0].GetProperty("paragraphs")[0].GetProperty("text").GetString());
+            Assert.Equal("Quadrato", document.GetProperty("images")[0].GetProperty("altText").GetString());
+            Assert.Contains(document.GetProperty("links").EnumerateArray(), link => link.GetProperty("destination").GetString() == "#sezione");
+        }
     }
 
     [Fact]

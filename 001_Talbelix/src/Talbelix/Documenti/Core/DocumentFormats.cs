@@ -63,6 +63,7 @@ public static class DocumentFormats
   if(ext==".tadoc")return warnings;
   if(ext==".txt"){if(DocumentModel.HasRichContent(document))warnings.Add("Il testo semplice non conserva formattazione, tabelle, note, immagini, metadati e impostazioni di pagina.");return warnings;}
   if(ext is not ".docx"&&(document.PageLayout is not null||document.Paragraphs.Any(p=>p.SectionPageLayout is not null)))warnings.Add("Impostazioni di pagina, sezioni e testate non vengono esportate in questo formato.");
+  if(ext==".docx")warnings.AddRange(DocumentWordContents.Preview(document).Warnings);
   if(document.Paragraphs.Any(p=>p.BrailleOddPageBefore||p.BrailleVolumeBreakBefore))warnings.Add("Le interruzioni di volume e di pagina dispari Braille restano soltanto nel formato TADOC.");
   return warnings;
  }

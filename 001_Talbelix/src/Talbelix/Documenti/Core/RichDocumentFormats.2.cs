@@ -22,10 +22,16 @@ public static partial class RichDocumentFormats
 		var wordContents = DocumentWordContents.Preview(document);
 		var contentsLinks = DocumentContentsLinks.Preview(document).Links.ToDictionary(DelegateCache2.Instance.GetLinkParagraphIndex, DelegateCache2.Instance.GetLinkTargetBookmark);
 		var notes = document.Notes ?? [];
+		// Chapter, contents and index markers only tie the managed blocks to their configuration,
+		// which travels in the model copy: the Word content leaves them out, so another program sees
+		// static text with working links.
+		var hiddenMarkers = DocumentChapterNumbering.ReadMarkerSet(document);
+		if (DocumentEmbeddedContents.Read(document) is { } managedContents) hiddenMarkers.UnionWith(managedContents.State.Rows.Select(row => row.Marker));
+		if (DocumentEmbeddedIndex.Read(document) is { } managedIndex) hiddenMarkers.UnionWith(managedIndex.State.Rows.Select(row => row.Marker));
 		var state = new DocumentExportState
 		{
 			numberingInstances = [], wordContents = wordContents, excludedContentsHeadings = wordContents.ExcludedBodyHeadings.ToHashSet(),
-			hiddenChapterMarkers = DocumentChapterNumbering.ReadMarkerSet(document), document = document,
+			hiddenChapterMarkers = hiddenMarkers, document = document,
 			noteIds = notes.Where(n => !n.Endnote).Select(DelegateCache2.Instance.CreateNoteEntry).Concat(notes.Where(n => n.Endnote).Select(DelegateCache2.Instance.CreateNoteEntry)).ToDictionary(DelegateCache2.Instance.CreateAbstractNum, DelegateCache2.Instance.BuildTocItem, StringComparer.Ordinal),
 			imageRels = new(StringComparer.Ordinal), referenceTargets = DocumentTextFields.ReferenceTargets(document), internalTargets = DocumentInternalLinks.Targets(document),
 			linkRels = new(StringComparer.Ordinal), relationships = relationships, ContentTypesNamespace = types,
@@ -45,7 +51,7 @@ public static partial class RichDocumentFormats
 		var placedImages = document.Paragraphs.Concat(notes.SelectMany(n => n.Paragraphs)).Concat((document.Tables ?? []).SelectMany(t => t.Rows).SelectMany(r => r.Cells).SelectMany(c => c.Paragraphs))
 			.SelectMany(p => p.EffectiveRuns).Select(r => r.ImageId).OfType<string>().ToHashSet(StringComparer.Ordinal);
 		var body = new XElement(WordNamespace + "body");
-		var layout = document.PageLayout; var context = 0; DocumentPageLayout? previous = null;
+		var layout = document.PageLayout; var context = 0; DocumentPageLayout? previous = null; var bodyParagraphs = new List<int>();
 		for (int i = 0; i <= document.Paragraphs.Count; i++)
 		{
 			foreach (var table in (document.Tables ?? []).Where(t => t.AnchorParagraphIndex == i)) body.Add(state.ConvertTable(table));
@@ -60,7 +66,20 @@ public static partial class RichDocumentFormats
 				if (ending is not null) { var properties = last.Element(WordNamespace + "pPr"); if (properties is null) last.AddFirst(properties = new XElement(WordNamespace + "pPr")); properties.Add(ending); }
 				previous = layout; layout = next;
 			}
+			bodyParagraphs.Add(body.Elements(WordNamespace + "p").Count());
 			body.Add(state.ConvertParagraph(paragraph, numbering[i], contentsLinks.GetValueOrDefault(i), i));
+		}
+		// The managed contents become the current result of a native TOC field, from its first entry
+		// to its last; Word recalculates it only when the user updates the field.
+		if (wordContents.Enabled)
+		{
+			XElement Marker(string type) => new(WordNamespace + "r", new XElement(WordNamespace + "fldChar", new XAttribute(WordNamespace + "fldCharType", type)));
+			var converted = body.Elements(WordNamespace + "p").ToArray();
+			var first = converted[bodyParagraphs[wordContents.FirstResultParagraph]]; var end = converted[bodyParagraphs[wordContents.LastResultParagraph]];
+			var start = first.Element(WordNamespace + "pPr");
+			var field = new[] { Marker("begin"), new XElement(WordNamespace + "r", new XElement(WordNamespace + "instrText", new XAttribute(XNamespace.Xml + "space", "preserve"), wordContents.Instruction)), Marker("separate") };
+			if (start is null) first.AddFirst(field); else start.AddAfterSelf(field);
+			end.Add(Marker("end"));
 		}
 		body.Add(BuildSectionProperties(layout, parts, relationships, context, previous));
 		parts["word/document.xml"] = SerializeXml(new XDocument(new XElement(WordNamespace + "document", new XAttribute(XNamespace.Xmlns + "w", WordNamespace), new XAttribute(XNamespace.Xmlns + "r", RelationshipsNamespace),
