@@ -36,20 +36,58 @@ namespace CompoundFile
         private static string SerializeNormalized(DocumentContent content) => JsonSerializer.Serialize(DocumentNormalizer.NormalizeBibliography(content));
         private static InvalidDataException Rejected(string message) => new(message + " Per conservare la modifica, scegli Salva con nome e il formato Syvolor (.tadoc).");
         /// <summary>
-        /// The reflow path applies only to a source whose metadata keeps a protected resume point
-        /// (one root ItemIndex); without it null lets the caller go on with the whole-body rewrite.
-        /// The resume point is never moved silently: a paragraph change that would have to move it
-        /// is refused here.
+        /// In-place paragraph edit of a source whose metadata keeps a protected resume point (one
+        /// root ItemIndex): the body must be plain one-fragment Unicode records in the first style;
+        /// paragraphs are changed, inserted, removed, split or merged, and the resume point follows
+        /// its paragraph. Without an ItemIndex null lets the caller go on with the other profiles.
         /// </summary>
         internal static Talbelix.Documenti.Core.Export.EbiblosUniformBodyRewriteResult? TryProtectedEmptyFrame(byte[] source, EbiblosRecoveryResult recovery, DocumentContent edited, string inputFingerprint)
         {
             if (source.Length < 14 || !source.AsSpan(0, 10).SequenceEqual("EBIBLOS3\r\n"u8)) return null;
-            var size = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source.AsSpan(10, 4));
-            if (size > source.Length - 14) return null;
-            try { FindItemIndexOffset(source.AsSpan(14, (int)size)); }
-            catch (Exception exception) when (exception is InvalidDataException or XmlException) { return null; }
-            if (SerializeNormalized(recovery.Document with { Metadata = null }) == SerializeNormalized(edited with { Metadata = null })) throw Rejected("Il testo dei paragrafi è invariato.");
-            throw Rejected("Il documento conserva un punto di ripresa protetto: la modifica dei paragrafi non viene riscritta nella sorgente.");
+            int size = checked((int)Math.Min(System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(source.AsSpan(10, 4)), (uint)(source.Length - 14)));
+            ReadOnlySpan<byte> xml = source.AsSpan(14, size);
+            if (xml.IndexOf("<ItemIndex"u8) < 0) return null;
+            int itemOffset = FindItemIndexOffset(xml) + "<ItemIndex>".Length;
+            int digits = xml[itemOffset..].IndexOf("</ItemIndex>"u8);
+            if (digits <= 0 || !int.TryParse(Encoding.ASCII.GetString(xml.Slice(itemOffset, digits)), NumberStyles.None, CultureInfo.InvariantCulture, out int resume)) { throw Rejected("Il punto di ripresa deve essere un unico indice semplice nella radice del documento."); }
+            DocumentContent body = recovery.Document;
+            if (resume >= body.Paragraphs.Count) { throw Rejected("Il punto di ripresa non indica un paragrafo del documento."); }
+            // Only the paragraphs may differ; everything else, provenance included, stays the source's.
+            if (SerializeNormalized(edited with { Paragraphs = body.Paragraphs }) != SerializeNormalized(body)) { throw Rejected("La modifica con punto di ripresa conserva tutte le altre proprietà del documento."); }
+            EbiblosRecoveryEntry[] records = recovery.Ledger.Entries.Where(static entry => entry.RecordType is not null).ToArray();
+            int first = Array.FindIndex(records, static entry => entry.RecordType >= 0);
+            InlineFormatting? format = body.Paragraphs[0].Runs?.FirstOrDefault()?.Formatting;
+            if (first < 0 || records.Skip(first).Count() != body.Paragraphs.Count || records.Skip(first).Select((entry, index) => (entry, index)).Any(item =>
+                    !source.AsSpan(item.entry.SourceByteOffset, item.entry.SourceByteLength).StartsWith(BuildRecordHeader(1))
+                    || item.entry.Segments.Count != 1 || item.entry.Segments[0] is not { Role: "testo", CharacterOffset: 0 } segment || segment.ParagraphIndex != item.index
+                    || segment.CharacterLength != body.Paragraphs[item.index].Text.Length)
+                || body.Paragraphs.Any(paragraph => paragraph.Runs is null || paragraph.Runs.Any(run => run.Formatting != format || run.NoteId is not null || run.ImageId is not null || run.Link is not null)))
+            { throw Rejected("Il punto di ripresa è verificabile soltanto su un corpo di record Unicode semplici nello stile iniziale."); }
+            foreach (Paragraph paragraph in edited.Paragraphs)
+            {
+                if (paragraph.Text.Contains('\u2029') || paragraph.Runs is null || string.Concat(paragraph.Runs.Select(static run => run.Text)) != paragraph.Text
+                    || paragraph.Runs.Any(run => run.Formatting != format || run.NoteId is not null || run.ImageId is not null || run.Link is not null || run.Formula is not null || run.TextField is not null)
+                    || JsonSerializer.Serialize(paragraph with { Text = "", Runs = null }) != JsonSerializer.Serialize(body.Paragraphs[0] with { Text = "", Runs = null }))
+                { throw Rejected("I paragrafi modificati conservano lo stile unico e non contengono oggetti o separatori nativi."); }
+                Utf16.GetByteCount(paragraph.Text);
+            }
+            PackedChangeRecord change = ComputeReflowEdit(body.Paragraphs, edited.Paragraphs, resume);
+            int firstStart = records[first].SourceByteOffset;
+            byte[] index = Encoding.ASCII.GetBytes(FormatInvariant(change.OutputItem));
+            using MemoryStream output = new();
+            output.Write(source.AsSpan(0, 10));
+            output.Write(BinaryFraming.Prefix(size - digits + index.Length));
+            output.Write(xml[..itemOffset]); output.Write(index); output.Write(xml[(itemOffset + digits)..]);
+            output.Write(source.AsSpan(14 + size, firstStart - 14 - size));
+            foreach (Paragraph paragraph in edited.Paragraphs) { output.Write(BuildRecordHeader(1)); output.Write(Utf16.GetBytes(paragraph.Text + "\u2029")); }
+            byte[] actual = output.ToArray();
+            if (actual.Length > 32 * 1024 * 1024) { throw Rejected("La copia supera trentadue MiB."); }
+            EbiblosRecoveryResult actualRecovery = EbiblosTextRecovery.FromBytes(actual, true);
+            if (!actualRecovery.Document.Paragraphs.Select(static paragraph => paragraph.Text).SequenceEqual(edited.Paragraphs.Select(static paragraph => paragraph.Text))) { throw Rejected("La copia riletta non riproduce i paragrafi richiesti."); }
+            return new Talbelix.Documenti.Core.Export.EbiblosUniformBodyRewriteResult(null, actualRecovery.Document, inputFingerprint, recovery.SourceSha256,
+                body.Paragraphs.Count, edited.Paragraphs.Count, body.Paragraphs.Count, edited.Paragraphs.Count,
+                body.Paragraphs.Sum(static paragraph => paragraph.Text.Length), edited.Paragraphs.Sum(static paragraph => paragraph.Text.Length))
+            { PackedChange = change, SourceBytes = source, ActualBytes = actual, ActualRecovery = actualRecovery };
         }
         private static int FindItemIndexOffset(ReadOnlySpan<byte> data)
         {
