@@ -180,7 +180,7 @@ internal static partial class GuiSmokeChecks
             var edited = StyledEdit(EbiblosTextRecovery.FromBytes(input, true).Document);
             var prepared = MainWindow.PrepareEbiblosCopyForSmokeTest(input, edited);
             var paragraph = prepared.Recovery.Document.Paragraphs[0];
-            if (prepared.ChangedFragments != 1 || !paragraph.Bold || paragraph.Alignment != ParagraphAlignment.Center || paragraph.Text != edited.Paragraphs[0].Text)
+            if (prepared.ChangedFragments != 1 || !paragraph.EffectiveRuns.All(r => r.Formatting?.Bold == true) || paragraph.Formatting?.Alignment != ParagraphAlignment.Center || paragraph.Text != edited.Paragraphs[0].Text)
                 throw new Exception("Enfasi o allineamento perso nel testo variabile.");
         });
 

@@ -171,7 +171,7 @@ internal static partial class GuiSmokeChecks
                     PlaceOffscreen(dialog);
                     dialog.Show();
                     PumpEvents();
-                    WaitBrailleLabel(dialog.PrepareForChecks(BrailleTranslator()));
+                    WaitBrailleLabel(dialog.PrepareForChecks(BrailleConfiguration()));
                     TextBox result = Descendants(dialog).OfType<TextBox>().Single(t =>
                         AutomationProperties.GetName(t).StartsWith("Etichetta Braille:"));
                     // "abc" must become three cells, and the read-only result box must spell out
@@ -191,7 +191,7 @@ internal static partial class GuiSmokeChecks
                 {
                     PlaceOffscreen(dialog);
                     dialog.Show();
-                    WaitBrailleLabel(dialog.PrepareForChecks(BrailleTranslator()));
+                    WaitBrailleLabel(dialog.PrepareForChecks(BrailleConfiguration()));
                     // Changing the source text after a successful translation must discard the
                     // prepared label, so an outdated translation can never be applied.
                     dialog.SetSourceForChecks("abcd");
@@ -213,7 +213,7 @@ internal static partial class GuiSmokeChecks
                 {
                     PlaceOffscreen(dialog);
                     dialog.Show();
-                    WaitBrailleLabel(dialog.PrepareForChecks(BrailleTranslator()));
+                    WaitBrailleLabel(dialog.PrepareForChecks(BrailleConfiguration()));
                     TextBox result = Descendants(dialog).OfType<TextBox>().Single(t =>
                         AutomationProperties.GetName(t).StartsWith("Etichetta Braille:"));
                     // The source scene's JSON is compared before and after, showing that a refused
@@ -227,7 +227,7 @@ internal static partial class GuiSmokeChecks
             });
         test("Etichetta tattile WPF: scena conserva celle, JSON e cronologia", () =>
         {
-            TactileElement label = TactileBrailleLabels.Translate("abc", "abc", 30, 30, BrailleTranslator());
+            TactileElement label = TactileBrailleLabels.Translate("abc", "abc", 30, 30, BrailleConfiguration());
             var dialog = new TactileSceneDialog { SkipClosePromptForChecks = true };
             try
             {
@@ -264,7 +264,7 @@ internal static partial class GuiSmokeChecks
         test("Etichetta tattile WPF: modifica annullata conserva l'etichetta originale",
             () =>
             {
-                TactileElement original = TactileBrailleLabels.Translate("abc", "abc", 30, 30, BrailleTranslator());
+                TactileElement original = TactileBrailleLabels.Translate("abc", "abc", 30, 30, BrailleConfiguration());
                 TactileScene scene = TactileSceneService.Put(TactileScene.Empty, original);
                 string snapshot = TactileSceneService.ToJson(scene);
                 // Opening the dialog on an existing label and then editing the text without
@@ -296,7 +296,7 @@ internal static partial class GuiSmokeChecks
                     // The generic kind selector keeps Braille disabled, so cells can only be
                     // created through translation.
                     if (controls.OfType<ComboBox>().Single().Items.Cast<ComboBoxItem>().Single(i =>
-                            (TactileKind)i.Tag! == TactileKind.Braille).IsEnabled)
+                            (TactileKind)i.Tag! == TactileKind.BrailleLabel).IsEnabled)
                         throw new Exception("Il selettore generico permette di creare celle senza traduzione.");
                 }
                 finally { dialog.Close(); }
@@ -359,7 +359,7 @@ internal static partial class GuiSmokeChecks
         test("Curve WPF: modifica della Bézier conserva identità e punti di controllo",
             () =>
             {
-                TactileElement source = new(Guid.NewGuid(), "Bézier propria", TactileKind.Bezier,
+                TactileElement source = new(Guid.NewGuid(), "Bézier propria", TactileKind.CubicBezier,
                     80, 80, 20, 20, 50, 30, 2, "", 0.5)
                 {
                     Curve = new TactileCurve(0, 20, -250, 40, 20, 60, 80)

@@ -363,7 +363,7 @@ internal static partial class GuiSmokeChecks
                 Check(dialog.Reader.FontSize >= 24, "Testo di lettura troppo piccolo.");
                 // The reader background may be partly transparent, so it is blended with the
                 // dialog background before its lightness is tested.
-                var darkBackground = Flatten(((SolidColorBrush)dialog.Reader.Background).Color, ((SolidColorBrush)dialog.Background).Color);
+                var darkBackground = CompositeOver(((SolidColorBrush)dialog.Reader.Background).Color, ((SolidColorBrush)dialog.Background).Color);
                 Check(darkBackground.R < 100 && ((SolidColorBrush)dialog.Reader.Foreground).Color.R > 180,
                     "La vista di lettura non segue il tema scuro.");
                 Check(System.Text.Json.JsonSerializer.Serialize(document) == before, "Il documento sorgente è stato riscritto.");
@@ -371,7 +371,7 @@ internal static partial class GuiSmokeChecks
                 // view follows the change without being reopened.
                 AppearanceManager.Apply(new AppearancePreferences(1, "Light", 16));
                 PumpEvents();
-                var lightBackground = Flatten(((SolidColorBrush)dialog.Reader.Background).Color, ((SolidColorBrush)dialog.Background).Color);
+                var lightBackground = CompositeOver(((SolidColorBrush)dialog.Reader.Background).Color, ((SolidColorBrush)dialog.Background).Color);
                 Check(lightBackground.R > 200 && ((SolidColorBrush)dialog.Reader.Foreground).Color.R < 100,
                     "La vista di lettura non segue il tema chiaro.");
             }
