@@ -136,4 +136,22 @@ public class EbiblosTests
         Assert.Equal("Nota ampliata e corretta", reread.Notes!.Single().Paragraphs.Single().Text);
         Assert.Equal(recovered.Paragraphs.Select(p => p.Text), reread.Paragraphs.Select(p => p.Text));
     }
+
+    [Fact]
+    public void RewriteExportMovesTheProtectedResumePoint()
+    {
+        byte[] source = [.. U("EBIBLOS3\r\n"), .. Blob(U("<Biblos><Bibliography><title>Libro</title></Bibliography><ItemIndex>2</ItemIndex></Biblos>")),
+            .. Source().AsSpan(Source().AsSpan().IndexOf(U("-8 1 3 2\r\n"))).ToArray(), .. U("0 1 0 8 0 0\r\n"), .. W("Terza riga")];
+        using var input = new MemoryStream(Convert.FromBase64String(Recover(source).GetProperty("snapshot").GetString()!));
+        var document = RichDocumentFormats.ImportTadoc(input).Document;
+        var first = document.Paragraphs[0];
+        document = document with { Paragraphs = [first with { Text = "Riga aggiunta", Runs = [first.Runs![0] with { Text = "Riga aggiunta" }] }, .. document.Paragraphs] };
+        using var snapshot = new MemoryStream();
+        RichDocumentFormats.ExportTadoc(document, snapshot);
+        var (code, reply) = Engine.Run(new { operation = "export-preview", format = "ebiblos-rewrite", data = Convert.ToBase64String(source), snapshot = Convert.ToBase64String(snapshot.ToArray()), expectedModelSha256 = DocumentContents.Fingerprint(document) });
+        Assert.True(code == 0 && reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        var written = Convert.FromBase64String(reply.GetProperty("value").GetProperty("base64").GetString()!);
+        Assert.Contains("<ItemIndex>3</ItemIndex>", Encoding.UTF8.GetString(written));
+        Assert.Equal(["Riga aggiunta", "Prima riga recuperata", "Seconda riga", "Terza riga"], EbiblosTextRecovery.FromBytes(written, true).Document.Paragraphs.Select(p => p.Text));
+    }
 }
