@@ -60,10 +60,6 @@ public sealed record DocumentTableCell(
     [JsonIgnore]
     public bool IsCovered => RowSpan < 1 || ColumnSpan < 1;
 
-    /// <summary>Testo della cella: i paragrafi uniti da un a capo.</summary>
-    [JsonIgnore]
-    public string Text => string.Join("\n", Paragraphs.Select(paragraph => paragraph.Text));
-
     /// <summary>
     /// RowSpan is serialized as "rowSpan" only when not 1, and a missing value reads back as 1.
     /// </summary>

@@ -126,16 +126,7 @@ public static partial class RichDocumentFormats
             {
                 body.Add(new XElement(XhtmlNamespace + "table",
                     table.Caption is null ? null : new XElement(XhtmlNamespace + "caption", table.Caption),
-                    new XElement(XhtmlNamespace + "tbody", table.Rows.Select((r, y) =>
-                     new XElement(XhtmlNamespace + "tr", r.Cells.Select(c =>
-                     {
-                         var element = new XElement(XhtmlNamespace + (y < table.HeaderRowCount ? "th" : "td"));
-                         if (c.ColumnSpan != 1) element.Add(new XAttribute("colspan", c.ColumnSpan));
-                         if (c.RowSpan != 1) element.Add(new XAttribute("rowspan", c.RowSpan));
-                         element.Add(c.Text);
-                         return element;
-                     })))
-            )));
+                    new XElement(XhtmlNamespace + "tbody", table.Rows.Select(new TableContext { table = table, anchorMatcher = new AnchorMatcher { anchorIndex = i, writer = exporter } }.CreateTableRow))));
                 last = null;
             }
             foreach (var image in (exporter.document.Images ?? Array.Empty<DocumentImage>()).Where(img => img.AnchorParagraphIndex == i)) { body.Add(exporter.CreateImageElement(image.Id)); last = null; }
