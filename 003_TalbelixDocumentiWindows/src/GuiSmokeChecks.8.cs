@@ -179,5 +179,25 @@ internal static partial class GuiSmokeChecks
         Descendants(dialog).OfType<T>().Single(element=>AutomationProperties.GetAutomationId(element)==id);
     private static void SelectLedgerTab(EbiblosRecoveryDialog dialog)
     {((Selector)Descendants(dialog).OfType<TabControl>().Single()).SelectedIndex=3;PumpEvents();}
+    private static void RunEbiblosLedgerChecks(Action<string, Action> test)
+    {
+        test("Registro eBiblos WPF: elementi, dettaglio in sola lettura e contesto originale filtrato", () =>
+        {
+            byte[] source=EbiblosLedgerFixture();byte[] before=source.ToArray();
+            var dialog=new EbiblosRecoveryDialog(EbiblosTextRecovery.FromBytes(source,true));
+            try
+            {
+                PlaceOffscreen(dialog);dialog.Show();PumpEvents();SelectLedgerTab(dialog);
+                var filter=LedgerControl<ComboBox>(dialog,"EbiblosLedgerFilter");var entries=LedgerControl<ListBox>(dialog,"EbiblosLedgerEntries");var detail=LedgerControl<TextBox>(dialog,"EbiblosLedgerDetail");
+                int all=entries.Items.Count;
+                if(all==0||entries.SelectedIndex!=0||!detail.IsReadOnly)throw new Exception("Registro vuoto, nessuna selezione iniziale o dettaglio modificabile.");
+                // Filter 5 keeps only the original contexts: the fixture holds exactly one context block (-1024).
+                filter.SelectedIndex=5;PumpEvents();
+                if(entries.Items.Count!=1||all==1)throw new Exception("Il filtro dei contesti originali non isola l'unico blocco di contesto.");
+                if(!source.AsSpan().SequenceEqual(before))throw new Exception("L'apertura del registro ha modificato la sorgente.");
+            }
+            finally{dialog.Close();PumpEvents();}
+        });
+    }
 }
 #endif
