@@ -12,14 +12,6 @@ public sealed record DocumentTable(
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? AdditionalHeaderRows { get; init; }
 
-    /// <summary>Estensione verticale più ampia fra le celle (1 senza unioni verticali).</summary>
-    [JsonIgnore]
-    public int RowSpan => Rows.SelectMany(row => row.Cells).Select(cell => cell.RowSpan).DefaultIfEmpty(1).Max();
-
-    /// <summary>Estensione orizzontale più ampia fra le celle (1 senza unioni orizzontali).</summary>
-    [JsonIgnore]
-    public int ColumnSpan => Rows.SelectMany(row => row.Cells).Select(cell => cell.ColumnSpan).DefaultIfEmpty(1).Max();
-
     [JsonIgnore]
     public int HeaderRowCount =>
         FirstRowHeader ? 1 + AdditionalHeaderRows.GetValueOrDefault() : 0;
@@ -51,14 +43,6 @@ public sealed record DocumentTableCell(
 {
     [JsonIgnore]
     public int RowSpan { get; init; } = 1;
-
-    /// <summary>Una cella che si estende su più righe apre un'unione verticale (restart).</summary>
-    [JsonIgnore]
-    public TableMergeState RowMerge => RowSpan > 1 ? TableMergeState.Restart : TableMergeState.None;
-
-    /// <summary>Posizione senza estensione propria, coperta da una cella unita.</summary>
-    [JsonIgnore]
-    public bool IsCovered => RowSpan < 1 || ColumnSpan < 1;
 
     /// <summary>
     /// RowSpan is serialized as "rowSpan" only when not 1, and a missing value reads back as 1.
