@@ -68,6 +68,7 @@ public static partial class EbiblosTextRecovery
         var textFragments = 0; var unresolved = new List<EbiblosNestedUnresolved>();
         var contexts = new List<EbiblosContextEvent>(); var notes = new List<DocumentNote>(); var tables = new List<DocumentTable>();
         var metadata = xml is null ? null : new EbiblosMetadataBuilder(xml, xmlBytes);
+        var lists = new ListStyleRecovery(); var markers = new List<EbiblosRecoveredListMarker>(); var images = new List<DocumentImage>(); int tabs = 0, headings = 0;
         while (!state.cursor.End)
         {
             if (state.records >= MaximumRecords) throw new InvalidDataException("Troppi record RVF nel documento.");
@@ -78,7 +79,9 @@ public static partial class EbiblosTextRecovery
             context.kind = context.ReadIntParameter(1); var strings = context.ReadIntParameter(2);
             context.para = context.ReadIntParameter(3); context.flags = context.ReadIntParameter(4); context.query = context.ReadIntParameter(5);
             var tag = context.match.Groups["tag"].Value;
-            if (strings < 1 || strings > 64) throw new InvalidDataException("Numero di stringhe del record RVF oltre i limiti.");
+            // Text needs at least one fragment; markers such as tabs, list markers and the background
+            // carry no strings at all.
+            if (strings < (context.kind >= 0 ? 1 : 0) || strings > 64) throw new InvalidDataException("Numero di stringhe del record RVF oltre i limiti.");
             if (context.kind >= 0)
             {
                 // Text records: the type is the text style, the paragraph field the paragraph style.
@@ -105,8 +108,8 @@ public static partial class EbiblosTextRecovery
                 var lines = new List<string>();
                 var body = state.cursor.Position;
                 for (var index = 0; index < strings - 1; index++) lines.Add(state.cursor.ReadUtf8Line(65536));
-                byte[] payload = context.query == 2 ? state.cursor.ReadBinaryObject() : [];
-                string? last = context.query == 2 ? null : state.cursor.ReadUtf8Line(MaximumTextUnits);
+                byte[] payload = strings > 0 && context.query == 2 ? state.cursor.ReadBinaryObject() : [];
+                string? last = strings == 0 || context.query == 2 ? null : state.cursor.ReadUtf8Line(MaximumTextUnits);
                 if (last is not null) lines.Add(last);
                 var recordLength = state.cursor.Position - context.recordOffset;
                 var bodyBytes = data.AsMemory(body, state.cursor.Position - body);
@@ -114,7 +117,15 @@ public static partial class EbiblosTextRecovery
                 if (context.kind == -9 && int.TryParse(rest, NumberStyles.None, CultureInfo.InvariantCulture, out var subtype))
                 {
                     context.propertySubtype = subtype;
-                    if (subtype is 1 or 2)
+                    if (subtype == 4 && state.formatting is not null)
+                    {
+                        // List collection: the numbering of later list markers comes from it.
+                        try { if (last is null) lists.RecoverFromBytes(payload); else lists.RecoverFromHex(last); }
+                        catch (InvalidDataException exception) { lists.MarkGloballyUncertain(); if (state.warnings.Count < 128) state.warnings.Add("Collezione degli elenchi non recuperata: " + exception.Message); }
+                        context.disposition = EbiblosRecoveryDisposition.PartiallyApplied;
+                        context.recordDescription = "Collezione degli elenchi applicata ai marcatori riconosciuti.";
+                    }
+                    else if (subtype is 1 or 2)
                     {
                         if (state.formatting is { } formatting)
                         {
@@ -138,6 +149,43 @@ public static partial class EbiblosTextRecovery
                         context.disposition = EbiblosRecoveryDisposition.PreservedInert;
                         context.recordDescription = $"Proprietà RVF (sottotipo {subtype}) conservata senza applicazione.";
                     }
+                }
+                else if (context.kind == -7 && strings == 0)
+                {
+                    context.disposition = EbiblosRecoveryDisposition.PreservedInert;
+                    context.recordDescription = "Sfondo del documento conservato senza applicazione.";
+                }
+                else if (context.kind == -12 && strings == 0)
+                {
+                    // An original tab becomes one generated TAB character with no source bytes.
+                    state.AppendText("\t", context.para, context.flags, false, null, null, null, 0, "tabulazione");
+                    tabs++;
+                    context.disposition = EbiblosRecoveryDisposition.PartiallyApplied;
+                    context.recordDescription = "Tabulazione originale resa come carattere TAB.";
+                }
+                else if (context.kind == -11 && strings == 0 && state.formatting is not null && lists.TryRecoverMarker(rest, true, true, out var prefix, out var markerReason) && prefix.Length > 0)
+                {
+                    state.AppendText(prefix, context.para, context.flags, false, null, null, null, 0, "testo");
+                    markers.Add(new(state.records, context.recordOffset, state.paragraphs.Count - 1, state.paragraphs[^1].Text.Length - prefix.Length, prefix)
+                    { SourceStyleIndex = lists.LastRecoveredSource?.Item1, SourceLevel = lists.LastRecoveredSource?.Item2, SourceBaseStyleIndex = lists.LastRecoveredSource?.Item3 });
+                    context.disposition = EbiblosRecoveryDisposition.PartiallyApplied;
+                    context.recordDescription = "Marcatore di elenco ricostruito dalla collezione degli elenchi.";
+                }
+                else if (context.kind == -1027 && strings == 5 && CompoundFile.RvfImageParser.TryParseHeader(lines.ToArray(), out var level))
+                {
+                    // A semantic heading opens its paragraph, which takes the heading level.
+                    state.AppendText("", context.para, context.flags, false, null, null, null, 0, "titolo semantico");
+                    state.paragraphs[^1].Heading = (ParagraphStyle)level;
+                    headings++;
+                    context.disposition = EbiblosRecoveryDisposition.PartiallyApplied;
+                    context.recordDescription = $"Titolo semantico di livello {level} applicato al paragrafo.";
+                }
+                else if (context.kind == -3 && strings >= 3 && CompoundFile.RvfImageParser.TryCreateImage(lines.ToArray(), last is null ? payload : Convert.FromHexString(last), version, images.Count + 1, out var image, out var imageReason) && image is not null)
+                {
+                    images.Add(image);
+                    state.AppendText("", context.para, context.flags, false, null, image.Id, null, 0);
+                    context.disposition = EbiblosRecoveryDisposition.PartiallyApplied;
+                    context.recordDescription = "Immagine incorporata recuperata.";
                 }
                 else if (context.kind == -2)
                 {
@@ -207,7 +255,7 @@ public static partial class EbiblosTextRecovery
         {
             Metadata = new DocumentMetadata("it") { Custom = new SortedDictionary<string, string>(StringComparer.Ordinal) { ["talbelix.recovery"] = "ebiblos-nested", ["talbelix.source.sha256"] = sha } }
         };
-        document = document with { Notes = notes.Count == 0 ? null : notes.ToArray(), Tables = tables.Count == 0 ? null : tables.ToArray() };
+        document = document with { Notes = notes.Count == 0 ? null : notes.ToArray(), Tables = tables.Count == 0 ? null : tables.ToArray(), Images = images.Count == 0 ? null : images.ToArray() };
         var contextReport = contexts.Count == 0 ? null : EbiblosContexts.BuildReport(contexts);
         if (contextReport is not null)
             document = document with { Metadata = document.Metadata! with { Custom = new SortedDictionary<string, string>(document.Metadata.Custom!.ToDictionary(static x => x.Key, static x => x.Value), StringComparer.Ordinal) { [EbiblosContexts.MetadataKey] = EbiblosContexts.SerializeReport(contextReport) } } };
@@ -223,7 +271,7 @@ public static partial class EbiblosTextRecovery
             new SortedDictionary<int, int>(state.omitted), warnings)
         {
             Formatting = formattingReport, MetadataRecovery = metadataReport, Ledger = ledger, Issues = state.issues.ToArray(), Contexts = contextReport,
-            RecoveredNotes = notes.Count, RecoveredTables = tables.Count, RecoveredTableCells = tables.Sum(static t => t.Rows.Sum(static r => r.Cells.Count)),
+            RecoveredNotes = notes.Count, RecoveredTabs = tabs, RecoveredHeadings = headings, RecoveredImages = images.Count, RecoveredListMarkers = markers.Count, ListMarkers = markers.ToArray(), RecoveredTables = tables.Count, RecoveredTableCells = tables.Sum(static t => t.Rows.Sum(static r => r.Cells.Count)),
             RecoveredLinks = state.recoveredLinks, UnresolvedTags = state.unresolvedTags, RecoveredBookmarks = state.recoveredBookmarks,
             NestedBudget = new(state.embeddedBytes, state.nestedObjectBudget.ParagraphsUsed, state.nestedObjectBudget.RunsUsed, state.nestedObjectBudget.CharactersUsed, state.inheritedStyleWork),
             SubdocumentCandidates = state.subdocumentCandidates.ToArray()
