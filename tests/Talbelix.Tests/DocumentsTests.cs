@@ -130,6 +130,33 @@ public class DocumentsTests
     }
 
     [Fact]
+    public void NestedWordTablesOpenOnlyAsReadingCopy()
+    {
+        static string P(string text) => $"<w:p><w:r><w:t>{text}</w:t></w:r></w:p>";
+        var inner = $"<w:tbl><w:tblGrid><w:gridCol/></w:tblGrid><w:tr><w:tc>{P("interna")}</w:tc></w:tr></w:tbl>";
+        var body = $"{P("Prima")}<w:tbl><w:tblGrid><w:gridCol/><w:gridCol/></w:tblGrid><w:tr><w:tc>{P("esterna")}</w:tc><w:tc>{inner}{P("")}</w:tc></w:tr></w:tbl>{P("Dopo")}<w:sectPr/>";
+        using var package = new MemoryStream();
+        using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
+            foreach (var (name, xml) in new[]
+            {
+                ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
+                ("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"r1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>"),
+                ("word/document.xml", $"<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>{body}</w:body></w:document>"),
+            })
+            {
+                using var entry = zip.CreateEntry(name).Open(); entry.Write(Encoding.UTF8.GetBytes(xml));
+            }
+        var data = Convert.ToBase64String(package.ToArray());
+        var (code, refused) = Engine.Run(new { operation = "decode", format = "docx", data });
+        Assert.Equal(1, code);
+        Assert.StartsWith("Il DOCX contiene una tabella annidata.", refused.GetProperty("error").GetString());
+        var copy = Decode("docx-nested-recovery", data);
+        Assert.Equal(["Prima", "Dopo"], Texts(copy));
+        var cells = copy.GetProperty("tables")[0].GetProperty("cells");
+        Assert.Contains(cells.EnumerateArray(), cell => cell.GetProperty("paragraphs").EnumerateArray().Any(p => p.GetProperty("text").GetString()!.Contains("interna")));
+    }
+
+    [Fact]
     public void BadInputsAndChangedDocumentsAreRefused()
     {
         var (doc, docReply) = Engine.Run(new { operation = "decode", format = "doc", data = Convert.ToBase64String("non è un documento"u8.ToArray()) });

@@ -122,7 +122,7 @@ public static partial class RichDocumentFormats
         internal void ValidateTableBody(XElement body)
         {
             var tables = body.Descendants(WordNamespace + "tbl").ToArray();
-            if (body.Elements().Any(x => x.Name != WordNamespace + "p" && x.Name != WordNamespace + "tbl"))
+            if (body.Elements().Any(x => x.Name != WordNamespace + "p" && x.Name != WordNamespace + "tbl" && x.Name != WordNamespace + "sectPr"))
                 throw new System.IO.InvalidDataException("Il corpo del DOCX contiene blocchi non rappresentabili nella copia di lettura. Conservare il DOCX originale.");
             if (tables.Any(x => x.Parent?.Name != WordNamespace + "tc" && x.Parent != body))
                 throw new System.IO.InvalidDataException("Una tabella Word si trova in un oggetto diverso da una cella o dal corpo. Conservare il DOCX originale.");
