@@ -68,31 +68,7 @@ internal static partial class GuiSmokeChecks
             }
             finally { dialog.Close(); PumpEvents(); }
         });
-        test("Sottodocumenti WPF: copia separata conserva provenienza e guard senza toccare il parent", async () =>
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "talbelix-subdoc-copy-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string parent = Path.Combine(folder, "ebiblos-libro.tadoc");
-            byte[] bytes = WorkspaceFileFixture();
-            await File.WriteAllBytesAsync(parent, bytes);
-            var catalog = Talbelix.Documenti.Core.Import.EbiblosSubdocumentRecovery.FromBytes(
-                SubdocumentEmptyCatalogFixture(), System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)));
-            try
-            {
-                (string path, string source, long length) = MainWindow.ProtectSubdocumentCopyForSmokeTest(catalog, parent);
-                DocumentContent reopened = await DocumentFormats.ReadAndConvertAsync(path);
-                // The copy must land at the suggested path, report the parent's hash and byte
-                // length, and reopen as an eBiblos structure that still points back to the same
-                // parent hash.
-                if (!string.Equals(path, catalog.SuggestedOutputPath, StringComparison.OrdinalIgnoreCase)
-                    || source != catalog.ParentSourceSha256
-                    || length != new FileInfo(catalog.ParentSourcePath).Length
-                    || reopened.DataStructure.Kind != DocumentDataStructureKind.Ebiblos
-                    || reopened.DataStructure.ParentSourceSha256 != source)
-                    throw new Exception("Copia sottodocumento non protetta correttamente.");
-            }
-            finally { Directory.Delete(folder, recursive: true); }
-        });
+        test("Sottodocumenti WPF: copia separata conserva provenienza e guard senza toccare il parent", RecoveredSubdocumentOpensSeparately);
         test("Sottodocumenti WPF: nomi e anteprime non spezzano coppie surrogate", () =>
         {
             // 99 ASCII letters plus one emoji stored as a surrogate pair give 101 UTF-16 units; a
