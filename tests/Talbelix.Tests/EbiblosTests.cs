@@ -154,4 +154,14 @@ public class EbiblosTests
         Assert.Contains("<ItemIndex>3</ItemIndex>", Encoding.UTF8.GetString(written));
         Assert.Equal(["Riga aggiunta", "Prima riga recuperata", "Seconda riga", "Terza riga"], EbiblosTextRecovery.FromBytes(written, true).Document.Paragraphs.Select(p => p.Text));
     }
+
+    [Fact]
+    public void BraillePreviewRefusesUnresolvedContexts()
+    {
+        byte[] source = [.. Source(), .. U("-1024 3 -1 9 1 0\r\ntable=ita\r\nentry=-1\r\nexit=0\r\n0 1 -1 9 0 0\r\n"), .. W(" dopo il contesto")];
+        var document = Recover(source);
+        var (_, reply) = Engine.Run(new { operation = "braille-simple-preview", snapshot = document.GetProperty("snapshot").GetString(), expectedModelSha256 = document.GetProperty("modelSha256").GetString() });
+        Assert.False(reply.GetProperty("ok").GetBoolean());
+        Assert.Contains("contesti Braille eBiblos", reply.GetProperty("error").GetString());
+    }
 }

@@ -226,6 +226,9 @@ public static partial class EbiblosTextRecovery
                     var incomplete = false;
                     var rows = Enumerable.Range(0, decoded.RowCount).Select(row => new DocumentTableRow(decoded.Cells.Where(cell => cell.Row == row).Select(cell =>
                     {
+                        // Cell children draw on the same four MiB of embedded bytes as the subdocuments.
+                        state.embeddedBytes = checked(state.embeddedBytes + (int)context.GetCellLength(cell));
+                        if (state.embeddedBytes > 4 * 1048576) throw new InvalidDataException("Documenti annidati delle celle oltre quattro MiB complessivi.");
                         var child = cell.HasEmbeddedData ? environment.ParseChild(cell.EmbeddedRvf) : null;
                         incomplete |= child is { HasUnsupportedContent: true } or { HasUnresolvedContexts: true };
                         return new DocumentTableCell(child?.Document?.Paragraphs ?? [new Paragraph("")], cell.ColumnSpan) { RowSpan = cell.RowSpan };
