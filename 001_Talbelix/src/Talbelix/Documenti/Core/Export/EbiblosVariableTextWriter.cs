@@ -452,7 +452,7 @@ public static class EbiblosVariableTextWriter
         if (styleProfile?.StyleRecords.Count == 0) styleProfile = null;
         var fragments = new List<RecordFragment>();
         foreach (var entry in ledger.Entries.Where(e =>
-            e.RecordType == EbiblosRecoveryLedger.TextRecordType))
+            e.RecordType >= 0))
         {
             // Style records are skipped and never become replaceable fragments.
             if (styleProfile?.StyleRecords.Contains(entry.RecordNumber) == true)

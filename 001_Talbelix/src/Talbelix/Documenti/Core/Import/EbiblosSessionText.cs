@@ -47,8 +47,6 @@ public sealed record EbiblosRecoveryLedger(
     IReadOnlyList<EbiblosRecoveryEntry> Entries,
     IReadOnlyList<EbiblosXmlLedgerEntry> XmlEntries)
 {
-    /// <summary>Record type of plain text records in the default text style.</summary>
-    public const int TextRecordType = 0;
     /// <summary>
     /// Only byte counts are compared, so a ledger is complete whenever the totals match, even if
     /// entry ranges overlap or leave gaps.
