@@ -107,7 +107,23 @@ internal static class LatexImporter
                 if (c != '\\') { buffer.Append(c); continue; }
                 if (i + 1 >= text.Length) break;
                 var next = text[i + 1];
-                if (next == '\\') { buffer.Append('\n'); i++; continue; }
+                if (next == '\\') { buffer.Append('\n'); i++; while (i + 1 < text.Length && text[i + 1] is ' ' or '\n') i++; continue; }
+                if (next is '[' or '(')
+                {
+                    var closing = next == '[' ? "\\]" : "\\)"; var stop = text.IndexOf(closing, i + 2, StringComparison.Ordinal);
+                    if (stop < 0) stop = text.Length - 2;
+                    buffer.Append(DocumentFormats.TexFormulaFallbackPrefix).Append("]: ").Append(text[i..Math.Min(text.Length, stop + 2)]);
+                    warnings.Add("Formule LaTeX conservate come testo sorgente da verificare.");
+                    i = stop + 1; continue;
+                }
+                // Accents such as \'e, \`{a} or \"o become the accented letter.
+                var accent = next switch { '\'' => '\u0301', '`' => '\u0300', '^' => '\u0302', '"' => '\u0308', '~' => '\u0303', _ => '\0' };
+                if (accent != '\0' && i + 2 < text.Length)
+                {
+                    var braced = text[i + 2] == '{' && i + 4 < text.Length && text[i + 4] == '}';
+                    var letter = braced ? text[i + 3] : text[i + 2];
+                    if (char.IsAsciiLetter(letter)) { buffer.Append((letter.ToString() + accent).Normalize(NormalizationForm.FormC)); i += braced ? 4 : 2; continue; }
+                }
                 if (!char.IsAsciiLetter(next)) { buffer.Append(next == ' ' ? ' ' : next); i++; continue; }
                 var j = i + 1; while (j < text.Length && char.IsAsciiLetter(text[j])) j++;
                 var name = text[(i + 1)..j];
