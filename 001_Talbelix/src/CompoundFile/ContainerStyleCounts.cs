@@ -27,8 +27,6 @@ internal sealed record ContainerStyleCounts(
         return Fonts is null ? font == 0 : font < Fonts.Value;
     }
 
-    public bool A(int font, int paragraph) => IsValidFontAndParagraph(font, paragraph);
-
     /// <summary>A tab move may only name a record already marked in the set of seen records.</summary>
     public bool HasMarkedParagraphMoveAt(int record) => StyleRecords.Contains(record);
 

@@ -485,7 +485,7 @@ public static class EbiblosVariableTextWriter
                     !int.TryParse(parts[2], NumberStyles.AllowLeadingSign,
                         CultureInfo.InvariantCulture, out var characterLength) ||
                     characterLength < -1 ||
-                    (styleProfile is not null && !styleProfile.A(itemNo, characterLength)))
+                    (styleProfile is not null && !styleProfile.IsValidFontAndParagraph(itemNo, characterLength)))
                 throw new InvalidDataException(
                     "Il testo variabile ammette soltanto record Unicode semplici, senza tag, proprietà, oggetti o contesti originali.");
             if (allowLinks)
