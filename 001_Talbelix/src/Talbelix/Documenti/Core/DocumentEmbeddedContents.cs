@@ -124,11 +124,12 @@ public static class DocumentEmbeddedContents
         {
             var marker = existing?.State.Rows.Skip(1).FirstOrDefault(r => r.Target == heading.Target)?.Marker ?? NewMarker(MarkerPrefix);
             rows.Add(new(marker, heading.Target));
-            block.Add(Row(RowText(heading.Text, options.IncludePageNumbers ? 1 : null), marker, (heading.Level - options.MinimumLevel) * 12));
+            // Page numbers are written only by Repaginate, from a pagination of the document with the block in place.
+            block.Add(Row(RowText(heading.Text, null), marker, (heading.Level - options.MinimumLevel) * 12));
         }
         var content = WithMetadata(Replace(current, at, 0, block), new EmbeddedContentsState(1, options, rows.AsReadOnly(), Sha(block)));
         Read(content);
-        var entries = headings.Select(h => new DocumentContentsEntry(h.Index >= at ? h.Index + block.Count : h.Index, h.Level, h.Text, options.IncludePageNumbers ? 1 : null)).ToList();
+        var entries = headings.Select(h => new DocumentContentsEntry(h.Index >= at ? h.Index + block.Count : h.Index, h.Level, h.Text, null)).ToList();
         return new EmbeddedContentsPlan(before, content, at, 0, !options.IncludePageNumbers, entries);
     }
 
@@ -160,10 +161,14 @@ public static class DocumentEmbeddedContents
         return new EmbeddedContentsPlan(plan.SourceSha256, source, plan.StartParagraphIndex, plan.Iteration + 1, stable, entries);
     }
 
+    /// <summary>
+    /// Applies a plan prepared on this very source. A plan whose pages are not yet computed gives the
+    /// block with its entries and no page numbers.
+    /// </summary>
     public static DocumentContent Apply(DocumentContent source, EmbeddedContentsPlan plan)
     {
         ArgumentNullException.ThrowIfNull(plan);
-        if (!plan.Ready || DocumentContents.Fingerprint(source) != plan.SourceSha256) throw new InvalidDataException("Sommario non stabilizzato o sorgente cambiata: ripetere il calcolo.");
+        if (DocumentContents.Fingerprint(source) != plan.SourceSha256) throw new InvalidDataException("Sorgente cambiata dopo la preparazione del sommario: ripetere il calcolo.");
         return plan.CreateCopy();
     }
 
