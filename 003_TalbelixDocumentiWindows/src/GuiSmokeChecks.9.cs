@@ -150,7 +150,7 @@ test("eBiblos WPF: metadati applicati e dati conservati distinti nel rapporto ac
             var image = paragraph.Inlines.OfType<InlineUIContainer>().Select(x => x.Child).OfType<System.Windows.Controls.Image>().Single();
             if (image.Source == null || AutomationProperties.GetName(image) != "Immagine. Un punto recuperato") throw new Exception("Immagine non decodificata o senza nome accessibile.");
             var read = WpfRichAdapter.Read(document, result.Document, "", "");
-            if (read.Paragraphs[0].Style != ParagraphStyle.Heading1 || !read.Images.Single().Data.SequenceEqual(result.Document.Images.Single().Data)) throw new Exception("Conversione dall'editor perde struttura o byte dell'immagine.");
+            if (read.Paragraphs[0].Style != ParagraphStyle.Heading2 || !read.Images.Single().Data.SequenceEqual(result.Document.Images.Single().Data)) throw new Exception("Conversione dall'editor perde struttura o byte dell'immagine.");
         });
 
         test("eBiblos WPF: nessuna omissione dichiarata senza nascondere i limiti", () => {
@@ -181,4 +181,84 @@ test("eBiblos WPF: metadati applicati e dati conservati distinti nel rapporto ac
         runs[0] = runs[0] with { Text = "Testo ampliato 😀" };
         return source with { Paragraphs = [paragraph with { Text = string.Concat(runs.Select(r => r.Text)), Runs = runs }] };
     }
+
+    /// <summary>
+    /// Own eBiblos file: the container, bibliography and style collections of
+    /// TopologyFixtureBytes, followed by the given records. A string is one ASCII record line; a
+    /// byte array is written as it is (UTF-16 fragments, binary objects).
+    /// </summary>
+    private static byte[] EbiblosRecordsFixture(params object[] records) {
+        byte[] basis = TopologyFixtureBytes();
+        int body = basis.AsSpan().IndexOf("0 1 0 8 0 0\r\n"u8);
+        using var stream = new MemoryStream();
+        stream.Write(basis.AsSpan(0, body));
+        foreach (object record in records) stream.Write(record is string line ? Encoding.ASCII.GetBytes(line + "\r\n") : (byte[])record);
+        return stream.ToArray();
+    }
+
+    /// <summary>A UTF-16 text fragment closed by the paragraph separator the reader stops at.</summary>
+    private static byte[] Utf16Fragment(string text) => Encoding.Unicode.GetBytes(text + "\u2029");
+
+    /// <summary>A binary object: four-byte little-endian length, then the bytes.</summary>
+    private static byte[] BinaryObject(byte[] data) {
+        byte[] result = new byte[data.Length + 4];
+        BinaryPrimitives.WriteInt32LittleEndian(result, data.Length);
+        data.CopyTo(result, 4);
+        return result;
+    }
+
+    /// <summary>
+    /// List collection (record -9 subtype 4) in the Delphi streaming form the reader accepts: one
+    /// style per array, each level a list type with its format; multi-level styles reset every
+    /// level from its parent.
+    /// </summary>
+    private static object[] ListCollectionRecord(params (string Type, string Format)[][] styles) {
+        using var stream = new MemoryStream();
+        void Name(string value) { stream.WriteByte((byte)value.Length); stream.Write(Encoding.ASCII.GetBytes(value)); }
+        stream.WriteByte(14);
+        foreach (var levels in styles) {
+            stream.WriteByte(1); Name("Levels"); stream.WriteByte(14);
+            foreach (var (type, format) in levels) {
+                stream.WriteByte(1); Name("ListType"); stream.WriteByte(7); Name(type);
+                if (type is "rvlstUnicodeBullet" or "rvlstBullet") { Name("FormatStringW"); stream.WriteByte(18); stream.Write(BitConverter.GetBytes(format.Length)); stream.Write(Encoding.Unicode.GetBytes(format)); }
+                else { Name("FormatString"); stream.WriteByte(6); Name(format); }
+                if (levels.Length > 1) { Name("Options"); stream.WriteByte(11); Name("rvloLevelReset"); stream.WriteByte(0); }
+                stream.WriteByte(0);
+            }
+            stream.WriteByte(0); stream.WriteByte(0);
+        }
+        stream.WriteByte(0);
+        return ["-9 2 0 0 2 0 4", "ListStyles", BinaryObject(stream.ToArray())];
+    }
+
+    /// <summary>One list marker record (index, level, explicit start, restart flag) and the text that follows it in the same paragraph.</summary>
+    private static object[] ListItemRecords(string marker, string text) => ["-11 0 0 0 0 0 " + marker, "0 1 -1 9 0 0", Utf16Fragment(text)];
+
+    /// <summary>Four numbered items, the third restarting at 7, so the fourth continues at 8.</summary>
+    private static byte[] EbiblosListsFixture() => EbiblosRecordsFixture([
+        .. ListCollectionRecord([("rvlstDecimal", "%s.")]),
+        .. ListItemRecords("0 0 0 0", "Prima voce"), .. ListItemRecords("0 0 0 0", "Seconda voce"),
+        .. ListItemRecords("0 0 7 1", "Ripartenza"), .. ListItemRecords("0 0 0 0", "Continua")]);
+
+    /// <summary>
+    /// A three-level list (decimal, upper letters, lower Roman numerals) restarted at 7 on its
+    /// first level, and a separate bullet list: seven markers in all.
+    /// </summary>
+    private static byte[] EbiblosHierarchyFixture() => EbiblosRecordsFixture([
+        .. ListCollectionRecord([("rvlstDecimal", "%0:s."), ("rvlstUpperAlpha", "%0:s.%1:s."), ("rvlstLowerRoman", "%0:s.%1:s.%2:s.")], [("rvlstUnicodeBullet", "\u2022")]),
+        .. ListItemRecords("0 0 0 0", "Capitolo"), .. ListItemRecords("0 1 0 0", "Sezione"), .. ListItemRecords("0 1 0 0", "Seconda sezione"),
+        .. ListItemRecords("0 2 0 0", "Dettaglio"), .. ListItemRecords("0 0 7 1", "Ripresa"), .. ListItemRecords("0 1 0 0", "Nuova sottovoce"),
+        .. ListItemRecords("1 0 0 0", "Punto Symbol")]);
+
+    /// <summary>
+    /// A level-2 semantic heading holding an embedded PNG, then two paragraphs each followed by an
+    /// original object the reader does not rebuild.
+    /// </summary>
+    private static byte[] EbiblosObjectsFixture() => EbiblosRecordsFixture(
+        "-1027 5 0 0 0 0", "hid=1", "hlv=2", "htp=0", "hnc=-1", "hsm=",
+        "0 1 -1 9 0 0", Utf16Fragment("Titolo recuperato"),
+        "-3 6 -1 1 2 0 0", "", "TPngImage", "width=10", "height=10", "alt=Un punto recuperato",
+        BinaryObject(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg==")),
+        "0 1 0 8 0 0", Utf16Fragment("Testo vicino al primo oggetto"), "-300 1 -1 1 0 0", "Oggetto originale non interpretato",
+        "0 1 0 8 0 0", Utf16Fragment("Testo vicino al secondo oggetto"), "-300 1 -1 1 0 0", "Altro oggetto originale non interpretato");
 }
