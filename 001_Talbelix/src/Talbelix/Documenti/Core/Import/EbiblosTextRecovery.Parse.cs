@@ -12,6 +12,21 @@ public static partial class EbiblosTextRecovery
 {
     private static readonly Regex VersionLine = new(@"^-8 1 3 [12]$", RegexOptions.CultureInvariant | RegexOptions.NonBacktracking, TimeSpan.FromSeconds(1));
 
+    /// <summary>
+    /// Query 3 keeps the UTF-16LE fragment and its U+2029 terminator as one line of hexadecimal
+    /// digits, four per code unit.
+    /// </summary>
+    private static string HexFragment(string hex)
+    {
+        if (hex.Length % 4 != 0 || !hex.EndsWith("2920", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Frammento Unicode esadecimale RVF non delimitato.");
+        byte[] bytes;
+        try { bytes = Convert.FromHexString(hex); }
+        catch (FormatException exception) { throw new InvalidDataException("Frammento Unicode esadecimale RVF non valido.", exception); }
+        var text = Utf16.GetString(bytes, 0, bytes.Length - 2);
+        if (text.Contains('\u2029')) throw new InvalidDataException("Frammento Unicode esadecimale RVF con separatore interno.");
+        return text;
+    }
+
     /// <summary>Matches one RVF record header: type, strings, paragraph, flags, query, tag and rest (group 6).</summary>
     internal static Match MatchHeader(string line) => Header.Match(line);
 
@@ -93,6 +108,7 @@ public static partial class EbiblosTextRecovery
                         0 => state.cursor.ReadUtf16Fragment(),
                         1 => state.cursor.ReadAsciiLine(),
                         2 => state.cursor.ReadUtf8Line(MaximumTextUnits),
+                        3 => HexFragment(state.cursor.ReadAsciiLine()),
                         _ => throw new InvalidDataException("Codifica del testo RVF non supportata.")
                     };
                     state.AppendText(text, context.para, index == 0 ? context.flags : 0, false, context.kind, null, payload, state.cursor.Position - payload, "testo", tag);
