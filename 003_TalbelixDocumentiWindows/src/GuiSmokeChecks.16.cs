@@ -35,8 +35,7 @@ internal static partial class GuiSmokeChecks
                                 SpanningCell("Da rimuovere"),
                             ]),
                             new DocumentTableRow([SpanningCell("Destra")]),
-                        ],
-                        missingXhtmlDimensions: true),
+                        ]),
                 ],
             };
             // The `true` argument and the `out change` are what the checks below read. The change

@@ -19,18 +19,7 @@ internal static partial class GuiSmokeChecks
 {
     private static void RunTactilePlotChecks(Action<string, Action> test)
     {
-        test("Funzioni WPF: preflight asincrono, nomi accessibili e origine intatta", () =>
-        {
-            var p = new TactileFunctionDialog(TactileScene.Empty);
-            PlaceOffscreen(p);
-            p.Show();
-            WaitForTask(p.PrepareAsync());
-            // Decoding the PNG shows the plot produced a readable image. The 10-character minimum
-            // rejects an empty or placeholder automation name.
-            if (BitmapFrame.Create(new MemoryStream(p.Plot.PngBytes)) is null || p.ChartImageAutomationName.Length < 10)
-                throw new Exception("Istogramma o descrizione accessibile del grafico mancanti.");
-            p.Close();
-        });
+        test("Funzioni WPF: preflight asincrono, nomi accessibili e origine intatta", TactileSceneDialogsPreflightRollbackAndConfirm);
         test("Funzioni WPF: modificare la formula invalida il grafico pronto", () =>
         {
             var p = new TactileFunctionDialog(TactileScene.Empty);
