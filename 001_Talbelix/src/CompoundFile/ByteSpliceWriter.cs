@@ -60,8 +60,8 @@ internal static class ByteSpliceWriter
     internal static bool Generated(EbiblosRecoveryEntry entry) => entry.RecordType is RvfNoteRecovery.Endnote or RvfNoteRecovery.Footnote or RvfTableRecovery.RecordType;
     internal static bool A(EbiblosRecoveryEntry entry) => Generated(entry);
 
-    /// <summary>Picture placements (-3 embedded image, -10 image marker).</summary>
-    internal static bool IsAcceptedRecord(EbiblosRecoveryEntry entry) => entry.RecordType is -3 or -10;
+    /// <summary>Carriers of nested documents (notes and tables), which a root pass keeps byte for byte.</summary>
+    internal static bool IsAcceptedRecord(EbiblosRecoveryEntry entry) => Generated(entry);
 
     /// <summary>Copy of the entry's exact source bytes, refused when they no longer match the ledger hash.</summary>
     internal static byte[] CopyPreservedSource(byte[] source, EbiblosRecoveryEntry entry)
