@@ -24,20 +24,10 @@ public static class EbiblosNestedSourceTextWriter
             || (original.Notes ?? []).Any(note => edited.Notes!.Count(n => n.Id == note.Id) != 1)
             || (original.Tables ?? []).Any(table => edited.Tables!.Count(t => t.Id == table.Id) != 1))
             throw new InvalidDataException("Conservare le note e le tabelle originali.");
-        // The body goes first with the children as they are. With note or table carriers the full
-        // composed profile runs with carriers kept byte for byte; otherwise, or when that profile
-        // refuses the source, the structured writer and its fallbacks decide.
+        // The body goes first, with the children as they are, through the full composed profile;
+        // note and table carriers are kept byte for byte.
         var bodyEdited = edited with { Notes = original.Notes, Tables = original.Tables };
-        EbiblosBibliographicRewriteResult body;
-        try
-        {
-            if (original.Notes is null && original.Tables is null) throw new InvalidDataException("Nessun figlio annidato.");
-            body = EbiblosVariableTextWriter.RewriteEditedText(source, bodyEdited, true, true, true, true, true, true, true, true);
-        }
-        catch (Exception exception) when (exception is InvalidDataException or System.Text.DecoderFallbackException or System.Xml.XmlException or OverflowException)
-        {
-            body = EbiblosStructuredLinkedSourceTextWriter.FromEditedDocumentWithConservativeFallback(source, bodyEdited);
-        }
+        var body = EbiblosVariableTextWriter.RewriteEditedText(source, bodyEdited, true, true, true, true, true, true, true, true);
         var current = body.Recovery;
         var styles = SubdocumentRebuilder.ExtractStyleBytes(body.Bytes, current.Ledger);
         var edits = new List<BytePatch>(); var changed = 0; long childBytes = 0;

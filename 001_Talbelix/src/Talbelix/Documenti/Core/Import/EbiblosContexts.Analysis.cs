@@ -4,8 +4,8 @@ namespace Talbelix.Documenti.Core.Import;
 
 public static partial class EbiblosContexts
 {
-    /// <summary>Keys of the three fields of a context control: table (or group), entry code, exit code.</summary>
-    private static readonly string[] KnownKeys = ["table", "entry", "exit"];
+    /// <summary>Keys of the three fields of a context control: table (or group) "tbl", entry code "pnt", exit code "pxt".</summary>
+    private static readonly string[] KnownKeys = ["tbl", "pnt", "pxt"];
 
     /// <summary>
     /// Rebuilds one context event from its raw lines only: limits, "key=value" fields, and the table
@@ -28,7 +28,7 @@ public static partial class EbiblosContexts
         if (!recognized) warnings.Add("Campi del contesto non riconosciuti: conservati senza interpretazione.");
         string Value(string key) => fields.FirstOrDefault(f => f.Key == key)?.RawValue ?? "";
         return new EbiblosContextEvent(recordNumber, sourceByteOffset, query, sourceRecordSha256.ToUpperInvariant(), rawLines.ToArray(), fields.AsReadOnly(),
-            recognized ? Value("table") : "", recognized ? ParseNullableBoolean(Value("entry")) : null, recognized ? ParseNullableBoolean(Value("exit")) : null,
+            recognized ? Value("tbl") : "", recognized ? ParseNullableBoolean(Value("pnt")) : null, recognized ? ParseNullableBoolean(Value("pxt")) : null,
             recognized, warnings.AsReadOnly());
     }
 }
