@@ -164,4 +164,19 @@ public class EbiblosTests
         Assert.False(reply.GetProperty("ok").GetBoolean());
         Assert.Contains("contesti Braille eBiblos", reply.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public void RecoverEbiblosRebuildsListsHeadingsAndTabs()
+    {
+        // One decimal list style "%s.", three markers (the third restarts at 7), a level-2 heading and a tab.
+        byte[] level = [1, .. Short("ListType"), 7, .. Short("rvlstDecimal"), .. Short("FormatString"), 6, .. Short("%s."), 0];
+        byte[] body = [.. U("-9 2 0 0 2 0 4\r\nListStyles\r\n"), .. Blob([0x0E, 1, .. Short("Levels"), 0x0E, .. level, 0, 0, 0]),
+            .. U("-1027 5 0 0 0 0\r\nhid=1\r\nhlv=2\r\nhtp=0\r\nhnc=-1\r\nhsm=\r\n0 1 -1 9 0 0\r\n"), .. W("Capitolo"),
+            .. U("-11 0 0 0 0 0 0 0 0 0\r\n0 1 -1 9 0 0\r\n"), .. W("uno"), .. U("-11 0 0 0 0 0 0 0 0 0\r\n0 1 -1 9 0 0\r\n"), .. W("due"),
+            .. U("-11 0 0 0 0 0 0 0 7 1\r\n0 1 -1 9 0 0\r\n"), .. W("sette"), .. U("0 1 0 8 0 0\r\n"), .. W("a"), .. U("-12 0 -1 1 0 0 0\r\n0 1 -1 9 0 0\r\n"), .. W("b")];
+        var source = Source();
+        var document = Recover([.. source.AsSpan(0, source.AsSpan().IndexOf(U("0 1 0 8 0 0\r\n"))), .. body]);
+        Assert.Equal(["Capitolo", "1. uno", "2. due", "7. sette", "a\tb"], Texts(document));
+        Assert.Equal(2, document.GetProperty("paragraphs")[0].GetProperty("style").GetInt32());
+    }
 }
