@@ -188,6 +188,9 @@ public static class EbiblosRecoveryReview
         }
         output.AppendLine($"Paragrafi: {recovery.Document.Paragraphs.Count}. Titoli recuperati: {recovery.RecoveredHeadings}. Immagini recuperate: {recovery.RecoveredImages}. Tabulazioni recuperate: {recovery.RecoveredTabs}. Marcatori elenco recuperati come testo: {recovery.RecoveredListMarkers}. Collegamenti recuperati: {recovery.RecoveredLinks}. Segnalibri recuperati: {recovery.RecoveredBookmarks}. Note editabili recuperate: {recovery.RecoveredNotes}. Tabelle recuperate: {recovery.RecoveredTables}, con {recovery.RecoveredTableCells} celle anchor.");
         output.AppendLine("I marcatori elenco sono testo fisso: la numerazione non si aggiorna automaticamente. Titoli e immagini recuperati restano strutture modificabili nella copia.");
+        // A nested marker's number joins the counters of its ancestor levels as the file holds them.
+        if (recovery.ListMarkers.Any(static marker => marker.SourceLevel > 0))
+            output.AppendLine("Nei livelli annidati il numero è composto dai contatori degli antenati presenti nel file originale.");
         output.AppendLine($"Elementi non recuperati da verificare: {recovery.Issues.Count}. Le posizioni testuali si riferiscono alla copia recuperata e contano unità UTF-16, a partire da uno. I byte sorgente sono contati a partire da zero.");
         foreach (var warning in recovery.Warnings)
             output.AppendLine(warning);
