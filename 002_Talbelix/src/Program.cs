@@ -132,7 +132,7 @@ internal static partial class Program
         {
             if (parent is null) throw new InvalidDataException("Apri prima il documento principale recuperato.");
             var before = EbiblosPageGeometryRecovery.Preview(parent);
-            return Reconstruction(EbiblosReconstructionReport.From(parent = EbiblosPageGeometryRecovery.Apply(parent, before), "geometry"), before.Description);
+            return Reconstruction(EbiblosReconstructionReport.From(parent, parent = EbiblosPageGeometryRecovery.Apply(parent, before), "geometry"), before.Description);
         }
         // The encoded length is checked before decoding; 45,000,000 base64 characters decode to at
         // most about 33.75 MB, and the decoded 32 MiB cap below is the binding limit.
@@ -181,7 +181,7 @@ internal static partial class Program
             "recognized" => EbiblosPageStoryReconstruction.PreviewRecognizedRichStories(parent, catalog),
             _ => throw new InvalidDataException("Modalità o destinazione di ricostruzione non valida.")
         };
-        return Reconstruction(EbiblosReconstructionReport.From(parent = EbiblosPageStoryReconstruction.Apply(parent, preview), spec.Mode), preview.Description);
+        return Reconstruction(EbiblosReconstructionReport.From(parent, parent = EbiblosPageStoryReconstruction.Apply(parent, preview), spec.Mode), preview.Description);
         // The parent is non-null on every path that reaches this function, since both callers have
         // checked it; the snapshot and hash describe the parent after Apply.
         object Reconstruction(
