@@ -1,4 +1,3 @@
-using System.Globalization;
 using Talbelix.Documenti.Core;
 
 internal static partial class Program
@@ -51,17 +50,11 @@ internal static partial class Program
     /// <summary>A new table is anchored to the last paragraph, which must not belong to a managed block.</summary>
     private static bool CanAppendTable(DocumentContent d) => d.Paragraphs.Count == 0 || !Managed(d)[^1];
 
-    private static string N(double n) => n.ToString("R", CultureInfo.InvariantCulture);
-
-    private static double Number(string text, double min, double max) =>
-        double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) && value >= min && value <= max
-            ? value : throw new InvalidDataException($"Indica una misura compresa tra {min} e {max}.");
-
     /// <summary>The geometry of the document's initial format, in millimetres, as the page panel shows it.</summary>
     internal static Dictionary<string, string> PageSettings(DocumentContent d)
     {
         var page = d.PageLayout ?? new DocumentPageLayout();
-        return new() { ["width"] = N(page.WidthMillimeters), ["height"] = N(page.HeightMillimeters), ["landscape"] = page.Landscape ? "true" : "false", ["left"] = N(page.MarginLeft), ["right"] = N(page.MarginRight), ["top"] = N(page.MarginTop), ["bottom"] = N(page.MarginBottom), ["header"] = N(page.HeaderDistance), ["footer"] = N(page.FooterDistance) };
+        return new() { ["width"] = MacTextProperties.N(page.WidthMillimeters), ["height"] = MacTextProperties.N(page.HeightMillimeters), ["landscape"] = page.Landscape ? "true" : "false", ["left"] = MacTextProperties.N(page.MarginLeft), ["right"] = MacTextProperties.N(page.MarginRight), ["top"] = MacTextProperties.N(page.MarginTop), ["bottom"] = MacTextProperties.N(page.MarginBottom), ["header"] = MacTextProperties.N(page.HeaderDistance), ["footer"] = MacTextProperties.N(page.FooterDistance) };
     }
 
     /// <summary>
@@ -75,10 +68,10 @@ internal static partial class Program
         string Value(string key) => settings.GetValueOrDefault(key, current[key]);
         var page = (d.PageLayout ?? new DocumentPageLayout()) with
         {
-            WidthMillimeters = Number(Value("width"), 50, 550), HeightMillimeters = Number(Value("height"), 50, 550),
+            WidthMillimeters = MacTextProperties.Number(Value("width"), 50, 550), HeightMillimeters = MacTextProperties.Number(Value("height"), 50, 550),
             Landscape = bool.TryParse(Value("landscape"), out var landscape) ? landscape : throw new InvalidDataException("Valore vero/falso non valido."),
-            MarginLeft = Number(Value("left"), 0, 500), MarginRight = Number(Value("right"), 0, 500), MarginTop = Number(Value("top"), 0, 500), MarginBottom = Number(Value("bottom"), 0, 500),
-            HeaderDistance = Number(Value("header"), 0, 500), FooterDistance = Number(Value("footer"), 0, 500)
+            MarginLeft = MacTextProperties.Number(Value("left"), 0, 500), MarginRight = MacTextProperties.Number(Value("right"), 0, 500), MarginTop = MacTextProperties.Number(Value("top"), 0, 500), MarginBottom = MacTextProperties.Number(Value("bottom"), 0, 500),
+            HeaderDistance = MacTextProperties.Number(Value("header"), 0, 500), FooterDistance = MacTextProperties.Number(Value("footer"), 0, 500)
         };
         DocumentPages.Validate(page);
         var result = DocumentPages.SetLayout(d, page);

@@ -18,7 +18,7 @@ internal static class MacTextProperties
     /// The round-trip format with the invariant culture keeps these strings stable, which the exact
     /// string comparison in Patch depends on.
     /// </summary>
-    private static string N(double n) => n.ToString("R", CultureInfo.InvariantCulture);
+    internal static string N(double n) => n.ToString("R", CultureInfo.InvariantCulture);
     private static string B(bool b) => b ? "true" : "false";
     internal static IEnumerable<(DocumentLinkAddress Address, Paragraph Paragraph)> Targets(DocumentContent d)
     {
@@ -134,7 +134,7 @@ internal static class MacTextProperties
         return patch.Where(p => p.Value != current[p.Key]).ToDictionary(p => p.Key, p => p.Value);
     }
 
-    private static double Number(string text, double min, double max)
+    internal static double Number(string text, double min, double max)
     {
         // A comma is accepted as the decimal separator, so "12,5" is read as 12.5. NaN and
         // infinity are refused.
