@@ -44,8 +44,6 @@ internal sealed class AdvancedBrailleDialog : Window
     /// <summary>Set by the smoke checks so that closing never waits on the unsaved-project prompt.</summary>
     internal bool SkipClosePromptForChecks { get; set; }
     internal bool ProjectIsDirty => _dirty;
-    /// <summary>The pages of the last preparation, or null while the preview is to be renewed.</summary>
-    internal PaginatedBraille? Preview => _prepared;
 
     public AdvancedBrailleDialog(DocumentContent source, LibLouisConfiguration configuration)
         : this(source, configuration, new BrailleLayoutOptions(), InitialStructure(source), new BraillePrintSelection(), null, null, null) { }
