@@ -16,7 +16,6 @@ internal static class WpfListNumbering
     /// <summary>One List being read: its kind, level, identity and start, and whether its first item was read.</summary>
     internal sealed class ReadContext
     {
-        internal required List List { get; init; }
         internal required ListKind Kind { get; init; }
         internal required int Level { get; init; }
         internal required string? SequenceId { get; init; }
@@ -46,7 +45,7 @@ internal static class WpfListNumbering
         int? start = captured.StartNumber is not null || list.StartIndex != captured.StartIndex ? list.StartIndex : null;
         return new ReadContext
         {
-            List = list, Kind = kind, Level = captured.Level, SequenceId = captured.SequenceId,
+            Kind = kind, Level = captured.Level, SequenceId = captured.SequenceId,
             // A start belongs to numbered lists only.
             StartNumber = kind == ListKind.Numbered ? start : null
         };
