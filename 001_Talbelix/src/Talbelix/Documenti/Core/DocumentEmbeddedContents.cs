@@ -183,13 +183,6 @@ public static class DocumentEmbeddedContents
         return new EmbeddedContentsPlan(before, content, Math.Min(location.StartParagraphIndex, Math.Max(0, content.Paragraphs.Count - 1)), 0, true, [], true);
     }
 
-    /// <summary>Aggiorna il sommario di <paramref name="document"/> con le pagine correnti, se ne contiene uno.</summary>
-    public static EmbeddedContentsPlan? Refresh(DocumentContent source, DocumentContent document)
-    {
-        ArgumentNullException.ThrowIfNull(source);
-        return Read(document) is null ? null : Prepare(document);
-    }
-
     /// <summary>Indice del titolo del corpo a cui rimanda la riga del sommario in <paramref name="paragraphIndex"/>.</summary>
     public static int ResolveHeading(DocumentContent source, int paragraphIndex)
     {
