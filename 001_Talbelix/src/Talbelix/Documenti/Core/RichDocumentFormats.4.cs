@@ -222,10 +222,10 @@ public static partial class RichDocumentFormats
         parts["EPUB/content.xhtml"] = SerializeXml(xhtml);
         // The manifest must declare the mathml property exactly when the content holds MathML.
         bool math = xhtml.Descendants(DocumentMath.PresentationMath).Any();
-        // Every non-blank heading becomes a table-of-contents entry, all linking to
+        // Every non-blank, non-code paragraph becomes a table-of-contents entry, all linking to
         // the single content file.
         XElement[] navItems = ((document.Paragraphs.Select((p, i) => (p, i)))
-            .Where(x => !string.IsNullOrWhiteSpace(x.p.Text) && x.p.Style is not ParagraphStyle.Normal)
+            .Where(x => !string.IsNullOrWhiteSpace(x.p.Text))
             .Select(x => new XElement(XhtmlNamespace + "li", new XElement(XhtmlNamespace + "a", new XAttribute("href", "content.xhtml"), x.p.Text)))).ToArray();
         // The nav list must not be empty, so a lone entry with the title or "Documento" is used.
         if (navItems.Length == 0) navItems = new[] { new XElement(XhtmlNamespace + "li", new XElement(XhtmlNamespace + "a", new XAttribute("href", "content.xhtml"), string.IsNullOrWhiteSpace(document.Title) ? "Documento" : document.Title)) };
