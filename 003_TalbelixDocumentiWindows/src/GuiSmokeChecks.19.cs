@@ -119,7 +119,7 @@ internal static partial class GuiSmokeChecks
                 // language, and at least one run must be bold.
                 if (updated.Text != paragraph.Text
                     || updated.EffectiveRuns.All(s => s.Formatting?.Bold != true)
-                    || updated.EffectiveRuns.Any(IsNotTinyItalianSpan))
+                    || updated.EffectiveRuns.Any(s => s.Formatting is not { FontName: "Arial", FontSize: 3, Language: "IT-it" }))
                     throw new Exception("Lo split rigoroso perde attributi sorgente o enfasi.");
             }
             finally { dialog.Close(); }
