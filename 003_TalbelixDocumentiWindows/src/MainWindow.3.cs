@@ -434,8 +434,8 @@ public partial class MainWindow
 			ParagraphStyle.Heading8 => 18.25,
 			_ => 18
 		};
-		paragraph.FontWeight = style == ParagraphStyle.Normal ? FontWeights.Normal : FontWeights.Bold;
-		paragraph.Margin = style == ParagraphStyle.Normal ? new Thickness(0, 0, 0, 8) : new Thickness(0, 12, 0, 8);
+		paragraph.FontWeight = style == ParagraphStyle.Body ? FontWeights.Normal : FontWeights.Bold;
+		paragraph.Margin = style == ParagraphStyle.Body ? new Thickness(0, 0, 0, 8) : new Thickness(0, 12, 0, 8);
 	}
 
 	private static ParagraphStyle ReadStyle(System.Windows.Documents.Paragraph paragraph)
