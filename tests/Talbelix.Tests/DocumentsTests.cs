@@ -174,6 +174,17 @@ public class DocumentsTests
     }
 
     [Fact]
+    public void TexEquationsAndFiguresStayMarkedForReview()
+    {
+        var tex = Decode("tex", Convert.ToBase64String(Encoding.UTF8.GetBytes("Testo.\n\n\\begin{equation}\na+b=c\n\\end{equation}\n\n\\begin{figure}\n\\includegraphics[width=5cm]{grafico.png}\n\\caption{Un grafico}\n\\end{figure}\n")));
+        Assert.StartsWith("[Formula LaTeX da verificare]", Texts(tex)[1]);
+        Assert.Equal("[Figura LaTeX grafico.png] Un grafico. Descrizione dell’immagine assente.", Texts(tex)[2]);
+        var (code, reply) = Engine.Run(new { operation = "accessibility-review", snapshot = tex.GetProperty("snapshot").GetString(), expectedModelSha256 = tex.GetProperty("modelSha256").GetString() });
+        Assert.Equal(0, code);
+        Assert.Contains(reply.GetProperty("review").GetProperty("issues").EnumerateArray(), issue => issue.GetProperty("code").GetString() == "tex-figure-description");
+    }
+
+    [Fact]
     public void EditingDocumentPropertiesChangesTheTitle()
     {
         var (snapshot, sha) = Opened();

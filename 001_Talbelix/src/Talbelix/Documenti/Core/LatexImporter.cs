@@ -12,6 +12,8 @@ internal static class LatexImporter
     private static readonly Dictionary<string, ParagraphStyle> Headings = new(StringComparer.Ordinal)
     { ["part"] = ParagraphStyle.Heading1, ["chapter"] = ParagraphStyle.Heading1, ["section"] = ParagraphStyle.Heading2, ["subsection"] = ParagraphStyle.Heading3, ["subsubsection"] = ParagraphStyle.Heading4, ["paragraph"] = ParagraphStyle.Heading5, ["subparagraph"] = ParagraphStyle.Heading6 };
 
+    private static readonly string[] MathEnvironments = ["equation", "equation*", "align", "align*", "gather", "gather*", "multline", "multline*", "eqnarray", "eqnarray*", "displaymath", "math"];
+
     public static LoadResult Load(string source)
     {
         var warnings = new List<string>();
@@ -31,6 +33,17 @@ internal static class LatexImporter
             if (trimmed.StartsWith("\\end{itemize}", StringComparison.Ordinal) || trimmed.StartsWith("\\end{enumerate}", StringComparison.Ordinal)) { if (listKind.Count > 0) listKind.Pop(); continue; }
             if (trimmed.StartsWith("\\begin{tabular", StringComparison.Ordinal) || trimmed.StartsWith("\\begin{table", StringComparison.Ordinal))
             { paragraphs.Add(new Paragraph(DocumentFormats.TexTableFallbackPrefix + "]: " + trimmed)); warnings.Add("Tabelle LaTeX conservate come testo sorgente da verificare."); continue; }
+            // A figure keeps its file name and caption; the accessibility review and the Braille guard look for this marker.
+            if (trimmed.StartsWith("\\begin{figure", StringComparison.Ordinal))
+            {
+                var close = trimmed.IndexOf("\\end{figure", StringComparison.Ordinal); var figure = close < 0 ? trimmed : trimmed[..close];
+                var file = System.Text.RegularExpressions.Regex.Match(figure, @"\\includegraphics\s*(?:\[[^\]]*\])?\s*\{([^}]*)\}").Groups[1].Value.Trim();
+                var caption = Argument(figure, "caption") is { } captionText ? " " + Inline(captionText, warnings).Paragraph.Text.TrimEnd('.') + "." : "";
+                paragraphs.Add(new Paragraph("[Figura LaTeX " + (file.Length > 0 ? file : "senza file") + "]" + caption + " Descrizione dell’immagine assente."));
+                warnings.Add("Figure LaTeX importate come riferimento e didascalia: aggiungere una descrizione verificata dell’immagine.");
+                if (close >= 0 && trimmed[(trimmed.IndexOf('}', close) + 1)..].Trim() is { Length: > 0 } rest) paragraphs.Add(Inline(rest, warnings).Paragraph);
+                continue;
+            }
             var command = Headings.Keys.FirstOrDefault(name => trimmed.StartsWith("\\" + name + "{", StringComparison.Ordinal) || trimmed.StartsWith("\\" + name + "*{", StringComparison.Ordinal));
             if (command is not null) { var (heading, _) = Inline(Argument(trimmed, command.TrimEnd('*')) ?? Argument(trimmed, command + "*") ?? "", warnings); paragraphs.Add(new Paragraph(heading.Text, Headings[command]) { Runs = heading.Runs }); continue; }
             if (trimmed.StartsWith("\\item", StringComparison.Ordinal) || listKind.Count > 0)
@@ -108,13 +121,15 @@ internal static class LatexImporter
                 if (i + 1 >= text.Length) break;
                 var next = text[i + 1];
                 if (next == '\\') { buffer.Append('\n'); i++; while (i + 1 < text.Length && text[i + 1] is ' ' or '\n') i++; continue; }
-                if (next is '[' or '(')
+                // Display environments such as equation or align are kept as marked source like \[ \].
+                var environment = next == 'b' ? MathEnvironments.FirstOrDefault(e => string.CompareOrdinal(text, i, "\\begin{" + e + "}", 0, e.Length + 8) == 0) : null;
+                if (next is '[' or '(' || environment is not null)
                 {
-                    var closing = next == '[' ? "\\]" : "\\)"; var stop = text.IndexOf(closing, i + 2, StringComparison.Ordinal);
-                    if (stop < 0) stop = text.Length - 2;
-                    buffer.Append(DocumentFormats.TexFormulaFallbackPrefix).Append("]: ").Append(text[i..Math.Min(text.Length, stop + 2)]);
+                    var closing = environment is not null ? "\\end{" + environment + "}" : next == '[' ? "\\]" : "\\)"; var stop = text.IndexOf(closing, i + 2, StringComparison.Ordinal);
+                    if (stop < 0) stop = text.Length - closing.Length;
+                    buffer.Append(DocumentFormats.TexFormulaFallbackPrefix).Append("]: ").Append(text[i..Math.Min(text.Length, stop + closing.Length)]);
                     warnings.Add("Formule LaTeX conservate come testo sorgente da verificare.");
-                    i = stop + 1; continue;
+                    i = stop + closing.Length - 1; continue;
                 }
                 // Accents such as \'e, \`{a} or \"o become the accented letter.
                 var accent = next switch { '\'' => '\u0301', '`' => '\u0300', '^' => '\u0302', '"' => '\u0308', '~' => '\u0303', _ => '\0' };
