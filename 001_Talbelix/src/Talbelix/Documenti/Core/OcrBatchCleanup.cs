@@ -11,6 +11,7 @@ public static class OcrBatchCleanup
 {
     public const int MaximumFiles = 500, MaximumFileBytes = 8 * 1024 * 1024;
     private static readonly UTF8Encoding Utf8 = new(false, true);
+    private static readonly System.Text.Json.JsonSerializerOptions ReportJson = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static OcrBatchPreview PreviewFiles(IReadOnlyList<string> paths, OcrCleanupOptions options, CancellationToken cancellation = default)
     {
@@ -60,8 +61,9 @@ public static class OcrBatchCleanup
                 saved.Add(new OcrBatchSavedFile(file.Index, file.SourcePath, file.SourceSha256, "", "", 0, exception.Message));
             }
         }
-        var report = Path.Combine(directory, "rapporto.txt");
-        File.WriteAllText(report, string.Join("\n", saved.Select(f => $"{f.Index + 1}. {f.SourcePath} (SHA-256 {f.SourceSha256}): " + (f.Error ?? $"{f.OutputPath} (SHA-256 {f.OutputSha256}), modifiche {f.ChangeCount}")).Concat(chosen.SelectMany(f => f.Preview!.Changes.Select(c => $"{Path.GetFileName(f.SourcePath)}, riga {c.SourceLine}: {c.Operation}")))) + "\n", Utf8);
+        // The JSON report holds every change of every accepted file, which the dialogs show only in part.
+        var report = Path.Combine(directory, "rapporto.json");
+        File.WriteAllText(report, System.Text.Json.JsonSerializer.Serialize(new { preview.Options, Files = saved.Zip(chosen, (f, c) => new { f.Index, f.SourcePath, f.SourceSha256, f.OutputPath, f.OutputSha256, f.ChangeCount, f.Error, c.Preview!.Changes }) }, ReportJson), Utf8);
         return new OcrBatchSaveResult(directory, saved, report);
     }
 }
