@@ -401,14 +401,14 @@ public static partial class EbiblosNestedRangeFormattingSourceWriter
     return (rangeRewrite, rangeInput, childPatches);
   }
 
+  /// <summary>Entries of source records (container, metadata and version entries have no type).</summary>
+  private static bool IsSpanRecord(EbiblosRecoveryEntry entry) => entry.RecordType is not null;
+
   /// <summary>
   /// Emits one patch that covers only the differing middle, after trimming the common prefix and
   /// suffix. For example, source ABCDE with replacement ABXDE gives a prefix of 2, a suffix of 2,
   /// and a patch of length 1 at offset+2 with the value X.
   /// </summary>
-  /// <summary>Entries of source records (container, metadata and version entries have no type).</summary>
-  private static bool IsSpanRecord(EbiblosRecoveryEntry entry) => entry.RecordType is not null;
-
   private static void AddMinimalPatch(ICollection<BytePatch> patches, byte[] source, int offset, int length, byte[] replacement)
   {
     var prefix = 0;
