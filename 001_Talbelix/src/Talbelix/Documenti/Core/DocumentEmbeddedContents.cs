@@ -39,7 +39,7 @@ public static class DocumentEmbeddedContents
         for (var i = 0; i < state.Rows.Count; i++)
         {
             var row = state.Rows[i];
-            if (row?.Marker is null || !row.Marker.StartsWith(MarkerPrefix, StringComparison.Ordinal) || !names.Add(row.Marker) || (i == 0) != (row.Target.Length == 0) || (i > 0 && !DocumentInternalLinks.IsPortableBookmark(row.Target)))
+            if (row?.Marker is null || !row.Marker.StartsWith(MarkerPrefix, StringComparison.Ordinal) || !names.Add(row.Marker) || row.Target is null || (i == 0) != (row.Target.Length == 0) || (i > 0 && !DocumentInternalLinks.IsPortableBookmark(row.Target)))
                 throw new InvalidDataException("Righe del sommario duplicate o non valide.");
         }
         if (elsewhere || locations.Length != state.Rows.Count || locations.Any(x => !names.Contains(x.Bookmark)) || locations.GroupBy(x => x.Bookmark, StringComparer.Ordinal).Any(g => g.Count() != 1))
