@@ -197,7 +197,7 @@ public partial class MainWindow : Window
             // The preparation ran off the UI thread. If the user switched tab or edited meanwhile,
             // the prepared bytes no longer match the open document, so it stops without saving.
             if (!ReferenceEquals(Current, state) ||
-                GetContent(state) != snapshot)
+                HasCurrentSourceChanged(snapshot))
             {
                 return;
             }
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
                 MessageBoxImage.Information,
                 MessageBoxResult.Cancel) != MessageBoxResult.OK ||
                 !ReferenceEquals(Current, state) ||
-                GetContent(state) != snapshot)
+                HasCurrentSourceChanged(snapshot))
             {
                 return;
             }
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             // The check is repeated once more after the save dialog, for the same reason.
             if (!confirmed.GetValueOrDefault() ||
                 !ReferenceEquals(Current, state) ||
-                GetContent(state) != snapshot)
+                HasCurrentSourceChanged(snapshot))
             {
                 return;
             }

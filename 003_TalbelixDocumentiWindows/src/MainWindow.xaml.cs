@@ -168,7 +168,7 @@ public partial class MainWindow : Window, IComponentConnector
             options = dialog.CaptureOptions(); refresh = dialog.RefreshIndexes;
             // After the await the window may have closed; IsLoaded stops the work from touching a
             // closed window.
-            ChapterNumberingPreview preview = await Task.Run(() => DocumentChapterNumbering.Prepare(source, options)); if (!IsLoaded) return;
+            ChapterNumberingPreview preview = await Task.Run(() => remove ? DocumentChapterNumbering.Remove(source) : DocumentChapterNumbering.Prepare(source, options)); if (!IsLoaded) return;
             // The current tab is reread after the await and the source is taken from it again.
             state = Current ?? state; source = GetContent(state);
             if (refresh)
