@@ -13,10 +13,10 @@ using Talbelix.Documenti.Core.Braille;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Preparazione Braille strutturata di un documento o di un progetto Braille salvato: impaginazione,
-/// opzioni di struttura e tabelle, piano di stampa, esportazioni e invio RAW. Il progetto conserva
-/// sorgente, impostazioni, revisioni, contesti e profilo del dispositivo; i risultati non vengono
-/// salvati e vanno ricalcolati dopo ogni modifica.
+/// Structured Braille preparation of a document or of a saved Braille project: page layout,
+/// structure and table options, print plan, exports and RAW sending. The project keeps
+/// source, settings, reviews, contexts and device profile; the results are not
+/// saved and must be recomputed after every change.
 /// </summary>
 internal sealed class AdvancedBrailleDialog : Window
 {

@@ -8,9 +8,9 @@ using Talbelix.Documenti.Core.Braille;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Contesti Braille: tratti di un paragrafo da trascrivere con un profilo diverso dall'italiano
-/// letterario (matematica lineare, celle già tradotte, chimica, greco). Le modifiche restano una
-/// proposta finché non si sceglie Applica alla preparazione; il testo non viene mai modificato.
+/// Braille contexts: stretches of a paragraph to be transcribed with a profile other than literary
+/// Italian (linear maths, cells already translated, chemistry, Greek). The changes remain a
+/// proposal until Applica alla preparazione is chosen; the text is never changed.
 /// </summary>
 internal sealed class BrailleContextsDialog : Window
 {

@@ -8,9 +8,9 @@ using Talbelix.Documenti.Core.Braille;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Revisione dei punti del testo: per ogni punto si decide se è un punto di abbreviazione, che in
-/// Braille diventa la cella di abbreviazione. Le scelte valgono solo dopo Applica revisione; le
-/// pagine originali già indicate nella revisione restano com'erano e il testo non cambia.
+/// Review of the text's full stops: for each point one decides whether it is an abbreviation point, which in
+/// Braille becomes the abbreviation cell. The choices take effect only after Applica revisione; the
+/// original pages already given in the review stay as they were and the text does not change.
 /// </summary>
 internal sealed class BrailleEditorialReviewDialog : Window
 {

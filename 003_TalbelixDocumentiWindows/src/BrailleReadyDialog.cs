@@ -10,9 +10,9 @@ using Talbelix.Documenti.Core.Braille;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Braille già tradotto: apre un file BRF, di celle Unicode o PEF senza ritradurlo, ne descrive
-/// pagine, righe e punti e ne esporta copie. Un PEF conserva volumi, sezioni e impaginazione
-/// originali; le conversioni che perderebbero sezioni vengono rifiutate.
+/// Ready Braille: opens a BRF, Unicode-cell or PEF file without translating it again, describes its
+/// pages, rows and dots and exports copies of it. A PEF keeps its original volumes, sections and
+/// layout; conversions that would lose sections are refused.
 /// </summary>
 internal sealed class BrailleReadyDialog : Window
 {

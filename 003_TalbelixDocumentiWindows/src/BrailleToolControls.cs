@@ -6,8 +6,8 @@ using System.Windows.Controls;
 
 namespace Talbelix.Documenti.Windows;
 
-/// <summary>Controlli condivisi dai dialoghi Braille e tattili: pulsanti, campi etichettati,
-/// lettura dei numeri e scrittura atomica dei file.</summary>
+/// <summary>Controls shared by the Braille and tactile dialogs: buttons, labelled fields,
+/// reading of numbers and atomic writing of files.</summary>
 internal static class BrailleToolControls
 {
     internal static Button Button(this Panel parent, string label, RoutedEventHandler click)

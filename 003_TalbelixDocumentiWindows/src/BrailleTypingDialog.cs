@@ -8,8 +8,8 @@ using Talbelix.Documenti.Core.Braille;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Scrittura Braille a sei tasti (F D S per i punti 1 2 3, J K L per 4 5 6; A e Ò per 7 e 8):
-/// le celle composte vengono inserite nel documento come caratteri Unicode Braille.
+/// Six-key Braille typing (F D S for dots 1 2 3, J K L for 4 5 6; A and Ò for 7 and 8):
+/// the composed cells are inserted into the document as Unicode Braille characters.
 /// </summary>
 internal sealed class BrailleTypingDialog : Window
 {

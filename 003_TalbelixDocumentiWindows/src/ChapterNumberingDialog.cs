@@ -7,8 +7,8 @@ using Talbelix.Documenti.Core;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Opzioni della numerazione dei capitoli: livelli dei titoli numerati, numero iniziale e forma dei
-/// numeri. Con sommario o indice nel documento si può chiedere di aggiornarli insieme.
+/// Chapter numbering options: levels of the numbered headings, starting number and form of the
+/// numbers. With contents or an index in the document, updating them as well can be requested.
 /// </summary>
 internal sealed class ChapterNumberingDialog : Window
 {

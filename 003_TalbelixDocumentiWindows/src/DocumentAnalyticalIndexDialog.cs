@@ -5,7 +5,7 @@ using Talbelix.Documenti.Core;
 
 namespace Talbelix.Documenti.Windows;
 
-/// <summary>Indice analitico semplice: un termine o una frase per riga, con le opzioni di ricerca.</summary>
+/// <summary>Simple analytical index: one term or phrase per line, with the search options.</summary>
 internal sealed class DocumentAnalyticalIndexDialog : Window
 {
     private readonly TextBox _title = new() { Text = "Indice analitico", MaxLength = 256, Margin = new Thickness(0, 0, 0, 8) };

@@ -8,8 +8,8 @@ using Talbelix.Documenti.Core.Import;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Sottodocumenti eBiblos recuperati: ognuno si apre come copia indipendente, oppure (con il
-/// documento principale collegato e la pagina impostata) si assegna come testata della pagina.
+/// Recovered eBiblos subdocuments: each one opens as an independent copy, or (with the
+/// main document linked and the page set) is assigned as the page header.
 /// </summary>
 internal sealed class EbiblosSubdocumentsDialog : Window
 {

@@ -8,9 +8,9 @@ using Talbelix.Documenti.Core.Braille;
 namespace Talbelix.Documenti.Windows;
 
 /// <summary>
-/// Consegna del piano Braille a un dispositivo o software che riceve file (ViewPlus e gli altri
-/// modelli del catalogo): la griglia è quella del piano, modello e carta si scelgono qui e vanno
-/// confermati; ogni modifica annulla conferma e pacchetto. Nessun byte viene inviato a stampanti.
+/// Handoff of the Braille plan to a device or software that receives files (ViewPlus and the other
+/// catalog models): the grid is the plan's, model and paper are chosen here and must be
+/// confirmed; every change cancels confirmation and package. No byte is sent to printers.
 /// </summary>
 internal sealed class EmbosserBrfHandoffDialog : Window
 {

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace Talbelix.Documenti.Windows;
 
-/// <summary>Struttura del documento: elenco dei titoli; Vai al titolo sceglie quello su cui portare il cursore.</summary>
+/// <summary>Document structure: list of the headings; Vai al titolo chooses the one to move the cursor to.</summary>
 internal sealed class StructureDialog : Window
 {
     private readonly ListBox _list;

@@ -7,8 +7,8 @@ using Talbelix.Documenti.Core.Import;
 namespace CompoundFile;
 
 /// <summary>
-/// Collezione sorgente degli stili di paragrafo (-9, sottotipo 2): clona uno stile esistente con la
-/// formattazione richiesta e restituisce le modifiche che aggiungono i cloni in fondo alla collezione.
+/// Source collection of the paragraph styles (-9, subtype 2): clones an existing style with the
+/// requested formatting and returns the patches that append the clones at the end of the collection.
 /// </summary>
 internal sealed class SourceParagraphHeader
 {

@@ -4,10 +4,10 @@ using System.Text.Json;
 namespace Talbelix.Documenti.Core;
 
 /// <summary>
-/// Sommario gestito dentro il documento: un blocco di paragrafi consecutivi (titolo e una riga per
-/// titolo del corpo) contrassegnati da segnalibri "ta_toc_", con la configurazione nei metadati.
-/// Ogni riga punta al segnalibro portabile del proprio titolo; i numeri di pagina si calcolano su
-/// una copia con il blocco già inserito finché non si stabilizzano.
+/// Contents managed inside the document: a block of consecutive paragraphs (a title and one line per
+/// body heading) marked by "ta_toc_" bookmarks, with the configuration in the metadata.
+/// Each line points to the portable bookmark of its own heading; page numbers are computed on
+/// a copy with the block already inserted until they are stable.
 /// </summary>
 public static class DocumentEmbeddedContents
 {
@@ -183,7 +183,7 @@ public static class DocumentEmbeddedContents
         return new EmbeddedContentsPlan(before, content, Math.Min(location.StartParagraphIndex, Math.Max(0, content.Paragraphs.Count - 1)), 0, true, [], true);
     }
 
-    /// <summary>Indice del titolo del corpo a cui rimanda la riga del sommario in <paramref name="paragraphIndex"/>.</summary>
+    /// <summary>Index of the body heading that the contents line at <paramref name="paragraphIndex"/> refers to.</summary>
     public static int ResolveHeading(DocumentContent source, int paragraphIndex)
     {
         var location = Read(source) ?? throw new InvalidDataException("Nessun sommario inserito.");

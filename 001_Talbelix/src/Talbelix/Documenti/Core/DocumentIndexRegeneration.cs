@@ -1,8 +1,8 @@
 namespace Talbelix.Documenti.Core;
 
 /// <summary>
-/// Rigenera un rapporto indipendente (sommario, indice analitico o strutturato) da una sorgente,
-/// con le impostazioni conservate nel rapporto aperto: titolo, livelli, termini, opzioni di ricerca.
+/// Regenerates an independent report (contents, analytical or structured index) from a source,
+/// with the settings kept in the open report: title, levels, terms, search options.
 /// </summary>
 public static class DocumentIndexRegeneration
 {
@@ -11,12 +11,12 @@ public static class DocumentIndexRegeneration
     private static string? Custom(DocumentContent document, string key)
         => document.Metadata?.Custom is { } custom && custom.TryGetValue(key, out var value) ? value : null;
 
-    /// <summary>Vero per un rapporto generato da sommario o indice, che non è una sorgente da indicizzare.</summary>
+    /// <summary>True for a report generated as contents or index, which is not a source to be indexed.</summary>
     public static bool IsGeneratedReport(DocumentContent document)
         => Custom(document, ContentsKind) == "independent-heading-report" || Custom(document, AnalyticalKind) == "independent-term-report"
             || Custom(document, StructuredKind) == "independent-hierarchical-report";
 
-    /// <summary>Impronta con cui i rapporti riconoscono la propria sorgente.</summary>
+    /// <summary>Fingerprint by which reports recognise their own source.</summary>
     public static string SourceIdentityDigest(DocumentContent source) => DocumentContents.Fingerprint(source);
 
     public static DocumentIndexRecipe ReadRecipe(DocumentContent report)
@@ -38,7 +38,7 @@ public static class DocumentIndexRegeneration
         throw new InvalidDataException("Il documento aperto non è un sommario o un indice generato: nessuna impostazione da rigenerare.");
     }
 
-    /// <summary>Verifica che il rapporto sia rigenerabile e che la sorgente non sia a sua volta un rapporto.</summary>
+    /// <summary>Checks that the report can be regenerated and that the source is not itself a report.</summary>
     public static void Validate(DocumentContent source, DocumentContent report)
     {
         if (IsGeneratedReport(source)) throw new InvalidDataException("Scegliere come sorgente il documento completo, non un altro indice.");

@@ -1,9 +1,9 @@
 namespace Talbelix.Documenti.Core;
 
 /// <summary>
-/// Collegamenti interni "#segnalibro": un segnalibro è portabile (DOCX, HTML, EPUB) quando inizia con
-/// una lettera ASCII, prosegue con lettere, cifre o trattini bassi e non supera 40 caratteri, il limite
-/// dei nomi Word. Una destinazione si risolve solo se il nome sta su un unico paragrafo del corpo.
+/// Internal "#bookmark" links: a bookmark is portable (DOCX, HTML, EPUB) when it starts with
+/// an ASCII letter, goes on with letters, digits or underscores and is at most 40 characters, the limit
+/// of Word names. A destination resolves only if the name stands on a single body paragraph.
 /// </summary>
 public static class DocumentInternalLinks
 {
@@ -12,7 +12,7 @@ public static class DocumentInternalLinks
     public static bool IsPortableBookmark(string? name)
         => name is { Length: > 0 and <= MaximumBookmarkCharacters } && char.IsAsciiLetter(name[0]) && name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
 
-    /// <summary>Segnalibri portabili del corpo che compaiono una sola volta, con l'indice del loro paragrafo.</summary>
+    /// <summary>Portable body bookmarks that occur only once, with the index of their paragraph.</summary>
     public static IReadOnlyDictionary<string, int> Targets(DocumentContent document)
         => document.Paragraphs.SelectMany((paragraph, index) => (paragraph.Bookmarks ?? []).Where(IsPortableBookmark).Distinct(StringComparer.Ordinal).Select(name => (name, index)))
             .GroupBy(x => x.name, StringComparer.Ordinal).Where(group => group.Count() == 1)
@@ -34,12 +34,12 @@ public static class DocumentInternalLinks
         => TryResolve(document, link.Destination, out var index) ? index
             : throw new InvalidDataException("Destinazione interna mancante, ambigua o non portabile: " + link.Destination + ".");
 
-    /// <summary>Restituisce la destinazione "#nome" se risolve un segnalibro unico del documento.</summary>
+    /// <summary>Returns the "#name" destination if it resolves a unique bookmark of the document.</summary>
     public static string ValidateDestination(DocumentContent document, string destination)
         => TryResolve(document, destination, out _) ? destination
             : throw new ArgumentException("Scegliere un segnalibro esistente, unico e portabile del documento come destinazione interna.", nameof(destination));
 
-    /// <summary>Un avviso per i collegamenti "#..." del documento che non trovano una destinazione unica.</summary>
+    /// <summary>A warning for the document's "#..." links that do not find a unique destination.</summary>
     public static IEnumerable<string> Warnings(DocumentContent document)
     {
         var targets = Targets(document);
@@ -48,7 +48,7 @@ public static class DocumentInternalLinks
         if (broken > 0) yield return $"Collegamenti interni con destinazione mancante, ambigua o non portabile: {broken}. Il testo resta, verificare i rimandi.";
     }
 
-    /// <summary>Rinomina la destinazione di collegamenti e campi da un segnalibro a un altro.</summary>
+    /// <summary>Renames the destination of links and fields from one bookmark to another.</summary>
     public static DocumentContent Retarget(DocumentContent document, string oldName, string newName)
     {
         if (!IsPortableBookmark(newName)) throw new ArgumentException("Nome di segnalibro non portabile.", nameof(newName));

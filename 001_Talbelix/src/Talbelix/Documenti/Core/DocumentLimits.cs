@@ -1,6 +1,6 @@
 namespace Talbelix.Documenti.Core;
 
-/// <summary>Limiti delle immagini importate nel documento (byte e lato in pixel).</summary>
+/// <summary>Limits of the images imported into the document (bytes and side in pixels).</summary>
 public static class DocumentLimits
 {
     public const long MaxImageBytes = 8 * 1024 * 1024;

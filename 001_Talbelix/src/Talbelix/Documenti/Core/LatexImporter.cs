@@ -3,9 +3,9 @@ using System.Text;
 namespace Talbelix.Documenti.Core;
 
 /// <summary>
-/// Importa il testo di un file LaTeX: titolo e autore, sezioni come titoli, paragrafi separati da
-/// righe vuote, elenchi itemize/enumerate, grassetto, corsivo e sottolineato. Formule e tabelle non
-/// vengono interpretate: restano come testo sorgente preceduto da un avviso da verificare.
+/// Imports the text of a LaTeX file: title and author, sections as headings, paragraphs separated by
+/// blank lines, itemize/enumerate lists, bold, italic and underline. Formulas and tables are not
+/// interpreted: they stay as source text preceded by a notice to be checked.
 /// </summary>
 internal static class LatexImporter
 {

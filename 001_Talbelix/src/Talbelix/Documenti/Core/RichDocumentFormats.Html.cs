@@ -8,8 +8,8 @@ namespace Talbelix.Documenti.Core;
 public static partial class RichDocumentFormats
 {
     /// <summary>
-    /// Legge una lunghezza CSS o un attributo numerico ("12pt", "18px", "1.15", "-18pt"); unità
-    /// diverse da pt/px, valori non finiti o illeggibili danno il valore di ripiego.
+    /// Reads a CSS length or a numeric attribute ("12pt", "18px", "1.15", "-18pt"); units
+    /// other than pt/px, non-finite or unreadable values give the fallback value.
     /// </summary>
     internal static double ParseCssLength(string? value, double fallback)
     {
@@ -20,8 +20,8 @@ public static partial class RichDocumentFormats
     }
 
     /// <summary>
-    /// Divide l'attributo style in proprietà "nome: valore"; i nomi sono ridotti in minuscolo e
-    /// l'ultima dichiarazione di una proprietà vince.
+    /// Splits the style attribute into "name: value" properties; names are lower-cased and
+    /// the last declaration of a property wins.
     /// </summary>
     internal static Dictionary<string, string> ParseInlineStyle(string? style)
         => (style ?? "").Split(';').Select(DelegateCache2.Instance.SplitKeyValue).Where(DelegateCache2.Instance.HasTwoParts)
@@ -31,17 +31,17 @@ public static partial class RichDocumentFormats
     private static IEnumerable<string> EpubTypes(XElement element)
         => ((string?)element.Attribute(Epub + "type") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-    /// <summary>Richiamo di nota: epub:type="noteref" oppure role="doc-noteref".</summary>
+    /// <summary>Note reference: epub:type="noteref" or role="doc-noteref".</summary>
     internal static bool IsNoteReferenceAnchor(XElement element)
         => element.Name.LocalName == "a" && (EpubTypes(element).Contains("noteref") || (string?)element.Attribute("role") == "doc-noteref");
 
-    /// <summary>Nota finale: epub:type endnote/rearnote oppure role="doc-endnote".</summary>
+    /// <summary>Endnote: epub:type endnote/rearnote or role="doc-endnote".</summary>
     private static bool IsEndnoteBlock(XElement block)
         => EpubTypes(block).Any(t => t is "endnote" or "rearnote") || (string?)block.Attribute("role") == "doc-endnote";
 
     /// <summary>
-    /// Legge l'HTML come XML ben formato (XHTML): il DOCTYPE è ignorato, nessuna entità esterna
-    /// viene risolta e l'annidamento resta limitato come per le parti degli archivi.
+    /// Reads the HTML as well-formed XML (XHTML): the DOCTYPE is ignored, no external entity
+    /// is resolved and nesting stays limited as for the parts of archives.
     /// </summary>
     private static XDocument LoadHtmlXml(MemoryStream buffer)
     {
@@ -60,9 +60,9 @@ public static partial class RichDocumentFormats
     }
 
     /// <summary>
-    /// Collegamenti fra capitoli: ogni rimando a un altro capitolo dell'EPUB punta a un'ancora
-    /// unica nel libro (quella esistente se portabile, altrimenti una nuova) e diventa "#ancora".
-    /// Restituisce le ancore così riservate.
+    /// Links between chapters: every reference to another chapter of the EPUB points to an anchor
+    /// unique in the book (the existing one if portable, otherwise a new one) and becomes "#anchor".
+    /// Returns the anchors thus reserved.
     /// </summary>
     private static IReadOnlySet<string> ReservedAnchors(List<SpineItem> chapters, List<string> warnings)
     {

@@ -6,8 +6,8 @@ namespace Talbelix.Documenti.Core;
 public static partial class RichDocumentFormats
 {
     /// <summary>
-    /// Immagine di un capitolo EPUB letta dall'archivio: oltre <see cref="DocumentLimits.MaxImageBytes"/>
-    /// è respinta; PNG e JPEG sono verificati e prendono le proprie dimensioni in pixel.
+    /// Image of an EPUB chapter read from the archive: beyond <see cref="DocumentLimits.MaxImageBytes"/>
+    /// it is refused; PNG and JPEG are verified and take their own size in pixels.
     /// </summary>
     private static DocumentImage LoadImage(Dictionary<string, ZipArchiveEntry> entries, string path, string id, string alt, double width, double height)
     {
@@ -16,8 +16,8 @@ public static partial class RichDocumentFormats
     }
 
     /// <summary>
-    /// Immagine HTML incorporata come data URI base64; una sorgente esterna dà null (immagine non
-    /// caricata). I limiti di byte e di pixel sono quelli passati dal chiamante.
+    /// HTML image embedded as a base64 data URI; an external source gives null (image not
+    /// loaded). The byte and pixel limits are the ones passed by the caller.
     /// </summary>
     private static DocumentImage? Embed(string source, string id, string alt, int maxBytes, int maxPixels)
     {

@@ -21,7 +21,7 @@ public static partial class RichDocumentFormats
     internal static readonly XNamespace CustomProps = "http://schemas.openxmlformats.org/officeDocument/2006/custom-properties";
     internal static readonly XNamespace PropertyTypes = "http://schemas.openxmlformats.org/officeDocument/2006/docPropsVTypes";
     private static readonly System.Text.UTF8Encoding Utf8 = new(false);
-    /// <summary>Opzioni JSON di document.json (TADOC); ModelSha256 usa invece quelle predefinite.</summary>
+    /// <summary>JSON options of document.json (TADOC); ModelSha256 uses the default ones instead.</summary>
     internal static readonly JsonSerializerOptions JsonOptions = new() { MaxDepth = 128 };
 
     public static void ExportTadoc(DocumentContent document, Stream output)

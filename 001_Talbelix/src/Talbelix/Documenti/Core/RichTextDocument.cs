@@ -23,7 +23,7 @@ public enum ParagraphStyle
     /// Normal must stay 0 and Heading1 to Heading9 must keep the values 1 to 9.
     /// </summary>
     Normal, Heading1, Heading2, Heading3, Heading4, Heading5, Heading6, Heading7, Heading8, Heading9,
-    /// <summary>Altro nome del corpo del testo (stesso valore di Normal).</summary>
+    /// <summary>Another name for the body text (same value as Normal).</summary>
     Body = Normal
 }
 

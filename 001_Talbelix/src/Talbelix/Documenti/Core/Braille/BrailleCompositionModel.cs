@@ -1,7 +1,7 @@
 namespace Talbelix.Documenti.Core.Braille;
 
 /// <summary>
-/// Modello di composizione Braille: griglia della pagina, struttura, pagine per volume e fronte del volume.
+/// Braille composition model: page grid, structure, pages per volume and volume front matter.
 /// </summary>
 public sealed record BrailleCompositionModel(
     BrailleLayoutOptions Layout,

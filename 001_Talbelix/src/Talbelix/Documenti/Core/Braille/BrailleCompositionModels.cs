@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Talbelix.Documenti.Core.Braille;
 
-/// <summary>Crea, salva e rilegge i modelli di composizione Braille (JSON UTF-8, al massimo 128 KiB).</summary>
+/// <summary>Creates, saves and reads back Braille composition models (UTF-8 JSON, at most 128 KiB).</summary>
 public static class BrailleCompositionModels
 {
     public const int MaximumBytes = 128 * 1024;

@@ -1,6 +1,6 @@
 namespace Talbelix.Documenti.Core.Braille;
 
 /// <summary>
-/// Contesti Braille scelti dall'utente, legati al documento dall'impronta SourceSha256 (schema 1).
+/// Braille contexts chosen by the user, bound to the document by the SourceSha256 fingerprint (schema 1).
 /// </summary>
 public sealed record BrailleContextPlan(int Schema, string SourceSha256, IReadOnlyList<BrailleContextRange> Ranges);

@@ -1,6 +1,6 @@
 namespace Talbelix.Documenti.Core.Braille;
 
 /// <summary>
-/// Intervallo di un paragrafo (numerato da 1) tradotto con il profilo ProfileId; offset e lunghezza in unità UTF-16.
+/// Range of a paragraph (numbered from 1) translated with the ProfileId profile; offset and length in UTF-16 units.
 /// </summary>
 public sealed record BrailleContextRange(int Paragraph, int CharacterOffset, int Length, string ProfileId);

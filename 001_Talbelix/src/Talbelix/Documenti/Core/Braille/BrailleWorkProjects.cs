@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace Talbelix.Documenti.Core.Braille;
 
-/// <summary>Crea, salva e rilegge i progetti di lavoro Braille (.tadb, schema 1, al massimo 16 MiB).</summary>
+/// <summary>Creates, saves and reads back Braille work projects (.tadb, schema 1, at most 16 MiB).</summary>
 public static class BrailleWorkProjects
 {
     public const int MaximumBytes = 16 * 1024 * 1024;

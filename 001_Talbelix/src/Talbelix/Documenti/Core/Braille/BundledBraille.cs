@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace Talbelix.Documenti.Core.Braille;
 
 /// <summary>
-/// Componente Braille incluso accanto al programma: cartella Braille con manifest.json
-/// (Library, LibrarySha256, MainTable, Tables), la libreria Liblouis e tables/.
+/// Braille component bundled beside the program: Braille folder with manifest.json
+/// (Library, LibrarySha256, MainTable, Tables), the Liblouis library and tables/.
 /// </summary>
 public static class BundledBraille
 {

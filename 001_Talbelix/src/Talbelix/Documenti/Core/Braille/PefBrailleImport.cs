@@ -6,8 +6,8 @@ using System.Xml.Linq;
 namespace Talbelix.Documenti.Core.Braille;
 
 /// <summary>
-/// Legge file PEF 2008-1 (al massimo 4 MiB) conservando volumi, sezioni, pagine vuote, interlinea
-/// e fronte-retro; estrae un volume o una sezione come PEF autonomo.
+/// Reads PEF 2008-1 files (at most 4 MiB) keeping volumes, sections, blank pages, row gap
+/// and duplex; extracts a volume or a section as a standalone PEF.
 /// </summary>
 public static class PefBrailleImport
 {

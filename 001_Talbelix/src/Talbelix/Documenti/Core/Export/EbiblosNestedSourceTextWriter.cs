@@ -6,9 +6,9 @@ using Talbelix.Documenti.Core.Import;
 namespace Talbelix.Documenti.Core.Export;
 
 /// <summary>
-/// Testo di una sorgente che contiene note e tabelle annidate: il corpo passa dal writer composto
-/// verificato, ogni figlio modificato viene ricostruito isolato con gli stili del genitore e
-/// reinserito nella propria cornice, aggiornando le lunghezze.
+/// Text of a source that holds nested notes and tables: the body goes through the verified composed
+/// writer, each changed child is rebuilt on its own with the parent's styles and
+/// put back into its own frame, updating the lengths.
 /// </summary>
 public static class EbiblosNestedSourceTextWriter
 {

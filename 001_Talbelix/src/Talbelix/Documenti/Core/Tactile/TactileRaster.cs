@@ -147,8 +147,8 @@ public sealed record TactileRasterDrawing(
 }
 
 /// <summary>
-/// Conversione di un'immagine in matrice di punti tattili, con progetto JSON, SVG e scena.
-/// Il punto della colonna j e della riga i (da zero) sta a ((j+1)·passo, (i+1)·passo) millimetri.
+/// Conversion of an image into a matrix of tactile dots, with JSON project, SVG and scene.
+/// The dot of column j and row i (from zero) stands at ((j+1)·pitch, (i+1)·pitch) millimetres.
 /// </summary>
 public static class TactileRaster
 {
@@ -266,7 +266,7 @@ public static class TactileRaster
         return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" + root;
     }
 
-    /// <summary>Ogni punto attivo diventa un elemento Punto di una nuova scena con le misure del foglio.</summary>
+    /// <summary>Each raised dot becomes a Point element of a new scene with the sheet's measurements.</summary>
     public static TactileScene ToScene(TactileRasterDrawing drawing)
     {
         Validate(drawing);

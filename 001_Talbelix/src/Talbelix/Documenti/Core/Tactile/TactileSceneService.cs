@@ -7,8 +7,8 @@ using System.Xml.Linq;
 namespace Talbelix.Documenti.Core.Tactile;
 
 /// <summary>
-/// Convalida, modifica e salvataggio delle scene tattili. Ogni operazione costruisce una nuova
-/// scena e la convalida per intero: in caso di errore la scena di partenza resta intatta.
+/// Validation, editing and saving of tactile scenes. Every operation builds a new
+/// scene and validates it in full: on error the starting scene stays intact.
 /// </summary>
 public static class TactileSceneService
 {
@@ -75,7 +75,7 @@ public static class TactileSceneService
         if (e.Kind == TactileKind.Rectangle && (e.Width is <= 0 or > 10_000 || e.Height is <= 0 or > 10_000)) throw new ArgumentException($"Larghezza e altezza di «{e.Name}» positive ed entro diecimila millimetri.");
     }
 
-    /// <summary>Aggiunge l'elemento o sostituisce, nella stessa posizione, quello con il medesimo Id.</summary>
+    /// <summary>Adds the element or replaces, in the same position, the one with the same Id.</summary>
     public static TactileScene Put(TactileScene scene, TactileElement element)
     {
         Validate(scene); ArgumentNullException.ThrowIfNull(element); ValidateElement(element);
@@ -107,7 +107,7 @@ public static class TactileSceneService
         Validate(scene); return scene;
     }
 
-    /// <summary>SVG in millimetri con titolo, descrizione e una descrizione per ciascun elemento.</summary>
+    /// <summary>SVG in millimetres with title, description and one description for each element.</summary>
     public static string ToSvg(TactileScene scene)
     {
         Validate(scene);
