@@ -179,4 +179,17 @@ public class EbiblosTests
         Assert.Equal(["Capitolo", "1. uno", "2. due", "7. sette", "a\tb"], Texts(document));
         Assert.Equal(2, document.GetProperty("paragraphs")[0].GetProperty("style").GetInt32());
     }
+
+    [Fact]
+    public void NewEbiblosExportOfAPlainDocumentIsRecovered()
+    {
+        var document = DocumentContent.FromText("Primo paragrafo.\nSecondo paragrafo.\nTerzo.", "Libro", "Autrice");
+        using var snapshot = new MemoryStream();
+        RichDocumentFormats.ExportTadoc(document, snapshot);
+        var (code, reply) = Engine.Run(new { operation = "export-preview", format = "ebiblos-new", snapshot = Convert.ToBase64String(snapshot.ToArray()), expectedModelSha256 = DocumentContents.Fingerprint(document) });
+        Assert.True(code == 0 && reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        var recovered = Recover(Convert.FromBase64String(reply.GetProperty("value").GetProperty("base64").GetString()!));
+        Assert.Equal(["Primo paragrafo.", "Secondo paragrafo.", "Terzo."], Texts(recovered));
+        Assert.Equal("Libro", recovered.GetProperty("title").GetString());
+    }
 }

@@ -517,8 +517,8 @@ internal static class ChildComposer
                     "Solo record Unicode count1 nel range ereditato.");
             }
             int? type = entry.RecordType;
-            // Checkpoints and the two style collections are validated above by the importer.
-            if (type == -2 || type == -9 && entry.Subtype is 1 or 2) continue;
+            // The two style collections are validated above by the importer.
+            if (type == -9 && entry.Subtype is 1 or 2) continue;
             // Negative record types are allowed only for this fixed set, and each of them must
             // pass initial-record validation.
             if (type == -2

@@ -13,7 +13,7 @@ public static class LegacyWordText
     if (!buffer.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xD0,0xCF,0x11,0xE0,0xA1,0xB1,0x1A,0xE1])) throw new InvalidDataException("Formato DOC non riconosciuto. Aprire il file nell’applicazione che lo ha creato e salvarne una copia DOCX.");
     var cfb=new CompoundFile.CompoundFileReader(buffer); var fib=cfb.OpenStream("WordDocument");
     if (fib.Length<12 || U16(fib,0)!=0xA5EC) throw Damaged();
-    int flags=U16(fib,10); if((flags&0x8300)!=0) throw new InvalidDataException("Il documento Word è cifrato. Dopo averlo aperto con la password in Word, salvare una copia DOCX accessibile a Syvolor.");
+    int flags=U16(fib,10); if((flags&0x8100)!=0) throw new InvalidDataException("Il documento Word è cifrato. Dopo averlo aperto con la password in Word, salvare una copia DOCX accessibile a Syvolor.");
     if(fib.Length<426||U16(fib,2)<193||U16(fib,32)!=14||U16(fib,62)!=22||U16(fib,152)<34) throw Damaged();
     var table=cfb.OpenStream((flags&0x0200)!=0?"1Table":"0Table"); int count=I32(fib,76); if(count<0 || count>MaxCharacters) throw Damaged();
     var plc=Sub(table,I32(fib,418),I32(fib,422));
@@ -45,7 +45,7 @@ public static class LegacyWordText
     if(sb.Length!=count) throw Damaged();
     var result=sb.ToString(); UnicodeStrict.GetByteCount(result); return result;
   }
-  static char Cp1252(byte value) => value is >= 0x80 and <= 0x9F ? "€‚ƒ„…†‡ˆ‰Š‹ŒŽ‘’“”•–—˜™š›œžŸ"[value-0x80] : (char)value;
+  static char Cp1252(byte value) => value is >= 0x80 and <= 0x9F ? "€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008DŽ\u008F\u0090‘’“”•–—˜™š›œ\u009DžŸ"[value-0x80] : (char)value;
   static string Text(string input)
   {
     var stack=new Stack<bool>(); var output=new System.Text.StringBuilder(input.Length); int hidden=0;

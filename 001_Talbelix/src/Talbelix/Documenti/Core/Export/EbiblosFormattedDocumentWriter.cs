@@ -226,7 +226,8 @@ public static class EbiblosFormattedDocumentWriter
                     "Paragrafo eBiblos riletto non equivalente.");
             for (int run = 0; run < expected.Runs.Length; run++)
                 if (actual.Runs[run].Text != expected.Runs[run].Text
-                    || actual.Runs[run].Formatting != fonts[expected.Runs[run].StyleId].Font
+                    // The reader leaves the omitted default size unset; it stands for 10 points.
+                    || (actual.Runs[run].Formatting is { } font ? font with { FontSize = font.FontSize ?? 10 } : null) != fonts[expected.Runs[run].StyleId].Font
                     || actual.Runs[run].Link != expected.Runs[run].Link)
                     throw new InvalidDataException("Testo o font eBiblos riletto non equivalente.");
         }
