@@ -5,7 +5,8 @@ static partial class MacBodyEditing
     /// <summary>
     /// The visible main body, one part per body paragraph joined by "\n": each run shows its text
     /// (a formula its label), notes, images, formulas, fields and managed chapter prefixes are
-    /// protected spans, and a separator (horizontal rule) shows one protected space. Parts inside
+    /// protected spans (one without text shows one space, so that edits keep it or refuse it whole),
+    /// and a separator (horizontal rule) shows one protected space. Parts inside
     /// managed blocks and separators are not editable.
     /// </summary>
     private static List<Part> Parts(DocumentContent d)
@@ -28,7 +29,7 @@ static partial class MacBodyEditing
                 foreach (InlineSpan r in p.EffectiveRuns)
                 {
                     bool protectedRun = r.NoteId != null || r.ImageId != null || r.Formula != null || r.TextField.HasValue;
-                    string visible = r.Formula != null ? FormulaLabel(r.Text) : r.Text;
+                    string visible = r.Formula != null ? FormulaLabel(r.Text) : protectedRun && r.Text.Length == 0 ? " " : r.Text;
                     if (!protectedRun && at < prefix && r.Text.Length > 0)
                     {
                         int cut = Math.Min(prefix - at, r.Text.Length);

@@ -63,8 +63,8 @@ internal static partial class Program
             var sheets = r.CoverSheetCount;
             var format = r.Format ?? "";
             // The cover sheet count and format are passed through unchecked in this method.
-            var (overlayBytes, overlayFileName) = Talbelix.Documenti.Core.Braille.BrailleCoverProtection.Export(device, sheets, format, MacBraille.Configuration());
-            return new { ok = true, base64 = Convert.ToBase64String(overlayBytes), fileName = overlayFileName };
+            var (overlayBytes, overlayMessage) = Talbelix.Documenti.Core.Braille.BrailleCoverProtection.Export(device, sheets, format, MacBraille.Configuration());
+            return new { ok = true, base64 = Convert.ToBase64String(overlayBytes), fileName = $"{Talbelix.Documenti.Core.Braille.BrailleCoverProtection.Title}.{format}", warnings = new[] { overlayMessage } };
         }
         if (r.Operation == "link-resolve")
         {
@@ -665,12 +665,12 @@ internal static partial class Program
                 if ((r.Caption?.Length ?? 0) > 300) throw new InvalidDataException("Didascalia oltre 300 caratteri.");
                 var id = r.TableId ?? "mac-" + Guid.NewGuid().ToString("N");
                 if (original.Tables?.Any(t => t.Id == id) == true) throw new InvalidDataException("Identificatore tabella già presente.");
-                // An empty document gets one empty body paragraph, so the anchor index Count − 1
-                // is 0 rather than −1.
+                // An empty document gets one empty body paragraph. A table stands before its anchor
+                // paragraph, so the anchor index Count puts it after the last paragraph.
                 var paragraphs = original.Paragraphs.Count > 0 ? original.Paragraphs : new[] { new Paragraph("", ParagraphStyle.Body) };
                 // Every cell starts with one empty Body paragraph and a span of 1. The caption
                 // defaults to "Tabella Mac" when none is given.
-                var table = new DocumentTable(id, paragraphs.Count - 1, Enumerable.Range(0, r.Rows).Select(_ => new DocumentTableRow(Enumerable.Range(0, r.Columns).Select(_ => new DocumentTableCell([new Paragraph("", ParagraphStyle.Body)], 1)).ToArray())).ToArray(), r.Caption ?? "Tabella Mac", r.FirstRowHeader);
+                var table = new DocumentTable(id, paragraphs.Count, Enumerable.Range(0, r.Rows).Select(_ => new DocumentTableRow(Enumerable.Range(0, r.Columns).Select(_ => new DocumentTableCell([new Paragraph("", ParagraphStyle.Body)], 1)).ToArray())).ToArray(), r.Caption ?? "Tabella Mac", r.FirstRowHeader);
                 var updated = original with { Paragraphs = paragraphs, Tables = (original.Tables ?? []).Append(table).ToArray() };
                 DocumentModel.Validate(updated);
                 return Describe(updated, ["Tabella aggiunta in fondo al documento. Apri Modifica celle dal menu Tabella."]);

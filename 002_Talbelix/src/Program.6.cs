@@ -65,9 +65,7 @@ internal static class MacAudio
             if (spokenSize > 2_000_000) throw new InvalidDataException("Le pronunce espandono il testo oltre due milioni di caratteri.");
             return new{index=i,style=(int)p.Style,text=p.Text,spokenText=spoken};
         }).ToArray();
-        // maximumUtteranceCharacters is the total spoken length of all paragraphs, not the longest
-        // paragraph.
-        return new{changed=true,sourceModelSha256=hash,preparedModel=Program.Snapshot(document),preparedModelSha256=Program.ModelHash(document),title=document.Title,author=document.Author,useTitles=spec.ForDaisy,items,notes,phoneticPreview=string.Join("\n",items.Select(p=>p.spokenText)),maximumUtteranceCharacters=spokenSize};
+        return new{changed=true,sourceModelSha256=hash,preparedModel=Program.Snapshot(document),preparedModelSha256=Program.ModelHash(document),title=document.Title,author=document.Author,useTitles=spec.ForDaisy,items,notes,phoneticPreview=string.Join("\n",items.Select(p=>p.spokenText)),maximumUtteranceCharacters=items.Max(p=>p.spokenText.Length)};
     }
 
     internal static int ValidatePronunciations(string text) => Pronunciations(text).substitutions.Count;

@@ -129,7 +129,7 @@ static class MacBraille {
                     LeftMargin = layout.LeftMargin, RightMargin = layout.RightMargin,
                     TopMargin = layout.TopMargin, BottomMargin = layout.BottomMargin,
                     FirstPageNumber = layout.FirstPageNumber, PageNumbers = layout.PageNumbers,
-                    Duplex = layout.Duplex, FirstLineIndent = structure.FirstLineIndent,
+                    Duplex = layout.Duplex, Header = layout.Header, FirstLineIndent = structure.FirstLineIndent,
                     ListIndent = structure.ListIndentPerLevel, ItalianHyphenation = structure.ItalianHyphenation == true,
                     ParallelTables = structure.ParallelTables == true,
                     Advanced = MacBrailleAdvanced.From(structure)

@@ -59,6 +59,8 @@ public class BrailleTests
         Assert.True(prepared.GetProperty("pages").GetInt32() > 2);
         Assert.NotEmpty(Convert.FromBase64String(prepared.GetProperty("brf").GetString()!));
         Ok(new { operation = "braille-project-open", data = prepared.GetProperty("project").GetString() });
+        var model = Ok(new { operation = "braille-model-save", brailleOptions = new { header = "Prova" } }).GetProperty("data").GetString();
+        Assert.Equal("Prova", Ok(new { operation = "braille-model-load", snapshot, expectedModelSha256 = sha, data = model }).GetProperty("result").GetProperty("options").GetProperty("header").GetString());
         var volumes = Ok(new { operation = "braille-volumes", snapshot, expectedModelSha256 = sha, volumePageLimit = 2 }).GetProperty("result");
         Assert.True(volumes.GetProperty("volumeCount").GetInt32() > 1);
         var proof = Ok(new { operation = "braille-proof", snapshot, expectedModelSha256 = sha }).GetProperty("result");
@@ -96,6 +98,9 @@ public class BrailleTests
         var file = device with { modelId = "viewplus-delta-manual-2020may" };
         var handoff = Ok(new { operation = "printer-prepare", printerSpec = new { mode = "handoff", device = file, readyData = Brf(), readyFormat = "brf" } });
         Assert.True(handoff.GetProperty("canSubmit").GetBoolean(), handoff.ToString());
+        var cover = Ok(new { operation = "printer-cover-protection", printerSpec = new { mode = "job", device }, coverSheetCount = 1, format = "pef" });
+        Assert.EndsWith(".pef", cover.GetProperty("fileName").GetString());
+        Assert.StartsWith("Un foglio di protezione", cover.GetProperty("warnings")[0].GetString());
     }
 
     [Fact]

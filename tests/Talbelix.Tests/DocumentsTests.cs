@@ -98,6 +98,39 @@ public class DocumentsTests
         Assert.Contains(doc.GetProperty("warnings").EnumerateArray(), w => w.GetString()!.Contains("DOCX"));
     }
 
+    /// <summary>A Word 97 .doc: compound file v3 (FAT, directory, WordDocument and 1Table of 4,096 bytes each), one 8-bit piece of Windows-1252 text.</summary>
+    private static string LegacyDoc(byte[] text, int flags)
+    {
+        var file = new byte[19 * 512];
+        void I16(int at, int value) => System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(at), (ushort)value);
+        void I32(int at, int value) => System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(file.AsSpan(at), value);
+        new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(file, 0);
+        I16(24, 0x3E); I16(26, 3); I16(28, 0xFFFE); I16(30, 9); I16(32, 6); I32(44, 1); I32(48, 1); I32(56, 4096); I32(60, -2); I32(68, -2);
+        for (int i = 0; i < 109; i++) I32(76 + 4 * i, i == 0 ? 0 : -1);
+        // FAT in sector 0, directory in sector 1, WordDocument in sectors 2-9, 1Table in 10-17.
+        for (int i = 0; i < 128; i++) I32(512 + 4 * i, i switch { 0 => -3, 1 or 9 or 17 => -2, < 17 => i + 1, _ => -1 });
+        foreach (var (id, name, type, start, right, child) in new[] { (0, "Root Entry", 5, -2, -1, 1), (1, "WordDocument", 2, 2, 2, -1), (2, "1Table", 2, 10, -1, -1) })
+        {
+            int at = 1024 + 128 * id; Encoding.Unicode.GetBytes(name).CopyTo(file, at); I16(at + 64, 2 * name.Length + 2); file[at + 66] = (byte)type;
+            I32(at + 68, -1); I32(at + 72, right); I32(at + 76, child); I32(at + 116, start); I32(at + 120, type == 2 ? 4096 : 0);
+        }
+        // FIB: magic, nFib 193, flags, csw 14, cslw 22, ccpText, cbRgFcLcb 93, Clx at 0 in the table (21 bytes); text at byte 2048.
+        I16(1536, 0xA5EC); I16(1538, 193); I16(1546, flags); I16(1568, 14); I16(1598, 22); I32(1612, text.Length); I16(1688, 93); I32(1958, 21);
+        text.CopyTo(file, 1536 + 2048);
+        file[5632] = 2; I32(5633, 16); I32(5641, text.Length); I32(5647, 0x40000000 | 4096);
+        return Convert.ToBase64String(file);
+    }
+
+    [Fact]
+    public void LegacyDocWithTable1ReadsWindows1252Text()
+    {
+        var doc = Decode("doc", LegacyDoc(Encoding.Latin1.GetBytes("L\u0092acqua \u00E8 fresca \u0096 disse \u0093Ciao\u0094\r\u008C \u009C \u009F \u0080\r"), 0x0200));
+        Assert.Equal(["L’acqua è fresca – disse “Ciao”", "Œ œ Ÿ €"], Texts(doc));
+        var (code, reply) = Engine.Run(new { operation = "decode", format = "doc", data = LegacyDoc([(byte)'a', 13], 0x0300) });
+        Assert.Equal(1, code);
+        Assert.StartsWith("Il documento Word è cifrato", reply.GetProperty("error").GetString());
+    }
+
     [Fact]
     public void ExportsKeepTablesNotesImagesAndLinksForOtherReaders()
     {
@@ -192,6 +225,28 @@ public class DocumentsTests
         Assert.True(code == 0, reply.ToString());
         Assert.Equal("Nuovo titolo", reply.GetProperty("document").GetProperty("title").GetString());
         Assert.Equal(4, reply.GetProperty("document").GetProperty("paragraphs").GetArrayLength());
+    }
+
+    [Fact]
+    public void BodyEditKeepsAnEmptyPageFieldAndRefusesASelectionOverIt()
+    {
+        var (snapshot, sha) = Opened();
+        var field = Engine.Run(new { operation = "document-field", snapshot, expectedModelSha256 = sha, fieldEdit = new { command = "add", targetIndex = 1, kind = 4 } }).Reply.GetProperty("document");
+        object Edit(int start, int length) => new { operation = "body-edit", snapshot = field.GetProperty("snapshot").GetString(), expectedModelSha256 = field.GetProperty("modelSha256").GetString(), bodyEdit = new { command = "replace", start, length, text = "Prova" } };
+        // "Testo" starts at 13, after "Capitolo uno\n"; the field follows "Testo con corsivo.".
+        var (code, reply) = Engine.Run(Edit(13, 5));
+        Assert.True(code == 0, reply.ToString());
+        Assert.Equal(1, reply.GetProperty("document").GetProperty("fields").GetArrayLength());
+        Assert.Equal(1, Engine.Run(Edit(13, 19)).ExitCode);
+    }
+
+    [Fact]
+    public void TableCreateAddsTheTableAfterTheLastParagraph()
+    {
+        var (snapshot, sha) = Opened();
+        var document = Engine.Run(new { operation = "table-create", snapshot, expectedModelSha256 = sha, rows = 1, columns = 1, caption = "Tab" }).Reply.GetProperty("document");
+        var text = Engine.Run(new { operation = "reading-view", snapshot = document.GetProperty("snapshot").GetString(), expectedModelSha256 = document.GetProperty("modelSha256").GetString() }).Reply.GetProperty("text").GetString()!;
+        Assert.True(text.IndexOf("Fine.") < text.IndexOf("Riga 1"), text);
     }
 
     [Fact]

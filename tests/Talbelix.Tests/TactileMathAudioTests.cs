@@ -170,6 +170,7 @@ public class TactileMathAudioTests
         var document = Ok(new { operation = "decode", format = "txt", data = Convert.ToBase64String("Primo paragrafo.\n\nSecondo paragrafo."u8.ToArray()), title = "Prova" }).GetProperty("document");
         var plan = Ok(new { operation = "audio-plan", snapshot = document.GetProperty("snapshot").GetString(), expectedModelSha256 = document.GetProperty("modelSha256").GetString(), audioSpec = new { forDaisy = true } });
         var items = plan.GetProperty("items").GetArrayLength();
+        Assert.Equal("Secondo paragrafo.".Length, plan.GetProperty("maximumUtteranceCharacters").GetInt32());
         var folder = Path.GetDirectoryName(Temp("x"))!;
         for (var i = 1; i <= items; i++) File.WriteAllBytes(Path.Combine(folder, $"p{i:D5}.wav"), Wave(0.25 * i));
         var book = Ok(new { operation = "audio-daisy-build", snapshot = plan.GetProperty("preparedModel").GetString(), expectedModelSha256 = plan.GetProperty("preparedModelSha256").GetString(), daisySpec = new { inputDirectory = folder } });
