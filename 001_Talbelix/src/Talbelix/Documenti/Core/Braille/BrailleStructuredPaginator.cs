@@ -204,7 +204,7 @@ public static class BrailleStructuredPaginator
                 Reserve(rowsNeeded[blockIndex],current.Block.SourceParagraph,leading,capacity);
             }
             // A native cell table is an indivisible rendering block, not a hint.
-            if(current.Block.FixedTableRows!=null&&body.Count>0&&capacity-body.Count<current.Rows.Count) EmitPage(false,checked(layout.FirstPageNumber+pages.Count),layout,width,translatedHeader,capacity,pageNumberTranslator,body,leading,ref followingNotes,ref pages);
+            if(current.Block.FixedTableRows!=null&&body.Count+leading.Count>0&&capacity-leading.Count-body.Count<current.Rows.Count) EmitPage(false,checked(layout.FirstPageNumber+pages.Count),layout,width,translatedHeader,capacity,pageNumberTranslator,body,leading,ref followingNotes,ref pages);
             // Each logical table page repeats its original header without
             // merging with, or hiding, the following source rows.
             if(current.Block.RepeatTableHeaderRows is {} tableHeaders) {
