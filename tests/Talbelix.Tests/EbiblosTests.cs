@@ -58,6 +58,18 @@ public class EbiblosTests
     }
 
     [Fact]
+    public void RecoverEbiblosKeepsACheckpointWithAnInvalidTagInert()
+    {
+        // A checkpoint before the third text marks it; one whose tag holds a control character
+        // is kept as original data while the rest of the file is still recovered.
+        byte[] WithCheckpoint(string tag) => [.. Source(), .. U($"-2 1 0 0 0 {tag} 0 0\r\nSegno\r\n0 1 0 8 0 0\r\n"), .. W("Terza riga")];
+        Assert.Equal("Segno", Recover(WithCheckpoint("0")).GetProperty("bookmarks")[0].GetString());
+        var document = Recover(WithCheckpoint("\"a\u0003\""));
+        Assert.Equal(["Prima riga recuperata", "Seconda riga", "Terza riga"], Texts(document));
+        Assert.Equal(0, document.GetProperty("bookmarks").GetArrayLength());
+    }
+
+    [Fact]
     public void EbiblosReportDescribesTheLedger()
     {
         var document = Recover(Source());

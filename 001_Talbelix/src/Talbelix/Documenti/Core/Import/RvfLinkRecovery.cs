@@ -227,7 +227,16 @@ public sealed class RvfLinkRecovery
         ArgumentNullException.ThrowIfNull(trailingFields);
         ArgumentNullException.ThrowIfNull(lines);
         checkpoint = null;
-        var decodedTag = DecodeTagToken(rawTagToken);
+        string? decodedTag;
+        try
+        {
+            decodedTag = DecodeTagToken(rawTagToken);
+        }
+        catch (InvalidDataException error)
+        {
+            reason = error.Message;
+            return false;
+        }
         if (trailingFields.Count != 2 ||
             trailingFields.Any(static field => field != "0" && field != "1") ||
             lines.Count != 1)
