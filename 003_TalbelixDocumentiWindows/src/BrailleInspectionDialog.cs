@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Talbelix.Documenti.Core;
@@ -153,7 +154,7 @@ internal sealed class BrailleInspectionDialog : Window
         }
         catch (BraillePreparationException error)
         {
-            _status.Text = error.Message;
+            SetStatus(error.Message);
         }
     }
 
@@ -182,7 +183,7 @@ internal sealed class BrailleInspectionDialog : Window
             && number >= 1 && number <= _source.Paragraphs.Count
             ? _source.Paragraphs[number - 1].Text
             : "Questa cella non dispone di un riferimento a un paragrafo originale. Intestazioni, numeri e margini sono elementi della pagina Braille.";
-        _status.Text = $"Pagina {_position.Page}, riga {_position.Row}, colonna {_position.Column}. {BrailleInspector.DescribePattern(inspection.Cell)}. {inspection.Placement}.";
+        SetStatus($"Pagina {_position.Page}, riga {_position.Row}, colonna {_position.Column}. {BrailleInspector.DescribePattern(inspection.Cell)}. {inspection.Placement}.");
         // A move that returns the same position means the edge was reached, for example the
         // previous cell from row 1, column 1 of the first page, so that button is disabled.
         foreach ((Button button, var move) in _moves)
@@ -219,12 +220,22 @@ internal sealed class BrailleInspectionDialog : Window
                 return;
             BrailleToolControls.Save(dialog.FileName,
                 new System.Text.UTF8Encoding(false).GetBytes(description));
-            _status.Text = "Descrizione salvata. Nessun lavoro di stampa avviato.";
+            SetStatus("Descrizione salvata. Nessun lavoro di stampa avviato.");
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
-            _status.Text = "Descrizione non salvata: " + error.Message;
+            SetStatus("Descrizione non salvata: " + error.Message);
         }
+    }
+
+    private void SetStatus(string text)
+    {
+        _status.Text = text;
+        if (!AutomationPeer.ListenerExists(AutomationEvents.LiveRegionChanged))
+            return;
+        AutomationPeer? peer = UIElementAutomationPeer.FromElement(_status)
+            ?? UIElementAutomationPeer.CreatePeerForElement(_status);
+        peer?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
     }
 
     private static void Area(TextBox text, string label, int row, Grid body)
