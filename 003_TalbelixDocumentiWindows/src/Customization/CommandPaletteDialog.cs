@@ -71,7 +71,7 @@ internal sealed class CommandPaletteDialog : Window
             }
         };
         _query.TextChanged += (_, _) => Filter();
-        _query.KeyDown += (_, e) =>
+        _query.PreviewKeyDown += (_, e) =>
         {
             if (e.Key == Key.Down && _results.Items.Count > 0)
             {
