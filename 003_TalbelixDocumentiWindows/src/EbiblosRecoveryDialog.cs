@@ -77,10 +77,10 @@ internal sealed class EbiblosRecoveryDialog : Window {
             previous.IsEnabled = list.SelectedIndex > 0;
             next.IsEnabled = list.SelectedIndex >= 0 && list.SelectedIndex < list.Items.Count - 1;
             // With no issues, the detail shows the ledger validation error if there is one.
-            // Otherwise it shows the no-ledger message, which replaces the placeholder set when
-            // the TextBox was created. With issues but nothing selected, the first issue is
-            // described.
-            detail.Text = recovery.Issues.Count == 0 ? invalidReview ?? "Registro di recupero non disponibile per questa copia." : recovery.Issues[list.SelectedIndex >= 0 ? list.SelectedIndex : 0].DescribeState(recovery);
+            // Otherwise it shows the no-ledger message when the ledger is missing, or the
+            // no-omissions message when it is present. With issues but nothing selected, the
+            // first issue is described.
+            detail.Text = recovery.Issues.Count == 0 ? invalidReview ?? (recovery.Ledger is null ? "Registro di recupero non disponibile per questa copia." : "Nessun oggetto visibile omesso dal parser. Consultare comunque Esito e limiti: formattazione e impostazioni non supportate possono richiedere revisione.") : recovery.Issues[list.SelectedIndex >= 0 ? list.SelectedIndex : 0].DescribeState(recovery);
             detail.CaretIndex = 0;
             if (list.SelectedItem is not null) list.ScrollIntoView(list.SelectedItem);
         }
