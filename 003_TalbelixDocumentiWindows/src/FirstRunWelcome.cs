@@ -50,7 +50,7 @@ internal sealed class WelcomeDialog : Window
         var content = new TextBox
         {
             IsReadOnly = true,
-            AcceptsReturn = true,
+            AcceptsReturn = false,
             TextWrapping = TextWrapping.Wrap,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Text = "Benvenuto in Syvolor, una soluzione ideata da Giulia Ferretti per scrivere, leggere e preparare documenti accessibili.\n\nApri un documento dal menù File. F1 apre la guida; Control più F1 mostra autori, versione e licenze. Questa è una versione beta."
