@@ -121,6 +121,7 @@ internal sealed class AdvancedBrailleDialog : Window
         var actions = new WrapPanel(); DockPanel.SetDock(actions, Dock.Bottom); root.Children.Add(actions);
         DockPanel.SetDock(_status, Dock.Bottom); root.Children.Add(_status);
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         _prepare = BrailleToolControls.Button(actions, "_Prepara anteprima", async (_, _) => await PrepareAsync());
         _prepare.IsDefault = true;
         Result(actions, "Brf", "Esporta BRF…", (_, _) => Export("brf"));

@@ -361,6 +361,7 @@ internal sealed class AppearanceDialog : Window
         // The error text is announced assertively and receives focus, so screen reader users hear
         // why their choice was refused.
         AutomationProperties.SetLiveSetting(error, AutomationLiveSetting.Assertive);
+        BrailleToolControls.AnnounceTextChanges(error);
         panel.Children.Add(error);
         apply.Click += (_, _) =>
         {

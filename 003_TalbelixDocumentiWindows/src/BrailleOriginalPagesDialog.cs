@@ -59,6 +59,7 @@ internal sealed class BrailleOriginalPagesDialog : Window
         _set.TabIndex = 4;
         _remove = BrailleToolControls.Button(editor, "_Rimuovi riferimento", (_, _) => Remove()); _remove.TabIndex = 5;
         footer.Children.Add(_status); AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         WrapPanel actions = new(); footer.Children.Add(actions);
         BrailleToolControls.Button(actions, "Carica revisione…", (_, _) => Import()).TabIndex = 6;
         BrailleToolControls.Button(actions, "Salva revisione…", (_, _) => Export()).TabIndex = 7;

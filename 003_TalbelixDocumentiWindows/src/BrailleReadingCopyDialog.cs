@@ -84,6 +84,7 @@ internal sealed class BrailleReadingCopyDialog : Window
         root.Children.Add(bottom);
         bottom.Children.Add(_status);
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Assertive);
+        BrailleToolControls.AnnounceTextChanges(_status);
         WrapPanel accept = new();
         bottom.Children.Add(accept);
         _accept = BrailleToolControls.Button(accept, "_Crea copia da rivedere",

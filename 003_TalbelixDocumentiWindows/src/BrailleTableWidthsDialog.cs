@@ -108,6 +108,7 @@ internal sealed class BrailleTableWidthsDialog : Window
         AutomationProperties.SetName(_automatic, "Usa larghezze automatiche per la tabella scelta");
         AutomationProperties.SetAutomationId(_automatic, "BrailleWidthAutomatic");
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Assertive);
+        BrailleToolControls.AnnounceTextChanges(_status);
         var row = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         root.Children.Add(row);
         Button add = BrailleToolControls.Button(

@@ -1,7 +1,9 @@
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 
 namespace Talbelix.Documenti.Windows;
@@ -47,7 +49,26 @@ internal static class BrailleToolControls
         DockPanel.SetDock(status, Dock.Bottom);
         root.Children.Add(status);
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        AnnounceTextChanges(status);
         return root;
+    }
+
+    /// <summary>A live setting alone raises no event in WPF: the element raises LiveRegionChanged whenever
+    /// its text changes (a TextBlock only while loaded, so the handler does not outlive its window).</summary>
+    internal static void AnnounceTextChanges(FrameworkElement element)
+    {
+        void Raise(object? sender, EventArgs e)
+        {
+            if (!AutomationPeer.ListenerExists(AutomationEvents.LiveRegionChanged))
+                return;
+            AutomationPeer? peer = UIElementAutomationPeer.FromElement(element)
+                ?? UIElementAutomationPeer.CreatePeerForElement(element);
+            peer?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
+        }
+        if (element is TextBox box) { box.TextChanged += Raise; return; }
+        var text = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+        element.Loaded += (_, _) => text.AddValueChanged(element, Raise);
+        element.Unloaded += (_, _) => text.RemoveValueChanged(element, Raise);
     }
 
     /// <summary>Numbers are read in the user's culture, as the fields show them.</summary>

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Automation;
-using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Talbelix.Documenti.Core.Braille;
@@ -38,6 +37,7 @@ internal sealed class BrailleTypingDialog : Window
         AutomationProperties.SetName(_cells, "Celle Braille scritte");
         root.Children.Add(_cells);
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         root.Children.Add(_status);
         WrapPanel actions = new();
         root.Children.Add(actions);
@@ -120,6 +120,5 @@ internal sealed class BrailleTypingDialog : Window
     private void Announce()
     {
         _status.Text = $"{_input.PendingDescription}. Celle scritte: {_cells.Text.Length}.";
-        UIElementAutomationPeer.CreatePeerForElement(_status)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
     }
 }

@@ -56,6 +56,7 @@ internal sealed class ChapterNumberingDialog : Window
         }
         foreach (var box in new[] { _minimum, _maximum, _start }) box.IsEnabled = !remove;
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         panel.Children.Add(_status);
         WrapPanel actions = new();
         panel.Children.Add(actions);

@@ -237,9 +237,11 @@ internal sealed class EbiblosRecoveryDialog : Window {
         controls.Children.Add(status);
         AutomationProperties.SetName(status, "Numero di elementi del registro nel filtro corrente");
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(status);
         TextBox detail = ReadOnly("Seleziona un elemento del registro.", "Stato, provenienza e posizioni dell'elemento del registro eBiblos");
         AutomationProperties.SetAutomationId(detail, "EbiblosLedgerDetail");
         AutomationProperties.SetLiveSetting(detail, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(detail);
         ComboBox destinations = new() { MinWidth = 250, Margin = new Thickness(4) };
         AutomationProperties.SetName(destinations, "Posizioni recuperate associate all'elemento selezionato");
         AutomationProperties.SetAutomationId(destinations, "EbiblosLedgerDestinations");

@@ -53,6 +53,7 @@ internal sealed class EmbosserBrfHandoffDialog : Window
         panel.Children.Add(_confirmed);
         AutomationProperties.SetAutomationId(_status, "BrfHandoffStatus");
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         panel.Children.Add(_status);
         WrapPanel actions = new();
         panel.Children.Add(actions);

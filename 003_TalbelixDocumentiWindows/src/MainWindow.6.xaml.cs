@@ -34,7 +34,13 @@ public partial class MainWindow : Window
         Title = state.Label + (state.Dirty ? " *" : "") + (BetaBanner.ActiveEdition is BetaEdition.Public ? " — Syvolor — beta" : " — Syvolor");
     }
 
-    private void SetStatus(string text) => StatusText.Text = text;
+    private void SetStatus(string text)
+    {
+        StatusText.Text = text;
+        // Only messages are announced: UpdateStatus rewrites StatusText on every keystroke and caret move.
+        if (AutomationPeer.ListenerExists(AutomationEvents.LiveRegionChanged))
+            (UIElementAutomationPeer.FromElement(StatusText) ?? UIElementAutomationPeer.CreatePeerForElement(StatusText))?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
+    }
 
     private OpenDocument? FindOpenDocument(string path, OpenDocument? except = null)
     {

@@ -49,6 +49,7 @@ internal sealed class MathBrailleDialog : Window
         var buttons = new WrapPanel(); DockPanel.SetDock(buttons, Dock.Bottom); root.Children.Add(buttons);
         _status = new TextBlock { TextWrapping = TextWrapping.Wrap }; DockPanel.SetDock(_status, Dock.Bottom); root.Children.Add(_status);
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         BrailleToolControls.Button(buttons, "_Trascrivi formula", (_, _) => Translate());
         foreach (var (name, kind) in new[] { ("Salva celle Unicode…", "txt"), ("Salva MathML…", "mml"), ("Esporta PEF…", "pef"), ("Esporta BRF…", "brf"), ("Salva rapporto…", "json") })
             _exports.Add((BrailleToolControls.Button(buttons, name, (_,_) => Save(kind)), kind));

@@ -87,6 +87,7 @@ internal sealed class RichTableCellEditorDialog : Window
             };
             AutomationProperties.SetAutomationId(_position, "RichCellPosition");
             AutomationProperties.SetLiveSetting(_position, AutomationLiveSetting.Polite);
+            BrailleToolControls.AnnounceTextChanges(_position);
             navigation.Children.Add(_position);
             WrapPanel movement = new();
             navigation.Children.Add(movement);

@@ -42,6 +42,7 @@ sealed class TactileBrailleLabelDialog : Window
   var bottom=new StackPanel();DockPanel.SetDock(bottom,Dock.Bottom);root.Children.Add(bottom);
   bottom.Children.Add(_status);
         System.Windows.Automation.AutomationProperties.SetLiveSetting(_status,System.Windows.Automation.AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
   var buttons=new WrapPanel();bottom.Children.Add(buttons);
   _translate=buttons.Button("_Traduci e controlla",async(_,_)=>await Prepare(BundledBraille.CreateConfiguration(AppContext.BaseDirectory)));
         // Accept stays disabled until Prepare succeeds; the null check still guards a click racing

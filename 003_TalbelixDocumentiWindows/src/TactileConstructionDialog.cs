@@ -45,6 +45,7 @@ internal sealed class TactileConstructionDialog : System.Windows.Window
 		// Polite live setting lets screen readers announce a rejected construction without
 		// interrupting the user.
 		footer.Children.Add(_status); AutomationProperties.SetLiveSetting(_status, System.Windows.Automation.AutomationLiveSetting.Polite);
+		BrailleToolControls.AnnounceTextChanges(_status);
 		WrapPanel buttons = new(); footer.Children.Add(buttons);
 		// Any failure, including bad numbers or rejected geometry, stays in the dialog and shows
 		// its message; out-of-memory is left to propagate.

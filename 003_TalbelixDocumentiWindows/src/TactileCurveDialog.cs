@@ -29,6 +29,7 @@ sealed class TactileCurveDialog:Window
   _arcFields=new StackPanel();body.Children.Add(_arcFields);_start=_arcFields.Field("Angolo iniziale in gradi:",N(c.StartDegrees));_sweep=_arcFields.Field("Ampiezza in gradi:",N(c.SweepDegrees));
   _cubicFields=new StackPanel();body.Children.Add(_cubicFields);_x2=_cubicFields.Field("X finale, mm:",N(existing?.X2??140));_y2=_cubicFields.Field("Y finale, mm:",N(existing?.Y2??100));_cx1=_cubicFields.Field("X primo controllo, mm:",N(c.ControlX1));_cy1=_cubicFields.Field("Y primo controllo, mm:",N(c.ControlY1));_cx2=_cubicFields.Field("X secondo controllo, mm:",N(c.ControlX2));_cy2=_cubicFields.Field("Y secondo controllo, mm:",N(c.ControlY2));
   _report=new TextBox{IsReadOnly=true,TextWrapping=TextWrapping.Wrap,MinHeight=120,Margin=new Thickness(4),Text="Scegliere Controlla geometria prima di applicare la curva."};System.Windows.Automation.AutomationProperties.SetName(_report,"Rapporto sulla curva");System.Windows.Automation.AutomationProperties.SetLiveSetting(_report,System.Windows.Automation.AutomationLiveSetting.Polite);body.Children.Add(_report);
+  BrailleToolControls.AnnounceTextChanges(_report);
   UpdateFields();_kind.SelectionChanged+=(_,_)=>{UpdateFields();Invalidate();};foreach(var box in new[]{_name,_x,_y,_width,_height,_rotation,_start,_sweep,_x2,_y2,_cx1,_cy1,_cx2,_cy2,_stroke})box.TextChanged+=(_,_)=>Invalidate();
  }
  /// <summary>

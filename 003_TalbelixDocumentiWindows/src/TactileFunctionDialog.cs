@@ -36,6 +36,7 @@ TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,12)};
 DockPanel.SetDock(help,Dock.Top);root.Children.Add(help);
 var footer=new StackPanel{};DockPanel.SetDock(footer,Dock.Bottom);root.Children.Add(footer);
 footer.Children.Add(_status);AutomationProperties.SetLiveSetting(_status,AutomationLiveSetting.Polite);
+BrailleToolControls.AnnounceTextChanges(_status);
 footer.Children.Add(_review);AutomationProperties.SetName(_review,"Rapporto del grafico: formula, intervalli, approssimazione, porzioni omesse e distanze Braille");var actions=new WrapPanel{};footer.Children.Add(actions);
 _prepare=BrailleToolControls.Button(actions,"_Controlla grafico",async(_,_)=>await PrepareAsync());
 // Apply closes with success only when a prepared Result exists.

@@ -51,6 +51,7 @@ internal sealed class TactileRasterDialog : Window {
     AutomationProperties.SetName(_mode,"Metodo di conversione in punti"); controls.Children.Add(_invert); controls.Children.Add(_summary); AutomationProperties.SetName(_summary,"Riepilogo e limiti del disegno a punti");
     StackPanel rowPicker=new(){Orientation=Orientation.Horizontal}; rowPicker.Children.Add(new Label{Content="Riga da esp_lorare:",Target=_row}); rowPicker.Children.Add(_row); controls.Children.Add(rowPicker); AutomationProperties.SetName(_row,"Riga della matrice di punti"); _row.SelectionChanged+=(_,_)=>ShowRow();
     StackPanel footer=new(){}; DockPanel.SetDock(footer,Dock.Bottom); root.Children.Add(footer); footer.Children.Add(_status); AutomationProperties.SetLiveSetting(_status,AutomationLiveSetting.Polite);
+    BrailleToolControls.AnnounceTextChanges(_status);
     WrapPanel actions=new(); footer.Children.Add(actions);
     _prepare=BrailleToolControls.Button(actions,"Pr_epara anteprima",async(_,_)=>await PrepareAsync()); _prepare.IsEnabled=false; _prepare.IsDefault=true;
     Button Result(string label,RoutedEventHandler handler) {Button b=BrailleToolControls.Button(actions,label,handler); b.IsEnabled=false; _resultActions.Add(b); return b;}

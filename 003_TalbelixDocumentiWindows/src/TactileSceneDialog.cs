@@ -56,6 +56,7 @@ internal sealed class TactileSceneDialog : Window
         panel.Children.Add(bottom);
         bottom.Children.Add(_status);
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         var buttons = new WrapPanel();
         bottom.Children.Add(buttons);
         BrailleToolControls.Button(buttons, "Etichetta Braille…", (_, _) => EditBrailleLabel());

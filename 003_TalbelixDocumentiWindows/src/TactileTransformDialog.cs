@@ -35,6 +35,7 @@ internal sealed class TactileTransformDialog : System.Windows.Window
 		DockPanel root = new() { Margin = new Thickness(12) }; Content = root;
 		StackPanel footer = new(); DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer);
 		footer.Children.Add(_status); AutomationProperties.SetLiveSetting(_status, System.Windows.Automation.AutomationLiveSetting.Polite);
+		BrailleToolControls.AnnounceTextChanges(_status);
 		WrapPanel buttons = new(); footer.Children.Add(buttons);
 		// Errors keep the dialog open and show the reason; out-of-memory is not caught.
 		BrailleToolControls.Button(buttons, "_Applica trasformazione", (_, _) => { try { Result = BuildResult(); DialogResult = true; } catch (Exception ex) when (ex is not OutOfMemoryException) { _status.Text = "Trasformazione non applicata: " + ex.Message; } });

@@ -43,6 +43,7 @@ internal sealed class CommandPaletteDialog : Window
         // Polite live setting lets screen readers announce the result count after each filter
         // without interrupting typing.
         AutomationProperties.SetLiveSetting(_count, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_count);
         top.Children.Add(_count);
         root.Children.Add(top);
 

@@ -188,6 +188,7 @@ internal sealed class MediaProgressDialog : Window
         // The Polite live setting lets screen readers announce each Report message without
         // interrupting current speech.
         AutomationProperties.SetLiveSetting(_status, AutomationLiveSetting.Polite);
+        BrailleToolControls.AnnounceTextChanges(_status);
         stack.Children.Add(_status);
         var cancel = new Button { Content = "_Annulla operazione", HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         cancel.Click += (_, _) =>
