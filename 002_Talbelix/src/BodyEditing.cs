@@ -408,7 +408,7 @@ static partial class MacBodyEditing
         if (e.Command != "replace")
             throw new InvalidDataException("Comando di modifica del corpo sconosciuto.");
         // A formatted fragment must match the plain text it travels with.
-        if (e.Fragment is { } excl && ValidateFragment(excl) != e.Text)
+        if (e.Fragment is { } fragment && ValidateFragment(fragment) != e.Text)
             throw new InvalidDataException("Il testo degli appunti non corrisponde al frammento verificato.");
         // Windows and classic Mac line endings both become "\n", so each one starts exactly one
         // new paragraph.

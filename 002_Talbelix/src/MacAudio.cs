@@ -117,7 +117,7 @@ internal static class MacAudio
         }
         // The file is hashed only after the archive and its stream are disposed, so the checksum
         // covers the finished zip.
-        using var input2=File.OpenRead(package);
-        return new{changed=true,sourceModelSha256=hash,packagePath=package,packageSha256=Convert.ToHexString(SHA256.HashData(input2)),packageBytes=new FileInfo(package).Length,durationSeconds=daisy.Duration.TotalSeconds,segments=daisy.AudioSegments,warnings=daisy.Warnings};
+        using var packageStream=File.OpenRead(package);
+        return new{changed=true,sourceModelSha256=hash,packagePath=package,packageSha256=Convert.ToHexString(SHA256.HashData(packageStream)),packageBytes=new FileInfo(package).Length,durationSeconds=daisy.Duration.TotalSeconds,segments=daisy.AudioSegments,warnings=daisy.Warnings};
     }
 }

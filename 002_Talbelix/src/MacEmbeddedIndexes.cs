@@ -58,21 +58,21 @@ internal static class MacEmbeddedIndexes
     public static (Talbelix.Documenti.Core.DocumentContent Document, string Description) Copy(Talbelix.Documenti.Core.DocumentContent source, MacIndexSpec s)
     {
         Validate(source, s);
-        using var n = new MacNativeMeasurements();
+        using var measurements = new MacNativeMeasurements();
         var document = source;
         string text;
         switch (s.Mode)
         {
             case "insert-contents":
                 var contentsPlan = Talbelix.Documenti.Core.DocumentEmbeddedContents.Prepare(source, s.InsertionIndex >= 0 ? s.InsertionIndex : null, MacIndexes.Contents(s));
-                while (!contentsPlan.Ready) contentsPlan = Talbelix.Documenti.Core.DocumentEmbeddedContents.Repaginate(contentsPlan, n.Contents(contentsPlan.CreateCopy()).GetAwaiter().GetResult());
+                while (!contentsPlan.Ready) contentsPlan = Talbelix.Documenti.Core.DocumentEmbeddedContents.Repaginate(contentsPlan, measurements.Contents(contentsPlan.CreateCopy()).GetAwaiter().GetResult());
                 document = Talbelix.Documenti.Core.DocumentEmbeddedContents.Apply(source, contentsPlan);
                 text = contentsPlan.Description;
                 break;
             case "insert-analytical":
             case "insert-structured":
                 var indexPlan = Talbelix.Documenti.Core.DocumentEmbeddedIndex.Prepare(source, s.InsertionIndex >= 0 ? s.InsertionIndex : null, Settings(s));
-                while (!indexPlan.Ready) indexPlan = Talbelix.Documenti.Core.DocumentEmbeddedIndex.Repaginate(indexPlan, n.Analytical(indexPlan.CreateCopy(), indexPlan.SearchPlan.SearchPlan).GetAwaiter().GetResult());
+                while (!indexPlan.Ready) indexPlan = Talbelix.Documenti.Core.DocumentEmbeddedIndex.Repaginate(indexPlan, measurements.Analytical(indexPlan.CreateCopy(), indexPlan.SearchPlan.SearchPlan).GetAwaiter().GetResult());
                 document = Talbelix.Documenti.Core.DocumentEmbeddedIndex.Apply(source, indexPlan);
                 text = indexPlan.Description;
                 break;
@@ -95,7 +95,7 @@ internal static class MacEmbeddedIndexes
 #pragma warning disable VSTHRD002
             // Rebuild returns directly; it skips the joint field and index refresh below.
             case "rebuild-contents":
-                var replacement = Talbelix.Documenti.Core.DocumentContentsReplacement.PrepareAsync(source, s.InsertionIndex, s.ParagraphCount, MacIndexes.Contents(s), n.Fields, n.Contents, n.Analytical, n.Token).GetAwaiter().GetResult();
+                var replacement = Talbelix.Documenti.Core.DocumentContentsReplacement.PrepareAsync(source, s.InsertionIndex, s.ParagraphCount, MacIndexes.Contents(s), measurements.Fields, measurements.Contents, measurements.Analytical, measurements.Token).GetAwaiter().GetResult();
                 return (Talbelix.Documenti.Core.DocumentContentsReplacement.Apply(source, replacement), replacement.Description);
 #pragma warning restore VSTHRD002
             // Only refresh-embedded reaches here, since Validate rejects unknown modes.
@@ -105,10 +105,10 @@ internal static class MacEmbeddedIndexes
         // and references match the new layout.
         if (Talbelix.Documenti.Core.DocumentTextFields.HasFields(document) || Talbelix.Documenti.Core.DocumentDerivedContent.HasManagedIndexes(document))
         {
-            var r = Talbelix.Documenti.Core.DocumentDerivedContent.PrepareAsync(document, n.Fields, n.Contents, n.Analytical, null, n.Token).GetAwaiter().GetResult();
-            document = Talbelix.Documenti.Core.DocumentDerivedContent.Apply(document, r);
+            var refresh = Talbelix.Documenti.Core.DocumentDerivedContent.PrepareAsync(document, measurements.Fields, measurements.Contents, measurements.Analytical, null, measurements.Token).GetAwaiter().GetResult();
+            document = Talbelix.Documenti.Core.DocumentDerivedContent.Apply(document, refresh);
             // The refresh description is appended after a blank line to the operation's own.
-            text += "\n\n" + r.Description;
+            text += "\n\n" + refresh.Description;
         }
         return (document, text);
     }

@@ -55,14 +55,14 @@ static class MacTactile
             TactileElement element;
             if (kind == TactileKind.BrailleLabel)
             {
-                var old0 = old?.Braille?.Metrics ?? new TactileBrailleMetrics(1.5, 2.5, 6, 3);
-                old0 = new(Number("diameter", old0.DotDiameterMm), Number("dotPitch", old0.DotPitchMm), Number("cellPitch", old0.CellPitchMm), Number("clearance", old0.ClearanceMm));
+                var metrics = old?.Braille?.Metrics ?? new TactileBrailleMetrics(1.5, 2.5, 6, 3);
+                metrics = new(Number("diameter", metrics.DotDiameterMm), Number("dotPitch", metrics.DotPitchMm), Number("cellPitch", metrics.CellPitchMm), Number("clearance", metrics.ClearanceMm));
                 var text = Text("text", old?.Text ?? "");
                 // The label is translated again only when its text or metrics change. Otherwise
                 // the existing cells are kept and only name and position are updated.
-                element = old is { Braille: {} oldLabel } && text == old.Text && old0 == oldLabel.Metrics
+                element = old is { Braille: {} oldLabel } && text == old.Text && metrics == oldLabel.Metrics
                     ? old with { Name = name, X = x, Y = y }
-                    : TactileBrailleLabels.Translate(name, text, x, y, MacBraille.Configuration(), old0);
+                    : TactileBrailleLabels.Translate(name, text, x, y, MacBraille.Configuration(), metrics);
                 // A translated label carries no box or stroke of its own, so these fields are
                 // copied from the previous element to survive the round trip.
                 if (old is not null) element = element with { X2 = old.X2, Y2 = old.Y2, Width = old.Width, Height = old.Height, Radius = old.Radius, StrokeWidth = old.StrokeWidth };
@@ -160,7 +160,7 @@ static class MacTactile
                     if (e.Kind == TactileKind.BrailleLabel)
                     {
                         // Braille is previewed as its individual dots rather than as an outline.
-                        foreach (var dot in TactileBrailleLabels.Dots(e)) All(new("dot",new[] { P(dot.X, dot.Y ) },.5,dot.Radius));
+                        foreach (var dot in TactileBrailleLabels.Dots(e)) AddShape(new("dot",new[] { P(dot.X, dot.Y ) },.5,dot.Radius));
                         continue;
                     }
                     if (e.Kind == TactileKind.FunctionPlot)
@@ -169,7 +169,7 @@ static class MacTactile
                         {
                             var a=TactileFunctionPlot.Position(e,s.X1,s.Y1);
                             var b=TactileFunctionPlot.Position(e,s.X2,s.Y2);
-                            All(new("path",new[]{P(a.X,a.Y), P(b.X,b.Y)},e.StrokeWidth));
+                            AddShape(new("path",new[]{P(a.X,a.Y), P(b.X,b.Y)},e.StrokeWidth));
                         }
                     }
                     else if (TactileCurves.IsCurve(e.Kind))
@@ -177,12 +177,12 @@ static class MacTactile
                         // 257 samples at t = i/256 cover both ends of the curve, 0 and 1, in 256
                         // equal steps.
                         var curvePoints = Enumerable.Range(0,257).Select(i=>TactileCurves.PointAt(e,i/256d)).Select(p=>P(p.X,p.Y)).ToArray();
-                        All(new("path",curvePoints ,e.StrokeWidth));
+                        AddShape(new("path",curvePoints ,e.StrokeWidth));
                     }
-                    else if (e.Kind == TactileKind.Text) All(new("text",new[] { P(e.X, e.Y)},.5) { Text = e.Text });
-                    else if (e.Kind is TactileKind.Point or TactileKind.Circle) All(new(e.Kind == TactileKind.Point ? "point" : "circle",new[] { P(e.X, e.Y) },e.StrokeWidth,e.Radius));
-                    else if (e.Kind == TactileKind.Rectangle) All(new("path",new[]{P(e.X,e.Y),P(e.X+e.Width,e.Y),P(e.X+e.Width,e.Y+e.Height),P(e.X,e.Y+e.Height),P(e.X,e.Y)},e.StrokeWidth));
-                    else All(new("path",new[] { P(e.X, e.Y), P(e.X2, e.Y2) },e.StrokeWidth));
+                    else if (e.Kind == TactileKind.Text) AddShape(new("text",new[] { P(e.X, e.Y)},.5) { Text = e.Text });
+                    else if (e.Kind is TactileKind.Point or TactileKind.Circle) AddShape(new(e.Kind == TactileKind.Point ? "point" : "circle",new[] { P(e.X, e.Y) },e.StrokeWidth,e.Radius));
+                    else if (e.Kind == TactileKind.Rectangle) AddShape(new("path",new[]{P(e.X,e.Y),P(e.X+e.Width,e.Y),P(e.X+e.Width,e.Y+e.Height),P(e.X,e.Y+e.Height),P(e.X,e.Y)},e.StrokeWidth));
+                    else AddShape(new("path",new[] { P(e.X, e.Y), P(e.X2, e.Y2) },e.StrokeWidth));
                 }
             }
             catch (InvalidDataException invalid) { geometryError = invalid.Message; shapes.Clear(); }
@@ -196,7 +196,7 @@ static class MacTactile
             // The budget counts vertices across all preview shapes. Passing 60000 throws, the
             // catch in Describe empties the preview, and the SVG and the scene JSON are still
             // returned.
-            void All(MacDrawShape shape){budget+=shape.Points.Length;if(budget>60000)throw new InvalidDataException("Anteprima oltre60.000vertici; SVG e scena completa restano disponibili.");shapes.Add(shape);}
+            void AddShape(MacDrawShape shape){budget+=shape.Points.Length;if(budget>60000)throw new InvalidDataException("Anteprima oltre60.000vertici; SVG e scena completa restano disponibili.");shapes.Add(shape);}
         }
     internal static MacDrawPoint P(double x, double y) => new(x, y);
 }
