@@ -272,8 +272,7 @@ static partial class MacBodyEditing
     {
         // Absent formatting is filled in with a bold flag taken from implicitBold, so headings,
         // which are bold when unformatted, toggle from the right starting state.
-        InlineFormatting i = f ?? new InlineFormatting(implicitBold, false, false, null);
-        return MacTextProperties.ApplyFont(i, patch);
+        return MacTextProperties.ApplyFont(f ?? new InlineFormatting(implicitBold, false, false, null), patch);
     }
     private static Paragraph WithRuns(
         Paragraph p, IEnumerable<InlineSpan> source, InlineFormatting emptyFormat = null)

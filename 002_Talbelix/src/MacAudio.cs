@@ -53,7 +53,7 @@ internal static class MacAudio
         // Limits are checked after all preparation steps, because the reading copy and DAISY
         // preparation can change the paragraph count and text length.
         var contentSize = document.Paragraphs.Sum(p => (long)p.Text.Length); if (!document.Paragraphs.Any(p => !string.IsNullOrWhiteSpace(p.Text)) || contentSize is <= 0 or > 2_000_000 || document.Paragraphs.Count > 10_000) throw new InvalidDataException("Audio: limite di due milioni di caratteri e diecimila paragrafi non vuoti.");
-        var parsedPronunciations = Pronunciations(spec.Pronunciations); Regex? rules = parsedPronunciations.rules; var substitutions = parsedPronunciations.substitutions;
+        var (rules, substitutions) = Pronunciations(spec.Pronunciations);
         long spokenSize = 0; var timer = Stopwatch.StartNew();
         // The projection runs eagerly through ToArray, so the shared timer and the running
         // spokenSize total see every paragraph once and in order.

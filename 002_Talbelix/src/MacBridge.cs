@@ -7,7 +7,7 @@ internal static class MacSections {
     /// The layout is wrapped in an empty document so the existing document-level settings formatter
     /// can be reused per section.
     /// </summary>
-    public static object[] Views(DocumentContent d)=>[.. Talbelix.Documenti.Core.DocumentSections.Ranges(d).Select(s=>{int a=s.StartParagraphIndex,b=s.EndParagraphIndex;var c=Program.PageSettings(new DocumentContent("","",[]){PageLayout=s.Layout});return new{start=a,end=b,settings=c,firstPage=s.Layout.DifferentFirstPage,evenPages=s.Layout.DifferentEvenPages,mirrored=s.Layout.MirrorMargins,stories=Talbelix.Documenti.Core.DocumentPages.Stories(s.Layout).Select(View).ToArray()};})];
+    public static object[] Views(DocumentContent d)=>[.. Talbelix.Documenti.Core.DocumentSections.Ranges(d).Select(s=>new{start=s.StartParagraphIndex,end=s.EndParagraphIndex,settings=Program.PageSettings(new DocumentContent("","",[]){PageLayout=s.Layout}),firstPage=s.Layout.DifferentFirstPage,evenPages=s.Layout.DifferentEvenPages,mirrored=s.Layout.MirrorMargins,stories=Talbelix.Documenti.Core.DocumentPages.Stories(s.Layout).Select(View).ToArray()})];
     /// <summary>
     /// A missing story is shown as one empty paragraph with Present false. The front end can
     /// therefore always render an editor and still tell it apart from an empty story.

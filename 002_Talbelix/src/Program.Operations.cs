@@ -60,10 +60,9 @@ internal static partial class Program
         if (r.Operation == "printer-cover-protection")
         {
             var device = r.PrinterSpec?.Device ?? throw new InvalidDataException("Profilo dispositivo assente.");
-            var sheets = r.CoverSheetCount;
             var format = r.Format ?? "";
             // The cover sheet count and format are passed through unchecked in this method.
-            var (overlayBytes, overlayMessage) = Talbelix.Documenti.Core.Braille.BrailleCoverProtection.Export(device, sheets, format, MacBraille.Configuration());
+            var (overlayBytes, overlayMessage) = Talbelix.Documenti.Core.Braille.BrailleCoverProtection.Export(device, r.CoverSheetCount, format, MacBraille.Configuration());
             return new { ok = true, base64 = Convert.ToBase64String(overlayBytes), fileName = $"{Talbelix.Documenti.Core.Braille.BrailleCoverProtection.Title}.{format}", warnings = new[] { overlayMessage } };
         }
         if (r.Operation == "link-resolve")
@@ -383,7 +382,7 @@ internal static partial class Program
         {
             // The snapshot is optional here. Without one, a new document is built from the
             // submitted paragraphs; with one, its title, author and other parts are carried over.
-            var original = r.Snapshot is null ? (DocumentContent?)null : ReadSnapshot(r.Snapshot);
+            var original = r.Snapshot is null ? null : ReadSnapshot(r.Snapshot);
             DocumentContent model;
             // PreserveOriginal writes the snapshot unchanged and ignores any submitted paragraphs.
             if (r.PreserveOriginal) model = original ?? throw new InvalidDataException("Documento originale assente.");
