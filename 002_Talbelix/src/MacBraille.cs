@@ -44,7 +44,7 @@ static class MacBraille {
         var bytes = Convert.FromBase64String(data);
         // The size limit applies to the decoded bytes, so the whole Base64 string has already been
         // converted by this point.
-        if (bytes.Length > 16 * 1024 * 1024) throw new InvalidDataException("Progetto Braille oltre16MiB.");
+        if (bytes.Length > BrailleWorkProjects.MaximumBytes) throw new InvalidDataException("Progetto Braille oltre16MiB.");
         using var stream = new MemoryStream(bytes, false);
         var project = BrailleWorkProjects.Read(stream);
         BrailleWorkProjects.RequireMatchingProfile(project, configuration);
@@ -159,9 +159,9 @@ static class MacBraille {
         var layout = new BrailleLayoutOptions(o.CellsPerLine, o.LinesPerPage, o.LeftMargin, o.RightMargin,
             o.TopMargin, o.BottomMargin, o.Header, o.PageNumbers, o.Duplex, o.FirstPageNumber);
         var structure = Structure(o, existing?.Data.Structure);
-        var marks = Rows(o.AbbreviationPoints, 2, 10000).Select(r => new BrailleAbbreviationPoint(Number(r[0]), Number(r[1]))).ToArray();
-        var pages = Rows(o.OriginalPages, 2, 10000).Select(r => new BrailleOriginalPageStart(Number(r[0]), r[1])).ToArray();
-        var ranges = Rows(o.ContextRanges, 4, 2048).Select(r => new BrailleContextRange(Number(r[0]), Number(r[1]), Number(r[2]), Profile(r[3]))).ToArray();
+        var marks = Rows(o.AbbreviationPoints, 2, BrailleEditorialReviewService.MaximumPoints).Select(r => new BrailleAbbreviationPoint(Number(r[0]), Number(r[1]))).ToArray();
+        var pages = Rows(o.OriginalPages, 2, BrailleEditorialReviewService.MaximumPoints).Select(r => new BrailleOriginalPageStart(Number(r[0]), r[1])).ToArray();
+        var ranges = Rows(o.ContextRanges, 4, BrailleContexts.MaximumRanges).Select(r => new BrailleContextRange(Number(r[0]), Number(r[1]), Number(r[2]), Profile(r[3]))).ToArray();
         // A review is built when marks or pages were given, or when the project already had one.
         // This way an emptied list still replaces the saved review instead of dropping it.
         var review = marks.Length == 0 && pages.Length == 0 && existing?.Data.Review is null ? null

@@ -29,7 +29,7 @@ internal static class MacIndexes
             entries.Add(new(parts[0].Trim(), parts[1].Trim(), Value(parts[2]), Value(parts[3]), Value(parts[4])));
             // The count is checked after adding, so a 101st entry throws and at most 100 are
             // accepted.
-            if (entries.Count > 100) throw new InvalidDataException("Massimo cento voci strutturate.");
+            if (entries.Count > DocumentStructuredIndex.MaximumEntries) throw new InvalidDataException("Massimo cento voci strutturate.");
         }
         return DocumentStructuredIndex.ValidateSettings(new(1, Options(s), entries));
     }

@@ -16,7 +16,7 @@ internal static class MacReadyBraille
         var musicXml = format == "musicxml";
         // Text at the limit can still decode to 4,194,306 bytes, so the decoded size is checked
         // again against exactly 4 MiB.
-        if (bytes.Length > 4_194_304) throw new InvalidDataException("File Braille oltre4MiB.");
+        if (bytes.Length > BrailleReadyImport.MaximumBytes) throw new InvalidDataException("File Braille oltre4MiB.");
         using var input = new MemoryStream(bytes, false);
         if (format == "brc")
         {

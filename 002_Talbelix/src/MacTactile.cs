@@ -27,7 +27,7 @@ static class MacTactile
         if (edit.Command == "new") scene = TactileScene.Empty;
         else{
             var json = edit.SceneJson ?? throw new InvalidDataException("Scena assente.");
-            if (json.Length > 4_000_000) throw new InvalidDataException("Scena oltre quattro milioni di caratteri.");
+            if (json.Length > TactileSceneService.MaximumJsonLength) throw new InvalidDataException("Scena oltre quattro milioni di caratteri.");
             // Every command except new and open must quote the SHA-256 of the exact scene text it
             // last received, so an edit based on an older copy is rejected rather than silently
             // overwriting newer changes.

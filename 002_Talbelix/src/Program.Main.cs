@@ -79,7 +79,7 @@ internal static partial class Program
             {
                 // The check runs before writing, so the buffered request never exceeds 64 MiB; a
                 // larger input fails with an error reply instead of growing memory further.
-                if (input.Length + count > 64 * 1024 * 1024)
+                if (input.Length + count > Limit)
                 {
                     throw new InvalidDataException("Richiesta troppo grande.");
                 }
