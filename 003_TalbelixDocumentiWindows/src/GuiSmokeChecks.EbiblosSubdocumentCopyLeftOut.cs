@@ -1,6 +1,6 @@
 // First-commit copy, kept out of the build (Compile Remove in Talbelix.Documenti.Windows.csproj):
 // it holds the subdocument-copy check of RunEbiblosSubdocumentsChecks; the build registers the
-// compiled copy RecoveredSubdocumentOpensSeparately (GuiSmokeChecks.34.cs) instead.
+// compiled copy RecoveredSubdocumentOpensSeparately (GuiSmokeChecks.BrailleDialogsAndCopies.cs) instead.
 using Talbelix.Documenti.Core;
 using System.IO;
 using System.Windows;

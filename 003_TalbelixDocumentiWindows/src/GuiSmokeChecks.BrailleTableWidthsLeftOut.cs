@@ -1,7 +1,7 @@
 // First-commit copy, kept out of the build (Compile Remove in Talbelix.Documenti.Windows.csproj):
 // it holds the body of RunBrailleTableWidthChecks (three table-width checks);
 // the build registers the compiled copies TableWidthsAreSnapshotted, ReopenedTableWidthsMatch and
-// TableWidthsDialogKeepsDraft (GuiSmokeChecks.34.cs) instead.
+// TableWidthsDialogKeepsDraft (GuiSmokeChecks.BrailleDialogsAndCopies.cs) instead.
 using System;
 using System.Collections.Generic;
 using System.Linq;

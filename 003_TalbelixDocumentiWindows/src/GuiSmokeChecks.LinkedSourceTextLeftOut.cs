@@ -1,7 +1,7 @@
 // First-commit copy, kept out of the build (Compile Remove in Talbelix.Documenti.Windows.csproj):
 // it holds the linked-source-text checks of RunLinkedSourceTextChecks (source and before are prepared at
-// the top of that method in GuiSmokeChecks.15.cs); the build registers the compiled copies
-// LinkedValueScope.VerifyValue and LinkedCopyScope.Verify* (GuiSmokeChecks.38.cs) instead.
+// the top of that method in GuiSmokeChecks.LinksAndListNumbering.cs); the build registers the compiled copies
+// LinkedValueScope.VerifyValue and LinkedCopyScope.Verify* (GuiSmokeChecks.CheckScopesAndCaptures.cs) instead.
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -1,5 +1,5 @@
 // First-commit copy, kept out of the build (Compile Remove in Talbelix.Documenti.Windows.csproj):
-// it holds the second copy of StructuredControls; the build uses the copy in GuiSmokeChecks.28.cs.
+// it holds the second copy of StructuredControls; the build uses the copy in GuiSmokeChecks.FieldsBodyAndContentControls.cs.
 using System.IO;
 using System.Windows;
 using System.Windows.Input;

@@ -1,6 +1,6 @@
 // First-commit copy, kept out of the build (Compile Remove in Talbelix.Documenti.Windows.csproj):
 // it holds the second copies of MergeFirstParagraphs and Require; the build uses the copies in
-// GuiSmokeChecks.30.cs.
+// GuiSmokeChecks.EditHelpers.cs.
 using System.Linq;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Braille;

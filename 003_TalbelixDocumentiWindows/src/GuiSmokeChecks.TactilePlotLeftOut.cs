@@ -1,7 +1,7 @@
 // First-commit copy, kept out of the build (Compile Remove in Talbelix.Documenti.Windows.csproj):
 // it holds the function preflight and identity/rotation checks of RunTactilePlotChecks; the build
 // registers the compiled copies TactileSceneDialogsPreflightRollbackAndConfirm and
-// TactileFunctionDialogModifiesExistingPlotWithPreservedIdentity (GuiSmokeChecks.35.cs) instead.
+// TactileFunctionDialogModifiesExistingPlotWithPreservedIdentity (GuiSmokeChecks.TactileDialogsAndRichEditors.cs) instead.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,6 +1,6 @@
 // First-commit copy, kept out of the build (Compile Remove in Talbelix.Documenti.Windows.csproj):
 // it holds the Bezier edit check of RunTactileCurveChecks; the build registers the compiled
-// TactileSceneDialogsPreflightRollbackAndConfirm (GuiSmokeChecks.35.cs) under its name instead.
+// TactileSceneDialogsPreflightRollbackAndConfirm (GuiSmokeChecks.TactileDialogsAndRichEditors.cs) under its name instead.
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
