@@ -14,7 +14,7 @@ internal static partial class GuiSmokeChecks
 {
     private sealed partial class EditorialReviewChecks
     {
-        internal void Run1()
+        internal void OriginalPagesDialogKeepsAbbreviations()
         {
 
         var printPageBaseline = BrailleEditorialReviewService.Create(printPageSource!, new[] {
@@ -76,7 +76,7 @@ internal static partial class GuiSmokeChecks
         }
         }
 
-        internal void Run2()
+        internal void AbbreviationReviewKeepsOriginalPages()
         {
 
         Require(printPageReview is not null, "Revisione delle pagine assente.");
@@ -109,7 +109,7 @@ internal static partial class GuiSmokeChecks
         }
         }
 
-        internal void Run3()
+        internal void OriginalPagesIndexReachesBraillePage()
         {
 
         // Pagination needs the bundled Liblouis tables, so their absence stops the checks with a
@@ -121,7 +121,7 @@ internal static partial class GuiSmokeChecks
                 0, 2, true, true, true),
             printPageReview);
         // Two Braille pages and two index entries follow from the two original page references set
-        // in Run1.
+        // in OriginalPagesDialogKeepsAbbreviations.
         Require(paginated.Pages.Count == 2
             && BrailleOriginalPages.Index(paginated).Count == 2,
             "Impaginazione con riferimenti o indice non coerenti.");
@@ -153,7 +153,7 @@ internal static partial class GuiSmokeChecks
         }
         }
 
-        internal void Run4()
+        internal void AdapterRoundTripsUnicodeParagraphs()
         {
         var flow = WpfRichAdapter.Create(source);
         // The result is kept in the field so later checks can reuse it. Those checks rebuild it
@@ -167,7 +167,7 @@ internal static partial class GuiSmokeChecks
         Require(read.Paragraphs[0].Style == ParagraphStyle.Heading1, "Titolo semantico perso.");
         }
 
-        internal void Run5()
+        internal void AdapterKeepsBoldItalicAndLinks()
         {
         var runs = (read ?? WpfRichAdapter.Read(WpfRichAdapter.Create(source), source, source.Title, source.Author)).Paragraphs
             .SelectMany(p => p.EffectiveRuns).ToArray();
@@ -176,7 +176,7 @@ internal static partial class GuiSmokeChecks
             r.Link == "https://example.invalid/prova"), "Link o corsivo perso.");
         }
 
-        internal void Run6()
+        internal void AdapterKeepsFontSizeAndColour()
         {
         // This read is always fresh rather than the cached one, so the font size and colour checks
         // go through a new conversion.
@@ -192,9 +192,10 @@ internal static partial class GuiSmokeChecks
             "Colore non conservato nel formato #RRGGBB.");
         }
 
-        internal void Run7()
+        internal void AdapterKeepsMetadataNotesAndBookmarks()
         {
-        // This local shadows the field, using the cached result when Run4 has already filled it.
+        // This local shadows the field, using the cached result when
+        // AdapterRoundTripsUnicodeParagraphs has already filled it.
         var read = this.read ?? WpfRichAdapter.Read(WpfRichAdapter.Create(source), source, source.Title, source.Author);
         Require(read.Title == source.Title && read.Author == source.Author &&
             read.Metadata?.Subject == "Collaudo", "Metadati persi.");
@@ -205,7 +206,7 @@ internal static partial class GuiSmokeChecks
             "Riferimento alla nota perso.");
         }
 
-        internal void Run8()
+        internal void AdapterKeepsTablesAndImages()
         {
         var read = this.read ?? WpfRichAdapter.Read(WpfRichAdapter.Create(source), source, source.Title, source.Author);
         var table = read.Tables?.Single();
@@ -228,7 +229,7 @@ internal static partial class GuiSmokeChecks
             "Ancora immagine inline persa.");
         }
 
-        internal void Run9()
+        internal void AdapterKeepsDeletedBlockImageDeleted()
         {
         var flow = WpfRichAdapter.Create(source);
         var imageParagraph = flow.Blocks.OfType<Paragraph>().Single(p =>
@@ -246,7 +247,7 @@ internal static partial class GuiSmokeChecks
             "Testo inserito nel precedente paragrafo immagine perso.");
         }
 
-        internal void Run10()
+        internal void AdapterKeepsTextBesideBlockImage()
         {
         const string caption = "Didascalia nuova.";
         var flow = WpfRichAdapter.Create(source);
@@ -263,7 +264,7 @@ internal static partial class GuiSmokeChecks
             "Testo accanto all'immagine non conservato insieme al suo riferimento.");
         }
 
-        internal void Run11()
+        internal void AdapterDropsRemovedInlineImage()
         {
         var flow = WpfRichAdapter.Create(source);
         var paragraph = flow.Blocks.OfType<Paragraph>().Single(p =>

@@ -902,9 +902,9 @@ internal static partial class GuiSmokeChecks
             });
             Check("Revisione abbreviazioni: scelte WPF esplicite, filtro e applicazione", editorial.ReviewDialogChoices);
             Check("Revisione abbreviazioni: DLL Windows, punto 3 e annullamento senza modifiche", editorial.ReviewedBrailleOutput);
-            Check("Pagine originali: riferimenti WPF, filtro ed errori senza perdere abbreviazioni", editorial.Run1);
-            Check("Revisione WPF abbreviazioni conserva le pagine originali schema2", editorial.Run2);
-            Check("Indice pagine originali WPF e DLL Windows raggiungono la pagina Braille", editorial.Run3);
+            Check("Pagine originali: riferimenti WPF, filtro ed errori senza perdere abbreviazioni", editorial.OriginalPagesDialogKeepsAbbreviations);
+            Check("Revisione WPF abbreviazioni conserva le pagine originali schema2", editorial.AbbreviationReviewKeepsOriginalPages);
+            Check("Indice pagine originali WPF e DLL Windows raggiungono la pagina Braille", editorial.OriginalPagesIndexReachesBraillePage);
             Check("Progetto Braille WPF: salva, riapre tutte le impostazioni e rigenera con DLL Windows", () =>
             {
                 LibLouisConfiguration configuration = BundledBraille.CreateConfiguration(AppContext.BaseDirectory)
@@ -1449,14 +1449,14 @@ internal static partial class GuiSmokeChecks
                 }
             });
             editorial.source = SampleDocument();
-            Check("Adapter WPF: creazione e lettura con Unicode e paragrafi", editorial.Run4);
-            Check("Adapter WPF: run grassetto, corsivo e link senza navigazione", editorial.Run5);
-            Check("Adapter WPF: 16 punti tipografici e colore RGB nel roundtrip", editorial.Run6);
-            Check("Adapter WPF: metadati, note, segnalibri e riferimenti", editorial.Run7);
-            Check("Adapter WPF: tabella e immagine inline/blocco con descrizione", editorial.Run8);
-            Check("Adapter WPF: immagine blocco cancellata resta cancellata e testo aggiunto conservato", editorial.Run9);
-            Check("Adapter WPF: testo aggiunto accanto a immagine blocco conservato", editorial.Run10);
-            Check("Adapter WPF: immagine inline rimossa non resta negli allegati", editorial.Run11);
+            Check("Adapter WPF: creazione e lettura con Unicode e paragrafi", editorial.AdapterRoundTripsUnicodeParagraphs);
+            Check("Adapter WPF: run grassetto, corsivo e link senza navigazione", editorial.AdapterKeepsBoldItalicAndLinks);
+            Check("Adapter WPF: 16 punti tipografici e colore RGB nel roundtrip", editorial.AdapterKeepsFontSizeAndColour);
+            Check("Adapter WPF: metadati, note, segnalibri e riferimenti", editorial.AdapterKeepsMetadataNotesAndBookmarks);
+            Check("Adapter WPF: tabella e immagine inline/blocco con descrizione", editorial.AdapterKeepsTablesAndImages);
+            Check("Adapter WPF: immagine blocco cancellata resta cancellata e testo aggiunto conservato", editorial.AdapterKeepsDeletedBlockImageDeleted);
+            Check("Adapter WPF: testo aggiunto accanto a immagine blocco conservato", editorial.AdapterKeepsTextBesideBlockImage);
+            Check("Adapter WPF: immagine inline rimossa non resta negli allegati", editorial.AdapterDropsRemovedInlineImage);
             Check("Adapter WPF: elenco annidato nella cella letto ricorsivamente", editorial.VerifyListInsideCell);
             // A read with no edits must keep the images and notes that nothing references.
             Check("Adapter WPF: allegati e note orfani preesistenti conservati", () =>
