@@ -64,10 +64,10 @@ internal sealed class BraillePreviewDialog : Window {
         actions.Children.Add(close);
         root.Children.Add(actions);
 
-        var preview_panel = new DockPanel();
+        var previewPanel = new DockPanel();
         var textLabel = new Label { Content = "_Anteprima Unicode:" };
         DockPanel.SetDock(textLabel, Dock.Top);
-        preview_panel.Children.Add(textLabel);
+        previewPanel.Children.Add(textLabel);
         // NoWrap keeps each Braille line intact, so scrolling sideways is needed instead of
         // reflowing cells.
         var braille = new TextBox {
@@ -83,7 +83,7 @@ internal sealed class BraillePreviewDialog : Window {
         };
         AutomationProperties.SetName(braille, "Testo dell’anteprima Braille Unicode, sperimentale e non impaginato");
         textLabel.Target = braille;
-        preview_panel.Children.Add(braille);
+        previewPanel.Children.Add(braille);
 
         var inspect = new Button { Content = "Descrivi cella al cursore in punti" };
         // Inserted at the front so it appears before the export buttons even though it is created
@@ -106,7 +106,7 @@ internal sealed class BraillePreviewDialog : Window {
             System.Windows.MessageBox.Show(this, description, "Cella al cursore dell'anteprima", MessageBoxButton.OK, MessageBoxImage.Information);
         };
 
-        root.Children.Add(preview_panel);
+        root.Children.Add(previewPanel);
         Content = root;
         // Focus starts on the report so the warning and limits are read before the preview text.
         Loaded += (_, _) => report.Focus();

@@ -261,15 +261,15 @@ public partial class MainWindow : Window
     }
     private int Anchor(DocumentContent doc)
     {
-        var doc1 = Current;
+        var active = Current;
         // With no active document the anchor falls at the end, after the last paragraph.
-        if (doc1 == null) return doc.Paragraphs.Count;
-        var p = doc1.Editor.CaretPosition; var index = 0;
+        if (active == null) return doc.Paragraphs.Count;
+        var p = active.Editor.CaretPosition; var index = 0;
         // The index counts only top-level paragraphs that carry a model paragraph, plus paragraphs
         // inside lists; tables are skipped, and a caret inside or before a table anchors at the
         // paragraph count reached so far. The result is clamped so it never exceeds the model's
         // paragraph count.
-        foreach (var b in doc1.Editor.Document.Blocks) { if (b is Table table) { if (p.CompareTo(table.ContentEnd) > 0) continue; else return Math.Min(index, doc.Paragraphs.Count); } if (b is Paragraph paragraph && paragraph.Tag is global::Talbelix.Documenti.Core.Paragraph) { if (p.CompareTo(paragraph.ContentEnd) <= 0) return Math.Min(index, doc.Paragraphs.Count); else index++; } else if (b is List list) foreach (ListItem item in list.ListItems) foreach (var child in AllParagraphs(item.Blocks)) { if (p.CompareTo(child.ContentEnd) <= 0) return Math.Min(index, doc.Paragraphs.Count); index++; } }
+        foreach (var b in active.Editor.Document.Blocks) { if (b is Table table) { if (p.CompareTo(table.ContentEnd) > 0) continue; else return Math.Min(index, doc.Paragraphs.Count); } if (b is Paragraph paragraph && paragraph.Tag is global::Talbelix.Documenti.Core.Paragraph) { if (p.CompareTo(paragraph.ContentEnd) <= 0) return Math.Min(index, doc.Paragraphs.Count); else index++; } else if (b is List list) foreach (ListItem item in list.ListItems) foreach (var child in AllParagraphs(item.Blocks)) { if (p.CompareTo(child.ContentEnd) <= 0) return Math.Min(index, doc.Paragraphs.Count); index++; } }
         return Math.Min(index, doc.Paragraphs.Count);
     }
     private void ChangeModel(Func<DocumentContent, DocumentContent> change)

@@ -73,9 +73,9 @@ internal sealed class MathBrailleDialog : Window
         _matrix=new GroupBox{Header="Esplora matrice",Visibility=Visibility.Collapsed};
         middle.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
         Grid.SetRow(_matrix,3); middle.Children.Add(_matrix);
-        var box1=new WrapPanel(){Margin=new Thickness(4)}; _matrix.Content=box1;
-        box1.Children.Add(new Label{Content="_Riga",Target=_matrixRow}); box1.Children.Add(_matrixRow);
-        box1.Children.Add(new Label{Content="_Colonna",Target=_matrixColumn}); box1.Children.Add(_matrixColumn); box1.Children.Add(_matrixCell);
+        var matrixPanel=new WrapPanel(){Margin=new Thickness(4)}; _matrix.Content=matrixPanel;
+        matrixPanel.Children.Add(new Label{Content="_Riga",Target=_matrixRow}); matrixPanel.Children.Add(_matrixRow);
+        matrixPanel.Children.Add(new Label{Content="_Colonna",Target=_matrixColumn}); matrixPanel.Children.Add(_matrixColumn); matrixPanel.Children.Add(_matrixCell);
         _matrixCell.AcceptsReturn=false;
         AutomationProperties.SetName(_matrixRow,"Riga della matrice"); AutomationProperties.SetName(_matrixColumn,"Colonna della matrice"); AutomationProperties.SetLiveSetting(_matrixCell,AutomationLiveSetting.Polite);
         _matrixRow.SelectionChanged+=(_,_)=>ReadMatrixCell(); _matrixColumn.SelectionChanged+=(_,_)=>ReadMatrixCell();

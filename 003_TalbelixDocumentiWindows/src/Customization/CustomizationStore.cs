@@ -41,10 +41,10 @@ internal static class CustomCommandRules
         {
             // Italian modifier names are mapped to the invariant names the converter parses: "Ctrl
             // + Maiusc + F5" becomes "Ctrl+Shift+F5".
-            var text2 = text.Replace("Maiusc", "Shift", StringComparison.OrdinalIgnoreCase)
+            var invariant = text.Replace("Maiusc", "Shift", StringComparison.OrdinalIgnoreCase)
                 .Replace("Controllo", "Ctrl", StringComparison.OrdinalIgnoreCase)
                 .Replace(" ", "", StringComparison.Ordinal);
-            var converted = new KeyGestureConverter().ConvertFromInvariantString(text2) as KeyGesture;
+            var converted = new KeyGestureConverter().ConvertFromInvariantString(invariant) as KeyGesture;
             // Exactly Ctrl+Shift is required; an added Alt or a missing Shift is rejected.
             if (converted is null || converted.Modifiers != (ModifierKeys.Control | ModifierKeys.Shift)) return false;
             var key = converted.Key;

@@ -147,9 +147,9 @@ internal sealed class CustomizeCommandsDialog : Window
         _hidden.Checked += (_, _) => ToggleHidden();
         _hidden.Unchecked += (_, _) => ToggleHidden();
         right.Children.Add(_hidden);
-        var right_scroll = new ScrollViewer { Content = right, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        Grid.SetColumn(right_scroll, 1);
-        grid.Children.Add(right_scroll);
+        var rightScroll = new ScrollViewer { Content = right, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        Grid.SetColumn(rightScroll, 1);
+        grid.Children.Add(rightScroll);
         root.Children.Add(grid);
         Content = root;
         _search.TextChanged += (_, _) => Filter();
