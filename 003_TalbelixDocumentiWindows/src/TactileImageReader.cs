@@ -33,12 +33,12 @@ internal static class TactileImageReader
 				throw new InvalidDataException("Immagine oltre il limite di sedici megabyte.");
 			copy.Write(buffer, 0, read);
 		}
-		byte[] source4 = copy.ToArray();
+		byte[] bytes = copy.ToArray();
 		// The header is read before decoding so the decoder's dimensions can be checked against
 		// it.
-		RasterImageHeader header = RasterImageHeader.Inspect(source4);
+		RasterImageHeader header = RasterImageHeader.Inspect(bytes);
 		ImageResult decoded;
-		try { decoded = StbImageSharp.ImageResult.FromMemory(source4, ColorComponents.RedGreenBlueAlpha); }
+		try { decoded = StbImageSharp.ImageResult.FromMemory(bytes, ColorComponents.RedGreenBlueAlpha); }
 		catch (Exception ex) when (ex is not OutOfMemoryException) { throw new InvalidDataException("Immagine PNG o JPEG non leggibile: " + ex.Message, ex); }
 		// A decode whose size disagrees with the header is refused. For example, 100×50 must give
 		// 20,000 bytes; the checked multiply throws on overflow.
@@ -47,6 +47,6 @@ internal static class TactileImageReader
 		byte[] pixels = decoded.Data;
 		// Swaps red and blue in each 4-byte pixel, turning RGBA into BGRA.
 		for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]);
-		return new TactileRasterImage(header.Width, header.Height, pixels, Convert.ToHexString(SHA256.HashData(source4)), header.Orientation);
+		return new TactileRasterImage(header.Width, header.Height, pixels, Convert.ToHexString(SHA256.HashData(bytes)), header.Orientation);
 	}
 }
