@@ -151,7 +151,7 @@ public partial class MainWindow
         ignored = false;
         // Toolbar ids longer than 512 characters or unknown to the registry are dropped,
         // duplicates are removed, and at most 24 buttons are kept.
-        var commands = settings.Toolbar.Where(id => id is { Length: <= 512 } && _customCommandRegistry.ContainsKey(id)).Distinct(StringComparer.Ordinal).Take(24).ToArray();
+        var commands = settings.Toolbar.Where(id => id is { Length: <= 512 } && _customCommandRegistry.ContainsKey(id)).Distinct(StringComparer.Ordinal).Take(CustomCommandRules.MaximumToolbarItems).ToArray();
         // Protected menus can never be hidden, even if the settings file lists them.
         var menus = settings.HiddenMenus.Where(id => id is not null && _customCommandRegistry.TryGetValue(id, out var command) && !command.ProtectedMenu).Distinct(StringComparer.Ordinal).ToArray();
         var shortcuts = new List<PersonalShortcut>();
@@ -180,7 +180,7 @@ public partial class MainWindow
             // status message.
             if (!File.Exists(path)) return CustomCommandSettings.Empty;
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-            if (stream.Length > 1_000_000) throw new InvalidDataException("Impostazioni comandi oltre un megabyte.");
+            if (stream.Length > CustomCommandRules.MaximumConfigurationBytes) throw new InvalidDataException("Impostazioni comandi oltre un megabyte.");
             // The buffer is one byte larger than the limit so a file that grows after the length
             // check still overflows into the count test below instead of being silently truncated.
             var bytes = new byte[1_000_001];
@@ -193,7 +193,7 @@ public partial class MainWindow
             }
             // Reached only when the file grew between the length check and the read; 1,000,001
             // bytes read means it is past the one-megabyte limit.
-            if (count > 1_000_000) throw new InvalidDataException("Impostazioni comandi oltre un megabyte.");
+            if (count > CustomCommandRules.MaximumConfigurationBytes) throw new InvalidDataException("Impostazioni comandi oltre un megabyte.");
             var settings = JsonSerializer.Deserialize<CustomCommandSettings>(bytes.AsSpan(0, count)) ?? throw new InvalidDataException("Impostazioni comandi vuote.");
             var corrected = NormalizeCustomCommandSettings(settings, out var ignored);
             if (ignored) SetStatus("Alcune personalizzazioni non più disponibili o in conflitto sono state ignorate. Puoi rivederle da Personalizza.");
@@ -211,7 +211,7 @@ public partial class MainWindow
     private static void SaveCustomCommandSettings(CustomCommandSettings settings)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(settings, new JsonSerializerOptions { WriteIndented = true });
-        if (bytes.Length > 1_000_000) throw new InvalidDataException("Impostazioni comandi oltre un megabyte.");
+        if (bytes.Length > CustomCommandRules.MaximumConfigurationBytes) throw new InvalidDataException("Impostazioni comandi oltre un megabyte.");
         var path = CommandsSettingsPath;
         var directory = Path.GetDirectoryName(path)!;
         Directory.CreateDirectory(directory);

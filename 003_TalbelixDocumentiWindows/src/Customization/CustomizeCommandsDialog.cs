@@ -202,7 +202,7 @@ internal sealed class CustomizeCommandsDialog : Window
         // entry.
         if (_toolbar.Any(c => c.Id == command.Id)) { _pinned.SelectedItem = _toolbar.First(c => c.Id == command.Id); _pinned.Focus(); return; }
         // The toolbar holds at most 24 commands. The 25th is refused with a message.
-        if (_toolbar.Count >= 24) { Error("La barra ammette al massimo 24 comandi personali."); return; }
+        if (_toolbar.Count >= CustomCommandRules.MaximumToolbarItems) { Error("La barra ammette al massimo 24 comandi personali."); return; }
         _toolbar.Add(command);
         _pinned.SelectedItem = command;
         _pinned.ScrollIntoView(command);
