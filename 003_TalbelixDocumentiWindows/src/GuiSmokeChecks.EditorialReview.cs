@@ -31,7 +31,7 @@ internal static partial class GuiSmokeChecks
             var originalSearch = originalPageControls.OfType<TextBox>().Single(
                 b => AutomationProperties.GetName(b) == "Filtra i paragrafi del testo originale");
             var originalApply = originalPageControls.OfType<Button>().Single(b =>
-                ((Button)b).Content?.ToString() == "_Imposta riferimento");
+                b.Content?.ToString() == "_Imposta riferimento");
             Require(originalList.Items.Count == 3 && originalReference.Text == "",
                 "Riferimenti impliciti creati all'apertura.");
             originalReference.Text = "XIV";
@@ -58,7 +58,7 @@ internal static partial class GuiSmokeChecks
             originalSearch.Clear();
             Require(originalReference.Text == "XIV", "Etichetta invalida o filtro ha cancellato il riferimento valido.");
             originalPageControls.OfType<Button>().Single(b =>
-                ((Button)b).Content?.ToString() == "_Applica riferimenti"
+                b.Content?.ToString() == "_Applica riferimenti"
             ).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             printPageReview = originalPagesDialog.Review;
             // The two abbreviation points passed in through the baseline must survive the
@@ -92,7 +92,7 @@ internal static partial class GuiSmokeChecks
             abbreviationPoint.IsChecked = false;
             abbreviationPoint.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             abbreviationControls.OfType<Button>().Single(b =>
-                ((Button)b).Content?.ToString() == "_Applica revisione"
+                b.Content?.ToString() == "_Applica revisione"
             ).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // Unchecking one of the two points leaves one, and the original page references must
             // carry through unchanged.
@@ -143,7 +143,7 @@ internal static partial class GuiSmokeChecks
             // The chosen Braille page must be exposed after navigation so the caller can jump to
             // it.
             indexControls.OfType<Button>().Single(
-                b => ((Button)b).Content?.ToString() == "_Vai alla pagina Braille"
+                b => b.Content?.ToString() == "_Vai alla pagina Braille"
             ).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             Require(indexDialog.SelectedBraillePage == 2,
                 "Destinazione dell'indice persa.");

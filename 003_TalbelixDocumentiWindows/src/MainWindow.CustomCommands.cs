@@ -94,8 +94,7 @@ public partial class MainWindow
                 // Buttons for commands without an ICommand mirror the menu item's enabled state
                 // and go through ExecuteAppCommand.
                 button.SetBinding(Button.IsEnabledProperty, new System.Windows.Data.Binding("IsEnabled") { Source = command.MenuItem });
-                // The id is copied into a local so each handler keeps its own command id.
-                var captured = id; button.Click += (_, _) => ExecuteAppCommand(captured);
+                button.Click += (_, _) => ExecuteAppCommand(id);
             }
             _personalToolBar.Items.Add(button);
         }

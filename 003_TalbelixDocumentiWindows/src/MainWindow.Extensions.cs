@@ -191,12 +191,10 @@ public partial class MainWindow
         AddCommand(edit, "Seleziona fino a fine _documento", () =>
         { var state = Current; if (state != null) state.Editor.Selection.Select(state.Editor.CaretPosition, state.Editor.Document.ContentEnd); });
         AddCommand(edit, "_Ordina righe…", SortText);
-        // The loop variable is copied into captured so each lambda keeps its own mode.
         foreach (CaseConversion mode in Enum.GetValues<CaseConversion>())
         {
-            var captured = mode;
             AddCommand(edit, mode switch { CaseConversion.Upper => "Testo in maiuscolo", CaseConversion.Lower => "Testo in minuscolo", _ => "Iniziali maiuscole" },
-                () => TransformText(text => TextUtilities.ConvertCase(text, captured, "it-IT"), "Conversione maiuscole e minuscole"));
+                () => TransformText(text => TextUtilities.ConvertCase(text, mode, "it-IT"), "Conversione maiuscole e minuscole"));
         }
 
         var format = (MenuItem)MainMenu.Items[2];
