@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using Talbelix.Documenti.Core;
 using Talbelix.Documenti.Core.Braille;
 using WpfTextAlignment = System.Windows.TextAlignment;
-using CoreTextAlignment = Talbelix.Documenti.Core.ParagraphAlignment;
 
 namespace Talbelix.Documenti.Windows;
 internal static partial class GuiSmokeChecks

@@ -13,7 +13,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using UiaCore = System.Windows.Automation.Peers.AutomationControlType;
 using Talbelix.Documenti.Core;
 
 namespace Talbelix.Documenti.Windows;

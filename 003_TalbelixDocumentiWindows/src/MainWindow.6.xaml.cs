@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Globalization;
-using DocAccess = System.Windows.Automation.AutomationProperties;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
