@@ -20,7 +20,7 @@ static partial class GuiSmokeChecks
         // Empty fields stay distinct from absent metadata and from whitespace.
         test("Bibliografia vuota: Argomento cancellato e parola in grassetto conservano la richiesta del modulo", () =>
         {
-            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbibliosFixture(false);
+            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbiblosFixture(false);
             EditorForm form = BibliographicDialog(sourceDocument);
             Set(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(sourceDocument);
@@ -50,7 +50,7 @@ static partial class GuiSmokeChecks
 
         test("Bibliografia vuota: titolo autore e argomento cancellati si compongono con la selezione multiparagrafo", () =>
         {
-            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbibliosFixture(true);
+            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbiblosFixture(true);
             EditorForm form = BibliographicDialog(sourceDocument);
             Set(form, "Titolo", "   ");
             Set(form, "Autore", "");
@@ -85,7 +85,7 @@ static partial class GuiSmokeChecks
         // Treating the two as equal would let a stale prepared copy be written.
         test("Bibliografia vuota: Argomento cambia da vuoto a spazi dopo la preparazione e blocca la copia", () =>
         {
-            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbibliosFixture(true);
+            (byte[] sourceBytes, DocumentContent sourceDocument) = FormatReplacementEbiblosFixture(true);
             EditorForm form = BibliographicDialog(sourceDocument);
             Set(form, "Argomento", "");
             FlowDocument flow = WpfRichAdapter.Create(sourceDocument);

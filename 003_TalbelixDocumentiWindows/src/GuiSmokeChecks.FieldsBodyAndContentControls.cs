@@ -223,7 +223,7 @@ internal static partial class GuiSmokeChecks
     }
 
     /// <summary>Costruisce la fixture eBiblos minimale e il suo modello recuperato.</summary>
-    internal static (byte[] Bytes, DocumentContent Expected) FormatReplacementEbibliosFixture(bool multiple)
+    internal static (byte[] Bytes, DocumentContent Expected) FormatReplacementEbiblosFixture(bool multiple)
     {
         var format = new InlineFormatting(FontName: "Arial", FontSize: 10, Language: "it-IT");
         var sources = multiple
