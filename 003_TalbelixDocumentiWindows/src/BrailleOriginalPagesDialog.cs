@@ -134,7 +134,7 @@ internal sealed class BrailleOriginalPagesDialog : Window
         }
         // Replacing the label of a paragraph that already has one is allowed at the limit; only a
         // new key is refused once 10,000 are stored.
-        if (!_pages.ContainsKey(p.Number) && _pages.Count == 10_000)
+        if (!_pages.ContainsKey(p.Number) && _pages.Count == BrailleOriginalPages.MaximumReferences)
         {
             _status.Text = "Limite di diecimila riferimenti raggiunto.";
             return;

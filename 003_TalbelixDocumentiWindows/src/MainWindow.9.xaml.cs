@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         {
             // The section must fit inside the run: with offset 5, total 12 and 7 pages, pages 5 to
             // 11 are the last of the run; offset 6 would overrun and is rejected.
-            if (offset < 0 || total is < 1 or > 100_000 || PageCount < 1 || offset > total - PageCount)
+            if (offset < 0 || total is < 1 or > DocumentPages.MaximumPageCount || PageCount < 1 || offset > total - PageCount)
                 throw new InvalidDataException("Numero globale delle pagine non valido.");
             _pageOffset = offset;
             _globalPageCount = total;
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
         // Checks on the first pages that headers and footers, with every page field at its widest, fit in their margins.
         internal void Preflight()
         {
-            if (!IsPageCountValid || PageCount is < 1 or > 100_000) throw new InvalidDataException("Numero di pagine non valido o oltre100000.");
+            if (!IsPageCountValid || PageCount is < 1 or > DocumentPages.MaximumPageCount) throw new InvalidDataException("Numero di pagine non valido o oltre100000.");
             double width = Dip(layout.PhysicalWidth - layout.MarginLeft - layout.MarginRight);
             var digits = new Dictionary<InlineFormatting, string>();
             // Checks pages 0, 1 and 2, clamped to the last page, so a one-page section checks page
