@@ -211,7 +211,7 @@ internal sealed class StructuredIndexDialog : Window
         var old = row == null ? null : _entries.Single(e => e.Id == row.Id);
         if (existing && old == null)
             throw new ArgumentException("Seleziona prima una voce.");
-        if (!existing && _entries.Count >= 100)
+        if (!existing && _entries.Count >= DocumentStructuredIndex.MaximumEntries)
             throw new ArgumentException("La configurazione contiene già cento voci.");
         // Picks the lowest free id "entryN". The range stops at 101 because the cap of 100
         // entries, checked above, leaves at least one of 101 candidates free. Edits keep the old

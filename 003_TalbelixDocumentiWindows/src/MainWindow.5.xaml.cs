@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         if (targets.Length == 0) return null;
         // This limit of 32 matches the count that OpenRecoveredSession accepts, so any session
         // written here can be restored.
-        if (targets.Length > 32) throw new InvalidDataException("Recupero automatico limitato a 32 documenti aperti. Salvare i documenti aggiuntivi separatamente.");
+        if (targets.Length > DocumentSessionFormat.MaximumDocuments) throw new InvalidDataException("Recupero automatico limitato a 32 documenti aperti. Salvare i documenti aggiuntivi separatamente.");
         var documents = new List<SessionDocument>();
         foreach (var state in targets)
         {
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         foreach (var item in session.Documents) DocumentModel.Validate(item.Document);
         // An empty session, more than 32 documents, or an active index outside the list is
         // rejected before any tab changes.
-        if (session.Documents.Count < 1 || session.Documents.Count > 32 || session.ActiveDocumentIndex < 0 || session.ActiveDocumentIndex >= session.Documents.Count) throw new InvalidDataException("Numero documenti o scheda attiva della sessione non valido.");
+        if (session.Documents.Count < 1 || session.Documents.Count > DocumentSessionFormat.MaximumDocuments || session.ActiveDocumentIndex < 0 || session.ActiveDocumentIndex >= session.Documents.Count) throw new InvalidDataException("Numero documenti o scheda attiva della sessione non valido.");
         // Se la validazione fallisce, nessuna nuova copia resta aperta. Le schede originali
         // restano intatte e chi chiama mostra l’esito senza sovrascrivere file o recuperi.
         var originalTabs = DocumentTabs.Items.Cast<TabItem>().ToHashSet();
