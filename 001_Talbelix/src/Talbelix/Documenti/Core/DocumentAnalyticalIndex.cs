@@ -205,13 +205,13 @@ public static class DocumentAnalyticalIndex
         {
             DocumentIndexOccurrence occurrence = plan.Occurrences[index];
             var address = (occurrence.ParagraphIndex, occurrence.Utf16Index);
-            int page2 = ordered[index].PageNumber;
+            int pageNumber = ordered[index].PageNumber;
             // Sorted by source position, pages may never go backwards, and occurrences at the same
             // paragraph and UTF-16 offset must share one page, otherwise the layout map is
             // rejected.
-            if (page2 < previous || address == previousAddress && page2 != previous)
+            if (pageNumber < previous || address == previousAddress && pageNumber != previous)
                 throw new InvalidDataException("Pagine delle occorrenze non coerenti con l'ordine o la stessa posizione sorgente.");
-            previousAddress = address; previous = page2;
+            previousAddress = address; previous = pageNumber;
         }
         return new(plan.DocumentSha256, plan.PlanSha256, pageCount, ordered);
     }

@@ -194,12 +194,12 @@ public static class DocumentEmbeddedIndex
         if(toc!=null&&at>toc.StartParagraphIndex&&at<toc.StartParagraphIndex+toc.ParagraphCount)throw new InvalidDataException("Inserire l’indice fuori dal sommario.");
         var replaceCount=existing?.ParagraphCount??0;
         var current=existing==null?source:WithoutMetadata(Replace(source,at,replaceCount,[]));
-        var current2=ClearSectionHeaderFooter(current);
-        var layout=DocumentListSequences.Plan(current2);
+        var withoutHeaders=ClearSectionHeaderFooter(current);
+        var layout=DocumentListSequences.Plan(withoutHeaders);
         // Inserting between two paragraphs of the same list sequence would split its numbering.
         if(existing==null&&at>0&&at<layout.Count&&layout[at-1] is{} previous&&layout[at] is{} after&&previous.SequenceId==after.SequenceId)
             throw new InvalidDataException("Inserire l’indice fuori dall’elenco per conservarne la numerazione.");
-        var page=Page(current2,settings);var paged=page.CreateCopy();
+        var page=Page(withoutHeaders,settings);var paged=page.CreateCopy();
         var rows=new List<EmbeddedIndexRow>();var newRows=new List<Paragraph>();
         // Previous rows are keyed by entry id, so retained entries keep their marker, formatting
         // and style.

@@ -110,7 +110,7 @@ public static class BrailleProofHtml
                     Link("p", Anchor(pair.Value.Anchor, "Vai alla prima riga della bozza che richiama questo testo")))
                 )));
 
-        var document2 = new XDocument(
+        var html = new XDocument(
             new XDocumentType("html", null, null, null),
             Link("html", new XAttribute("lang", "it"),
                 Link("head",
@@ -121,7 +121,7 @@ public static class BrailleProofHtml
                 Link("body", root)));
         // Formatting is disabled because whitespace-sensitive content (pre-wrap code and source
         // text) would otherwise gain indentation.
-        return document2.ToString(SaveOptions.DisableFormatting);
+        return html.ToString(SaveOptions.DisableFormatting);
     }
 
     private static XElement Link(string name, params object[] content) => new(Html + name, content);

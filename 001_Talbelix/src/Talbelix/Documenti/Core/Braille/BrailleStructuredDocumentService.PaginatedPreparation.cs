@@ -348,22 +348,22 @@ public sealed class BrailleStructuredDocumentService
                     prepared.Report, layout)));
         }
         var blocks = new List<BrailleLayoutBlock>();
-        var index2 = 0;
+        var lineIndex = 0;
         var styleTransition = new HashSet<int>();
         for (var i = 0; i < rendered.Count; i++)
         {
             var item = rendered[i];
             // One rendered item may span several translated lines when its text holds newlines.
-            // index2 walks preparedLines in step with rendered, so both must stay in the same
+            // lineIndex walks preparedLines in step with rendered, so both must stay in the same
             // order as the joined input.
             var unitCount = item.Text.Count(static c => c == '\n') + 1;
             var paragraph = item.Paragraph <= paginatedSource.Paragraphs.Count
                 ? paginatedSource.Paragraphs[item.Paragraph - 1] : new("", ParagraphStyle.Normal);
             var firstTransitionBlock = styleTransition.Add(item.Paragraph);
             // Math and pre-translated cells bypass Liblouis output, but their placeholder empty
-            // text was still sent through the translator. That is why index2 still advances by
+            // text was still sent through the translator. That is why lineIndex still advances by
             // unitCount for them.
-            var value = item.MathCells ?? string.Join("\n", preparedLines.Skip(index2).Take(unitCount));
+            var value = item.MathCells ?? string.Join("\n", preparedLines.Skip(lineIndex).Take(unitCount));
             List<NotePosition>? noteCells = null;
             if (labels is not null)
             {
@@ -402,13 +402,13 @@ public sealed class BrailleStructuredDocumentService
                 IsMath = item.MathCells is not null && !item.OriginalCells,
                 IsOriginalCells = item.OriginalCells,
                 HyphenationLines = item.MathCells is null
-                    ? prepared.HyphenationLines?.Skip(index2).Take(unitCount).ToArray()
+                    ? prepared.HyphenationLines?.Skip(lineIndex).Take(unitCount).ToArray()
                     : null,
                 WebAddressLines = item.MathCells is null
-                    ? prepared.WebAddressLines?.Skip(index2).Take(unitCount).ToArray()
+                    ? prepared.WebAddressLines?.Skip(lineIndex).Take(unitCount).ToArray()
                     : null
             });
-            index2 += unitCount;
+            lineIndex += unitCount;
         }
         if (structure.TableColumnWidths?.Count > 0)
             preparationWarnings.Add(structure.TableCellHyphenation == true

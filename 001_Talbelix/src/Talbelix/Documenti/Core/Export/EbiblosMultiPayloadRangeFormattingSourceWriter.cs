@@ -213,11 +213,11 @@ public static class EbiblosMultiPayloadRangeFormattingSourceWriter
         // Each source piece must be covered by consecutive output records in the same paragraph.
         // Their lengths have to add up exactly to the piece length, with no overlap past its
         // boundary.
-        foreach (MultiPayloadRecord source2 in payloads)
+        foreach (MultiPayloadRecord sourcePayload in payloads)
         {
             int first = target;
-            int characterOffset = source2.Segment.CharacterOffset;
-            int expected = source2.Segment.CharacterLength;
+            int characterOffset = sourcePayload.Segment.CharacterOffset;
+            int expected = sourcePayload.Segment.CharacterLength;
             // The do/while consumes at least one output record even for a zero-length piece, so an
             // empty piece still maps to one record.
             do
@@ -225,17 +225,17 @@ public static class EbiblosMultiPayloadRangeFormattingSourceWriter
                 if (target >= targetPayloads.Count)
                     throw new InvalidDataException("Record canonici mancanti per un payload sorgente.");
                 MultiPayloadRecord t = targetPayloads[target++];
-                if (t.Segment.ParagraphIndex != source2.Segment.ParagraphIndex ||
+                if (t.Segment.ParagraphIndex != sourcePayload.Segment.ParagraphIndex ||
                     t.Segment.CharacterOffset != characterOffset)
                     throw new InvalidDataException(
                         "Ordine o coordinate dei payload canonici non corrispondenti.");
                 characterOffset = checked(characterOffset + t.Segment.CharacterLength);
-            } while (characterOffset - source2.Segment.CharacterOffset < expected);
-            if (characterOffset - source2.Segment.CharacterOffset != expected)
+            } while (characterOffset - sourcePayload.Segment.CharacterOffset < expected);
+            if (characterOffset - sourcePayload.Segment.CharacterOffset != expected)
                 throw new InvalidDataException("Un record canonico supera il confine del payload sorgente.");
             map.Add(new EbiblosMultiPayloadSourceMap(
-                source2.Entry.RecordNumber, source2.Index, source2.Segment.ParagraphIndex,
-                source2.Segment.CharacterOffset, source2.Segment.CharacterLength,
+                sourcePayload.Entry.RecordNumber, sourcePayload.Index, sourcePayload.Segment.ParagraphIndex,
+                sourcePayload.Segment.CharacterOffset, sourcePayload.Segment.CharacterLength,
                 targetPayloads[first].Entry.RecordNumber, target - first));
         }
         // Every output record must belong to exactly one source piece.

@@ -14,7 +14,7 @@ public sealed class TactileFormula
     /// </summary>
     public bool TryEvaluate(double x, out double value) { value = double.IsFinite(x) ? _root.Evaluate(x) : double.NaN; return double.IsFinite(value) && Math.Abs(value) <= 1e300; }
     internal Interval EvaluateInterval(double low, double high) => _root.EvaluateInterval(low, high);
-    public static TactileFormula Parse(string expression) => new(new Parser(expression).Parse2());
+    public static TactileFormula Parse(string expression) => new(new Parser(expression).ParseToEnd());
 
     internal readonly struct Interval : IEquatable<Interval>
     {
@@ -319,7 +319,7 @@ public sealed class TactileFormula
         /// gives NaN or infinity, so it can still be reported as undefined.
         /// </summary>
         private Node Formula(NodeKind kind, double constant = 0, Node? left = null, Node? right = null) { if (++_nodes > 256) throw Error("Formula oltre il limite di 256 elementi"); var node = new Node(kind, constant, left, right); if (left?.Kind == NodeKind.Number && (right is null || right.Kind == NodeKind.Number)) { var value = node.Evaluate(0); if (double.IsFinite(value)) return new Node(NodeKind.Number, value); } return node; }
-        internal Node Parse2() { var node = Add(); if (Next != '\0') throw Error("Simbolo inatteso; usare operatori espliciti fra numeri"); return node; }
+        internal Node ParseToEnd() { var node = Add(); if (Next != '\0') throw Error("Simbolo inatteso; usare operatori espliciti fra numeri"); return node; }
         private Node Add()
         {
             var value = Term();

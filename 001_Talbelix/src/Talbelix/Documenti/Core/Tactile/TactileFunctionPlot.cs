@@ -246,10 +246,10 @@ public static class TactileFunctionPlot
             })));
         // There is one path per role, so each role gets a single accessible label and title
         // instead of one per stroke.
-        foreach (var group2 in data.Segments.GroupBy(segment => segment.Role))
+        foreach (var roleSegments in data.Segments.GroupBy(segment => segment.Role))
         {
-            var label = group2.Key switch { TactilePlotRole.Function => "Funzione " + data.Options.Expression, TactilePlotRole.AxisX => "Asse X positivo verso destra", TactilePlotRole.AxisY => "Asse Y positivo verso l'alto", TactilePlotRole.TickX => "Tacche sull'asse X", _ => "Tacche sull'asse Y" };
-            var path = string.Join(" ", group2.Select(segment =>
+            var label = roleSegments.Key switch { TactilePlotRole.Function => "Funzione " + data.Options.Expression, TactilePlotRole.AxisX => "Asse X positivo verso destra", TactilePlotRole.AxisY => "Asse Y positivo verso l'alto", TactilePlotRole.TickX => "Tacche sull'asse X", _ => "Tacche sull'asse Y" };
+            var path = string.Join(" ", roleSegments.Select(segment =>
             {
                 var from = Position(element, segment.X1, segment.Y1); var to = Position(element, segment.X2, segment.Y2);
                 return $"M {FormatNumber(from.X)} {FormatNumber(from.Y)} L {FormatNumber(to.X)} {FormatNumber(to.Y)}";
