@@ -90,7 +90,7 @@ public static partial class RichDocumentFormats
     }
 
     private static void WriteStoryPart(string kind, string variant, DocumentPageText? story, XElement section, Dictionary<string, byte[]> files, List<XElement> relationships, int context, DocumentPageLayout? previous)
-    { var state = new ExportState2 { section = section, files = files, relationships = relationships, context = context, previous = previous! }; WriteStoryPart(kind, variant, story, ref state); }
+    { var state = new StoryExportState { section = section, files = files, relationships = relationships, context = context, previous = previous! }; WriteStoryPart(kind, variant, story, ref state); }
 
     private static XElement? BuildSectionProperties(DocumentPageLayout? page, Dictionary<string, byte[]> files, List<XElement> relationships, int context = 0, DocumentPageLayout? previous = null)
     {

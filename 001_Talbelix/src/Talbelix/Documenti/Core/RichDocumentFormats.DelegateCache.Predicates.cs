@@ -9,7 +9,7 @@ namespace Talbelix.Documenti.Core;
 
 public static partial class RichDocumentFormats
 {
-    private sealed partial class DelegateCache2
+    private sealed partial class DelegateCache
     {
         /// <summary>
         /// Holds the predicates, key selectors and projections used by the document readers and

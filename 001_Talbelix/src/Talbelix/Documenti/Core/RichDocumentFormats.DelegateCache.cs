@@ -8,7 +8,7 @@ namespace Talbelix.Documenti.Core;
 public static partial class RichDocumentFormats
 {
     [Serializable]
-    private sealed partial class DelegateCache2
+    private sealed partial class DelegateCache
     {
         /// <summary>
         /// Each field is filled on first use through ??=, so the delegate is created once and
@@ -254,7 +254,7 @@ public static partial class RichDocumentFormats
         /// <summary>
         /// Shared instance whose methods back the cached static delegates below.
         /// </summary>
-        public static readonly DelegateCache2 Instance = new DelegateCache2();
+        public static readonly DelegateCache Instance = new DelegateCache();
 
         /// <summary>
         /// Any() stops at the first row that has a merged cell, and an empty table gives false.

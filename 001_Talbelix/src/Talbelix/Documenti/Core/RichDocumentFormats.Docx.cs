@@ -20,7 +20,7 @@ public static partial class RichDocumentFormats
 		var parts = new Dictionary<string, byte[]>(StringComparer.Ordinal);
 		var relationships = new List<XElement> { CreateRelationship("styles", RelationshipsNamespace + "styles", "styles.xml") };
 		var wordContents = DocumentWordContents.Preview(document);
-		var contentsLinks = DocumentContentsLinks.Preview(document).Links.ToDictionary(DelegateCache2.Instance.GetLinkParagraphIndex, DelegateCache2.Instance.GetLinkTargetBookmark);
+		var contentsLinks = DocumentContentsLinks.Preview(document).Links.ToDictionary(DelegateCache.Instance.GetLinkParagraphIndex, DelegateCache.Instance.GetLinkTargetBookmark);
 		var notes = document.Notes ?? [];
 		// Chapter, contents and index markers only tie the managed blocks to their configuration,
 		// which travels in the model copy: the Word content leaves them out, so another program sees
@@ -32,7 +32,7 @@ public static partial class RichDocumentFormats
 		{
 			numberingInstances = [], wordContents = wordContents, excludedContentsHeadings = wordContents.ExcludedBodyHeadings.ToHashSet(),
 			hiddenChapterMarkers = hiddenMarkers, document = document,
-			noteIds = notes.Where(n => !n.Endnote).Select(DelegateCache2.Instance.CreateNoteEntry).Concat(notes.Where(n => n.Endnote).Select(DelegateCache2.Instance.CreateNoteEntry)).ToDictionary(DelegateCache2.Instance.CreateAbstractNum, DelegateCache2.Instance.BuildTocItem, StringComparer.Ordinal),
+			noteIds = notes.Where(n => !n.Endnote).Select(DelegateCache.Instance.CreateNoteEntry).Concat(notes.Where(n => n.Endnote).Select(DelegateCache.Instance.CreateNoteEntry)).ToDictionary(DelegateCache.Instance.CreateAbstractNum, DelegateCache.Instance.BuildTocItem, StringComparer.Ordinal),
 			imageRels = new(StringComparer.Ordinal), referenceTargets = DocumentTextFields.ReferenceTargets(document), internalTargets = DocumentInternalLinks.Targets(document),
 			linkRels = new(StringComparer.Ordinal), relationships = relationships, ContentTypesNamespace = types,
 		};
@@ -100,7 +100,7 @@ public static partial class RichDocumentFormats
 		var language = document.Metadata?.Language;
 		parts["word/styles.xml"] = SerializeXml(new XDocument(new XElement(WordNamespace + "styles", new XAttribute(XNamespace.Xmlns + "w", WordNamespace),
 			string.IsNullOrEmpty(language) ? null : new XElement(WordNamespace + "docDefaults", new XElement(WordNamespace + "rPrDefault", new XElement(WordNamespace + "rPr", new XElement(WordNamespace + "lang", new XAttribute(WordNamespace + "val", language))))),
-			Enumerable.Range(1, 9).Select(DelegateCache2.Instance.CreateHeadingStyle),
+			Enumerable.Range(1, 9).Select(DelegateCache.Instance.CreateHeadingStyle),
 			wordContents.Enabled ? Enumerable.Range(1, 9).Select(level => new XElement(WordNamespace + "style", new XAttribute(WordNamespace + "type", "paragraph"), new XAttribute(WordNamespace + "styleId", DocumentWordContents.ExcludedStylePrefix + level),
 				new XElement(WordNamespace + "name", new XAttribute(WordNamespace + "val", "heading " + level + " (fuori sommario)")), new XElement(WordNamespace + "basedOn", new XAttribute(WordNamespace + "val", "Heading" + level)),
 				new XElement(WordNamespace + "pPr", new XElement(WordNamespace + "outlineLvl", new XAttribute(WordNamespace + "val", 9))))) : null)));
@@ -119,7 +119,7 @@ public static partial class RichDocumentFormats
 			new XElement(types + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
 			new XElement(types + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")),
 			new XElement(types + "Default", new XAttribute("Extension", "json"), new XAttribute("ContentType", "application/json")), imageTypes,
-			parts.Keys.Where(DelegateCache2.Instance.IsWordPartXml).Order(StringComparer.Ordinal).Select(state.CreateOverrideElement),
+			parts.Keys.Where(DelegateCache.Instance.IsWordPartXml).Order(StringComparer.Ordinal).Select(state.CreateOverrideElement),
 			new XElement(types + "Override", new XAttribute("PartName", "/docProps/core.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.core-properties+xml")))));
 		if (metadata is not null) AddCustomProperties(parts, metadata);
 		// The hash covers every part written so far; the model copy is added after, so it is never
@@ -215,7 +215,7 @@ public static partial class RichDocumentFormats
 		// Footnotes are read before endnotes, so they come first in the notes list.
 		foreach (bool endnote in new[] { false, true })
 		{
-			var noteReader = new NoteBuilder2();
+			var noteReader = new NoteReader();
 			noteReader.DocumentParser = state;
 			noteReader.name = endnote ? "endnote" : "footnote";
 			if (noteReader.DocumentParser.entries.TryGetValue("word/" + noteReader.name + "s.xml", out var noteEntry))

@@ -8,7 +8,7 @@ namespace Talbelix.Documenti.Core;
 
 public static partial class RichDocumentFormats
 {
-    private sealed partial class DelegateCache2
+    private sealed partial class DelegateCache
     {
         internal ChapterBody BuildChapterBody(SpineItem item){var body=item.Content.Descendants().FirstOrDefault(BodyPredicate??=Instance.IsBodyElement2)??throw new InvalidDataException("Capitolo XHTML senza body.");
             // An id shared by two or more elements is dropped entirely rather than resolved to its
@@ -81,7 +81,7 @@ public static partial class RichDocumentFormats
             if(layout is not null){
                 // When either tab collection is set, the tabs element carries the combined
                 // effective stops.
-                if(layout.TabStops is not null||layout.DetailedTabStops is not null)properties.Add(new XElement(Loc.WordNamespace+"tabs",DocumentTabStops.Effective(layout).Select(DelegateCache2.Instance.CreateTabElement)));
+                if(layout.TabStops is not null||layout.DetailedTabStops is not null)properties.Add(new XElement(Loc.WordNamespace+"tabs",DocumentTabStops.Effective(layout).Select(DelegateCache.Instance.CreateTabElement)));
                 if(layout.RightToLeft)properties.Add(new XElement(Loc.WordNamespace+"bidi"));
                 // Points are scaled by 20 into twentieths of a point, so SpaceBefore 12 gives 240.
                 // Line height is scaled by 240 under the auto rule, so 1.15 gives 276. A negative
@@ -153,7 +153,7 @@ public static partial class RichDocumentFormats
         /// The grid gets one column element per layout column, so its width follows the layout
         /// analysis rather than the first row.
         /// </summary>
-        public XElement ConvertTable(DocumentTable table){var layout=DocumentTableLayout.Analyze(table);var t=new XElement(Loc.WordNamespace+"tbl",new XElement(Loc.WordNamespace+"tblPr",table.Caption==null?null:new XElement(Loc.WordNamespace+"tblCaption",new XAttribute(Loc.WordNamespace+"val",table.Caption))),new XElement(Loc.WordNamespace+"tblGrid",Enumerable.Range(0,layout.ColumnCount).Select(DelegateCache2.Instance.CreateGridColumn)));
+        public XElement ConvertTable(DocumentTable table){var layout=DocumentTableLayout.Analyze(table);var t=new XElement(Loc.WordNamespace+"tbl",new XElement(Loc.WordNamespace+"tblPr",table.Caption==null?null:new XElement(Loc.WordNamespace+"tblCaption",new XAttribute(Loc.WordNamespace+"val",table.Caption))),new XElement(Loc.WordNamespace+"tblGrid",Enumerable.Range(0,layout.ColumnCount).Select(DelegateCache.Instance.CreateGridColumn)));
             for(int rowIdx=0;rowIdx<layout.RowCount;rowIdx++){var r=new XElement(Loc.WordNamespace+"tr",rowIdx<table.HeaderRowCount?new XElement(Loc.WordNamespace+"trPr",new XElement(Loc.WordNamespace+"tblHeader")):null);
                 // With vertical spans, the row is rebuilt by grid position. A position covered
                 // from an earlier row is emitted as a continuation cell, and c advances by the

@@ -146,7 +146,7 @@ public static partial class RichDocumentFormats
             // Numbering state is kept separately per table cell or note, with the body as the
             // fallback. The same numId inside a cell therefore does not continue the body's
             // counter.
-            XElement container = paragraph.Ancestors().FirstOrDefault(DelegateCache2.Instance.IsCellOrNote) ?? body;
+            XElement container = paragraph.Ancestors().FirstOrDefault(DelegateCache.Instance.IsCellOrNote) ?? body;
             if (!listScopes.TryGetValue(container, out string? scope))
             {
                 scope = "docx-s" + listScopes.Count.ToString(CultureInfo.InvariantCulture);
@@ -213,7 +213,7 @@ public static partial class RichDocumentFormats
                 // whole field. Its later runs are skipped.
                 if (field != null && !seenFields.Add(field)) continue;
                 XElement? properties = run.Element(WordNamespace + "rPr");
-                string text = string.Concat(run.Descendants().Select(DelegateCache2.Instance.GetRunText));
+                string text = string.Concat(run.Descendants().Select(DelegateCache.Instance.GetRunText));
                 InlineFormatting? formatting = null;
                 if (properties != null)
                 {
@@ -228,7 +228,7 @@ public static partial class RichDocumentFormats
                     formatting = new InlineFormatting(bold, italic, underlined, font, sizePoints, (string?)properties.Element(WordNamespace + "color")?.Attribute(WordNamespace + "val"), null);
                     formatting = WordRunLanguages.FromXml(properties).ApplyTo(formatting);
                 }
-                XElement? noteReference = run.Elements().FirstOrDefault(DelegateCache2.Instance.IsNoteReference);
+                XElement? noteReference = run.Elements().FirstOrDefault(DelegateCache.Instance.IsNoteReference);
                 string? noteId = noteReference == null
                     ? null
                     : (noteReference.Name == WordNamespace + "endnoteReference" ? "endnote-" : "footnote-") + (string?)noteReference.Attribute(WordNamespace + "id");
@@ -298,8 +298,8 @@ public static partial class RichDocumentFormats
             {
                 XElement? tabs = paragraphProperties.Element(WordNamespace + "tabs");
                 double[]? tabPositions = tabs?.Elements(WordNamespace + "tab")
-                    .Where(DelegateCache2.Instance.HasNonClearValue)
-                    .Select(DelegateCache2.Instance.GetTabPositionAttribute)
+                    .Where(DelegateCache.Instance.HasNonClearValue)
+                    .Select(DelegateCache.Instance.GetTabPositionAttribute)
                     .ToArray();
                 paragraphFormatting = new ParagraphFormatting(
                     ToParagraphAlignment((string?)paragraphProperties.Element(WordNamespace + "jc")?.Attribute(WordNamespace + "val")),
@@ -322,14 +322,14 @@ public static partial class RichDocumentFormats
             IReadOnlyList<ParagraphTabStop>? detailedTabStops = paragraphFormatting?.DetailedTabStops;
             // When detailed tab stops are present, they override the simple positions read above.
             if (detailedTabStops != null)
-                paragraphFormatting = paragraphFormatting! with { TabStops = detailedTabStops.Select(DelegateCache2.Instance.GetTabPositionValue).ToArray() };
-            Paragraph paragraph = new(string.Concat(runs.Select(DelegateCache2.Instance.GetSpanText)), (ParagraphStyle)headingLevel)
+                paragraphFormatting = paragraphFormatting! with { TabStops = detailedTabStops.Select(DelegateCache.Instance.GetTabPositionValue).ToArray() };
+            Paragraph paragraph = new(string.Concat(runs.Select(DelegateCache.Instance.GetSpanText)), (ParagraphStyle)headingLevel)
             {
                 Runs = runs.ToArray(),
                 Formatting = paragraphFormatting,
-                Bookmarks = scope.ParagraphNode.Elements(WordNamespace + "bookmarkStart").Select(DelegateCache2.Instance.GetNameAttribute).ToArray(),
+                Bookmarks = scope.ParagraphNode.Elements(WordNamespace + "bookmarkStart").Select(DelegateCache.Instance.GetNameAttribute).ToArray(),
                 PageBreakBefore = paragraphProperties != null && HasOnOffFlag(paragraphProperties, "pageBreakBefore")
-                    || scope.ParagraphNode.Descendants(WordNamespace + "br").Any(DelegateCache2.Instance.IsPageBreak),
+                    || scope.ParagraphNode.Descendants(WordNamespace + "br").Any(DelegateCache.Instance.IsPageBreak),
                 HorizontalRule = paragraphProperties?.Element(WordNamespace + "pBdr") != null,
             };
             // The recovery handler checks the result against the unnormalised source paragraph.
@@ -385,7 +385,7 @@ public static partial class RichDocumentFormats
         }
     }
 
-    private sealed class NoteBuilder2
+    private sealed class NoteReader
     {
         public string name = null!;
         public DocxParser DocumentParser = null!;
@@ -416,7 +416,7 @@ public static partial class RichDocumentFormats
         internal bool IsAcceptedTextLeaf(XElement candidate)
         {
             if (accepted.Contains(candidate.Name) && !candidate.HasElements)
-                return candidate.Nodes().OfType<XText>().All(DelegateCache2.Instance.IsBlankText);
+                return candidate.Nodes().OfType<XText>().All(DelegateCache.Instance.IsBlankText);
             return false;
         }
     }
@@ -428,7 +428,7 @@ public static partial class RichDocumentFormats
         internal bool IsAcceptedPlainLeaf(XElement candidate)
         {
             if (accepted.Contains(candidate.Name) && !candidate.HasElements)
-                return candidate.Nodes().OfType<XText>().All(DelegateCache2.Instance.IsWhitespaceText);
+                return candidate.Nodes().OfType<XText>().All(DelegateCache.Instance.IsWhitespaceText);
             return false;
         }
     }

@@ -13,7 +13,7 @@ public static partial class RichDocumentFormats
     private sealed class ChapterContext
     {
         public SpineItem chapter = null!;
-        public EpubContext context2 = null!;
+        public EpubContext epubContext = null!;
 
         /// <summary>
         /// Packaged images resolve against the chapter path; data URIs are skipped with a warning,
@@ -23,11 +23,11 @@ public static partial class RichDocumentFormats
         {
             if (source.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
             {
-                context2.warnings.Add("Immagine EPUB data URI non supportata: conservare il file originale.");
+                epubContext.warnings.Add("Immagine EPUB data URI non supportata: conservare il file originale.");
                 return null;
             }
             var path = DocumentFormats.ResolveEpubPath(chapter.Path, source);
-            return new(id, GetImageMimeType(path), ReadEntryBytes(DocumentFormats.GetRequiredEntry(context2.entries, path)), media, w, h);
+            return new(id, GetImageMimeType(path), ReadEntryBytes(DocumentFormats.GetRequiredEntry(epubContext.entries, path)), media, w, h);
         }
     }
 }

@@ -46,7 +46,7 @@ public static partial class RichDocumentFormats
         return properties.HasElements ? properties : null;
     }
 
-    private static void WriteStoryPart(string kind, string variant, DocumentPageText? story, ref ExportState2 state)
+    private static void WriteStoryPart(string kind, string variant, DocumentPageText? story, ref StoryExportState state)
     {
         HyperlinkWriter hyperlinks = new HyperlinkWriter();
 
@@ -110,7 +110,7 @@ public static partial class RichDocumentFormats
             ParagraphRenderer renderer = new ParagraphRenderer();
             renderer.hyperlinkWriter = hyperlinks;
             renderer.fields = (story.RichFields ?? Array.Empty<DocumentPageFieldReference>())
-                .ToDictionary<DocumentPageFieldReference, (int, int)>(DelegateCache2.Instance.GetFieldPosition);
+                .ToDictionary<DocumentPageFieldReference, (int, int)>(DelegateCache.Instance.GetFieldPosition);
             // When rich paragraphs exist they replace the template paragraph entirely; the
             // template-built paragraph is then discarded.
             paragraphs = richParagraphs.Select<Paragraph, XElement>(renderer.CreateParagraph);
@@ -162,17 +162,17 @@ public static partial class RichDocumentFormats
     /// </summary>
     private static void ReadHeaderStory(XElement run, [Optional, DefaultParameterValue(false)] bool formattingOnly, ref FormattingState state)
     {
-        if (run.Name != WordNamespace + "r" || run.Elements().Any(DelegateCache2.Instance.IsNotTextRunElement))
+        if (run.Name != WordNamespace + "r" || run.Elements().Any(DelegateCache.Instance.IsNotTextRunElement))
             throw new InvalidDataException("Oggetto o campo Word non supportato nella testata.");
 
-        if (run.Nodes().OfType<XText>().Any(DelegateCache2.Instance.IsNonBlankStyleText) || run.Elements().GroupBy(DelegateCache2.Instance.GetElementXName).Any(DelegateCache2.Instance.CountElementGroup))
+        if (run.Nodes().OfType<XText>().Any(DelegateCache.Instance.IsNonBlankStyleText) || run.Elements().GroupBy(DelegateCache.Instance.GetElementXName).Any(DelegateCache.Instance.CountElementGroup))
             throw new InvalidDataException("Struttura della sequenza della testata Word incoerente.");
 
         XElement? runProperties = run.Element(WordNamespace + "rPr");
 
         AllowedElementFilter allowedFilter = new AllowedElementFilter();
         allowedFilter.allowed = new[] { "rFonts", "b", "i", "u", "color", "sz", "lang" }
-            .Select<string, XName>(DelegateCache2.Instance.ToLocalBookmarkName)
+            .Select<string, XName>(DelegateCache.Instance.ToLocalBookmarkName)
             .ToHashSet();
 
         if (runProperties != null && runProperties.Elements().Any(allowedFilter.IsNotAllowedElement))
@@ -180,7 +180,7 @@ public static partial class RichDocumentFormats
 
         if (runProperties != null)
         {
-            if (runProperties.Elements().GroupBy(DelegateCache2.Instance.GetElementQualifiedName).Any(DelegateCache2.Instance.GetGroupKeyName))
+            if (runProperties.Elements().GroupBy(DelegateCache.Instance.GetElementQualifiedName).Any(DelegateCache.Instance.GetGroupKeyName))
                 throw new InvalidDataException("Proprietà del carattere della testata duplicate.");
 
             foreach (XElement property in runProperties.Elements())
@@ -277,7 +277,7 @@ public static partial class RichDocumentFormats
     internal static bool IsNoteReturnParagraph(XElement element)
     {
         if (element.Name.LocalName == "p" && (string?)element.Attribute("data-syvolor-note-returns") == "1" && element.Parent is XElement parent && IsNoteContainer(parent) && element.HasElements)
-            return element.Nodes().All(DelegateCache2.Instance.IsBacklinkNode);
+            return element.Nodes().All(DelegateCache.Instance.IsBacklinkNode);
 
         return false;
     }
@@ -287,7 +287,7 @@ public static partial class RichDocumentFormats
         if (id == null)
             return null;
 
-        if (id.Length < 1 || id.Length > 128 || id.Any(DelegateCache2.Instance.IsIdChar))
+        if (id.Length < 1 || id.Length > 128 || id.Any(DelegateCache.Instance.IsIdChar))
             throw new InvalidDataException("Identità elenco HTML non valida.");
 
         return id;
@@ -301,7 +301,7 @@ public static partial class RichDocumentFormats
 
     internal static bool IsStandaloneListItem(XElement element)
     {
-        return (HtmlHeadingMapper.IsParagraphLike(element) || (element.Name.LocalName == "li" && !element.Elements().Any(DelegateCache2.Instance.IsBlockElement))) && !element.Ancestors().Any(IsSkippedElement);
+        return (HtmlHeadingMapper.IsParagraphLike(element) || (element.Name.LocalName == "li" && !element.Elements().Any(DelegateCache.Instance.IsBlockElement))) && !element.Ancestors().Any(IsSkippedElement);
     }
 
     internal static XElement? FindListContainer(XElement element)

@@ -16,17 +16,17 @@ public static partial class RichDocumentFormats
         if (parts.Any(static e => e.Name.LocalName is not ("caption" or "colgroup" or "thead" or "tbody" or "tfoot" or "tr")))
             throw new InvalidDataException("Struttura HTML della tabella non rappresentabile senza perdere contenuti.");
         var rows = parts.SelectMany(static e => e.Name.LocalName == "tr" ? [e] : e.Name.LocalName is "thead" or "tbody" or "tfoot" ? e.Elements() : []).ToList();
-        if (rows.Count == 0 || rows.Count > DocumentTableLimits.MaximumRowsPerTable || rows.Any(DelegateCache2.Instance.IsNotTableRow) || rows.Any(row => row.Elements().Any(DelegateCache2.Instance.IsNotCellElement)))
+        if (rows.Count == 0 || rows.Count > DocumentTableLimits.MaximumRowsPerTable || rows.Any(DelegateCache.Instance.IsNotTableRow) || rows.Any(row => row.Elements().Any(DelegateCache.Instance.IsNotCellElement)))
             throw new InvalidDataException("Righe o celle HTML della tabella non rappresentabili senza perdere contenuti.");
-        var caption = parts.FirstOrDefault(DelegateCache2.Instance.IsCaptionElement) is { } element && element.DescendantNodes().OfType<XText>().Any(DelegateCache2.Instance.IsNonBlankCaptionText) ? element.Value.Trim() : null;
+        var caption = parts.FirstOrDefault(DelegateCache.Instance.IsCaptionElement) is { } element && element.DescendantNodes().OfType<XText>().Any(DelegateCache.Instance.IsNonBlankCaptionText) ? element.Value.Trim() : null;
         var model = rows.Select(row => new DocumentTableRow(row.Elements().Select(cell =>
         {
             var blocks = cell.Elements().Where(CompoundFile.HtmlHeadingMapper.IsParagraphLike).ToArray();
             return new DocumentTableCell(blocks.Length > 0 ? blocks.Select(paragraph).ToArray() : [paragraph(cell)], ReadSpanValue(cell.Attribute("colspan"), "colspan", 1000)) { RowSpan = ReadSpanValue(cell.Attribute("rowspan"), "rowspan", DocumentTableLimits.MaximumRowsPerTable) };
         }).ToArray())).ToArray();
-        if (model.Any(row => row.Cells.Any(DelegateCache2.Instance.IsRowSpanned))) budget.ReserveVerticalSlots(model.Length, model.Max(row => row.Cells.Sum(cell => cell.ColumnSpan)));
+        if (model.Any(row => row.Cells.Any(DelegateCache.Instance.IsRowSpanned))) budget.ReserveVerticalSlots(model.Length, model.Max(row => row.Cells.Sum(cell => cell.ColumnSpan)));
         var table = new DocumentTable(id, anchor, model, caption);
-        var headers = rows.TakeWhile(DelegateCache2.Instance.IsRowOfCells).Count();
+        var headers = rows.TakeWhile(DelegateCache.Instance.IsRowOfCells).Count();
         return headers > 0 ? table.WithHeaderRowCount(headers) : table;
     }
 

@@ -24,9 +24,9 @@ public static partial class RichDocumentFormats
     /// the last declaration of a property wins.
     /// </summary>
     internal static Dictionary<string, string> ParseInlineStyle(string? style)
-        => (style ?? "").Split(';').Select(DelegateCache2.Instance.SplitKeyValue).Where(DelegateCache2.Instance.HasTwoParts)
-            .GroupBy(DelegateCache2.Instance.GetNormalizedKey, StringComparer.Ordinal)
-            .ToDictionary(DelegateCache2.Instance.GetElementGroupKey, DelegateCache2.Instance.CountElementGroup, StringComparer.Ordinal);
+        => (style ?? "").Split(';').Select(DelegateCache.Instance.SplitKeyValue).Where(DelegateCache.Instance.HasTwoParts)
+            .GroupBy(DelegateCache.Instance.GetNormalizedKey, StringComparer.Ordinal)
+            .ToDictionary(DelegateCache.Instance.GetElementGroupKey, DelegateCache.Instance.CountElementGroup, StringComparer.Ordinal);
 
     private static IEnumerable<string> EpubTypes(XElement element)
         => ((string?)element.Attribute(Epub + "type") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -67,11 +67,11 @@ public static partial class RichDocumentFormats
     private static IReadOnlySet<string> ReservedAnchors(List<SpineItem> chapters, List<string> warnings)
     {
         var registry = new DocumentRegistry { reserved = new HashSet<string>(StringComparer.Ordinal), documents = new Dictionary<string, ChapterBody>(StringComparer.Ordinal) };
-        foreach (var chapter in chapters) if (!registry.documents.ContainsKey(chapter.Path)) registry.documents.Add(chapter.Path, DelegateCache2.Instance.BuildChapterBody(chapter));
-        foreach (var body in registry.documents.Values) foreach (var attribute in DelegateCache2.Instance.GetBodyElements(body).SelectMany(DelegateCache2.Instance.GetFilteredAttributes)) registry.reserved.Add(attribute.Value);
+        foreach (var chapter in chapters) if (!registry.documents.ContainsKey(chapter.Path)) registry.documents.Add(chapter.Path, DelegateCache.Instance.BuildChapterBody(chapter));
+        foreach (var body in registry.documents.Values) foreach (var attribute in DelegateCache.Instance.GetBodyElements(body).SelectMany(DelegateCache.Instance.GetFilteredAttributes)) registry.reserved.Add(attribute.Value);
         var anchors = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (path, chapter) in registry.documents.ToArray())
-            foreach (var link in chapter.Body.Descendants().Where(DelegateCache2.Instance.IsTopLevelLink).ToArray())
+            foreach (var link in chapter.Body.Descendants().Where(DelegateCache.Instance.IsTopLevelLink).ToArray())
             {
                 var href = (string?)link.Attribute("href");
                 if (href is null || href.StartsWith('#') || IsSafeUri(href)) continue;

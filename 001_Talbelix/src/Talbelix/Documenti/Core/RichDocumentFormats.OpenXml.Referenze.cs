@@ -14,8 +14,8 @@ public static partial class RichDocumentFormats
         /// </summary>
         public bool IsRedundantRun(XElement element) => element.Name == WordNamespace + "r"
             && element.Elements(WordNamespace + "rPr").Count() <= 1
-            && element.Elements().All(DelegateCache2.Instance.IsRunContentElement) && XNode.DeepEquals(
+            && element.Elements().All(DelegateCache.Instance.IsRunContentElement) && XNode.DeepEquals(
                 first, element.Element(WordNamespace + "rPr"))
-            && !element.Nodes().OfType<XText>().Any(DelegateCache2.Instance.IsNonBlankTrimmedText);
+            && !element.Nodes().OfType<XText>().Any(DelegateCache.Instance.IsNonBlankTrimmedText);
     }
 }

@@ -208,7 +208,7 @@ public static partial class RichDocumentFormats
         state.referencedIds = body.Descendants().Where(state.IsInternalNoteLink).Select(a => a.Attribute("href")!.Value[1..]).ToHashSet(StringComparer.Ordinal);
         // Only ids that occur exactly once in the body are kept as local aliases, each naming the
         // element's data-bookmark when it has one; repeated ids are dropped.
-        state.localAliases = body.Descendants().Where(DelegateCache2.Instance.HasIdAttribute).GroupBy(DelegateCache2.Instance.GetIdValue, StringComparer.Ordinal).Where(DelegateCache2.Instance.IsSingleElementGroup).ToDictionary(DelegateCache2.Instance.GetGroupKeyString, DelegateCache2.Instance.GetBookmarkOrKey, StringComparer.Ordinal);
+        state.localAliases = body.Descendants().Where(DelegateCache.Instance.HasIdAttribute).GroupBy(DelegateCache.Instance.GetIdValue, StringComparer.Ordinal).Where(DelegateCache.Instance.IsSingleElementGroup).ToDictionary(DelegateCache.Instance.GetGroupKeyString, DelegateCache.Instance.GetBookmarkOrKey, StringComparer.Ordinal);
         if (bookAnchors is null && body.Descendants().Any(state.IsNoteLinkOutside)) warnings.Add("I collegamenti interni HTML/EPUB nello stesso capitolo vengono conservati per segnalibri portabili. Il sommario standard resta statico; riferimenti fra capitoli richiedono verifica.");
         // Every paragraph gets a list sequence id unless it is marked with data-list-model="1". A
         // missing or rejected id is generated as prefix-list-N, skipping any value already used in

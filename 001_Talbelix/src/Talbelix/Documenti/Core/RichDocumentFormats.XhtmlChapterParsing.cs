@@ -97,7 +97,7 @@ namespace Talbelix.Documenti.Core
                     this.warnings.Add("Titolo HTML con livello assente o fuori dall’intervallo 1–9: testo conservato come paragrafo normale.");
                 }
 
-                builder.list = element.AncestorsAndSelf().FirstOrDefault(DelegateCache2.Instance.IsListContainer) ?? forcedList;
+                builder.list = element.AncestorsAndSelf().FirstOrDefault(DelegateCache.Instance.IsListContainer) ?? forcedList;
                 XElement item = element.AncestorsAndSelf().FirstOrDefault(builder.IsDirectListItem) ?? forcedItem;
                 // HashSet.Add returns true only the first time, so only the first paragraph built
                 // for a given li carries the list marker. Later paragraphs of the same item lose
@@ -110,7 +110,7 @@ namespace Talbelix.Documenti.Core
                     // Without an explicit level, the depth is the number of enclosing elements
                     // that pass IsListContainerCheck around the list. Paragraphs outside any list
                     // get 0.
-                    level = builder.list == null ? 0 : builder.list.Ancestors().Count(DelegateCache2.Instance.IsListContainerCheck);
+                    level = builder.list == null ? 0 : builder.list.Ancestors().Count(DelegateCache.Instance.IsListContainerCheck);
                 }
                 else
                 {
@@ -161,7 +161,7 @@ namespace Talbelix.Documenti.Core
 
                                 startNumber = itemValue;
                             }
-                            else if (!startNumber.HasValue && (string)builder.list.Attribute("data-list-model") != "1" && (object)item == (object)builder.list.Elements().FirstOrDefault(DelegateCache2.Instance.IsListItem))
+                            else if (!startNumber.HasValue && (string)builder.list.Attribute("data-list-model") != "1" && (object)item == (object)builder.list.Elements().FirstOrDefault(DelegateCache.Instance.IsListItem))
                             {
                                 startNumber = listStart;
                             }
@@ -189,7 +189,7 @@ namespace Talbelix.Documenti.Core
                 string tabStopsText = (string)element.Attribute("data-tab-stops");
                 // Tab stops are comma-separated. Empty entries are kept and passed to ParseDouble
                 // like any other entry.
-                double[] tabStops = tabStopsText?.Split(',', StringSplitOptions.None).Select(DelegateCache2.Instance.ParseDouble).ToArray();
+                double[] tabStops = tabStopsText?.Split(',', StringSplitOptions.None).Select(DelegateCache.Instance.ParseDouble).ToArray();
                 ParagraphFormatting formatting = new ParagraphFormatting(alignment, marginLeft, marginRight, textIndent, marginTop, marginBottom, lineHeight, rightToLeft, listKind, level, tabStops)
                 {
                     DetailedTabStops = DocumentTabStops.ParseHtmlTabs((string)element.Attribute("data-tab-definitions"), this.warnings),
@@ -208,12 +208,12 @@ namespace Talbelix.Documenti.Core
                 {
                     // Detailed tab definitions override the simple data-tab-stops positions,
                     // keeping TabStops consistent with DetailedTabStops.
-                    formatting = formatting with { TabStops = detailedTabStops.Select(DelegateCache2.Instance.GetTabPosition).ToArray() };
+                    formatting = formatting with { TabStops = detailedTabStops.Select(DelegateCache.Instance.GetTabPosition).ToArray() };
                 }
 
                 // Paragraph text is the concatenation of the span texts. Image and note-reference
                 // spans contribute empty text.
-                return new Paragraph(string.Concat(builder.spans.Select(DelegateCache2.Instance.GetInlineSpanText)), paragraphStyle)
+                return new Paragraph(string.Concat(builder.spans.Select(DelegateCache.Instance.GetInlineSpanText)), paragraphStyle)
                 {
                     Runs = builder.spans,
                     Formatting = formatting,
@@ -228,7 +228,7 @@ namespace Talbelix.Documenti.Core
                 buffer.paragraphs = new List<Paragraph>();
                 // The whole note is rejected up front if any embedded content appears at any
                 // depth, before any paragraph is produced.
-                if (note.Descendants().Any(DelegateCache2.Instance.IsEmbeddedContent))
+                if (note.Descendants().Any(DelegateCache.Instance.IsEmbeddedContent))
                 {
                     throw new InvalidDataException("La nota HTML contiene un oggetto o una tabella non rappresentabile. Conservare l'originale.");
                 }
@@ -276,7 +276,7 @@ namespace Talbelix.Documenti.Core
 
                     // An li without a block list child becomes a single paragraph. An li with
                     // nested lists is recursed into instead.
-                    if (global::CompoundFile.HtmlHeadingMapper.IsParagraphLike(child) || (name == "li" && !child.Elements().Any(DelegateCache2.Instance.IsBlockListContainer)))
+                    if (global::CompoundFile.HtmlHeadingMapper.IsParagraphLike(child) || (name == "li" && !child.Elements().Any(DelegateCache.Instance.IsBlockListContainer)))
                     {
                         this.FlushPending(ref buffer, ref state);
                         this.AddParagraph(child, ref buffer, ref state);
@@ -326,7 +326,7 @@ namespace Talbelix.Documenti.Core
 
             internal void FlushPending(ref RichDocumentFormats.ParagraphBuffer buffer, ref RichDocumentFormats.ListState state)
             {
-                if (state.pending.Any(DelegateCache2.Instance.HasMeaningfulContent))
+                if (state.pending.Any(DelegateCache.Instance.HasMeaningfulContent))
                 {
                     // The pending nodes already have a parent, so LINQ to XML copies them into the
                     // new p. The copy is detached from the tree, so its list and item cannot be
@@ -355,7 +355,7 @@ namespace Talbelix.Documenti.Core
                     return;
                 }
 
-                if (global::CompoundFile.HtmlHeadingMapper.IsParagraphLike(context.element) || (name == "li" && !context.element.Elements().Any(DelegateCache2.Instance.IsBlockElement2)))
+                if (global::CompoundFile.HtmlHeadingMapper.IsParagraphLike(context.element) || (name == "li" && !context.element.Elements().Any(DelegateCache.Instance.IsBlockElement2)))
                 {
                     this.result.Add(this.ToParagraph(context.element));
                     return;
@@ -367,7 +367,7 @@ namespace Talbelix.Documenti.Core
                     itemBuffer.pending = new List<XNode>();
                     // The nearest list ancestor is captured here because the synthesized p built
                     // from the pending nodes is detached and cannot find it itself.
-                    itemBuffer.owner = context.element.Ancestors().FirstOrDefault(DelegateCache2.Instance.IsListTag);
+                    itemBuffer.owner = context.element.Ancestors().FirstOrDefault(DelegateCache.Instance.IsListTag);
                     foreach (XNode node in context.element.Nodes())
                     {
                         XElement child = node as XElement;
@@ -419,7 +419,7 @@ namespace Talbelix.Documenti.Core
             {
                 // Pending inline content of the li becomes one paragraph tied to this li and its
                 // owning list, so it keeps its bullet or number.
-                if (itemBuffer.pending.Any(DelegateCache2.Instance.HasMeaningfulNode))
+                if (itemBuffer.pending.Any(DelegateCache.Instance.HasMeaningfulNode))
                 {
                     this.result.Add(this.BuildParagraph(new XElement(RichDocumentFormats.XhtmlNamespace + "p", (object)itemBuffer.pending), itemBuffer.owner, context.element));
                 }
@@ -505,7 +505,7 @@ namespace Talbelix.Documenti.Core
 
                     string altText = (string)element.Attribute("alttext");
                     string description = string.IsNullOrWhiteSpace(altText)
-                        ? string.Join(" ", element.Descendants().Where(DelegateCache2.Instance.IsMathElement).Select(DelegateCache2.Instance.GetTrimmedValue).Where(DelegateCache2.Instance.IsNonEmptyString))
+                        ? string.Join(" ", element.Descendants().Where(DelegateCache.Instance.IsMathElement).Select(DelegateCache.Instance.GetTrimmedValue).Where(DelegateCache.Instance.IsNonEmptyString))
                         : altText.Trim();
                     // With alttext "x+1" the span reads "[Formula MathML: x+1]". With no usable
                     // text it reads "[Formula MathML]".
@@ -656,7 +656,7 @@ namespace Talbelix.Documenti.Core
                 // True when no ancestor between the element and the cell passes
                 // HasMeaningfulElement. If the element is not inside the cell, all of its
                 // ancestors are checked. The ancestor filter is created on first use and reused.
-                return !element.Ancestors().TakeWhile(CellAncestorFilter ?? (CellAncestorFilter = new Func<XElement, bool>(this.IsNotCell))).Any(DelegateCache2.Instance.HasMeaningfulElement);
+                return !element.Ancestors().TakeWhile(CellAncestorFilter ?? (CellAncestorFilter = new Func<XElement, bool>(this.IsNotCell))).Any(DelegateCache.Instance.HasMeaningfulElement);
             }
 
             internal bool IsNotCell(XElement element)

@@ -76,7 +76,7 @@ public static partial class RichDocumentFormats
             && (metadataCustom.ContainsKey("talbelix.source.ebiblos.ledger-json")
              || metadataCustom.ContainsKey("talbelix.source.ebiblos.context-events-v1-json"));
         bool nestedUnresolved = Talbelix.Documenti.Core.Import.EbiblosNestedRecovery.HasUnresolved(document);
-        bool sourceCorrections = document.Tables is { } tables && tables.Any(DelegateCache2.TableMergeTest ??= DelegateCache2.Instance.TableHasVerticalMerge);
+        bool sourceCorrections = document.Tables is { } tables && tables.Any(DelegateCache.TableMergeTest ??= DelegateCache.Instance.TableHasVerticalMerge);
         // Picks the lowest schema that can hold the content, checking features from the newest
         // down; the first match wins. A document with both page fields and formulas saves as 14.
         // ReadEnvelope rejects a file whose declared version is below what its content needs, so
@@ -157,7 +157,7 @@ public static partial class RichDocumentFormats
             throw new InvalidDataException("Le impostazioni di pagina richiedono lo schema documento6.");
         // Same table test as sourceCorrections in SerializeDocumentJson: any vertical merge needs
         // version 5.
-        if (envelope.SchemaVersion < 5 && envelope.Document.Tables?.Any(DelegateCache2.TableMergeTestAlt ??= DelegateCache2.Instance.TableHasMergedRows) == true)
+        if (envelope.SchemaVersion < 5 && envelope.Document.Tables?.Any(DelegateCache.TableMergeTestAlt ??= DelegateCache.Instance.TableHasMergedRows) == true)
             throw new InvalidDataException("Le unioni verticali richiedono lo schema documento5; la versione dichiarata non può ignorare la struttura.");
         return envelope;
     }

@@ -91,7 +91,7 @@ public static partial class RichDocumentFormats
         public List<string> warnings;
     }
 
-    private struct ExportState2
+    private struct StoryExportState
     {
         public DocumentPageLayout previous;
         public int context;
