@@ -8,28 +8,28 @@ internal static class DocumentNormalizer
     /// Blank or whitespace-only fields become "" for Title and Author and null for the metadata
     /// fields. Non-blank values are kept as they are, not trimmed.
     /// </summary>
-    public static DocumentContent NormalizeBibliography(DocumentContent aa)
+    public static DocumentContent NormalizeBibliography(DocumentContent document)
     {
-        DocumentMetadata? source = aa.Metadata;
-        DocumentContent result = aa with
+        DocumentMetadata? source = document.Metadata;
+        DocumentContent result = document with
         {
-            Title = TrimOrEmpty(aa.Title),
-            Author = TrimOrEmpty(aa.Author)
+            Title = EmptyIfBlank(document.Title),
+            Author = EmptyIfBlank(document.Author)
         };
         result = result with { Metadata = source is null ? null : source with
         {
-            Language = TrimOrNull(source.Language),
-            Subject = TrimOrNull(source.Subject),
-            Description = TrimOrNull(source.Description),
-            Publisher = TrimOrNull(source.Publisher),
-            Copyright = TrimOrNull(source.Copyright)
+            Language = NullIfBlank(source.Language),
+            Subject = NullIfBlank(source.Subject),
+            Description = NullIfBlank(source.Description),
+            Publisher = NullIfBlank(source.Publisher),
+            Copyright = NullIfBlank(source.Copyright)
         } };
         return result;
     }
 
-    internal static string TrimOrEmpty(string? aa) =>
-        string.IsNullOrWhiteSpace(aa) ? "" : aa;
+    internal static string EmptyIfBlank(string? value) =>
+        string.IsNullOrWhiteSpace(value) ? "" : value;
 
-    internal static string? TrimOrNull(string? aa) =>
-        string.IsNullOrWhiteSpace(aa) ? null : aa;
+    internal static string? NullIfBlank(string? value) =>
+        string.IsNullOrWhiteSpace(value) ? null : value;
 }

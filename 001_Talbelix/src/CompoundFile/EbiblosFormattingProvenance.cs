@@ -12,92 +12,92 @@ using Talbelix.Documenti.Core.Import;
 namespace CompoundFile;
 internal static partial class ParagraphFormatCodec
 {
-    internal static double ConvertTo96Dpi(double aa, bool ab = false)
+    internal static double ConvertTo96Dpi(double points, bool allowNegative = false)
     {
-        var ac = aa * 96d / 72d;
+        var pixels = points * 96d / 72d;
         // The round trip back to points must reproduce the input exactly, so only lossless values
         // pass. For example, 9 pt gives 12 px, and 12 × 72 / 96 = 9. Results beyond ±13333 px and
-        // non-finite values throw. Negative input throws unless ab is true.
-        if (!double.IsFinite(aa) || !double.IsFinite(ac) || !ab && aa < 0 || Math.Abs(ac) > 13333
-            || ac * 72d / 96d != aa) throw new InvalidDataException(
+        // non-finite values throw. Negative input throws unless allowNegative is true.
+        if (!double.IsFinite(points) || !double.IsFinite(pixels) || !allowNegative && points < 0 || Math.Abs(pixels) > 13333
+            || pixels * 72d / 96d != points) throw new InvalidDataException(
                 "Misura di paragrafo eBiblos non rappresentabile esattamente nel profilo a96DPI, senza arrotondamenti.");
-        return ac;
+        return pixels;
     }
 
     /// <summary>Verifica e normalizza la formattazione di paragrafo per il profilo eBiblos.</summary>
-    internal static ParagraphFormatting NormalizeParagraph(ParagraphFormatting aa)
+    internal static ParagraphFormatting NormalizeParagraph(ParagraphFormatting formatting)
     {
         // The profile accepts only single line height, left-to-right text and no lists; any other
         // value throws instead of being dropped.
-        if (!Enum.IsDefined(aa.Alignment) || aa.LineHeight != 1 || aa.RightToLeft || aa.ListKind != ListKind.None
-            || aa.ListLevel != 0) throw new InvalidDataException(
+        if (!Enum.IsDefined(formatting.Alignment) || formatting.LineHeight != 1 || formatting.RightToLeft || formatting.ListKind != ListKind.None
+            || formatting.ListLevel != 0) throw new InvalidDataException(
             "Interlinea, direzione e liste non sono rappresentabili da questo profilo eBiblos. Usare un formato ricco.");
 
         // These calls only validate the measures; the converted values are discarded, and the
         // returned record keeps the original units.
-        ConvertTo96Dpi(aa.IndentLeft); ConvertTo96Dpi(aa.IndentRight); ConvertTo96Dpi(aa.FirstLineIndent, true);
-        ConvertTo96Dpi(aa.SpaceBefore); ConvertTo96Dpi(aa.SpaceAfter);
-        var aab = DocumentTabStops.Effective(aa); DocumentTabStops.Validate(aab);
+        ConvertTo96Dpi(formatting.IndentLeft); ConvertTo96Dpi(formatting.IndentRight); ConvertTo96Dpi(formatting.FirstLineIndent, true);
+        ConvertTo96Dpi(formatting.SpaceBefore); ConvertTo96Dpi(formatting.SpaceAfter);
+        var effectiveTabs = DocumentTabStops.Effective(formatting); DocumentTabStops.Validate(effectiveTabs);
         // When both tab lists are given, their positions must match in the same order, so neither
         // list is silently discarded.
-        if (aa.DetailedTabStops != null && aa.TabStops != null &&
-            !aa.DetailedTabStops.Select(aac => aac.Position).SequenceEqual(aa.TabStops))
+        if (formatting.DetailedTabStops != null && formatting.TabStops != null &&
+            !formatting.DetailedTabStops.Select(tab => tab.Position).SequenceEqual(formatting.TabStops))
             throw new InvalidDataException("Le due descrizioni delle tabulazioni non coincidono: nessuna viene scartata.");
-        foreach (var aad in aab) ConvertTo96Dpi(aad.Position);
+        foreach (var tab in effectiveTabs) ConvertTo96Dpi(tab.Position);
         // An empty effective tab set clears both lists to null, so an empty array is never
         // returned.
-        return aa with
+        return formatting with
         {
-            TabStops = aab.Count==0?null:aab.Select(aae => aae.Position).ToArray(),
-            DetailedTabStops = aab.Count==0?null:aab.ToArray()
+            TabStops = effectiveTabs.Count==0?null:effectiveTabs.Select(tab => tab.Position).ToArray(),
+            DetailedTabStops = effectiveTabs.Count==0?null:effectiveTabs.ToArray()
         };
     }
 
-    internal static string SerializeToJson(ParagraphFormatting aa) => JsonSerializer.Serialize(aa);
+    internal static string SerializeToJson(ParagraphFormatting formatting) => JsonSerializer.Serialize(formatting);
 
     /// <summary>Codifica binaria dei paragrafi; una tabulazione in posizione zero viene scritta come valore esplicito di quattro byte nulli.</summary>
-    internal static byte[] EncodeParagraphs(IEnumerable<ParagraphFormatting> aa)
+    internal static byte[] EncodeParagraphs(IEnumerable<ParagraphFormatting> paragraphs)
     {
-        BinaryWriteContext ab;
-        ab.output = new MemoryStream();
-        using (ab.output)
+        BinaryWriteContext context;
+        context.output = new MemoryStream();
+        using (context.output)
         {
             // Byte 14 opens a list, 1 opens each item and 0 closes an item or the list; the same
             // nesting is used for the tab sublist.
-            ab.output.WriteByte(14);
-            foreach (var ac in aa)
+            context.output.WriteByte(14);
+            foreach (var paragraph in paragraphs)
             {
-                ab.output.WriteByte(1);
-                var tabs = ac.DetailedTabStops; var alignment = ac.Alignment switch
+                context.output.WriteByte(1);
+                var tabs = paragraph.DetailedTabStops; var alignment = paragraph.Alignment switch
                 {ParagraphAlignment.Left => "rvaLeft",ParagraphAlignment.Right => "rvaRight",ParagraphAlignment.Center => "rvaCenter",
                  ParagraphAlignment.Justify => "rvaJustify",_ => throw new InvalidDataException("Allineamento non valido.")};
-                WriteStringProperty("Alignment",alignment,ref ab); WriteMeasure("LeftIndent",ac.IndentLeft,false,ref ab);
-                WriteMeasure("RightIndent",ac.IndentRight,false,ref ab); WriteMeasure("FirstIndent",ac.FirstLineIndent,true,ref ab);
-                WriteMeasure("SpaceBefore",ac.SpaceBefore,false,ref ab); WriteMeasure("SpaceAfter",ac.SpaceAfter,false,ref ab);
+                WriteStringProperty("Alignment",alignment,ref context); WriteMeasure("LeftIndent",paragraph.IndentLeft,false,ref context);
+                WriteMeasure("RightIndent",paragraph.IndentRight,false,ref context); WriteMeasure("FirstIndent",paragraph.FirstLineIndent,true,ref context);
+                WriteMeasure("SpaceBefore",paragraph.SpaceBefore,false,ref context); WriteMeasure("SpaceAfter",paragraph.SpaceAfter,false,ref context);
                 if (tabs is { Count: > 0 })
                 {
-                    WriteName("Tabs",ref ab); ab.output.WriteByte(14);
+                    WriteName("Tabs",ref context); context.output.WriteByte(14);
                     foreach (var t in tabs)
                     {
-                        ab.output.WriteByte(1);
+                        context.output.WriteByte(1);
                         // A zero position is written as type byte 4 followed by four zero bytes,
                         // not through WriteMeasure.
-                        if (t.Position == 0) { WriteName("Position",ref ab); ab.output.WriteByte(4); ab.output.Write(new byte[4]); }
-                        else WriteMeasure("Position",t.Position,false,ref ab);
+                        if (t.Position == 0) { WriteName("Position",ref context); context.output.WriteByte(4); context.output.Write(new byte[4]); }
+                        else WriteMeasure("Position",t.Position,false,ref context);
                         var align = t.Alignment switch
                         {TabStopAlignment.Left=>"rvtaLeft",TabStopAlignment.Right=>"rvtaRight",
                          TabStopAlignment.Center=>"rvtaCenter",TabStopAlignment.Decimal=>"rvtaDecimal",_=>throw new InvalidDataException("Tabulazione non valida.")};
                         var leader = t.Leader switch
                         {TabStopLeader.None=>"",TabStopLeader.Dots=>".",TabStopLeader.Dashes=>"-",
                          TabStopLeader.Underline=>"_",_=>throw new InvalidDataException("Riempimento non valido.")};
-                        WriteStringProperty("Align",align,ref ab); WriteStringProperty("Leader",leader,ref ab); ab.output.WriteByte(0);
+                        WriteStringProperty("Align",align,ref context); WriteStringProperty("Leader",leader,ref context); context.output.WriteByte(0);
                     }
-                    ab.output.WriteByte(0);
+                    context.output.WriteByte(0);
                 }
-                ab.output.WriteByte(0);
+                context.output.WriteByte(0);
             }
-            ab.output.WriteByte(0);
-            return ab.output.ToArray();
+            context.output.WriteByte(0);
+            return context.output.ToArray();
         }
     }
 
@@ -105,22 +105,22 @@ internal static partial class ParagraphFormatCodec
     /// The name length is stored in one byte, so names longer than 255 characters throw
     /// OverflowException.
     /// </summary>
-    private static void WriteName(string aa, ref BinaryWriteContext ab) { ab.output.WriteByte(checked((byte)aa.Length)); ab.output.Write(Encoding.ASCII.GetBytes(aa)); }
+    private static void WriteName(string name, ref BinaryWriteContext context) { context.output.WriteByte(checked((byte)name.Length)); context.output.Write(Encoding.ASCII.GetBytes(name)); }
     /// <summary>
     /// Byte 7 marks a string value, which is written in the same length-prefixed form as a name.
     /// </summary>
-    private static void WriteStringProperty(string aa, string ab, ref BinaryWriteContext ac) { WriteName(aa,ref ac); ac.output.WriteByte(7); WriteName(ab,ref ac); }
+    private static void WriteStringProperty(string name, string value, ref BinaryWriteContext context) { WriteName(name,ref context); context.output.WriteByte(7); WriteName(value,ref context); }
     /// <summary>
     /// A length in points written back as whole pixels at 96 DPI (Int32 tag 4), the unit the style
     /// reader assumes; zero is left out, and a value that is not whole pixels or is negative where not
     /// allowed is refused.
     /// </summary>
-    private static void WriteMeasure(string aa, double ab, bool ac, ref BinaryWriteContext ad)
+    private static void WriteMeasure(string name, double points, bool allowNegative, ref BinaryWriteContext context)
     {
-        if (ab == 0) return;
-        var pixels = ab * 96d / 72d;
-        if (!double.IsFinite(pixels) || Math.Abs(pixels - Math.Round(pixels)) > 1e-7 || (!ac && pixels < 0) || Math.Abs(pixels) > 13_333) throw new InvalidDataException("Misura non rappresentabile in pixel interi.");
-        WriteName(aa,ref ad); ad.output.WriteByte(4); var bytes = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(bytes, checked((int)Math.Round(pixels))); ad.output.Write(bytes);
+        if (points == 0) return;
+        var pixels = points * 96d / 72d;
+        if (!double.IsFinite(pixels) || Math.Abs(pixels - Math.Round(pixels)) > 1e-7 || (!allowNegative && pixels < 0) || Math.Abs(pixels) > 13_333) throw new InvalidDataException("Misura non rappresentabile in pixel interi.");
+        WriteName(name,ref context); context.output.WriteByte(4); var bytes = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(bytes, checked((int)Math.Round(pixels))); context.output.Write(bytes);
     }
 
     private struct BinaryWriteContext { public MemoryStream output; }
