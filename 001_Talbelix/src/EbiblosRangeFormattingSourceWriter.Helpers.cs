@@ -34,8 +34,8 @@ public static partial class EbiblosRangeFormattingSourceWriter
         // identically, runs included.
         if (!verifyFragments)
         {
-            var left = JSerializer(original with { Metadata = CanonicalMetadata(original.Metadata) });
-            var right = JSerializer(edited with { Metadata = CanonicalMetadata(edited.Metadata) });
+            var left = CanonicalJson(original with { Metadata = CanonicalMetadata(original.Metadata) });
+            var right = CanonicalJson(edited with { Metadata = CanonicalMetadata(edited.Metadata) });
             if (left != right) throw new InvalidDataException("La copia preparata appartiene a un altro modello o a metadati diversi.");
             return;
         }
@@ -46,7 +46,7 @@ public static partial class EbiblosRangeFormattingSourceWriter
             Metadata = CanonicalMetadata(original.Metadata) };
         var rightCanonical = edited with { Paragraphs = edited.Paragraphs.Select(p => p with { Runs = null }).ToArray(),
             Metadata = CanonicalMetadata(edited.Metadata) };
-        if (JSerializer(leftCanonical) != JSerializer(rightCanonical)) throw new InvalidDataException("Proprietà del documento, dei paragrafi o metadati canonici diversi dalla richiesta.");
+        if (CanonicalJson(leftCanonical) != CanonicalJson(rightCanonical)) throw new InvalidDataException("Proprietà del documento, dei paragrafi o metadati canonici diversi dalla richiesta.");
         for (var i = 0; i < original.Paragraphs.Count; i++)
         {
             if (!ContiguousFormattedRanges(original.Paragraphs[i]).SequenceEqual(ContiguousFormattedRanges(edited.Paragraphs[i])) || !EmptyRuns(original.Paragraphs[i]).SequenceEqual(EmptyRuns(edited.Paragraphs[i])))

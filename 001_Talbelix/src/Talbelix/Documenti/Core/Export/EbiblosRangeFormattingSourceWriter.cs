@@ -20,7 +20,7 @@ public static partial class EbiblosRangeFormattingSourceWriter
     /// Serialization with default options is the single canonical form; every fingerprint and model
     /// comparison here depends on it, so both sides of a comparison must go through this helper.
     /// </summary>
-    private static string JSerializer(object value) => JsonSerializer.Serialize(value);
+    private static string CanonicalJson(object value) => JsonSerializer.Serialize(value);
     /// <summary>
     /// Uppercase hex of SHA-256, so it can be compared as a string with stored fingerprints.
     /// </summary>
@@ -30,7 +30,7 @@ public static partial class EbiblosRangeFormattingSourceWriter
     /// </summary>
     private static string H(DocumentContent content)
     {
-        var json = JSerializer(content);
+        var json = CanonicalJson(content);
         return H(Encoding.UTF8.GetBytes(json));
     }
 
@@ -279,7 +279,7 @@ public static partial class EbiblosRangeFormattingSourceWriter
         // The expected model takes metadata from the copy read back, so provenance metadata alone
         // cannot fail the exact comparison.
         var canonicalEdited = edited with { Paragraphs = expectedRunsByParagraph.Select((paragraph, index) => edited.Paragraphs[index] with { Runs = paragraph }).ToArray(), Metadata = recovery.Document.Metadata };
-        if (JSerializer(canonicalEdited) != JSerializer(actual))
+        if (CanonicalJson(canonicalEdited) != CanonicalJson(actual))
             throw new InvalidDataException("La copia canonica non conserva esattamente il modello richiesto fuori dal raggruppamento dei run.");
         // Also checks, with runs merged into ranges, that the copy matches the normalized request.
         VerifyRangePreservation(edited, actual, true);
@@ -314,8 +314,8 @@ public static partial class EbiblosRangeFormattingSourceWriter
             throw new InvalidDataException("La preparazione non corrisponde più al documento o ai byte verificati.");
         var verified = EbiblosTextRecovery.FromBytes(prepared.Bytes, true);
         EbiblosRecoveryLedgerService.Validate(verified.Document, verified.Ledger);
-        if (JSerializer(verified.Document) != JSerializer(prepared.CanonicalDocument) ||
-            JSerializer(verified.Document) != JSerializer(prepared.Recovery.Document))
+        if (CanonicalJson(verified.Document) != CanonicalJson(prepared.CanonicalDocument) ||
+            CanonicalJson(verified.Document) != CanonicalJson(prepared.Recovery.Document))
             throw new InvalidDataException("Documento canonico o provenienza della preparazione modificati.");
         // Any nonzero range counter means the rewrite split records, so a source record map must
         // exist and be checked.
