@@ -20,7 +20,7 @@ internal static class ChildComposer
         // versionEnd is the offset just past the first CRLF. A missing CRLF gives -1 + 2 = 1,
         // which fails the check below.
         int versionEnd = MemoryExtensions.IndexOf<byte>(
-            (ReadOnlySpan<byte>)child.AsSpan(),
+            child.AsSpan(),
             "\r\n"u8) + 2;
         if (versionEnd < 2)
         {
@@ -37,7 +37,7 @@ internal static class ChildComposer
                 header.Length));
         stream.Write(header);
         stream.Write(
-            (ReadOnlySpan<byte>)child.AsSpan(0, versionEnd));
+            child.AsSpan(0, versionEnd));
         // The records go between the version line and the rest of the child, ahead of the child's
         // own records.
         foreach (byte[] record in records)
@@ -45,7 +45,7 @@ internal static class ChildComposer
             stream.Write(record);
         }
         stream.Write(
-            (ReadOnlySpan<byte>)child.AsSpan(versionEnd));
+            child.AsSpan(versionEnd));
         return stream.ToArray();
     }
 
@@ -358,7 +358,7 @@ internal static class ChildComposer
                             Span<byte> header = child.AsSpan(source.Entry.SourceByteOffset,
                                 source.PayloadStart);
                             int space = MemoryExtensions.IndexOf<byte>(
-                                (ReadOnlySpan<byte>)header, 32);
+                                header, 32);
                             if (piece.Type == source.Entry.RecordType)
                             {
                                 buffer.Write(header);

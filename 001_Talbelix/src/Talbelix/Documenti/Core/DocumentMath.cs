@@ -270,8 +270,7 @@ public static partial class DocumentMath
 
     internal static XElement? ToMathMlElement(DocumentFormula formula)
     {
-        var braille = Analyze(formula).Result
-            as MathBrailleResult;
+        var braille = Analyze(formula).Result;
         if (braille is null) return null;
         var math = XElement.Parse(braille.MathMl);
         math.SetAttributeValue("display", "inline");

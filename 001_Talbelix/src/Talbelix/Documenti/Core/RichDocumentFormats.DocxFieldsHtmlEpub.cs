@@ -181,7 +181,7 @@ public static partial class RichDocumentFormats
         TableBudget state = new();
         // The importer gets an image factory capped at the library's image byte and pixel-count
         // limits. The width and height passed in are ignored.
-        IReadOnlyList<Paragraph> paragraphs = ParseXhtmlParagraphs(html, images, tables, notes, warnings, state, new Func<string, string, string, double, double, DocumentImage>((n, m, d, w, h) => Embed(n, m, d, (int)DocumentLimits.MaxImageBytes, (int)(DocumentLimits.MaxImageDimension * DocumentLimits.MaxImageDimension))), "html", null);
+        IReadOnlyList<Paragraph> paragraphs = ParseXhtmlParagraphs(html, images, tables, notes, warnings, state, new Func<string, string, string, double, double, DocumentImage>((n, m, d, w, h) => Embed(n, m, d, (int)DocumentLimits.MaxImageBytes, DocumentLimits.MaxImageDimension * DocumentLimits.MaxImageDimension)), "html", null);
         string title = html.Descendants().FirstOrDefault(n => n.Name.LocalName == "title")?.Value ?? "";
         // The author is matched against the meta name case-insensitively. The first match wins.
         string author = html.Descendants().FirstOrDefault(n => n.Name.LocalName == "meta" && n.Attribute("name") is { } a && string.Equals(a.Value, "author", StringComparison.OrdinalIgnoreCase))?.Attribute("content")?.Value ?? "";

@@ -165,7 +165,7 @@ public static partial class RichDocumentFormats
             // item of a run or a restart after a shallower item, and only then does a numbered
             // list get its start value.
             bool restarted = active.Add(filter.level);
-            int? start = restarted && definition.Kind == ListKind.Numbered ? (int?)definition.Start : null;
+            int? start = restarted && definition.Kind == ListKind.Numbered ? definition.Start : null;
             // The sequence id joins the container scope with the numId, for example "docx-s0-n3".
             // This keeps equal numIds in different containers apart.
             return (definition.Kind, start, scope + "-n" + numberingId);
@@ -224,7 +224,7 @@ public static partial class RichDocumentFormats
                     string? font = (string?)properties.Element(WordNamespace + "rFonts")?.Attribute(WordNamespace + "ascii");
                     XElement? size = properties.Element(WordNamespace + "sz");
                     // w:sz is in half-points, so a value of 24 becomes 12 pt.
-                    double? sizePoints = size == null ? null : (double?)(ParseFiniteDouble((string?)size.Attribute(WordNamespace + "val"), 0d) / 2d);
+                    double? sizePoints = size == null ? null : ParseFiniteDouble((string?)size.Attribute(WordNamespace + "val"), 0d) / 2d;
                     formatting = new InlineFormatting(bold, italic, underlined, font, sizePoints, (string?)properties.Element(WordNamespace + "color")?.Attribute(WordNamespace + "val"), null);
                     formatting = WordRunLanguages.FromXml(properties).ApplyTo(formatting);
                 }

@@ -153,7 +153,7 @@ public static partial class RichDocumentFormats
 
         // Inverse of ToTwips: 567 twips reads back as about 10.0 mm, so a round trip can drift by
         // up to half a twip.
-        return (double)twips * 25.4 / 1440.0;
+        return twips * 25.4 / 1440.0;
     }
 
     /// <summary>

@@ -161,7 +161,7 @@ namespace Talbelix.Documenti.Core
 
                                 startNumber = itemValue;
                             }
-                            else if (!startNumber.HasValue && (string)builder.list.Attribute("data-list-model") != "1" && (object)item == (object)builder.list.Elements().FirstOrDefault(DelegateCache.Instance.IsListItem))
+                            else if (!startNumber.HasValue && (string)builder.list.Attribute("data-list-model") != "1" && item == builder.list.Elements().FirstOrDefault(DelegateCache.Instance.IsListItem))
                             {
                                 startNumber = listStart;
                             }
@@ -331,7 +331,7 @@ namespace Talbelix.Documenti.Core
                     // The pending nodes already have a parent, so LINQ to XML copies them into the
                     // new p. The copy is detached from the tree, so its list and item cannot be
                     // found through ancestors and must come from state.
-                    this.AddParagraph(new XElement(RichDocumentFormats.XhtmlNamespace + "p", (object)state.pending), ref buffer, ref state);
+                    this.AddParagraph(new XElement(RichDocumentFormats.XhtmlNamespace + "p", state.pending), ref buffer, ref state);
                 }
 
                 state.pending.Clear();
@@ -403,7 +403,7 @@ namespace Talbelix.Documenti.Core
                 {
                     // A standalone image or formula is wrapped in a p so it goes through the
                     // inline path, which loads the image or recovers the formula.
-                    this.result.Add(this.ToParagraph(new XElement(RichDocumentFormats.XhtmlNamespace + "p", (object)new XElement(context.element))));
+                    this.result.Add(this.ToParagraph(new XElement(RichDocumentFormats.XhtmlNamespace + "p", new XElement(context.element))));
                     return;
                 }
 
@@ -421,7 +421,7 @@ namespace Talbelix.Documenti.Core
                 // owning list, so it keeps its bullet or number.
                 if (itemBuffer.pending.Any(DelegateCache.Instance.HasMeaningfulNode))
                 {
-                    this.result.Add(this.BuildParagraph(new XElement(RichDocumentFormats.XhtmlNamespace + "p", (object)itemBuffer.pending), itemBuffer.owner, context.element));
+                    this.result.Add(this.BuildParagraph(new XElement(RichDocumentFormats.XhtmlNamespace + "p", itemBuffer.pending), itemBuffer.owner, context.element));
                 }
 
                 itemBuffer.pending.Clear();
@@ -619,7 +619,7 @@ namespace Talbelix.Documenti.Core
             {
                 // Reference comparison: only an li whose parent is exactly the current list
                 // counts, not an li of a nested or outer list.
-                return element.Name.LocalName == "li" && (object)element.Parent == (object)this.list;
+                return element.Name.LocalName == "li" && element.Parent == this.list;
             }
         }
 
@@ -661,7 +661,7 @@ namespace Talbelix.Documenti.Core
 
             internal bool IsNotCell(XElement element)
             {
-                return !((object)element == (object)this.cell);
+                return !(element == this.cell);
             }
         }
 

@@ -142,8 +142,8 @@ public static class EbiblosUniformBodySourceWriter
 				frame.Segment.CharacterOffset == 0 &&
 				int.Parse(frame.Fields[2], CultureInfo.InvariantCulture) != paragraphId) ||
 			sourceBody.Paragraphs.Any(paragraph =>
-				Hash((object)(paragraph with { Text = template.Text, Runs = null })) !=
-				Hash((object)(template with { Runs = null }))))
+				Hash(paragraph with { Text = template.Text, Runs = null }) !=
+				Hash(template with { Runs = null })))
 		{
 			throw new InvalidDataException(
 				"Tutti i record sorgente devono condividere gli stessi ID nativi di font e paragrafo, inclusi accessori e proprietà.");
@@ -176,8 +176,8 @@ public static class EbiblosUniformBodySourceWriter
 			// must carry the template's non-text properties.
 			if (paragraph.Text.Length == 0 || paragraph.Runs is null || paragraph.Runs.Count == 0 ||
 				string.Concat(paragraph.Runs.Select(static fragment => fragment.Text)) != paragraph.Text ||
-				Hash((object)(paragraph with { Text = template.Text, Runs = null })) !=
-				Hash((object)(template with { Runs = null })))
+				Hash(paragraph with { Text = template.Text, Runs = null }) !=
+				Hash(template with { Runs = null }))
 			{
 				throw new InvalidDataException(
 					"Ogni nuovo paragrafo non vuoto deve conservare le proprietà comuni della sorgente.");
@@ -461,7 +461,7 @@ public static class EbiblosUniformBodySourceWriter
 		if (replayed.BaseRewrite is not null ||
 			prepared.PackedChange != replayed.PackedChange ||
 			!prepared.ActualBytes.AsSpan().SequenceEqual(replayed.Bytes) ||
-			Hash((object)prepared.ActualRecovery) != Hash((object)replayed.ActualRecovery) ||
+			Hash(prepared.ActualRecovery) != Hash(replayed.ActualRecovery) ||
 			Hash((object)prepared.CanonicalDocument) != Hash((object)replayed.CanonicalDocument) ||
 			!Counts(prepared).AsSpan().SequenceEqual(Counts(replayed)) ||
 			prepared.PreservedGlobalPrefixBytes != replayed.PreservedGlobalPrefixBytes ||

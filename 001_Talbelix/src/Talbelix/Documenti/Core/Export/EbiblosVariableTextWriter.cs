@@ -521,7 +521,7 @@ public static class EbiblosVariableTextWriter
                 .ToArray();
             // The body starts right after the CRLF. Each text segment must start exactly where the
             // previous one ended.
-            var bodyStart = (int)entry.SourceByteOffset + lineEnd + 2;
+            var bodyStart = entry.SourceByteOffset + lineEnd + 2;
             if (segments.Length != count) throw new InvalidDataException(
                 "Numero dei frammenti non verificato.");
             foreach (var segment in segments)
@@ -532,8 +532,8 @@ public static class EbiblosVariableTextWriter
                 // For hex fragments the last two bytes of the segment must be CRLF. This matches
                 // the framing stripped during decoding.
                 if (type == 3 &&
-                    !record.Slice((int)(segment.SourceByteOffset +
-                            segment.SourceByteLength - entry.SourceByteOffset - 2),
+                    !record.Slice(segment.SourceByteOffset +
+                            segment.SourceByteLength - entry.SourceByteOffset - 2,
                         2).SequenceEqual("\r\n"u8))
                     throw new InvalidDataException(
                         "Frammento esadecimale non delimitato.");

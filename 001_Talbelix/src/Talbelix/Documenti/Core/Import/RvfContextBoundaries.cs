@@ -108,7 +108,7 @@ public static class RvfContextBoundaries {
 	private static bool IsPlainTextRecord(EbiblosRecoveryEntry entry) {
 		// Only text records whose disposition agrees with the ledger may anchor a boundary.
 		if(entry.RecordType is null or < 0 || entry.Segments.Count == 0 || entry.Disposition is not (EbiblosRecoveryDisposition.Applied or EbiblosRecoveryDisposition.PartiallyApplied)) return false;
-		var expectedOffset = (SegmentEncoding?)ProfileFor(entry.Segments[0]);
+		var expectedOffset = ProfileFor(entry.Segments[0]);
 		// The first segment must start after the record's own first byte, so some header precedes
 		// the text.
 		if(expectedOffset is null || entry.Segments[0].SourceByteOffset <= entry.SourceByteOffset) return false;

@@ -201,7 +201,7 @@ public static class RvfTableRecovery
 					var length = BinaryPrimitives.ReadUInt32LittleEndian(raw.Span[..4]);
 					// The inner length must account for exactly every byte after the prefix.
 					// Trailing or missing bytes are rejected.
-					if (length > MaximumEmbeddedCellBytes || (long)length != raw.Length - 4)
+					if (length > MaximumEmbeddedCellBytes || length != raw.Length - 4)
 						throw new InvalidDataException("Lunghezza interna c.Data della cella RVF non corrispondente o eccessiva.");
 					embedded = raw.Slice(4, (int)length).ToArray();
 					// The offset is shifted by 4 so it points at the sub-document itself rather

@@ -225,9 +225,9 @@ public sealed class TactileFormula
             builder.Append(", Value = ");
             builder.Append(Value.ToString());
             builder.Append(", A = ");
-            builder.Append((object?)Left);
+            builder.Append(Left);
             builder.Append(", B = ");
-            builder.Append((object?)Right);
+            builder.Append(Right);
             return true;
         }
 

@@ -62,7 +62,7 @@ public static class TactileGeometry
         if (scene.Elements.Count > 9997) throw new ArgumentException("La conversione supera il limite di elementi.");
         var segments = Enumerable.Range(0,4).Select(i => new TactileElement(i == 0 ? id : Guid.NewGuid(), element.Name.Length <= 980 ? $"{element.Name}, lato {i+1}" : $"Lato {i+1} del rettangolo", TactileKind.Segment, vertices[i].Item1, vertices[i].Item2, vertices[(i+1)%4].Item1, vertices[(i+1)%4].Item2, 20,20,2,"", element.StrokeWidth));
         // The segments take the rectangle's place in the list, so drawing order is preserved.
-        var next = scene with {Elements = Array.AsReadOnly(scene.Elements.SelectMany(e => e.Id == id ? (IEnumerable<TactileElement>)segments : [e]).ToArray())};
+        var next = scene with {Elements = Array.AsReadOnly(scene.Elements.SelectMany(e => e.Id == id ? segments : [e]).ToArray())};
         TactileSceneService.Validate(next); return next;
     }
 
