@@ -165,7 +165,7 @@ public static class DocumentModel
         {
             // The 8 MiB cap applies to each image and the 64 MiB cap to their sum. An anchor of -1
             // is permitted, the record's default.
-            if (image?.Data is null || image.Data.Length > 8 * 1024 * 1024 || (imageBytes += image.Data.Length) > 64L * 1024 * 1024
+            if (image?.Data is null || image.Data.Length > DocumentLimits.MaxImageBytes || (imageBytes += image.Data.Length) > 64L * 1024 * 1024
                 || !double.IsFinite(image.Width) || !double.IsFinite(image.Height) || image.Width <= 0 || image.Height <= 0
                 || image.Width > 100000 || image.Height > 100000 || image.AnchorParagraphIndex < -1 || image.AnchorParagraphIndex > document.Paragraphs.Count)
                 throw new InvalidDataException("Immagine non valida o eccessiva.");

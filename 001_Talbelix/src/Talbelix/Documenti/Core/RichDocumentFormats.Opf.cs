@@ -27,7 +27,7 @@ public static partial class RichDocumentFormats
             try { bytes = Convert.FromBase64String(source[(comma + 1)..]); }
             catch (FormatException ex) { throw new InvalidDataException("Immagine HTML base64 non valida.", ex); }
             // Decoded data is capped at 8 MiB.
-            if (bytes.Length > 8 * 1024 * 1024) throw new InvalidDataException("Immagine HTML troppo grande.");
+            if (bytes.Length > DocumentLimits.MaxImageBytes) throw new InvalidDataException("Immagine HTML troppo grande.");
             // The MIME type runs from after "data:" to the first semicolon, for example
             // "image/png".
             return new DocumentImage(id, source[5..source.IndexOf(';')], bytes, media, w, h);
