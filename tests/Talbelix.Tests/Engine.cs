@@ -19,7 +19,7 @@ internal static class Engine
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "Talbelix.sln"))) dir = dir.Parent;
-            root = Path.Combine(dir!.FullName, "002_Talbelix", "bin");
+            root = Path.Combine(dir!.FullName, "Talbelix.Documenti.MacBridge", "bin");
         }
         return Path.Combine(root, configuration, "net10.0", "Talbelix.Documenti.MacBridge.dll");
     }
