@@ -150,6 +150,26 @@ public class EbiblosTests
     }
 
     [Fact]
+    public void FormattingIsWrittenInTheBodyAndInANoteThatInheritsTheStyles()
+    {
+        // The note has no style collection of its own: its clone goes to the root collection. The
+        // text style gains a size, which the writer needs to clone it.
+        byte[] source = SourceWithNote(), style = Blob([0x0E, 1, .. Short("Style"), 0x0B, 0, 0, 0]);
+        int at = source.AsSpan().IndexOf(style);
+        source = [.. source[..at], .. Blob([0x0E, 1, .. Short("Style"), 0x0B, 0, .. Short("Size"), 2, 12, 0, 0]), .. source[(at + style.Length)..]];
+        var recovered = EbiblosTextRecovery.FromBytes(source, true).Document;
+        var paragraph = recovered.Paragraphs[1];
+        var run = paragraph.Runs![0];
+        var edited = recovered with { Paragraphs = [recovered.Paragraphs[0], paragraph with { Runs = [run with { Formatting = run.Formatting! with { Bold = true } }, .. paragraph.Runs.Skip(1)] }] };
+        var note = recovered.Notes!.Single(); var noteRun = note.Paragraphs[0].Runs![0];
+        edited = edited with { Notes = [note with { Paragraphs = [note.Paragraphs[0] with { Runs = [noteRun with { Formatting = noteRun.Formatting! with { Italic = true } }] }] }] };
+        var result = EbiblosInlineFormattingSourceWriter.FromEditedDocumentWithConservativeFallback(source, edited);
+        var reread = EbiblosTextRecovery.FromBytes(result.Bytes, true).Document;
+        Assert.True(reread.Paragraphs[1].Runs![0].Formatting!.Bold);
+        Assert.True(reread.Notes!.Single().Paragraphs.Single().Runs![0].Formatting!.Italic);
+    }
+
+    [Fact]
     public void RewriteExportMovesTheProtectedResumePoint()
     {
         byte[] source = [.. U("EBIBLOS3\r\n"), .. Blob(U("<Biblos><Bibliography><title>Libro</title></Bibliography><ItemIndex>2</ItemIndex></Biblos>")),

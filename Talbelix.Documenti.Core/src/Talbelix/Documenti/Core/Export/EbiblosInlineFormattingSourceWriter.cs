@@ -79,9 +79,6 @@ public static class EbiblosInlineFormattingSourceWriter
             byte[] embedded = frame.EmbeddedRvf.ToArray();
             // The limits passed here are the same as those used for table cells below.
             EbiblosRecoveryResult innerRecovery = EbiblosTextRecovery.RecoverNested(embedded, null, 10000, 100000, 500000, null);
-            bool noteHasStyles = innerRecovery.Ledger.Entries.Any(e => e.RecordType == -9 && e.Subtype == 1);
-            // A note without its own style collection is rejected before any run in it is patched.
-            if (!noteHasStyles) throw new InvalidDataException("La nota richiede stili locali verificati.");
             var inner = state.BuildRunFormattingPatches(embedded, innerRecovery, note.Paragraphs, replacement.Paragraphs, state.Parent, false);
             // Each rewritten child may grow to at most 1 MiB (1048576 bytes), and all children
             // together to at most 4 MiB (checked after both loops).
